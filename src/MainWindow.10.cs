@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.Eventing.Reader;
+using System.Linq;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Animation;
+using Microsoft.Win32;
+
+namespace GarsaTor {
+    public sealed partial class MainWindow : Window {
+        private async Task SearchAndInstall713(DriverRecord device, ScanResult snapshot, Button button) {
+            // Search and install share one guard: either flag blocks both paths, so only one
+            // operation runs at a time.
+            if (scanBusy713 || driverInstallRunning) { Toast("Операция выполняется", "Дождитесь поиска или установки."); return; }
+            if (GameBoost713.Active) { Toast("Идёт игровой сеанс", "Выключите Game Boost перед поиском и установкой."); return; }
+            // Both flags are set because this method searches and then installs; the finally block
+            // resets both and restores the button whatever the outcome.
+            scanBusy713 = true; driverInstallRunning = true; button.IsEnabled = false; button.Content = "Поиск в Windows Update…";
+            try {
+                var ids = new HashSet<string>(device.HardwareIds, StringComparer.OrdinalIgnoreCase);
+                Journal714.Record("drivers.device_search", "started", device.DeviceName, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()}});
+                var updates = await Task.Run(() => WindowsUpdateAgent.Search());
+                // Hardware IDs are trimmed and compared case-insensitively; a null ID becomes an
+                // empty string, which matches only if the device lists one. Duplicates by Identity
+                // keep the first update returned.
+                var matches = updates.Where(u => ids.Contains((u.HardwareId ?? "").Trim()))
+                    .Select(FindingFromWindowsUpdate)
+                    .Where(DriverPermits713.Confirmed)
+                    .GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
+                // Snapshot rows are appended without deduplication against Windows Update results;
+                // duplicates are resolved when merging below.
+                matches.AddRange(snapshot.Findings.Where(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim())));
+                // A non-empty LastSearchError marks the search as partial even when matches were
+                // found.
+                Journal714.Record("drivers.device_search", string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError)?"completed":"partial", device.DeviceName+" · готовых пакетов: "+matches.Count, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()},{"matched", matches.Count},{"error", WindowsUpdateAgent.LastSearchError}});
+                if (matches.Count == 0) {
+                    Toast("Готовый пакет не найден", string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError)?"Windows Update не предложил обновление для этого устройства. Можно открыть каталог Microsoft или источник производителя ниже. Установка не начата, лимит не расходуется.":WindowsUpdateAgent.LastSearchError);
+                    return;
+                }
+                // Bail out if a rescan replaced the shared result while Windows Update was being
+                // searched, so matches are never merged into a snapshot the UI no longer shows.
+                if (!object.ReferenceEquals(result, snapshot)) throw new InvalidOperationException("Данные ПК изменились. Повторите выбор устройства.");
+                // Old DriverUpdate rows for these hardware IDs are removed before the merge;
+                // matches already include the snapshot's own rows (added above), so nothing from
+                // them is lost.
+                snapshot.Findings.RemoveAll(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim()));
+                // Only rows that match on both SameRow and Identity are skipped, so the same
+                // package coming from the snapshot and from Windows Update is added only once.
+                foreach (var match in matches) if (!snapshot.Findings.Any(f => DriverPermits713.SameRow(f, match) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                // Cleared before navigating because InstallSelectedCore714 runs while this method
+                // still holds the flag; driverInstallRunning stays set until the finally block.
+                scanBusy713 = false;
+                currentPage="Драйверы"; Navigate(currentPage);
+                var selected = new HashSet<string>(matches.Select(DriverPermits713.Identity));
+                // Checkboxes on the freshly rendered Drivers page are driven by identity, so only
+                // this device's matches are ticked and every other row is unticked.
+                foreach (var entry in findingChecks) entry.Item1.IsChecked = selected.Contains(DriverPermits713.Identity(entry.Item2));
+                // A null selection makes the core install use the checked rows just set above.
+                await InstallSelectedCore714(button,new RoutedEventArgs(),null);
+            } catch (Exception ex) {
+                Journal714.Record("drivers.device_search", "failed", device.DeviceName+" · "+ex.Message, null); Toast("Поиск или установка не завершены", ex.Message);
+            }
+            finally { scanBusy713 = false; driverInstallRunning=false; button.IsEnabled=true; button.Content="Найти и установить для устройства"; }
+        }
+        private async void Rescan713() {
+            // The resolution cache is cleared first so a rescan resolves drivers again instead of
+            // reusing earlier answers.
+            DriverResolutionCache.Clear(); await ScanAsync(true, false);
+        }
+        private async void RunScan(object sender, RoutedEventArgs e) { await ScanAsync(true, false); }
+        private async Task RunDriverSelection719(Button button, List<Finding> selected) {
+            // Refuses while a scan is active too, since installing against a snapshot being
+            // rebuilt could act on stale rows.
+            if (driverInstallRunning || scanBusy713) { Toast("Дождитесь завершения операции", "Проверка или установка уже выполняется."); return; }
+            driverInstallRunning = true; button.IsEnabled = false;
+            try {
+                await InstallSelectedCore714(button, new RoutedEventArgs(), selected);
+            } catch (Exception ex) {
+                Journal714.Record("drivers.install", "failed", ex.Message, null); Toast("Установка не завершена", ex.Message);
+            }
+            finally { driverInstallRunning = false; button.IsEnabled = true; }
+        }
+        private sealed class DriverUpdatesView {
+            public List<DriverCandidate719> updates;
+            public Button all, optional;
+            public ComboBox categories; public TextBox query; public StackPanel rows;
+            public int shown; public Action render; public MainWindow owner;
+            public DriverUpdatesView(){}
+            public async void InstallRecommended(object sender, RoutedEventArgs e) { await owner.RunDriverSelection719(all, updates.Where(new Func<DriverCandidate719, bool>(IsRecommended)).Select(RecommendedPackage).ToList()); }
+            public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection719(optional, updates.Where(new Func<DriverCandidate719, bool>(IsOptionalAllowed)).Select(OptionalPackage).ToList()); }
+            public void Render() {
+            rows.Children.Clear();
+            // The text filter searches title, hardware ID and all device names joined by spaces;
+            // an empty query shows everything. This is the same test as MatchesQuery.
+            var visible = updates.Where(delegate(DriverCandidate719 c){ return query.Text.Length == 0 || (c.Package.Title + " " + c.Package.HardwareId + " " + string.Join(" ", c.Devices.Select(delegate(DriverRecord d){ return d.DeviceName; }).ToArray())).IndexOf(query.Text, StringComparison.OrdinalIgnoreCase) >= 0; }).Where(new Func<DriverCandidate719, bool>(MatchesCategory)).ToList();
+            // Paging: only the first `shown` rows are built; each "show more" adds 60.
+            foreach (DriverCandidate719 candidate in visible.Take(shown)) {
+                // Each card shows the first device of the candidate; the candidate is assumed to
+                // have at least one.
+                DriverRecord dr=candidate.Devices.First(); var row=new StackPanel();
+                row.Children.Add(MainWindow.T(dr.DeviceName,19,MainWindow.Text,FontWeights.SemiBold));
+                row.Children.Add(owner.Copy(DriverCandidates719.Category(candidate)+" · "+(DriverDisplay718.Recommended(candidate.Package, owner.result)?"Recommended":"Optional"),12));
+                row.Children.Add(owner.Copy("Версия: "+MainWindow.Value719(dr.Version)+" → "+MainWindow.Value719(candidate.Package.Version)+"\nДата: "+MainWindow.Date719(dr.Date)+" → "+MainWindow.Date719(candidate.Package.AvailableDate)+"\nИздатель: "+MainWindow.Value719(candidate.Package.DriverProvider)+" · Источник: "+candidate.Package.Source+"\n"+candidate.Package.HardwareId,13));
+                Button install = MainWindow.PrimaryButton("Обновить");
+                install.HorizontalAlignment = HorizontalAlignment.Left; install.Margin = new Thickness(0,10,0,0);
+                install.Click += async delegate { await owner.RunDriverSelection719(install, new List<Finding>{candidate.Package}); };
+                row.Children.Add(install);
+                rows.Children.Add(owner.PremiumCard(row,"#1C1C25"));
+            }
+            if (visible.Count>shown) { Button more=MainWindow.SecondaryButton("Показать ещё",MainWindow.Accent); more.Click += delegate {shown+=60;render();}; rows.Children.Add(more); }
+            // An empty list with no updates at all shows the scan message; an empty list with
+            // updates means the filter hid them.
+            if (visible.Count==0) rows.Children.Add(owner.Empty(updates.Count > 0 ? "По выбранному фильтру нет обновлений." : owner.DriverScanMessage719()));
+            }
+            public void OnCategoryChanged(object sender, SelectionChangedEventArgs e) { render(); }
+            public void OnQueryChanged(object sender, TextChangedEventArgs e) { render(); }
+            private bool IsRecommended(DriverCandidate719 c) { return DriverDisplay718.Recommended(c.Package, owner.result); }
+            private static Finding RecommendedPackage(DriverCandidate719 c) { return c.Package; }
+            private bool IsOptionalAllowed(DriverCandidate719 c) { return DriverBatch720.Allowed(c.Package, owner.result, true); }
+            private static Finding OptionalPackage(DriverCandidate719 c) { return c.Package; }
+            public bool MatchesQuery(DriverCandidate719 c) { return query.Text.Length == 0 || (c.Package.Title + " " + c.Package.HardwareId + " " + string.Join(" ", c.Devices.Select(delegate(DriverRecord d){ return d.DeviceName; }).ToArray())).IndexOf(query.Text, StringComparison.OrdinalIgnoreCase) >= 0; }
+            /// <summary>
+            /// Index 0 means all, 1 recommended only, 12 optional only; any other index compares
+            /// the category name with the selected item's text.
+            /// </summary>
+            public bool MatchesCategory(DriverCandidate719 c) { return categories.SelectedIndex==0 || (categories.SelectedIndex==1 ? DriverDisplay718.Recommended(c.Package, owner.result) : categories.SelectedIndex==12 ? !DriverDisplay718.Recommended(c.Package, owner.result) : DriverCandidates719.Category(c)==Convert.ToString(categories.SelectedItem)); }
+            public void OnShowMore(object sender, RoutedEventArgs e) { shown+=60; render(); }
+        }
+        private sealed class DriverTabSwitch {
+            public DriverUpdatesView view; public string tab;
+            public DriverTabSwitch(){}
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab719=tab; view.owner.ShowUpdates712(); }
+        }
+        private sealed class CatalogLink {
+            public DriverUpdatesView view; public Finding f;
+            public CatalogLink(){}
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.OpenCatalog717(f.SourceUrl,f.Title); }
+        }
+    }
+}
