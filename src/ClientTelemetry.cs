@@ -45,7 +45,7 @@ namespace GarsaTor
             catch { }
             return id;
         }
-        public static void ActionUpdate(string id, string actionType, string title, string state, int progress, string stage, int etaSeconds, Dictionary<string, object> result, string error)
+        public static void ActionUpdate(string id, string actionType, string title, string state, int progress, string stage, int etaSeconds, Dictionary<string, object> result, string error = null)
         {
             var localResult = result == null ? new Dictionary<string, object>() : new Dictionary<string, object>(result);
             localResult["action_id"] = id; localResult["progress"] = progress; localResult["eta_seconds"] = etaSeconds;

@@ -68,7 +68,7 @@ internal static class ElbeVioEndpoints
             return MigrateData(dictionary);
         }
         IList list = value as IList;
-        // Read-only lists, including arrays, are left untouched rather than rebuilt, so their
+        // Read-only lists are left untouched rather than rebuilt, so their
         // strings keep the old address.
         if (list != null && !list.IsReadOnly)
         {

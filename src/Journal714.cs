@@ -60,7 +60,7 @@ namespace GarsaTor
             }
             return value;
         }
-        public static void Record(string type, string state, string summary, Dictionary<string, object> details)
+        public static void Record(string type, string state, string summary, Dictionary<string, object> details = null)
         {
             long user = LicenseClient.AccountId;
             if (user <= 0 || string.IsNullOrWhiteSpace(LicenseClient.Token)) return;
