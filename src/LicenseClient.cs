@@ -571,4 +571,9 @@ namespace GarsaTor
             catch { return null; }
         }
     }
+    /// <summary>
+    /// Outcome of one account or games call: whether the server accepted it, its message, the
+    /// listed items and, for a one-time portal link, the address to open.
+    /// </summary>
+    public sealed class ApiResult { public bool Success; public string Message = ""; public List<Dictionary<string, object>> Items = new List<Dictionary<string, object>>(); public string RedirectUrl = ""; }
 }
