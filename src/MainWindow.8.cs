@@ -123,7 +123,7 @@ namespace GarsaTor
         /// The request body is empty; the server decides which sessions are "other". Success is
         /// reported to the user before history and telemetry are written.
         /// </summary>
-        private async void RevokeOtherSessions()
+        private async void RevokeAllOtherSessions()
         {
             string actionId = ClientTelemetry.Action("security.sessions.revoke", "Завершение других сеансов", "created", 0, "Запрос серверу", 15, new Dictionary<string,object>());
             try
