@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
       Device = d
     })).ToList<CatalogDevice717>();
     body.Children.Add((UIElement) listBox);
-    Button catalogButton = this.SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
+    Button catalogButton = SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
     catalogButton.Click += (RoutedEventHandler) ((param0, param1) =>
     {
       CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
       Margin = new Thickness(0.0, 26.0, 0.0, 25.0),
       MaxWidth = 650.0
     };
-    header.Children.Add((UIElement) this.T(!running ? "Проверьте состояние драйверов" : "Поиск подходящих обновлений", 23.0, MainWindow.Text, FontWeights.SemiBold, HorizontalAlignment.Center));
+    header.Children.Add((UIElement) T(!running ? "Проверьте состояние драйверов" : "Поиск подходящих обновлений", 23.0, MainWindow.Text, FontWeights.SemiBold, HorizontalAlignment.Center));
     header.Children.Add((UIElement) this.Copy("Устройства · Windows Update · проверенные источники", 13.0));
     Grid grid = new Grid()
     {
@@ -454,16 +454,16 @@ public sealed partial class MainWindow : Window
   private void AddDriverSources715(StackPanel body, bool expanded = false)
   {
     StackPanel content = new StackPanel();
-    content.Children.Add((UIElement) this.T("Официальные страницы для этого оборудования", 21.0, MainWindow.Text, FontWeights.SemiBold));
+    content.Children.Add((UIElement) T("Официальные страницы для этого оборудования", 21.0, MainWindow.Text, FontWeights.SemiBold));
     content.Children.Add((UIElement) this.Copy("Это страницы подбора, а не подтверждённые обновления. Проверьте точную модель, ревизию платы, версию Windows и уже установленный драйвер. ElbeVio не запускает неподтверждённые пакеты автоматически.", 13.0));
     foreach (DriverSource715 source in DriverSources715.For(this.result))
     {
       // Copied into a loop-local variable so each button's handler captures its own source.
       DriverSource715 driverSource = source;
       StackPanel stackPanel = new StackPanel();
-      stackPanel.Children.Add((UIElement) this.T(driverSource.Name, 17.0, MainWindow.Text, FontWeights.SemiBold));
+      stackPanel.Children.Add((UIElement) T(driverSource.Name, 17.0, MainWindow.Text, FontWeights.SemiBold));
       stackPanel.Children.Add((UIElement) this.Copy(driverSource.Reason, 12.0));
-      Button child = this.SecondaryButton("Открыть официальный подбор", MainWindow.Accent);
+      Button child = SecondaryButton("Открыть официальный подбор", MainWindow.Accent);
       child.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
       child.Click += (RoutedEventHandler) ((param0, param1) =>
       {
@@ -526,7 +526,7 @@ public sealed partial class MainWindow : Window
       StackPanel page = this.PremiumPage();
       // Cleared before rebuilding so checkboxes from the previous render do not linger.
       this.findingChecks.Clear();
-      page.Children.Add((UIElement) this.T("Драйверы вашего компьютера", 30.0, MainWindow.Text, FontWeights.SemiBold));
+      page.Children.Add((UIElement) T("Драйверы вашего компьютера", 30.0, MainWindow.Text, FontWeights.SemiBold));
       var updates = DriverCandidates719.Updates(this.result);
       // The recommended count drives both the summary and the Update All button, so both use the
       // same predicate.
@@ -548,7 +548,7 @@ public sealed partial class MainWindow : Window
       {
         // Copied per iteration so each click handler sets its own tab name.
         string tab = key;
-        Button button = this.SecondaryButton(tab, this.driversTab719 == tab ? MainWindow.Accent : MainWindow.Muted);
+        Button button = SecondaryButton(tab, this.driversTab719 == tab ? MainWindow.Accent : MainWindow.Muted);
         button.Margin = new Thickness(0.0, 0.0, 10.0, 8.0);
         button.Click += (RoutedEventHandler) ((param0, param1) =>
         {
@@ -597,11 +597,11 @@ public sealed partial class MainWindow : Window
               // Loop-local copy so each source button opens its own finding's URL.
               Finding finding = f;
               StackPanel stackPanel = new StackPanel();
-              stackPanel.Children.Add((UIElement) this.T(finding.Title, 18.0, MainWindow.Text, FontWeights.SemiBold));
+              stackPanel.Children.Add((UIElement) T(finding.Title, 18.0, MainWindow.Text, FontWeights.SemiBold));
               stackPanel.Children.Add((UIElement) this.Copy("Hardware ID: " + finding.HardwareId + "\n" + finding.Subtitle, 13.0));
               if (!string.IsNullOrWhiteSpace(finding.SourceUrl))
               {
-                Button child = this.SecondaryButton("Открыть официальный источник", MainWindow.Accent);
+                Button child = SecondaryButton("Открыть официальный источник", MainWindow.Accent);
                 child.Click += (RoutedEventHandler) ((param0, param1) => this.OpenCatalog717(finding.SourceUrl, finding.Title));
                 stackPanel.Children.Add((UIElement) child);
               }
@@ -611,10 +611,10 @@ public sealed partial class MainWindow : Window
           else
           {
             WrapPanel actions = new WrapPanel();
-            Button button = this.SecondaryButton("Полная проверка", MainWindow.Accent);
+            Button button = SecondaryButton("Полная проверка", MainWindow.Accent);
             button.Click += (RoutedEventHandler) ((param0, param1) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
             actions.Children.Add((UIElement) button);
-            Button all = this.PrimaryButton("Update All · " + (object) num);
+            Button all = PrimaryButton("Update All · " + (object) num);
             // Disabled when no recommended update exists, so an empty selection is never started.
             all.IsEnabled = num > 0;
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
@@ -622,7 +622,7 @@ public sealed partial class MainWindow : Window
             // page counted.
             all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
             actions.Children.Add((UIElement) all);
-            Button optional = this.SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
+            Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
             optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
@@ -679,7 +679,7 @@ public sealed partial class MainWindow : Window
               // The "more" button appears only while hidden matches remain.
               if (visible.Count <= shown)
                 return;
-              Button more = this.SecondaryButton("Показать ещё", MainWindow.Muted);
+              Button more = SecondaryButton("Показать ещё", MainWindow.Muted);
               more.Click += (RoutedEventHandler) ((param0, param1) =>
               {
                 shown += 60;
