@@ -73,7 +73,7 @@ namespace GarsaTor
             }
             finally { newsBusy712 = false; }
         }
-        private async void News712(StackPanel body)
+        private async void AddPublicNews712(StackPanel body)
         {
             var box = new StackPanel(); body.Children.Add(box);
             box.Children.Add(T("Pulse Journal", 25, Text, FontWeights.SemiBold));
@@ -114,7 +114,7 @@ namespace GarsaTor
             finally { healthBusy = false; }
         }
 
-        private async void InitializeServiceStatus()
+        private async void StartPremiumStatus()
         {
             serviceTimer.Interval = TimeSpan.FromSeconds(5);
             serviceTimer.Tick += async (_, __) =>

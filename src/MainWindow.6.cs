@@ -84,7 +84,7 @@ namespace GarsaTor
                 // handled on the next line.
                 try { await Task.Run(delegate { LicenseClient.PollDeviceCommandsV2(); }); }
                 catch (Exception ex) { UpdateLog.Write("command.poll_v2_fallback", ex.Message); }
-                await HandleDeviceCommandsAsync();
+                await ProcessDeviceCommandsAsync();
                 // The version is checked again after commands are handled, since a handled command
                 // can leave the client needing a newer version.
                 if (!ClientUpdater.EnsureCurrentVersion()) Application.Current.Shutdown();

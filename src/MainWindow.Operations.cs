@@ -115,7 +115,7 @@ namespace GarsaTor
         /// async void: the plan gate and the missing-scan check return early before the progress
         /// window or cloud operation are created.
         /// </summary>
-        private async void CreateReport()
+        private async void ExportReport()
         {
             try
             {
