@@ -24,7 +24,8 @@ namespace GarsaTor
         List<Finding> pendingDriverInstall;
         OperationProgressWindow currentInstall713;
 
-        // Licence check, service status and games timers.
+        // Licence check, service status and games timers. The signed licence lease lasts at most
+        // 300 s (UpdateTrust.VerifyLease), so the licence is checked every minute.
         bool entitlementBusy;
         readonly DispatcherTimer entitlementTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         readonly DispatcherTimer serviceTimer = new DispatcherTimer();
