@@ -56,7 +56,7 @@ namespace GarsaTor {
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
 
-        async void Ask713(object sender, RoutedEventArgs arguments) {
+        async void Ask713(Button button, TextBlock answer) {
             button.IsEnabled = false; answer.Text = "Pulse AI изучает показатели…";
             try {
                 answer.Text = "Обновляем диагностику перед разбором…";

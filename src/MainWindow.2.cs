@@ -22,12 +22,9 @@ namespace GarsaTor {
                 return;
             }
             stack.Children.Add(SectionTitle("Диагностика Windows","Журналы ошибок, диски, температура, защита, сеть и необходимость перезагрузки"));
-            // After the interactive run finishes, a fresh advanced scan replaces the cached data,
-            // and its Health value is copied into result so other pages show the same rating. The
-            // summary and save offer are inserted at positions 0 and 1 so they sit above the
-            // launch card rather than at the bottom. Report delivery errors are swallowed, so a
-            // network failure never interrupts the page once the run is done.
-            stack.Children.Add(ActionCard("Запустить интерактивную диагностику","Каждый тест показывается отдельным этапом с DIAG-ID, прогрессом и примерным оставшимся временем. Итоговый отчёт сохраняется в админке.","Запустить",Accent,async()=>{var view=InteractiveDiagnosticsView.Start();contentHost.Children.Clear();contentHost.Children.Add(view);await view.RunAsync();advanced=await SystemInspector.AdvancedScanAsync(null);result.Health=advanced.Health;if(view.LatestReport!=null){stack.Children.Insert(0,SimpleAlert("Диагностика завершена",$"Preflight {view.LatestReport.PreflightScore}/100"+(view.LatestReport.SignedRemote?" · ответ сервера Ed25519":" · сеть недоступна, организован встроенный частичный прогон"),Green));stack.Children.Insert(1,ReportStorage.OfferSave($"Полный отчёт по диагностике Windows{Environment.NewLine}Preflight: {view.LatestReport.PreflightScore}/100{Environment.NewLine}Сценарий: {view.LatestReport.ScenarioId}{Environment.NewLine}Сигнатура: {(view.LatestReport.SignedRemote?"Ed25519":"локальный частичный план")}","DiagnosticsReport"));}var d=new List<string>();foreach(var step in view.Runner.Steps)d.Add($"# {step.Finding.Id} {step.Title}{Environment.NewLine}Статус: {step.StatusText}{Environment.NewLine}Причина: {step.Why}{Environment.NewLine}Далее: {step.Next}{Environment.NewLine}Ошибка: {step.ErrorCode}");try{await DiagnosticsReportingClient.SafeQueueAndSendAsync(d);}catch{}}));
+            // The staged run (DiagnosticProgressWindow) uploads its report, replaces the cached
+            // scan and analysis with its own, and this page is then rebuilt from them.
+            stack.Children.Add(ActionCard("Запустить интерактивную диагностику","Каждый тест показывается отдельным этапом с DIAG-ID, прогрессом и примерным оставшимся временем. Итоговый отчёт сохраняется в админке.","Запустить",Accent,()=>AdvancedScan()));
             // Without a completed scan there is nothing to render, so the page ends with a
             // placeholder and none of the grids below are built.
             if(advanced==null){stack.Children.Add(Empty("Диагностика выполняется вместе со сканированием."));return;}
@@ -110,7 +107,7 @@ namespace GarsaTor {
             var scroll=Scroll(); var stack=new StackPanel(); scroll.Content=stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Безопасное ускорение","Никаких опасных оптимизаторов реестра — только понятные и обратимые действия"));
             string cleanupText=advanced==null?"Выполните сканирование":AdvancedFormat.Bytes(advanced.CleanupBytes)+" в "+advanced.CleanupFiles+" временных файлах";
-            stack.Children.Add(ActionCard("Очистка временных файлов",cleanupText+". Удаляются только файлы старше двух дней из временной папки пользователя.","Очистить",Cyan,()=>RunCleanup()));
+            stack.Children.Add(ActionCard("Очистка временных файлов",cleanupText+". Удаляются только файлы старше двух дней из временной папки пользователя.","Очистить",Cyan,()=>CleanupSafe()));
             stack.Children.Add(ActionCard("Управление автозагрузкой",(advanced==null?"":"Обнаружено элементов: "+advanced.StartupItems+". ")+"Откроет системный Диспетчер задач.","Открыть",Accent,()=>Process.Start("taskmgr.exe","/0 /startup")));
             // Save and Compare run on the current cached scan data. Any exception is shown as a
             // warning box instead of leaving the click handler.

@@ -17,7 +17,7 @@ namespace GarsaTor
 {
     public sealed partial class MainWindow : Window
     {
-        void ShowLegacyOverview()
+        void ShowOverview()
         {
             contentHost.Children.Clear();
             var scroll = Scroll();

@@ -527,6 +527,17 @@ namespace GarsaTor
         }
     }
 
+    /// <summary>
+    /// The optimization page's asynchronous entry points: the advanced analysis and the safe
+    /// cleaner, run off the UI thread with the cleaner's two-day age rule.
+    /// </summary>
+    public static class SystemInspector
+    {
+        public static string DefaultTempPath { get { return Path.GetTempPath(); } }
+        public static System.Threading.Tasks.Task<AdvancedSnapshot> AdvancedScanAsync(IProgress<string> progress) { if (progress != null) progress.Report("Анализ системы…"); return System.Threading.Tasks.Task.Run(() => AdvancedAnalyzer.Analyze()); }
+        public static System.Threading.Tasks.Task<long> CleanupAsync(string path) { return System.Threading.Tasks.Task.Run(() => SafeCleaner.CleanDirectory(path, DateTime.Now.AddDays(-2)).Item2); }
+    }
+
     public static class HistoryStore
     {
         static string FilePath
