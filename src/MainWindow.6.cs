@@ -38,7 +38,6 @@ namespace GarsaTor
             entitlementTimer.Start();
             Journal714.Start();
             StartGames715();
-            InitializeServiceStatus();
             StartPremiumStatus();
             PulseLocalization.Apply(this);
             await ForceEntitlementCheckAsync();
