@@ -14,7 +14,7 @@ namespace GarsaTor
         // Scan state shared by the pages.
         ScanResult result;
         AdvancedSnapshot advanced;
-        HonestHealth honestHealth;
+        HealthReport honestHealth;
         string currentPage = "Центр ПК";
         readonly List<Tuple<CheckBox, Finding>> findingChecks = new List<Tuple<CheckBox, Finding>>();
         string driversTab719 = "Updates";
