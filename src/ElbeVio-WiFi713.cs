@@ -8,11 +8,11 @@ public sealed class WifiSnapshot713 { public string Scheme; public uint Value; }
 public sealed class WindowsWifiPower713 : IWifiPower713 {
     static Guid group=new Guid("19cbb8fa-5279-450e-9fac-8a3d5fedd0c1");
     static Guid setting=new Guid("12bbebe6-58d6-4636-95bb-3217ef867c1a");
-    [DllImport("powrprof.dll")] static extern uint PowerGetActiveScheme(IntPtr root,out IntPtr guid);
-    [DllImport("kernel32.dll")] static extern IntPtr LocalFree(IntPtr value);
+    [DllImport("powrprof.dll")] internal static extern uint PowerGetActiveScheme(IntPtr root,out IntPtr guid);
+    [DllImport("kernel32.dll")] internal static extern IntPtr LocalFree(IntPtr value);
     [DllImport("powrprof.dll")] static extern uint PowerReadACValueIndex(IntPtr root,ref Guid scheme,ref Guid subgroup,ref Guid item,out uint value);
     [DllImport("powrprof.dll")] static extern uint PowerWriteACValueIndex(IntPtr root,ref Guid scheme,ref Guid subgroup,ref Guid item,uint value);
-    [DllImport("powrprof.dll")] static extern uint PowerSetActiveScheme(IntPtr root,ref Guid scheme);
+    [DllImport("powrprof.dll")] internal static extern uint PowerSetActiveScheme(IntPtr root,ref Guid scheme);
     static void Check(uint code){ if(code!=0)throw new InvalidOperationException("Windows не разрешила настройку Wi-Fi или адаптер её не поддерживает. Код: "+code); }
     /// <summary>
     /// Windows allocates the GUID buffer. It is freed after copying even if the copy throws.
