@@ -63,7 +63,7 @@ public static class GameBoost713 {
     public static void Enable(bool power, BoostProcess713 game, BoostProcess713[] apps, string priority, string profile) {
         RequireFeature("game_boost");
         bool raise = !new[] { "normal", "обычный", "без изменений" }.Contains((priority ?? "").Trim().ToLowerInvariant());
-        Engine.Enable(power && !Games715.OnBattery(), game, apps ?? new BoostProcess713[0], raise, profile);
+        Engine.Enable(power && !Games715.OnBattery(), game, apps, raise, profile);
         Engine.Metrics["game_mode"] = Games715.GameModeStatus();
         Report("game_boost", "active", string.Join("\n", Engine.Log));
     }
