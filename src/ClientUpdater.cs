@@ -15,6 +15,11 @@ namespace GarsaTor
             // An empty latest version or one not newer than 7.14.0 counts as current. Returning
             // false tells the caller that an update dialog was shown instead.
             if (string.IsNullOrWhiteSpace(LicenseClient.LatestVersion) || Compare(LicenseClient.LatestVersion, "7.14.0") <= 0) return true;
+            return ShowUpdate();
+        }
+        /// <summary>The update dialog stands apart so that the version check also runs where WPF can't load (the tests under Mono).</summary>
+        static bool ShowUpdate()
+        {
             var progress = new UpdateProgressWindow(true);
             if (Application.Current != null && Application.Current.MainWindow != null && Application.Current.MainWindow.IsVisible) progress.Owner = Application.Current.MainWindow;
             progress.ShowDialog(); return false;
