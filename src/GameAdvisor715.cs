@@ -174,7 +174,7 @@ namespace GarsaTor
             }
             var enrolled=LicenseClient.ApiPost("/service/enroll",new System.Collections.Generic.Dictionary<string,object>{{"device_hash",LicenseClient.DeviceHash()},{"service_version","7.14.0"},{"allow_background_diagnostics",true},{"capabilities",new[]{"command_receipt","report","scan"}}});
             string token=Convert.ToString(enrolled["service_token"]), serviceId=Convert.ToString(enrolled["service_id"]);
-            var config=new System.Collections.Generic.Dictionary<string,object>{{"api_base","https://license-service.example/api/v1"},{"service_token",token},{"service_id",serviceId},{"device_hash",LicenseClient.DeviceHash()},{"version","7.14.0"}};
+            var config=new System.Collections.Generic.Dictionary<string,object>{{"api_base","https://license-service.example/api/v1"},{"service_token",token},{"service_id",serviceId},{"device_hash",LicenseClient.DeviceHash()},{"version","7.14.0"},{"capabilities",enrolled.ContainsKey("capabilities")?enrolled["capabilities"]:new[]{"command_receipt","report","scan"}}};
             byte[] plain=System.Text.Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(config));
             // LocalMachine scope lets another account on this machine, such as the service,
             // decrypt the file.
@@ -188,16 +188,6 @@ namespace GarsaTor
             try{ServiceManager.Elevate(exe,"--install \""+configPath+"\"");}
             finally{try{System.IO.File.Delete(configPath);}catch{}}
             return serviceId;
-        }
-        private static void RunElevated(string file,string args)
-        {
-            var process=Process.Start(new ProcessStartInfo{FileName=file,Arguments=args,Verb="runas",UseShellExecute=true,WindowStyle=ProcessWindowStyle.Hidden});
-            try{
-                if(process==null)throw new InvalidOperationException("Cannot start service setup.");
-                process.WaitForExit();
-                // Exit codes 1073 and 1056 are accepted alongside 0; any other code throws.
-                if(process.ExitCode!=0&&process.ExitCode!=1073&&process.ExitCode!=1056)throw new InvalidOperationException(file+" returned "+process.ExitCode);
-            }finally{if(process!=null)process.Dispose();}
         }
     }
 }

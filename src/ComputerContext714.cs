@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Script.Serialization;
+
+namespace GarsaTor
+{
+    /// <summary>
+    /// The last known picture of this computer: the scan result, the advanced analysis and the
+    /// exact hardware list, kept together for the devices page, the journal, telemetry and the
+    /// Pulse AI context.
+    /// </summary>
+    public static class ComputerContext714
+    {
+        static readonly object Gate = new object();
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        static Dictionary<string, object> scan, analysis;
+        static object hardware, collectionErrors;
+        static string capturedAt;
+
+        /// <summary>
+        /// A copy of the context. "hardware" (groups of field dictionaries) and
+        /// "collection_errors" are present only once a hardware list has been captured.
+        /// </summary>
+        public static Dictionary<string, object> Snapshot()
+        {
+            lock (Gate)
+            {
+                var context = new Dictionary<string, object> { { "captured_at", capturedAt }, { "scan", scan }, { "analysis", analysis } };
+                if (hardware != null) { context["hardware"] = hardware; context["collection_errors"] = collectionErrors ?? new object[0]; }
+                return context;
+            }
+        }
+
+        /// <summary>
+        /// Stores the results of a completed scan. The hardware list is accepted either as the
+        /// groups themselves or as an object holding "hardware" and "collection_errors"; a null
+        /// keeps the list captured before.
+        /// </summary>
+        public static void Capture(ScanResult result, AdvancedSnapshot advanced, object hardwareIntelligence)
+        {
+            var scanPart = result == null ? null : new Dictionary<string, object> {
+                { "manufacturer", result.Manufacturer }, { "model", result.Model }, { "windows", result.Windows }, { "bios", result.Bios },
+                { "processor", result.Processor }, { "graphics", result.Graphics }, { "memory", result.Memory }, { "storage", result.Storage },
+                { "battery", result.Battery }, { "uptime", result.Uptime }, { "problem_devices", result.ProblemDevices }, { "problems", result.Problems.ToArray() },
+                { "installed_drivers", result.DriverRecords.Count }, { "findings", result.Findings.Count }, { "source_errors", result.SourceErrors.Values.ToArray() },
+                { "completed_at", result.Completed == default(DateTime) ? "" : result.Completed.ToUniversalTime().ToString("o") } };
+            lock (Gate)
+            {
+                if (scanPart != null) scan = scanPart;
+                if (advanced != null) analysis = Analysis(advanced);
+                if (hardwareIntelligence != null) Hardware(hardwareIntelligence);
+                capturedAt = DateTime.UtcNow.ToString("o");
+            }
+        }
+
+        /// <summary>
+        /// The context with a health model attached: the one passed in (the overview's health
+        /// model or a HealthReport), else the last four-factor HealthAssessment report. Objects
+        /// are reduced to plain dictionaries so the result serializes as JSON.
+        /// </summary>
+        public static Dictionary<string, object> Health(object health = null)
+        {
+            var context = Snapshot();
+            context["health"] = Plain(health ?? ElbeVioCore.HealthAssessment.Last);
+            return context;
+        }
+
+        /// <summary>
+        /// Collects current diagnostics for an AI answer: the four-factor health report (cached by
+        /// HealthAssessment for two minutes), the advanced analysis and the hardware list. A
+        /// failed hardware read keeps the earlier list and is recorded as a collection error.
+        /// </summary>
+        public static void RefreshForAi715()
+        {
+            ElbeVioCore.HealthAssessment.Collect();
+            var advanced = AdvancedAnalyzer.Analyze();
+            object exact = null; string error = null;
+            try { exact = HardwareIntelligence719.Snapshot(); } catch (Exception ex) { error = ex.Message; }
+            Capture(null, advanced, exact);
+            if (error != null) lock (Gate) collectionErrors = (collectionErrors as object[] ?? new object[0]).Concat(new object[] { error }).ToArray();
+        }
+
+        static Dictionary<string, object> Analysis(AdvancedSnapshot a)
+        {
+            return new Dictionary<string, object> {
+                { "critical_events", a.CriticalEvents }, { "error_events", a.ErrorEvents }, { "warning_events", a.WarningEvents },
+                { "cpu_temperature", a.CpuTemperature }, { "cpu_load_percent", a.CpuLoadPercent }, { "gpu_load_percent", a.GpuLoadPercent },
+                { "memory_used_percent", a.MemoryUsedPercent }, { "disk_active_percent", a.DiskActivePercent }, { "disk_free_percent", a.DiskFreePercent },
+                { "disk_health", a.DiskHealth }, { "defender_state", a.DefenderState }, { "graphics_state", a.GraphicsState }, { "graphics_driver", a.GraphicsDriver },
+                { "pending_restart", a.PendingRestart }, { "startup_items", a.StartupItems }, { "cleanup_bytes", a.CleanupBytes }, { "network_latency_ms", a.NetworkLatencyMs },
+                { "unsigned_drivers", a.UnsignedDriverCount }, { "automatic_services_stopped", a.AutomaticServicesStopped }, { "health_score", a.HealthScore },
+                { "recommendations", a.Recommendations.ToArray() } };
+        }
+
+        static void Hardware(object value)
+        {
+            var plain = Plain(value) as Dictionary<string, object>;
+            if (plain == null) return;
+            object groups, errors;
+            if (plain.TryGetValue("hardware", out groups)) { hardware = groups; collectionErrors = plain.TryGetValue("collection_errors", out errors) ? errors : new object[0]; }
+            else { hardware = plain; collectionErrors = new object[0]; }
+        }
+
+        static object Plain(object value) { return value == null ? null : Json.DeserializeObject(Json.Serialize(value)); }
+    }
+}
