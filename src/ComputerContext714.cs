@@ -33,11 +33,10 @@ namespace GarsaTor
         }
 
         /// <summary>
-        /// Stores the results of a completed scan. The hardware list is accepted either as the
-        /// groups themselves or as an object holding "hardware" and "collection_errors"; a null
-        /// keeps the list captured before.
+        /// Stores the results of a completed scan; HardwareIntelligence719.Snapshot gives the
+        /// "hardware" groups and "collection_errors". A null part keeps what was captured before.
         /// </summary>
-        public static void Capture(ScanResult result, AdvancedSnapshot advanced, object hardwareIntelligence)
+        public static void Capture(ScanResult result, AdvancedSnapshot advanced, Dictionary<string, object> hardwareIntelligence)
         {
             var scanPart = result == null ? null : new Dictionary<string, object> {
                 { "manufacturer", result.Manufacturer }, { "model", result.Model }, { "windows", result.Windows }, { "bios", result.Bios },
@@ -68,17 +67,12 @@ namespace GarsaTor
 
         /// <summary>
         /// Collects current diagnostics for an AI answer: the four-factor health report (cached by
-        /// HealthAssessment for two minutes), the advanced analysis and the hardware list. A
-        /// failed hardware read keeps the earlier list and is recorded as a collection error.
+        /// HealthAssessment for two minutes), the advanced analysis and the hardware list.
         /// </summary>
         public static void RefreshForAi715()
         {
             ElbeVioCore.HealthAssessment.Collect();
-            var advanced = AdvancedAnalyzer.Analyze();
-            object exact = null; string error = null;
-            try { exact = HardwareIntelligence719.Snapshot(); } catch (Exception ex) { error = ex.Message; }
-            Capture(null, advanced, exact);
-            if (error != null) lock (Gate) collectionErrors = (collectionErrors as object[] ?? new object[0]).Concat(new object[] { error }).ToArray();
+            Capture(null, AdvancedAnalyzer.Analyze(), HardwareIntelligence719.Snapshot());
         }
 
         static Dictionary<string, object> Analysis(AdvancedSnapshot a)
@@ -93,13 +87,12 @@ namespace GarsaTor
                 { "recommendations", a.Recommendations.ToArray() } };
         }
 
-        static void Hardware(object value)
+        static void Hardware(Dictionary<string, object> value)
         {
-            var plain = Plain(value) as Dictionary<string, object>;
-            if (plain == null) return;
+            var plain = (Dictionary<string, object>)Plain(value);
             object groups, errors;
-            if (plain.TryGetValue("hardware", out groups)) { hardware = groups; collectionErrors = plain.TryGetValue("collection_errors", out errors) ? errors : new object[0]; }
-            else { hardware = plain; collectionErrors = new object[0]; }
+            hardware = plain.TryGetValue("hardware", out groups) ? groups : new Dictionary<string, object>();
+            collectionErrors = plain.TryGetValue("collection_errors", out errors) ? errors : new object[0];
         }
 
         static object Plain(object value) { return value == null ? null : Json.DeserializeObject(Json.Serialize(value)); }
