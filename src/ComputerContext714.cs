@@ -54,11 +54,10 @@ namespace GarsaTor
         }
 
         /// <summary>
-        /// The context with a health model attached: the one passed in (the overview's health
-        /// model or a HealthReport), else the last four-factor HealthAssessment report. Objects
-        /// are reduced to plain dictionaries so the result serializes as JSON.
+        /// The context with a health report attached: the one passed in, else the last one
+        /// HealthAssessment collected, as a plain dictionary so the result serializes as JSON.
         /// </summary>
-        public static Dictionary<string, object> Health(object health = null)
+        public static Dictionary<string, object> Health(ElbeVioCore.HealthReport health = null)
         {
             var context = Snapshot();
             context["health"] = Plain(health ?? ElbeVioCore.HealthAssessment.Last);
