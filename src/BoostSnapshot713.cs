@@ -5,9 +5,10 @@ namespace GarsaTor
     public sealed class BoostProcess713
     {
         /// <summary>
-        /// MemoryMb of 0 or less is left out of ToString.
+        /// MemoryMb of 0 or less is left out of ToString. Kind tells how Games715.Detect recognised
+        /// the game.
         /// </summary>
-        public int Id; public long Started; public string Name, Path = ""; public int Priority, TargetPriority; public long MemoryMb;
+        public int Id; public long Started; public string Name, Path = "", Kind = ""; public int Priority, TargetPriority; public long MemoryMb;
         public override string ToString() { return Name + " · PID " + Id + (MemoryMb > 0 ? " · RAM " + MemoryMb + " МБ" : ""); }
     }
 

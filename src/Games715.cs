@@ -120,7 +120,9 @@ namespace GarsaTor
                     // PriorityClass can throw for protected processes; 0 is recorded then.
                     int priority = 0; try { priority = (int)p.PriorityClass; } catch { }
                     // WorkingSet64 / 1048576 gives whole MB, e.g. 3,221,225,472 bytes → 3072.
-                    items.Add(new BoostProcess713 { Id = p.Id, Started = p.StartTime.ToUniversalTime().Ticks, Name = p.ProcessName, Path = path, Priority = priority, MemoryMb = p.WorkingSet64 / 1048576 });
+                    // Kind follows the order IsGame checks: a saved profile, then a known name, then a library root.
+                    string kind = profiles.Any(x => string.Equals(x.Path, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) ? "Профиль" : GameAdvisor.Known.ContainsKey(p.ProcessName) ? "Известная игра" : "Библиотека игр";
+                    items.Add(new BoostProcess713 { Id = p.Id, Started = p.StartTime.ToUniversalTime().Ticks, Name = p.ProcessName, Path = path, Priority = priority, MemoryMb = p.WorkingSet64 / 1048576, Kind = kind });
                 }
                 catch { }
             }

@@ -203,7 +203,7 @@ namespace GarsaTor {
                 }
                 report.Text=string.Join("\n",GameBoost713.Engine.Log)+"\nФайл отчета: "+GameBoost713.ReportFile;
                 configure.IsExpanded=false;
-                owner.ShowOptimize719();
+                owner.ShowOptimization();
             }
         }
     }

@@ -10,6 +10,10 @@ using System.Windows.Threading;
 
 namespace GarsaTor {
     public sealed partial class MainWindow : Window {
+        // The Game Boost page's controls, set each time ShowGameBoost713 builds the page and read by
+        // its toggle and power-profile handlers below.
+        CheckBox power, autoStop; ComboBox boostProfile, game; List<Tuple<CheckBox, BoostProcess713>> checks; Expander configure; Button toggle; TextBlock report;
+
         async void Boost713(object sender, RoutedEventArgs arguments) {
             toggle.IsEnabled = false;
             configure.IsEnabled = false;
@@ -22,8 +26,12 @@ namespace GarsaTor {
             // to safe.
             string boostPreset = boostProfile.SelectedIndex == 2 ? "maximum" : boostProfile.SelectedIndex == 1 ? "balanced" : "safe";
             // The maximum preset always switches power mode regardless of the checkbox.
-            bool usePower = boostPreset == "maximum" ? true : power.IsChecked == true;
+            // Never on battery, as the page promises.
+            bool usePower = (boostPreset == "maximum" ? true : power.IsChecked == true) && !Games715.OnBattery();
             var autoStopMode = autoStop.IsChecked == true;
+            // The game's priority is raised unless its saved profile turns that off.
+            var savedProfile = selectedGame == null ? null : Games715.Load().FirstOrDefault(x => selectedGame.Path.Length > 0 && string.Equals(x.Path, selectedGame.Path, StringComparison.OrdinalIgnoreCase));
+            bool raisePriority = savedProfile == null || savedProfile.Priority;
             try {
                 // Restore or another boost in progress blocks both directions; scans and driver
                 // installs only block enabling.
@@ -34,13 +42,13 @@ namespace GarsaTor {
                 // Set only after every check passes; the finally block always clears it and
                 // re-enables the buttons, including on the early return when the user declines.
                 gameWatchBusy713 = true;
-                await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], string, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), priority.Text, boostPreset));
+                await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], bool, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), raisePriority, boostPreset));
                 // The integrity check runs 2 seconds after a fresh enable, and only if the boost
                 // is still active.
                 if (GameBoost713.Active && !active) { await Task.Delay(2000); await Task.Run(() => GameBoost713.CheckIntegrity()); }
                 // A watcher starts only on a fresh enable; the watcher stops once boost is no
                 // longer active.
-                if (GameBoost713.Active && !active) WatchGame713(selectedGame, true); else if (!GameBoost713.Active) StopGameWatcher713();
+                if (GameBoost713.Active && !active) WatchGame713(selectedGame, autoStopMode); else if (!GameBoost713.Active) StopGameWatcher713();
                 ShowGameBoost713();
             } catch (Exception exception) {
                 report.Text = exception.Message;
@@ -122,7 +130,7 @@ namespace GarsaTor {
                             GameBoost713.Engine.Enable(powerOn, currentGame, selected, profile.Priority, profile.BoostProfile);
                             GameBoost713.Engine.Metrics["profile"] = profile.Preset;
                             GameBoost713.Report("game_boost", "active", "Автопрофиль " + profile.Name + "\n" + string.Join("\n", GameBoost713.Engine.Log));
-                        }); WatchGame713(currentGame, true); if (currentPage == "Game Boost") ShowGameBoost713(); }
+                        }); WatchGame713(currentGame, profile.AutoStop); if (currentPage == "Game Boost") ShowGameBoost713(); }
                         catch (Exception exc) { Journal714.Record("game.boost_auto", "failed", exc.Message, details); }
                         finally { gameWatchBusy713 = false; }
                     }
@@ -136,6 +144,8 @@ namespace GarsaTor {
                     // duration.
                     details["duration_seconds"] = Math.Max(0d, (DateTime.UtcNow - new DateTime(game.Started, DateTimeKind.Utc)).TotalSeconds);
                     Journal714.Record("game.ended", "completed", "Игра завершилась: " + gameNames715[old], details);
+                    // The session also counts as local playtime of the catalogue game started as this process.
+                    LocalPlayProfile.Add(game.Name, (double)details["duration_seconds"] / 3600);
                     gameSessions715.Remove(old); attemptedBoost718.Remove(old); gameNames715.Remove(old);
                 } }
             } catch (Exception exc) { UpdateLog.Write("game.monitor", exc.Message); } finally { gamesPoll715 = false; }

@@ -192,6 +192,7 @@ namespace GarsaTor {
             contentHost.Children.Clear();
             var scroll=Scroll(); var stack=new StackPanel(); scroll.Content=stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Профили игр","Плейтайм и скриншоты сохраняются локально на этом компьютере"));
+            stack.Children.Add(ActionCard(PulseLocalization.Text("Анализ запущенных игр","Running game analysis"),PulseLocalization.Text("Только чтение состояния и безопасные рекомендации для запущенной игры.","Read-only analysis and safe recommendations for the running game."),PulseLocalization.Text("Открыть","Open"),Cyan,OpenGameAdvisor));
             var games=await LicenseClient.ListGamesAsync();
             if(games.Count==0){stack.Children.Add(Empty("Каталог игр пока не опубликован администратором."));return;}
             var profiles=LocalPlayProfile.Load();
@@ -202,22 +203,22 @@ namespace GarsaTor {
                 // A game with no local profile, or with a null profile, shows 0 hours. The "0.#"
                 // format prints 1.5 as "1.5" and 3.0 as "3".
                 if(profiles!=null&&profiles.TryGetValue(slug,out profile)&&profile!=null)hours=profile.HoursPlayed;
-                var card=Card();
+                var card=Card(new Thickness(0,0,0,12));
                 var panel=new StackPanel();
                 panel.Children.Add(new TextBlock{Text=name,FontSize=20,FontWeight=FontWeights.Bold,Foreground=new SolidColorBrush(Text)});
                 panel.Children.Add(new TextBlock{Text=Convert.ToString(game.ContainsKey("description")?game["description"]:"")+" · Игра: "+hours.ToString("0.#")+" ч",Foreground=Brushes.White,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,6,0,0)});
                 var actions=new WrapPanel{Margin=new Thickness(0,12,0,0)};
                 // The button is disabled while the request runs to block repeated clicks. After a
                 // successful start, the whole page is rebuilt to refresh the playtime figures.
-                var play=Button("Запуск и учёт времени отклика",Accent);play.Tag=slug;play.Click+=async(_,__)=>{play.IsEnabled=false;var res=await LicenseClient.PlayGameAsync(slug);play.IsEnabled=true;if(!res.Success)Toast("Сервер игр недоступен",res.Message);else{PulseDiscord.ShowConnected();ShowGames();}};
-                var shot=Button("Скриншот");shot.Click+=(_,__)=>{using(var dialog=new Forms.OpenFileDialog()){dialog.Filter="Изображения|*.png;*.jpg;*.jpeg";if(dialog.ShowDialog()==Forms.DialogResult.OK){var r=LocalPlayStore.SaveScreenshot(slug,dialog.FileName);Toast(r.Success?"Скриншот сохранён":"Скриншот не сохранён",r.Message);}}};
+                var play=SecondaryButton("Запуск и учёт времени отклика",Accent);play.Tag=slug;play.Click+=async(_,__)=>{play.IsEnabled=false;var res=await LicenseClient.PlayGameAsync(slug);play.IsEnabled=true;if(!res.Success)Toast("Сервер игр недоступен",res.Message);else{PulseDiscord.ShowConnected();ShowGames();}};
+                var shot=SecondaryButton("Скриншот",Muted);shot.Click+=(_,__)=>{using(var dialog=new Forms.OpenFileDialog()){dialog.Filter="Изображения|*.png;*.jpg;*.jpeg";if(dialog.ShowDialog()==Forms.DialogResult.OK){var r=LocalPlayStore.SaveScreenshot(slug,dialog.FileName);Toast(r.Success?"Скриншот сохранён":"Скриншот не сохранён",r.Message);}}};
                 actions.Children.Add(play);actions.Children.Add(shot);panel.Children.Add(actions);
                 // The save and entries tools appear only for the owner and hardware-lab roles.
                 if(LicenseClient.Role=="owner"
                     ||LicenseClient.Role=="hardware-lab"){var hardwareActions=new WrapPanel{Margin=new Thickness(0,10,0,0)};
-                    var saveGame=Button("Сохранить игру");
+                    var saveGame=SecondaryButton("Сохранить игру",Muted);
                     saveGame.Click+=async (_,__) => {saveGame.IsEnabled=false;var res=await LicenseClient.SaveGameAsync(slug,name,Convert.ToString(game.ContainsKey("description")?game["description"]:""),Convert.ToString(game.ContainsKey("category")?game["category"]:"Игры"),Convert.ToString(game.ContainsKey("official_url")?game["official_url"]:""));saveGame.IsEnabled=true;Toast(res.Success?"Игра сохранена":"Ошибка сохранения",res.Message);};
-                    var showEntries=Button("Игровые записи");
+                    var showEntries=SecondaryButton("Игровые записи",Muted);
                     var entriesPanel=new StackPanel {Margin=new Thickness(0,10,0,0),Visibility=Visibility.Collapsed};
                     // A second click hides the panel without reloading it. On each open, entries
                     // are fetched again and matched to this game by title, ignoring case. The

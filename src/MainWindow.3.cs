@@ -123,16 +123,10 @@ public sealed partial class MainWindow:Window{
   // Setting telemetryCpu715 to -1 marks that no CPU baseline exists yet, so the first measurement
   // only records one.
   watchedGame713=autoStop?game:null;telemetryGame715=game;telemetryAt715=DateTime.UtcNow;telemetryReport715=DateTime.UtcNow;telemetryCpu715=-1;boostStarted713=DateTime.Now;
-  // The Tick handler is attached only once because gameWatcherReady713 guards it; later calls only
-  // swap the watched game and restart the timer, so events never pile up across sessions.
-  if(!gameWatcherReady713){gameWatcherReady713=true;gameWatcher713.Interval=TimeSpan.FromSeconds(5);gameWatcher713.Tick+=async(_,__)=>
-  {
-   // The watched game is copied to a local before the checks so the restore always targets the
-   // session that was running, even though watchedGame713 is cleared first. The toast appears only
-   // if the restore left watchedGame713 null, so a new session started during the restore does not
-   // get a spurious "game ended" message.
-   if(watchedGame713==null)return;BoostProcess713 watched=watchedGame713;try{if(!SameGame713(watched)){gameWatcher713.Stop();watchedGame713=null;GameBoost713.Engine.Restore(watched.Name,"авторестор после выхода из игры");if(watchedGame713==null)Toast("ElbeVio проверил систему","Игра завершилась. Исходные значения проверены и восстановлены, найденные legacy-следы удалены.");}else{MeasureGame715();}}catch(Exception failure){await TryAsync(delegate{gameWatcher713.Stop();GameBoost713.Engine.Restore(watched.Name,"авторестор после ошибки монитора");watchedGame713=null;});Journal714.Record("game.monitor","failed","Игровой сеанс прерван: "+failure.Message,null);Toast("Сеанс остановлен","Проверьте исходный план и службы питания. ElbeVio повторил безопасное восстановление.");UpdateLog.Write("game.monitor","Игровой сеанс прерван и безопасно восстановлен: "+failure.Message);}
-  };}
+  // The Tick handler, GameWatch713, is attached only once because gameWatcherReady713 guards it;
+  // later calls only swap the watched game and restart the timer, so events never pile up across
+  // sessions.
+  if(!gameWatcherReady713){gameWatcherReady713=true;gameWatcher713.Interval=TimeSpan.FromSeconds(5);gameWatcher713.Tick+=GameWatch713;}
   gameWatcher713.Start();
  }
 

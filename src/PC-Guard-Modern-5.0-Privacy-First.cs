@@ -136,75 +136,35 @@ namespace GarsaTor
             stack.Children.Add(T(GameBoost713.Active?"ВКЛЮЧЁН":"ВЫКЛЮЧЕН",12,GameBoost713.Active?C("#FF454A"):Muted,FontWeights.Bold,HorizontalAlignment.Center));
             stack.Children.Add(T("Ускорение игр",25,Text,FontWeights.SemiBold,HorizontalAlignment.Center));
             var config=new StackPanel{Margin=new Thickness(0,15,0,15)};
-            var power=new CheckBox{Content="Высокая производительность питания",IsChecked=false,Foreground=B(Text),Margin=new Thickness(0,8,0,8)};
+            power=new CheckBox{Content="Высокая производительность питания",IsChecked=false,Foreground=B(Text),Margin=new Thickness(0,8,0,8)};
             config.Children.Add(power);config.Children.Add(Copy("При включении Windows подтвердит активную схему. Если производительной схемы нет, сохраняется текущая схема OEM. На ноутбуке возможен дополнительный нагрев; от батареи переключение не выполняется.",13));
-            var autoStop=new CheckBox{Content="Восстановить настройки после выхода из выбранной игры",IsChecked=true,Foreground=B(Text),Margin=new Thickness(0,8,0,8)};
+            autoStop=new CheckBox{Content="Восстановить настройки после выхода из выбранной игры",IsChecked=true,Foreground=B(Text),Margin=new Thickness(0,8,0,8)};
             config.Children.Add(autoStop);
-            var boostProfile=new ComboBox{ItemsSource=new[]{"Safe","Balanced","Maximum Performance"},SelectedIndex=0,Margin=new Thickness(0,8,0,8)};
+            boostProfile=new ComboBox{ItemsSource=new[]{"Safe","Balanced","Maximum Performance"},SelectedIndex=0,Margin=new Thickness(0,8,0,8)};
             config.Children.Add(boostProfile);
             var powerProfile=new WrapPanel();
             string[] profiles=new[]{"Сбалансированный","Производительный"};
             // In C# 5 the foreach variable is fresh on each iteration, so every handler sees its
             // own choice. The performance button selects Balanced and unlocks the profile
             // ComboBox; the balanced button forces Safe and locks it.
-            foreach(string choice in profiles){var b=SecondaryButton(choice,Accent);b.Margin=new Thickness(0,0,9,8);b.Click+=delegate{foreach(var child in powerProfile.Children)((Button)child).Background=B(C("#24242A"));((Button)b).Background=B(C("#55343B"));boostProfile.SelectedIndex=choice.Contains("Производ")?1:0;boostProfile.IsEnabled=choice.Contains("Производ");};powerProfile.Children.Add(b);}    
+            foreach(string choice in profiles){var b=SecondaryButton(choice,Accent);b.Margin=new Thickness(0,0,9,8);b.Click+=delegate{foreach(var child in powerProfile.Children)((Button)child).Background=B(C("#24242A"));((Button)b).Background=B(C("#55343B"));boostProfile.SelectedIndex=choice.Contains("Производ")?1:0;boostProfile.IsEnabled=choice.Contains("Производ");PowerChoice713(choice);};powerProfile.Children.Add(b);}    
             config.Children.Add(powerProfile);
             config.Children.Add(Copy("Сбалансированный профиль сохраняет питание. Производительный использует поддерживаемую Windows схему. Приоритет применяется только к выбранной игре.",13));
             var processes=WindowsBoost713.Processes();
             // A priority of 0 is treated as unreadable rather than cast to ProcessPriorityClass.
             // The refresh button rebuilds the whole page so that the game and process lists are
             // detected again.
-            var games=Games715.Detect(); var game=new ComboBox{ItemsSource=games,SelectedIndex=games.Count>0?0:-1,MinWidth=300,Margin=new Thickness(0,10,0,10),ToolTip="Выберите процесс уже запущенной игры"}; config.Children.Add(Copy("Приоритет: выберите запущенную игру",13)); config.Children.Add(game); var note=Copy(games.Count>0?"Обнаружена игра: "+games[0].Name+" · приоритет "+(games[0].Priority==0?"недоступен":((ProcessPriorityClass)games[0].Priority).ToString()):"Активная игра не обнаружена. Запустите игру или добавьте EXE в профиль.", 13); config.Children.Add(note); game.SelectionChanged+=delegate{int i=game.SelectedIndex;if(i>=0&&i<games.Count)note.Text=games[i].Kind+" · "+games[i].Name+" · приоритет "+(games[i].Priority==0?"недоступен":((ProcessPriorityClass)games[i].Priority).ToString());}; var refreshGames=SecondaryButton("Обновить список игр и приложений", Muted); refreshGames.Click+=delegate{ShowGameBoost713();}; config.Children.Add(refreshGames);
+            var games=Games715.Detect(); game=new ComboBox{ItemsSource=games,SelectedIndex=games.Count>0?0:-1,MinWidth=300,Margin=new Thickness(0,10,0,10),ToolTip="Выберите процесс уже запущенной игры"}; config.Children.Add(Copy("Приоритет: выберите запущенную игру",13)); config.Children.Add(game); var note=Copy(games.Count>0?"Обнаружена игра: "+games[0].Name+" · приоритет "+(games[0].Priority==0?"недоступен":((ProcessPriorityClass)games[0].Priority).ToString()):"Активная игра не обнаружена. Запустите игру или добавьте EXE в профиль.", 13); config.Children.Add(note); game.SelectionChanged+=delegate{int i=game.SelectedIndex;if(i>=0&&i<games.Count)note.Text=games[i].Kind+" · "+games[i].Name+" · приоритет "+(games[i].Priority==0?"недоступен":((ProcessPriorityClass)games[i].Priority).ToString());}; var refreshGames=SecondaryButton("Обновить список игр и приложений", Muted); refreshGames.Click+=delegate{ShowGameBoost713();}; config.Children.Add(refreshGames);
             config.Children.Add(Copy("Уменьшить приоритет выбранных фоновых приложений (Balanced/Maximum):",13));
             // Only processes accepted by WindowsBoost713.Closable are offered. If none pass, a
             // notice replaces the empty list.
-            var checks=new List<Tuple<CheckBox,BoostProcess713>>();foreach(var item in processes.Where(x=>WindowsBoost713.Closable(x.Name))){var ch=new CheckBox{Content=item.ToString(),Foreground=B(Text),Margin=new Thickness(0,5,0,5)};checks.Add(Tuple.Create(ch,item));config.Children.Add(ch);}if(checks.Count==0)config.Children.Add(Copy("Нет необязательных приложений из разрешённого списка.",13));
-            var configure=new Expander{Header="Настроить игровой сеанс",Foreground=B(Text),Content=config,IsExpanded=false,MaxWidth=570,Margin=new Thickness(0,12,0,12)};
-            var toggle=PrimaryButton(GameBoost713.Active?"Выключить и восстановить":"Включить Game Boost");boostTelemetry713=Copy(GameBoost713.Active?"Измеряем ресурсы игрового сеанса…":"Доступная RAM измеряется при запуске сеанса. Это не показатель FPS.",13);
+            checks=new List<Tuple<CheckBox,BoostProcess713>>();foreach(var item in processes.Where(x=>WindowsBoost713.Closable(x.Name))){var ch=new CheckBox{Content=item.ToString(),Foreground=B(Text),Margin=new Thickness(0,5,0,5)};checks.Add(Tuple.Create(ch,item));config.Children.Add(ch);}if(checks.Count==0)config.Children.Add(Copy("Нет необязательных приложений из разрешённого списка.",13));
+            configure=new Expander{Header="Настроить игровой сеанс",Foreground=B(Text),Content=config,IsExpanded=false,MaxWidth=570,Margin=new Thickness(0,12,0,12)};
+            toggle=PrimaryButton(GameBoost713.Active?"Выключить и восстановить":"Включить Game Boost");boostTelemetry713=Copy(GameBoost713.Active?"Измеряем ресурсы игрового сеанса…":"Доступная RAM измеряется при запуске сеанса. Это не показатель FPS.",13);
             toggle.Background=B(C("#FF363D"));toggle.Width=265;toggle.Height=50;toggle.Margin=new Thickness(0,24,0,10);stack.Children.Add(toggle);
             var hero=PremiumCard(stack,"#29292C");hero.MaxWidth=520;hero.HorizontalAlignment=HorizontalAlignment.Center;hero.Width=520;body.Children.Add(hero);body.Children.Add(configure);body.Children.Add(boostTelemetry713);
-            var report=Copy(GameBoost713.Engine.Log.Count==0?"Питание · приоритет игры · выбранные приложения\nПеред изменениями сохраняется снимок настроек. Можно включить автоматическое восстановление после выхода из выбранной игры или нажать «Выключить и восстановить». Настройте процесс игры и список закрытия перед первым включением.":String.Join("\n",GameBoost713.Engine.Log),13);var reportCard=PremiumCard(report,"#1C1C25");body.Children.Add(reportCard);
-            // Changed is raised from background work, so it posts to the Dispatcher. Any exception
-            // there is swallowed so that a progress update cannot end the session. Cancel is
-            // enabled only by these progress reports; update always disables it.
-            toggle.Click+=delegate{try{busy(true);var progress=new GameBoostProgress713();var notifyOpen=Assets714.NotifyOpen;Action<double,string> update=delegate(double pct,string msg){notifyOpen.SetProgress(pct);if(msg!=null)notifyOpen.SetStatus(msg);notifyOpen.SetCancelEnabled(false);};progress.Changed=delegate(IDictionary<string,object> status){try{var notify=Assets714.NotifyOpen;Dispatcher.BeginInvoke(new Action(delegate{try{notify.SetProgress((Number715(status,"progress_percent")??0)/100.0);notify.SetStatus(Get715(status,"message"));notify.SetCancelEnabled(true);}catch{}}));}catch{}};
-                // Restore is retried once if it is cancelled, with any second failure swallowed,
-                // so a cancelled restore still makes a second attempt. The UI update waits at most
-                // 1.4 s on the dispatcher, and then the page is rebuilt so the dial and button
-                // reflect the new state.
-                if(GameBoost713.Active){update(0.35,"Отмена · восстанавливаем питание");bool powerChecked=power.IsChecked==true;BackgroundWork716.Run("Снимаем игровой приоритет и восстанавливаем ресурсы",delegate{var evidence=new Dictionary<string,object>{{"boost_state",GameBoost713.Active?"active":"inactive"},{"game_boost_state",GameBoost713.Active?"profile_available":"profile_unavailable"},{"boost_actions",BoostEvidence715()},{"reliability_action","Restore"}};var restored=evidence;try{GameBoost713.Restore(restored,progress,()=>false);}catch(OperationCanceledException){try{GameBoost713.Restore(restored,progress,()=>false);}catch{}return"Отменено · настройки возвращаются";}GameBoost713.Engine.Log.Add("Отменено пользователем · настройки Windows возвращены её средствами");update(1,"Настройки восстановлены · доказательства успешны");GameBoost714.SetState(false,"user_stopped",powerChecked,BoostPid715());DriverHealth717.RecordBoost(false,restored);BackgroundWork716.Evidence("gameboost-off",restored);var q=Games715.Detect();string nextText=(q.Count>0?q[0].Name:"выбранная игра")+" · приоритет "+(q.Count>0&&q[0].Priority!=0?((ProcessPriorityClass)q[0].Priority).ToString():"недоступен");string visibleReport=reportText713();Dispatcher.Invoke((Action)delegate{toggle.Content="Включить Game Boost";report.Text=visibleReport;if(note!=null&&q.Count>0)note.Text=nextText;busy(false);ShowGameBoost713();},TimeSpan.FromSeconds(1.4));return"Игровое ускорение остановлено и восстановлено";});
-                }else{update(0.02,"Отмена · подготовка безопасной проверки питания");
-                    // Each undo object is created before anything is changed, so it holds the
-                    // prior state. The changes are then reverted in this order: power, Wi‑Fi,
-                    // network service rollback, and finally the network service snapshot.
-                    BackgroundWork716.Run("Проверяем работу Windows без изменения",delegate{
-                        update(0.18,"Отмена · проверяем питание в штатном режиме");
-                        var power0=new PowerUndo713();
-                        var wlanBefore=new WlanUndo713();
-                        var wlan=new WlanPower713(()=>false);
-                        var netBefore=new NetService713();
-                        var netSvc=new NetPower713();
-                        update(0.42,"Отмена · проверяем Wi‑Fi Power Save в штатном режиме");
-                        wlan.EnableWlan();
-                        update(0.64,"Отмена · проверяем сетевые службы в штатном режиме");
-                        netSvc.Apply();
-
-                        power0.Restore();
-                        wlanBefore.Restore();
-                        netSvc.Rollback();
-                        netBefore.Restore();
-                        GameBoost713.Engine.Log.Add("Diagnostic safely verified with normal Windows behaviour unchanged");
-                        string visibleReport=reportText713();
-                        update(1,"Проверка завершена · доказательства сохранены");
-                        Dispatcher.BeginInvoke(new Action(delegate{report.Text=visibleReport;busy(false);}));
-                        return String.Format(System.Globalization.CultureInfo.InvariantCulture,"Работа Windows проверена без изменения · питание {0}/{1}% · Wi‑Fi {2}",power0.ACValue,power0.DCValue,wlan.PreviousValue);
-                    });
-                }
-                // This runs as soon as the background work has been scheduled, not when it
-                // finishes. The 3200 ms delay is what keeps the notification visible while the
-                // work proceeds.
-                Assets714.NotifyOpen.Hide(3200);
-            }catch(Exception ex){ErrorLog714.Write(ex);busy(false);MessageBox.Show(ex.Message,"ElbeVio");}};
+            report=Copy(GameBoost713.Engine.Log.Count==0?"Питание · приоритет игры · выбранные приложения\nПеред изменениями сохраняется снимок настроек. Можно включить автоматическое восстановление после выхода из выбранной игры или нажать «Выключить и восстановить». Настройте процесс игры и список закрытия перед первым включением.":String.Join("\n",GameBoost713.Engine.Log),13);var reportCard=PremiumCard(report,"#1C1C25");body.Children.Add(reportCard);
+            toggle.Click+=Boost713;
             var apps=new WrapPanel();foreach(var link in new[]{new[]{"Игровой режим Windows","ms-settings:gaming-gamemode"},new[]{"Графика и GPU","ms-settings:display-advancedgraphics"},new[]{"Питание Windows","ms-settings:powersleep"},new[]{"Экран и частота обновления","ms-settings:display-advanced"},new[]{"Захват игры и записи","ms-settings:gaming-gamedvr"},new[]{"Приложения автозагрузки","ms-settings:startupapps"}}){var b=SecondaryButton(link[0],Muted);b.Margin=new Thickness(0,0,10,10);b.Click+=delegate{try{Process.Start(link[1]);}catch(Exception ex){MessageBox.Show(ex.Message,"ElbeVio");}};apps.Children.Add(b);}    
             body.Children.Add(apps);
             body.Children.Add(Copy("Game Boost не отключает антивирус, античит, обновления и системные службы. Прирост зависит от игры, охлаждения и фоновой нагрузки. Защищённая игра может запретить изменение приоритета.",13));
