@@ -26,10 +26,10 @@ namespace GarsaTor {
             // to safe.
             string boostPreset = boostProfile.SelectedIndex == 2 ? "maximum" : boostProfile.SelectedIndex == 1 ? "balanced" : "safe";
             // The maximum preset always switches power mode regardless of the checkbox.
-            // Never on battery, as the page promises.
-            bool usePower = (boostPreset == "maximum" ? true : power.IsChecked == true) && !Games715.OnBattery();
+            bool usePower = boostPreset == "maximum" ? true : power.IsChecked == true;
             var autoStopMode = autoStop.IsChecked == true;
-            // The game's priority is raised unless its saved profile turns that off.
+            // The game's priority is raised unless its saved profile turns that off ("Normal" tells
+            // GameBoost713.Enable to leave it).
             var savedProfile = selectedGame == null ? null : Games715.Load().FirstOrDefault(x => selectedGame.Path.Length > 0 && string.Equals(x.Path, selectedGame.Path, StringComparison.OrdinalIgnoreCase));
             bool raisePriority = savedProfile == null || savedProfile.Priority;
             try {
@@ -42,7 +42,7 @@ namespace GarsaTor {
                 // Set only after every check passes; the finally block always clears it and
                 // re-enables the buttons, including on the early return when the user declines.
                 gameWatchBusy713 = true;
-                await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], bool, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), raisePriority, boostPreset));
+                await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], string, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), raisePriority ? "High" : "Normal", boostPreset));
                 // The integrity check runs 2 seconds after a fresh enable, and only if the boost
                 // is still active.
                 if (GameBoost713.Active && !active) { await Task.Delay(2000); await Task.Run(() => GameBoost713.CheckIntegrity()); }
