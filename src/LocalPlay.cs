@@ -53,8 +53,7 @@ namespace GarsaTor
     /// </summary>
     public static class LocalPlayStore
     {
-        public static string TestFolder;
-        public static string Folder { get { return TestFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarsaTor", "Play"); } }
+        public static string Folder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarsaTor", "Play"); } }
         /// <summary>
         /// Only a PNG or JPEG file, recognised by its first bytes, is copied.
         /// </summary>
