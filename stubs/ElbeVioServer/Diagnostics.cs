@@ -1,6 +1,7 @@
 // ElbeVioServer, diagnostics area: a stand-in for the diagnostic runs, the report store and the device
 // preferences of the account API, the public health probe of the service host, and a plain stand-in for
-// its assistant (an AI service is not rebuilt here: it answers in "knowledge" mode from what it was sent).
+// its assistant and of the health explanation (an AI service is not rebuilt here: both answer from what
+// they were sent).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +53,16 @@ namespace ElbeVio.Stubs
                 return Ok(new Dictionary<string, object> { { "ok", true }, { "preferences", Preferences[c.Str("device_hash")] } });
             });
             Get("https://service.example/api/v1/health", c => Ok(new Dictionary<string, object> { { "ok", true }, { "time", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) } }));
+            Post("/ai/health", c =>
+            {
+                if (SessionOf(c) == null) return Fail(401, "unauthorized", new Dictionary<string, object> { { "message", "Войдите в ElbeVio." } });
+                var indexes = c.Get("health_indexes") as Dictionary<string, object>;
+                if (indexes == null) return Fail(400, "health_required");
+                var lines = indexes.OrderBy(x => x.Key).Select(x => x.Key + ": " + Text((Dictionary<string, object>)x.Value, "status")).ToList();
+                var device = c.Get("device_context") as Dictionary<string, object>;
+                if (device != null) lines.Add("CPU: " + Text(device, "cpu") + " · GPU: " + Text(device, "gpu"));
+                return Ok(new Dictionary<string, object> { { "answer", c.Str("overall") + ". " + c.Str("summary") + "\n" + string.Join("\n", lines) }, { "request_id", "AI-" + NextId().ToString("D6", CultureInfo.InvariantCulture) } });
+            });
             Post("https://service.example/api/v1/assistant/chat", c =>
             {
                 if (SessionOf(c) == null) return Fail(401, "unauthorized", new Dictionary<string, object> { { "message", "Войдите в ElbeVio." } });
