@@ -94,6 +94,17 @@ namespace GarsaTor
             stats.Children.Add(StatCard("ЗАЩИТА", "ВКЛ", Green, "Контроль изменений", 2));
             stack.Children.Add(stats);
 
+            // The four health indexes (disk, devices, updates, reboot) each carry up to 25 points;
+            // an index Windows could not measure shows a dash instead of a number.
+            if (honestHealth != null)
+            {
+                stack.Children.Add(SectionTitle("Здоровье ПК · " + honestHealth.overall, honestHealth.summary));
+                var indexes = new Grid { Margin = new Thickness(0, 0, 0, 20) };
+                foreach (var index in honestHealth.health_indexes) { indexes.ColumnDefinitions.Add(new ColumnDefinition()); indexes.Children.Add(StatCard(index.name.ToUpperInvariant(), index.score == null ? "—" : index.score + " / " + index.maximum, index.score == null ? Muted : index.score == index.maximum ? Green : Amber, index.reason, indexes.ColumnDefinitions.Count - 1)); }
+                stack.Children.Add(indexes);
+            }
+            AddHealthAssistant712(stack);
+
             stack.Children.Add(SectionTitle("Приоритетные действия", "Самое важное по результатам анализа"));
             // Return early so no action rows are built before a scan result exists. The stat cards
             // above already show placeholders.
