@@ -18,6 +18,27 @@ namespace GarsaTor
         static int flushing;
         static Timer timer;
         public static string LastStatus = "Журнал ещё не синхронизирован";
+        // Limits of the delivered quota policy; until one arrives the built-in values apply.
+        static int batchEvents = 5, batchRounds = 5, queueLimit = 3000, eventBytes = 60000;
+        /// <summary>
+        /// Takes the journal limits from the public part of the server's quota policy. Missing,
+        /// non-numeric or non-positive values keep the current limit.
+        /// </summary>
+        public static void SetPolicy(Dictionary<string, object> policy)
+        {
+            Func<string, int, int> read = (key, current) => { int v; return policy != null && policy.ContainsKey(key) && int.TryParse(Convert.ToString(policy[key]), out v) && v > 0 ? v : current; };
+            batchEvents = read("journal_batch_events", batchEvents); batchRounds = read("journal_batches_per_flush", batchRounds);
+            queueLimit = read("journal_queue_limit", queueLimit); eventBytes = read("journal_event_bytes", eventBytes);
+        }
+        public static Task FlushAsync() { return Task.Run(() => Flush()); }
+        /// <summary>
+        /// Flushes now; true when nothing of this account is left waiting on this PC.
+        /// </summary>
+        public static async Task<bool> RetryAsync()
+        {
+            await FlushAsync();
+            try { string folder = Folder; return LicenseClient.AccountId > 0 && (!Directory.Exists(folder) || Directory.GetFiles(folder, "*.bin").Length == 0); } catch { return false; }
+        }
 
         static Dictionary<string, object> Send(Dictionary<string, object> payload, string token)
         {
@@ -78,8 +99,9 @@ namespace GarsaTor
                 if (type.Length == 0 || type[0] < 'a' || type[0] > 'z') type = "app." + type; if (type.Length > 81) type = type.Substring(0, 81);
                 var payload = new Dictionary<string, object> { { "event_id", id }, { "event_type", type }, { "status", state }, { "summary", Bound(summary, 0) }, { "occurred_at", DateTime.UtcNow.ToString("o") }, { "details", safe } };
                 var serializer = new JavaScriptSerializer { MaxJsonLength = 1048576 }; string json = serializer.Serialize(payload);
-                // Events over 60,000 UTF-8 bytes keep only an 8000-character preview of details.
-                if (Encoding.UTF8.GetByteCount(json) > 60000) { payload["details"] = new Dictionary<string, object> { { "truncated", true }, { "reason", "Большой отчёт сокращён для доставки. Основной полный отчёт доступен отдельно." }, { "preview", serializer.Serialize(safe).Substring(0, Math.Min(8000, serializer.Serialize(safe).Length)) } }; json = serializer.Serialize(payload); }
+                // Events over the policy's size (60,000 UTF-8 bytes by default) keep only an
+                // 8000-character preview of details.
+                if (Encoding.UTF8.GetByteCount(json) > eventBytes) { payload["details"] = new Dictionary<string, object> { { "truncated", true }, { "reason", "Большой отчёт сокращён для доставки. Основной полный отчёт доступен отдельно." }, { "preview", serializer.Serialize(safe).Substring(0, Math.Min(8000, serializer.Serialize(safe).Length)) } }; json = serializer.Serialize(payload); }
                 byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
                 lock (Gate)
                 {
@@ -87,8 +109,8 @@ namespace GarsaTor
                     // stops it landing in another account's folder.
                     if (user != LicenseClient.AccountId) return;
                     Directory.CreateDirectory(folder);
-                    // At 3000 queued files new events are discarded, not queued.
-                    if (Directory.GetFiles(folder, "*.bin").Length >= 3000) { LastStatus = "Очередь журнала заполнена. Проверьте связь с сервером."; UpdateLog.Write("journal.full", type); return; }
+                    // At the queue limit (3000 files by default) new events are discarded, not queued.
+                    if (Directory.GetFiles(folder, "*.bin").Length >= queueLimit) { LastStatus = "Очередь журнала заполнена. Проверьте связь с сервером."; UpdateLog.Write("journal.full", type); return; }
                     // Tick prefix makes file names sort in creation order, which Flush relies on
                     // to send oldest first.
                     string final = Path.Combine(folder, DateTime.UtcNow.Ticks + "-" + id + ".bin");
@@ -110,11 +132,11 @@ namespace GarsaTor
                 long user = LicenseClient.AccountId; string token = LicenseClient.Token;
                 if (user <= 0 || string.IsNullOrWhiteSpace(token)) return; string folder = Folder;
                 if (!Directory.Exists(folder)) return;
-                // At most 5 rounds of 5 events per call, so one flush sends no more than 25
-                // events.
-                for (int round = 0; round < 5; round++)
+                // At most batchRounds rounds of batchEvents events per call (5 of 5 by default, so
+                // no more than 25 events).
+                for (int round = 0; round < batchRounds; round++)
                 {
-                    var files = Directory.GetFiles(folder, "*.bin").OrderBy(x => x).Take(5).ToArray();
+                    var files = Directory.GetFiles(folder, "*.bin").OrderBy(x => x).Take(batchEvents).ToArray();
                     if (files.Length == 0) { LastStatus = Directory.GetFiles(folder, "*.corrupt-*").Length > 0 ? "События доставлены; есть повреждённые записи журнала. Обратитесь в поддержку." : "Все сохранённые события доставлены"; return; }
                     var loaded = new List<Dictionary<string, object>>();
                     var serializer = new JavaScriptSerializer { MaxJsonLength = 1048576 };

@@ -82,6 +82,73 @@ namespace GarsaTor
             return defaultValue;
         }
 
+        /// <summary>
+        /// Parses a raw JSON body and returns it only when the server set ok; otherwise the
+        /// server's error text is thrown, as for the release check.
+        /// </summary>
+        public static Dictionary<string, object> Ok(string json)
+        {
+            var response = ElbeVioEndpoints.MigrateData(Json.Deserialize<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>();
+            if (!response.ContainsKey("ok") || !Bool(response["ok"], false)) throw new ServerRejectedException(Error(response));
+            return response;
+        }
+        /// <summary>
+        /// The entitlement the server granted for a feature (from the licence lease), or null when
+        /// it granted none.
+        /// </summary>
+        public static object Limit(string feature) { object value; return Entitlements.TryGetValue(feature, out value) ? value : null; }
+        /// <summary>
+        /// Runs one account call off the UI thread. Success means the server answered ok; a
+        /// rejection or network failure becomes an unsuccessful result with its message.
+        /// </summary>
+        static System.Threading.Tasks.Task<ApiResult> Call(Func<Dictionary<string, object>> request, string itemsKey = "")
+        {
+            return System.Threading.Tasks.Task.Run(delegate
+            {
+                var result = new ApiResult();
+                try
+                {
+                    var r = request();
+                    result.Success = r.ContainsKey("ok") && Bool(r["ok"], false);
+                    result.Message = result.Success ? Convert.ToString(r.ContainsKey("message") ? r["message"] : "") : Error(r);
+                    var items = itemsKey.Length > 0 && r.ContainsKey(itemsKey) ? r[itemsKey] as IEnumerable : null;
+                    if (items != null) foreach (var item in items) { var row = item as Dictionary<string, object>; if (row != null) result.Items.Add(row); }
+                    string url = Convert.ToString(r.ContainsKey("url") ? r["url"] : ""); Uri safe;
+                    // Only an absolute https link is handed on to be opened in the browser.
+                    if (Uri.TryCreate(url, UriKind.Absolute, out safe) && safe.Scheme == Uri.UriSchemeHttps) result.RedirectUrl = safe.AbsoluteUri;
+                }
+                catch (Exception ex) { result.Success = false; result.Message = ex.Message; }
+                return result;
+            });
+        }
+        public static System.Threading.Tasks.Task<ApiResult> MySessionsAsync() { return Call(() => ApiGet("/sessions"), "sessions"); }
+        public static System.Threading.Tasks.Task<ApiResult> RevokeSessionAsync(string sessionId) { return Call(() => ApiPost("/sessions/revoke", new Dictionary<string, object> { { "session_id", sessionId } })); }
+        /// <summary>
+        /// Asks /account-link for a one-time portal link of this session; returnTo is the portal
+        /// page to land on, empty for the start page.
+        /// </summary>
+        public static System.Threading.Tasks.Task<ApiResult> CreateWebSessionAsync(string returnTo)
+        {
+            return Call(delegate
+            {
+                var r = ApiPost("/account-link", new Dictionary<string, object> { { "device_hash", DeviceHash() }, { "return_to", returnTo ?? "" } });
+                if (!r.ContainsKey("ok")) r["ok"] = r.ContainsKey("url");
+                return r;
+            });
+        }
+        /// <summary>
+        /// Opens a support ticket of the given kind; the message shows its number.
+        /// </summary>
+        public static System.Threading.Tasks.Task<ApiResult> OpenTicketAsync(string kind, Dictionary<string, object> details, string subject)
+        {
+            return Call(delegate
+            {
+                var r = ApiPost("/support/tickets", new Dictionary<string, object> { { "device_hash", DeviceHash() }, { "category", kind }, { "subject", subject }, { "details", details ?? new Dictionary<string, object>() }, { "app_version", AppVersion } });
+                if (r.ContainsKey("ticket_id")) r["message"] = "TICKET-" + Convert.ToString(r["ticket_id"]);
+                return r;
+            });
+        }
+
         public static bool TryRestoreAndValidate()
         {
             var cache = LoadCache();

@@ -38,7 +38,7 @@ namespace GarsaTor
                     // request is retried on the next call rather than after the full interval.
                     newsChecked712 = DateTime.UtcNow;
                     var state = NewsState712.Load();
-                    var unread = newsPosts712.Where(x => state.ShouldNotify(x)).ToList();
+                    var unread = newsPosts712.Where(x => state.ShouldNotify(NewsState712.Key(x))).ToList();
                     if (unread.Count > 0)
                     {
                         // Picks a single post for the balloon, preferring one whose severity is

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -260,15 +261,19 @@ namespace GarsaTor {
             if(!await ConfirmAccountSessionRevokeAsync())return;
             var result = await LicenseClient.MySessionsAsync();
             if(!result.Success){Toast("Сеансы недоступны",result.Message);return;}
-            var revoked = 0;
+            var revoked = 0; var others = 0;
             foreach(var item in result.Items){
                 // The current session is always skipped. Only revocations that the server confirms
-                // are counted in the toast.
-                if(!(bool)item["is_current"]){var success=await LicenseClient.RevokeSessionAsync(Convert.ToString(item["id"]));if(success.Success)revoked++;}
+                // are counted in the toast; the others are reported as not ended.
+                if(!(bool)item["is_current"]){others++;var success=await LicenseClient.RevokeSessionAsync(Convert.ToString(item["id"]));if(success.Success)revoked++;}
             }
-            Toast("Сеансы обновлены",revoked==0?"Других активных сеансов не найдено.":"Завершено сеансов: "+revoked);
+            Toast("Сеансы обновлены",others==0?"Других активных сеансов не найдено.":"Завершено сеансов: "+revoked+(revoked<others?" · не удалось завершить: "+(others-revoked):""));
             // The account page is rebuilt so it reflects the sessions that remain.
             ShowAccount();
+        }
+
+        Task<bool> ConfirmAccountSessionRevokeAsync() {
+            return Task.FromResult(MessageBox.Show("Все другие входы в аккаунт будут завершены; этот сеанс останется активным. Продолжить?","Завершить другие сеансы",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes);
         }
 
         async void OpenSecureAccount() {

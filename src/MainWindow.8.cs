@@ -145,16 +145,12 @@ namespace GarsaTor
             string actionId = ClientTelemetry.Action("account.portal.open", "Открытие личного кабинета", "created", 0, "Создание одноразовой ссылки", 15, new Dictionary<string,object>());
             try
             {
-                Dictionary<string,object> response = await System.Threading.Tasks.Task.Run(delegate { return LicenseClient.ApiPost("/account-link", new Dictionary<string,object>{{"device_hash", LicenseClient.DeviceHash()}}); });
-                string value = response.ContainsKey("url") ? Convert.ToString(response["url"]) : "";
-                Uri safe;
-                // Only an absolute https URL is handed to the shell; a missing "url" key yields an
-                // empty string, which fails TryCreate and is reported through the same failure
-                // path as a server error.
-                if (!Uri.TryCreate(value, UriKind.Absolute, out safe) || safe.Scheme != Uri.UriSchemeHttps) throw new InvalidOperationException("Сервер не создал безопасную ссылку.");
-                // Process.Start with a URL opens it in the default browser; it runs only after the
-                // scheme check above.
-                Process.Start(safe.AbsoluteUri);
+                ApiResult link = await LicenseClient.CreateWebSessionAsync("");
+                // CreateWebSessionAsync keeps only an absolute https URL; without one the server
+                // error, or the missing link, is reported through the failure path.
+                if (!link.Success || string.IsNullOrWhiteSpace(link.RedirectUrl)) throw new InvalidOperationException(link.Success || string.IsNullOrWhiteSpace(link.Message) ? "Сервер не создал безопасную ссылку." : link.Message);
+                // Process.Start with a URL opens it in the default browser.
+                Process.Start(link.RedirectUrl);
                 HistoryStore.Add("account", actionId + " · one-time login", "opened");
                 ClientTelemetry.ActionUpdate(actionId, "account.portal.open", "Открытие личного кабинета", "completed", 100, "Открыто", 0, null);
             }

@@ -86,6 +86,8 @@ namespace GarsaTor
             search.TextChanged += delegate { draw(); }; mode.SelectionChanged += delegate { draw(); }; draw();
         }
 
+        // The quota policy is served by the same API as the client's other calls.
+        private static string QuotaPolicyUri714 { get { return LicenseClient.ApiBase + "/client/quota-policy"; } }
         private void AddLimits715(StackPanel body)
         {
             var card = new StackPanel();
