@@ -27,7 +27,6 @@ namespace ElbeVio.Stubs
 
         /// <summary>A session's public id, derived from its token so the token itself is never listed.</summary>
         static string SessionId(Session s) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s.Token))).Replace("-", "").Substring(0, 16).ToLowerInvariant(); }
-        static string Random16() { var bytes = new byte[16]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes); return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 
         void MapAccount()
         {
@@ -55,7 +54,7 @@ namespace ElbeVio.Stubs
             Post("/account-link", c =>
             {
                 var me = SessionOf(c); if (me == null) return Fail(401, "unauthorized");
-                string code = Random16(); PortalLinks[code] = me;
+                string code = Secret(16); PortalLinks[code] = me;
                 return Ok(new Dictionary<string, object> { { "ok", true }, { "url", "https://garsator.example/account/link?code=" + code + (c.Str("return_to").Length > 0 ? "&return_to=" + Uri.EscapeDataString(c.Str("return_to")) : "") }, { "expires_in", 120 }, { "message", "Ссылка создана для " + me.Account.Email } });
             });
             Post("/preferences", c =>
@@ -99,7 +98,7 @@ namespace ElbeVio.Stubs
                 int limit; if (!int.TryParse(c.Str("limit"), out limit) || limit <= 0) limit = 10;
                 // Each open command of this PC is leased to the caller with a fresh token.
                 var leased = Commands.Where(x => x.DeviceHash == c.Str("device_hash") && (x.Status == "queued" || x.Status == "leased")).Take(limit).ToList();
-                foreach (var x in leased) { x.LeaseToken = Random16(); x.Status = "leased"; }
+                foreach (var x in leased) { x.LeaseToken = Secret(16); x.Status = "leased"; }
                 return Ok(new Dictionary<string, object> { { "ok", true }, { "commands", leased.Select(x => (object)new Dictionary<string, object> { { "id", x.Id }, { "lease_token", x.LeaseToken }, { "public_id", "JOB-" + x.Id }, { "job_type", x.JobType } }).ToArray() } });
             });
             Post("/device-commands/update-v2", c => UpdateCommand(c, true));
