@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using GarsaTor;
 using Xunit;
 
@@ -24,25 +24,25 @@ namespace ElbeVio.Tests
         string SignIn(string email) { Assert.Throws<ServerRejectedException>(() => LicenseClient.Login(email, Password)); return LicenseClient.Token; }
 
         [Fact]
-        public void EndingOtherSessionsKeepsTheCurrentOneAndOnlyConfirmedRevocationsSucceed()
+        public async Task EndingOtherSessionsKeepsTheCurrentOneAndOnlyConfirmedRevocationsSucceed()
         {
             string stranger = SignUp("boris@mail.example");
             string first = SignUp("anna@mail.example"), second = SignIn("anna@mail.example"), current = SignIn("anna@mail.example");
             long account = LicenseClient.AccountId;
 
-            var sessions = LicenseClient.MySessionsAsync().Result;
+            var sessions = await LicenseClient.MySessionsAsync();
             Assert.True(sessions.Success);
             Assert.Equal(3, sessions.Items.Count);
             Assert.Single(sessions.Items, x => (bool)x["is_current"]);
             foreach (var item in sessions.Items.Where(x => !(bool)x["is_current"]))
-                Assert.True(LicenseClient.RevokeSessionAsync(Convert.ToString(item["id"])).Result.Success);
+                Assert.True((await LicenseClient.RevokeSessionAsync(Convert.ToString(item["id"]))).Success);
 
             // Another account's session, or one already ended, is not confirmed.
             LicenseClient.Token = stranger;
-            string strangerId = Convert.ToString(LicenseClient.MySessionsAsync().Result.Items.Single()["id"]);
+            string strangerId = Convert.ToString((await LicenseClient.MySessionsAsync()).Items.Single()["id"]);
             LicenseClient.Token = current;
-            Assert.False(LicenseClient.RevokeSessionAsync(strangerId).Result.Success);
-            Assert.False(LicenseClient.RevokeSessionAsync(Convert.ToString(sessions.Items.First(x => !(bool)x["is_current"])["id"])).Result.Success);
+            Assert.False((await LicenseClient.RevokeSessionAsync(strangerId)).Success);
+            Assert.False((await LicenseClient.RevokeSessionAsync(Convert.ToString(sessions.Items.First(x => !(bool)x["is_current"])["id"]))).Success);
 
             lock (Server.Gate)
             {
@@ -50,18 +50,18 @@ namespace ElbeVio.Tests
                 Assert.True(Server.Sessions.ContainsKey(stranger));
                 Assert.False(Server.Sessions.ContainsKey(first) || Server.Sessions.ContainsKey(second));
             }
-            Assert.Single(LicenseClient.MySessionsAsync().Result.Items);
+            Assert.Single((await LicenseClient.MySessionsAsync()).Items);
         }
 
         [Fact]
-        public void ATicketReachesTheServerWithItsFields()
+        public async Task ATicketReachesTheServerWithItsFields()
         {
             SignUp("anna@mail.example");
             LicenseClient.Entitlements["advanced_diagnostics"] = 2;
             try
             {
                 var details = new Dictionary<string, object> { { "action", "advanced_diagnostics" }, { "reason", "" }, { "limit", LicenseClient.Limit("advanced_diagnostics") } };
-                var r = LicenseClient.OpenTicketAsync("premium_action", details, "Диагностика Windows + запрос доступа").Result;
+                var r = await LicenseClient.OpenTicketAsync("premium_action", details, "Диагностика Windows + запрос доступа");
 
                 Assert.True(r.Success, r.Message);
                 Dictionary<string, object> ticket;
@@ -77,7 +77,7 @@ namespace ElbeVio.Tests
 
                 // Signed out, the server refuses and the result says so instead of throwing.
                 LicenseClient.Token = "";
-                var refused = LicenseClient.OpenTicketAsync("general", new Dictionary<string, object> { { "message", "Не работает звук" } }, "Звук").Result;
+                var refused = await LicenseClient.OpenTicketAsync("general", new Dictionary<string, object> { { "message", "Не работает звук" } }, "Звук");
                 Assert.False(refused.Success);
                 Assert.Equal("Сессия истекла. Войдите снова.", refused.Message);
             }
@@ -123,7 +123,7 @@ namespace ElbeVio.Tests
         }
 
         [Fact]
-        public void TheJournalPolicyChangesWhatAFlushSends()
+        public async Task TheJournalPolicyChangesWhatAFlushSends()
         {
             SignUp("anna@mail.example");
             string folder = Path.Combine(Home, "GarsaTor", "Journal714", LicenseClient.AccountId.ToString());
@@ -131,7 +131,7 @@ namespace ElbeVio.Tests
             // While requests are paused the flushes that Record starts keep every event queued.
             LicenseClient.RequestPauseUntilUtc = DateTime.UtcNow.AddMinutes(5);
             for (int i = 0; i < 5; i++) Journal714.Record("test.policy", "completed", "Событие " + i);
-            Thread.Sleep(1500);
+            await Task.Delay(1500);
             Assert.Equal(5, Directory.GetFiles(folder, "*.bin").Length);
             LicenseClient.RequestPauseUntilUtc = DateTime.MinValue;
             try
@@ -142,7 +142,7 @@ namespace ElbeVio.Tests
                 Assert.Equal(3, Directory.GetFiles(folder, "*.bin").Length);
 
                 Journal714.SetPolicy(new Dictionary<string, object> { { "journal_batches_per_flush", 5 }, { "journal_queue_limit", "many" } });
-                Assert.True(Journal714.RetryAsync().Result);
+                Assert.True(await Journal714.RetryAsync());
                 Assert.Equal(5, delivered());
             }
             finally { Journal714.SetPolicy(new Dictionary<string, object> { { "journal_batch_events", 5 }, { "journal_batches_per_flush", 5 } }); }
