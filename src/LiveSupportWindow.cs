@@ -569,7 +569,10 @@ namespace GarsaTor
         void UpdateRemote(Dictionary<string, object> remote)
         {
             // Every call starts from all-unchecked and disabled checkboxes. Leftover state from a
-            // previous session can never carry into consent.
+            // previous session can never carry into consent; only the ticks the user set for the
+            // same still-pending request survive the poll.
+            bool pending = remote != null && !conversationClosed && remoteState == "requested" && Convert.ToString(remote["state"]) == "requested" && Convert.ToString(remote["session_key"]) == remoteSessionKey;
+            bool[] ticked = { pending && diagnostics.IsChecked == true, pending && safeActions.IsChecked == true, pending && quickAssist.IsChecked == true };
             diagnostics.IsChecked = false;
             safeActions.IsChecked = false;
             quickAssist.IsChecked = false;
@@ -597,6 +600,7 @@ namespace GarsaTor
                 diagnostics.IsEnabled = requested.Contains("diagnostics");
                 safeActions.IsEnabled = requested.Contains("safe_actions");
                 quickAssist.IsEnabled = requested.Contains("quick_assist");
+                diagnostics.IsChecked = ticked[0] && diagnostics.IsEnabled; safeActions.IsChecked = ticked[1] && safeActions.IsEnabled; quickAssist.IsChecked = ticked[2] && quickAssist.IsEnabled;
                 consentButton.IsEnabled = true;
                 consentButton.Content = "Разрешить временно";
                 revokeButton.Visibility = Visibility.Visible;
