@@ -1,6 +1,6 @@
 // ElbeVioServer, account area: a stand-in for the account side of the license server (sign-in sessions,
-// one-time portal links, preferences, account limits and the quota policy, news feed and acknowledgements,
-// reports, and the device commands the owner's account queues for a PC). State is in memory; commands are
+// one-time portal links, account limits and the quota policy, news feed and acknowledgements, and the
+// device commands the owner's account queues for a PC). State is in memory; commands are
 // queued by QueueCommand, as the owner's web account would, since that account page is not rebuilt here.
 using System;
 using System.Collections.Generic;
@@ -14,10 +14,8 @@ namespace ElbeVio.Stubs
     {
         public sealed class DeviceCommand { public long Id; public string DeviceHash, JobType, LeaseToken = "", Status = "queued"; public readonly List<Dictionary<string, object>> Updates = new List<Dictionary<string, object>>(); }
         public readonly List<DeviceCommand> Commands = new List<DeviceCommand>();
-        public readonly Dictionary<string, Dictionary<string, object>> Preferences = new Dictionary<string, Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> Posts = new List<Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> Acks = new List<Dictionary<string, object>>();
-        public readonly List<Dictionary<string, object>> Reports = new List<Dictionary<string, object>>();
         public readonly Dictionary<string, Session> PortalLinks = new Dictionary<string, Session>();
         /// <summary>The quota policy as the administrator set it: "public" (client limits) and "private" (account rules).</summary>
         public Dictionary<string, object> QuotaPolicy = new Dictionary<string, object> { { "policy_date", "2026-01-01" }, { "public", new Dictionary<string, object>() }, { "private", new Dictionary<string, object> { { "standard_rule", new Dictionary<string, object>() } } } };
@@ -57,13 +55,6 @@ namespace ElbeVio.Stubs
                 string code = Secret(16); PortalLinks[code] = me;
                 return Ok(new Dictionary<string, object> { { "ok", true }, { "url", "https://garsator.example/account/link?code=" + code + (c.Str("return_to").Length > 0 ? "&return_to=" + Uri.EscapeDataString(c.Str("return_to")) : "") }, { "expires_in", 120 }, { "message", "Ссылка создана для " + me.Account.Email } });
             });
-            Post("/preferences", c =>
-            {
-                if (SessionOf(c) == null) return Fail(401, "unauthorized");
-                if (c.Str("device_hash").Length == 0) return Fail(400, "invalid_preferences");
-                Preferences[c.Str("device_hash")] = c.Body;
-                return Ok(new Dictionary<string, object> { { "ok", true } });
-            });
             Post("/client/account-limits", c =>
             {
                 var me = SessionOf(c); if (me == null) return Fail(401, "unauthorized");
@@ -84,13 +75,6 @@ namespace ElbeVio.Stubs
                 if (SessionOf(c) == null) return Fail(401, "unauthorized");
                 Acks.Add(new Dictionary<string, object> { { "announcement_id", c.Get("announcement_id") }, { "device_hash", c.Str("device_hash") } });
                 return Ok(new Dictionary<string, object> { { "ok", true } });
-            });
-            Post("/reports", c =>
-            {
-                if (SessionOf(c) == null) return Fail(401, "unauthorized");
-                if (!(c.Get("report") is Dictionary<string, object>)) return Fail(400, "invalid_report");
-                var report = new Dictionary<string, object>(c.Body); report["report_id"] = "REP-" + NextId(); Reports.Add(report);
-                return Ok(new Dictionary<string, object> { { "ok", true }, { "report_id", report["report_id"] } });
             });
             Post("/device-commands/poll", c =>
             {
