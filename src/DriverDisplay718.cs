@@ -13,6 +13,13 @@ namespace GarsaTor {
   /// components; 7 is OEM and companion entries.
   /// </summary>
   public static bool InCategory(Finding f,int choice){if(choice==0)return true;if(choice<=4)return DriverSources715.Category(f)==new[]{"all","graphics","network","audio","other"}[choice];if(choice==6)return f.Kind=="Component";if(choice==7)return f.AutomationMode=="oem_agent"||f.Kind=="Companion";string text=(f.Title+" "+f.Subtitle).ToLowerInvariant();return f.Kind!="Component"&&new[]{"nvidia","radeon","arc","graphics","chipset","smbus","gpio","psp","i2c","wi-fi","bluetooth","audio","realtek","storage","nvme","usb","controller","serial io","smart sound","rst","vmd","dynamic tuning"}.Any(text.Contains);}
+  /// <summary>
+  /// Filter of the drivers list. category is the list's text: "All" (or none), "Recommended",
+  /// "Optional", or a DriverCandidates719.Category name, which needs a device matched to the
+  /// package. The query searches title, hardware ID and the matched device names, ignoring case;
+  /// an empty query passes.
+  /// </summary>
+  public static bool Matches(Finding f,string category,string query,ScanResult scan){var c=DriverCandidates719.Match(f,scan);query=(query??"").Trim();if(query.Length>0&&(f.Title+" "+f.HardwareId+" "+string.Join(" ",c.Devices.Select(d=>d.DeviceName))).IndexOf(query,StringComparison.OrdinalIgnoreCase)<0)return false;if(string.IsNullOrEmpty(category)||category=="All")return true;if(category=="Recommended")return Recommended(f,scan);if(category=="Optional")return !Recommended(f,scan);return c.Devices.Count>0&&DriverCandidates719.Category(c)==category;}
   public static string Label(Finding f){switch(f.AutomationMode){case "windows_update":return (f.Severity??"").ToLowerInvariant().Contains("необязатель")?"Optional · необязательное обновление":"Update available · доступно обновление";case "manual":return f.Kind=="Component"?"Essential Gaming Component · официальный источник":f.Kind=="Companion"?"Companion Software · по отдельному согласию":"Manual source · официальный источник";case "verified_package":return "Vendor update · проверенный пакет";case "oem_agent":return "OEM source · подбор производителя";case "winget_package":return "Essential Gaming Component · официальный компонент";case "auto_resolve":return "Unresolved · требуется поиск пакета";default:return "Manual source · официальный источник";}}
   /// <summary>
   /// Only hardware IDs are matched here, not compatible IDs, so a device may show as manual while

@@ -34,7 +34,7 @@ namespace GarsaTor {
                     .GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
                 // Snapshot rows are appended without deduplication against Windows Update results;
                 // duplicates are resolved when merging below.
-                matches.AddRange(snapshot.Findings.Where(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim())));
+                matches.AddRange(snapshot.Findings.Where(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim())));
                 // A non-empty LastSearchError marks the search as partial even when matches were
                 // found.
                 Journal714.Record("drivers.device_search", string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError)?"completed":"partial", device.DeviceName+" · готовых пакетов: "+matches.Count, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()},{"matched", matches.Count},{"error", WindowsUpdateAgent.LastSearchError}});
@@ -48,7 +48,7 @@ namespace GarsaTor {
                 // Old DriverUpdate rows for these hardware IDs are removed before the merge;
                 // matches already include the snapshot's own rows (added above), so nothing from
                 // them is lost.
-                snapshot.Findings.RemoveAll(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim()));
+                snapshot.Findings.RemoveAll(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim()));
                 // Only rows that match on both SameRow and Identity are skipped, so the same
                 // package coming from the snapshot and from Windows Update is added only once.
                 foreach (var match in matches) if (!snapshot.Findings.Any(f => DriverPermits713.SameRow(f, match) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
@@ -85,6 +85,24 @@ namespace GarsaTor {
             }
             finally { driverInstallRunning = false; button.IsEnabled = true; }
         }
+        /// <summary>
+        /// One update card. Its checkbox is registered in findingChecks, so "select", the
+        /// per-device search and the install buttons act on the rows of the current page. The
+        /// card shows the first device of the candidate, which has at least one.
+        /// </summary>
+        private UIElement DriverRow719(DriverCandidate719 candidate) {
+            DriverRecord dr=candidate.Devices.First(); var row=new StackPanel();
+            var check=new CheckBox{Content=dr.DeviceName,IsChecked=candidate.Package.Selected,Foreground=B(Text),FontSize=19,FontWeight=FontWeights.SemiBold,VerticalContentAlignment=VerticalAlignment.Center};
+            check.Checked+=delegate{candidate.Package.Selected=true;}; check.Unchecked+=delegate{candidate.Package.Selected=false;};
+            findingChecks.Add(Tuple.Create(check,candidate.Package)); row.Children.Add(check);
+            row.Children.Add(Copy(DriverCandidates719.Category(candidate)+" · "+(DriverDisplay718.Recommended(candidate.Package, result)?"Recommended":"Optional"),12));
+            row.Children.Add(Copy("Версия: "+Value719(dr.Version)+" → "+Value719(candidate.Package.Version)+"\nДата: "+Date719(dr.Date)+" → "+Date719(candidate.Package.AvailableDate)+"\nИздатель: "+Value719(candidate.Package.DriverProvider)+" · Источник: "+candidate.Package.Source+"\n"+candidate.Package.HardwareId,13));
+            Button install = PrimaryButton("Обновить");
+            install.HorizontalAlignment = HorizontalAlignment.Left; install.Margin = new Thickness(0,10,0,0);
+            install.Click += async delegate { await RunDriverSelection719(install, new List<Finding>{candidate.Package}); };
+            row.Children.Add(install);
+            return PremiumCard(row,"#1C1C25");
+        }
         private sealed class DriverUpdatesView {
             public List<DriverCandidate719> updates;
             public Button all, optional;
@@ -95,23 +113,9 @@ namespace GarsaTor {
             public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection719(optional, updates.Where(new Func<DriverCandidate719, bool>(IsOptionalAllowed)).Select(OptionalPackage).ToList()); }
             public void Render() {
             rows.Children.Clear();
-            // The text filter searches title, hardware ID and all device names joined by spaces;
-            // an empty query shows everything. This is the same test as MatchesQuery.
-            var visible = updates.Where(delegate(DriverCandidate719 c){ return query.Text.Length == 0 || (c.Package.Title + " " + c.Package.HardwareId + " " + string.Join(" ", c.Devices.Select(delegate(DriverRecord d){ return d.DeviceName; }).ToArray())).IndexOf(query.Text, StringComparison.OrdinalIgnoreCase) >= 0; }).Where(new Func<DriverCandidate719, bool>(MatchesCategory)).ToList();
+            var visible = updates.Where(new Func<DriverCandidate719, bool>(MatchesQuery)).Where(new Func<DriverCandidate719, bool>(MatchesCategory)).ToList();
             // Paging: only the first `shown` rows are built; each "show more" adds 60.
-            foreach (DriverCandidate719 candidate in visible.Take(shown)) {
-                // Each card shows the first device of the candidate; the candidate is assumed to
-                // have at least one.
-                DriverRecord dr=candidate.Devices.First(); var row=new StackPanel();
-                row.Children.Add(MainWindow.T(dr.DeviceName,19,MainWindow.Text,FontWeights.SemiBold));
-                row.Children.Add(owner.Copy(DriverCandidates719.Category(candidate)+" · "+(DriverDisplay718.Recommended(candidate.Package, owner.result)?"Recommended":"Optional"),12));
-                row.Children.Add(owner.Copy("Версия: "+MainWindow.Value719(dr.Version)+" → "+MainWindow.Value719(candidate.Package.Version)+"\nДата: "+MainWindow.Date719(dr.Date)+" → "+MainWindow.Date719(candidate.Package.AvailableDate)+"\nИздатель: "+MainWindow.Value719(candidate.Package.DriverProvider)+" · Источник: "+candidate.Package.Source+"\n"+candidate.Package.HardwareId,13));
-                Button install = MainWindow.PrimaryButton("Обновить");
-                install.HorizontalAlignment = HorizontalAlignment.Left; install.Margin = new Thickness(0,10,0,0);
-                install.Click += async delegate { await owner.RunDriverSelection719(install, new List<Finding>{candidate.Package}); };
-                row.Children.Add(install);
-                rows.Children.Add(owner.PremiumCard(row,"#1C1C25"));
-            }
+            foreach (DriverCandidate719 candidate in visible.Take(shown)) rows.Children.Add(owner.DriverRow719(candidate));
             if (visible.Count>shown) { Button more=MainWindow.SecondaryButton("Показать ещё",MainWindow.Accent); more.Click += delegate {shown+=60;render();}; rows.Children.Add(more); }
             // An empty list with no updates at all shows the scan message; an empty list with
             // updates means the filter hid them.
@@ -123,12 +127,12 @@ namespace GarsaTor {
             private static Finding RecommendedPackage(DriverCandidate719 c) { return c.Package; }
             private bool IsOptionalAllowed(DriverCandidate719 c) { return DriverBatch720.Allowed(c.Package, owner.result, true); }
             private static Finding OptionalPackage(DriverCandidate719 c) { return c.Package; }
-            public bool MatchesQuery(DriverCandidate719 c) { return query.Text.Length == 0 || (c.Package.Title + " " + c.Package.HardwareId + " " + string.Join(" ", c.Devices.Select(delegate(DriverRecord d){ return d.DeviceName; }).ToArray())).IndexOf(query.Text, StringComparison.OrdinalIgnoreCase) >= 0; }
+            public bool MatchesQuery(DriverCandidate719 c) { return DriverDisplay718.Matches(c.Package, "All", query.Text, owner.result); }
             /// <summary>
             /// Index 0 means all, 1 recommended only, 12 optional only; any other index compares
             /// the category name with the selected item's text.
             /// </summary>
-            public bool MatchesCategory(DriverCandidate719 c) { return categories.SelectedIndex==0 || (categories.SelectedIndex==1 ? DriverDisplay718.Recommended(c.Package, owner.result) : categories.SelectedIndex==12 ? !DriverDisplay718.Recommended(c.Package, owner.result) : DriverCandidates719.Category(c)==Convert.ToString(categories.SelectedItem)); }
+            public bool MatchesCategory(DriverCandidate719 c) { return DriverDisplay718.Matches(c.Package, Convert.ToString(categories.SelectedItem), "", owner.result); }
             public void OnShowMore(object sender, RoutedEventArgs e) { shown+=60; render(); }
         }
         private sealed class DriverTabSwitch {

@@ -54,8 +54,7 @@ namespace GarsaTor {
                 // in the list box maps straight to shown.
                 list.ItemsSource=shown.Select(d=>DriverInventory716.Description(d)+"\n"+
                     (available.Contains(d.DeviceId)?"Есть совместимое обновление":
-                    (d.ProblemCode.HasValue && d.ProblemCode.Value!=0)?"Windows: ошибка "+d.ProblemCode:
-                    d.ProblemCode.HasValue?"Windows: устройство работает":"Состояние не получено")+"\n").ToList();
+                    d.ProblemText)+"\n").ToList();
                 detail.Text=shown.Count+" устройств по выбранным фильтрам. Выберите строку для подробностей.";
             }
             public void ShowDetail(object sender, SelectionChangedEventArgs e){

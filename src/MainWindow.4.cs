@@ -620,12 +620,12 @@ public sealed partial class MainWindow : Window
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
-            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
+            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) all);
             Button optional = this.SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
-            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
+            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
             page.Children.Add((UIElement) actions);
             ComboBox categories = new ComboBox()

@@ -41,7 +41,7 @@ namespace GarsaTor
                 // Device scan and advanced analysis run in parallel. WhenAll throws if either
                 // fails, and both results are read only after both finish.
                 Task<ScanResult> scanTask = Task.Run(() => SystemScanner.Scan());
-                Task<AdvancedSnapshot> advancedTask = Task.Run(() => AdvancedAnalyzer.Collect());
+                Task<AdvancedSnapshot> advancedTask = Task.Run(() => AdvancedAnalyzer.Analyze());
                 await Task.WhenAll(scanTask, advancedTask);
                 var completedResult = scanTask.Result;
                 var completedAdvanced = advancedTask.Result;
@@ -93,6 +93,16 @@ namespace GarsaTor
                 statusText.Text = "Ошибка проверки"; statusDot.Background = B(Red); if (userInitiated) ShowDriverScan713(false); Toast("Не удалось завершить проверку", ex.Message);
             }
             finally { if (progress != null) progress.Finish(); scanBusy713 = false; scanButton.IsEnabled = true; contentHost.Children.Remove(scanProgress); }
+        }
+
+        /// <summary>
+        /// Runs on a worker thread: keeps the local driver snapshot for "what changed" and sends the
+        /// inventory, which also gives the findings their DRV-IDs.
+        /// </summary>
+        private void SaveInventorySnapshot()
+        {
+            DriverSnapshot7140.Capture(result.DriverRecords);
+            CloudSync.SyncInventory(result, advanced);
         }
 
         private async void Install_Click(object sender, RoutedEventArgs e)

@@ -58,6 +58,12 @@ namespace GarsaTor {
     public bool IsSigned = false;
     public List<string> HardwareIds = new List<string>();
     /// <summary>
+    /// Windows' own verdict on the device: a nonzero code is an error, zero means working, and no
+    /// code means the state was not read.
+    /// </summary>
+    [System.Web.Script.Serialization.ScriptIgnore]
+    public string ProblemText { get { return ProblemCode.HasValue && ProblemCode.Value != 0 ? "Windows: ошибка " + ProblemCode : ProblemCode.HasValue ? "Windows: устройство работает" : "Состояние не получено"; } }
+    /// <summary>
     /// ProblemCode stays a nullable int, so a device without a problem code exports null rather
     /// than 0.
     /// </summary>
@@ -78,6 +84,9 @@ namespace GarsaTor {
     public string Manufacturer = "Компьютер", Model = "Windows PC", Windows = "Windows";
     public string Bios = "—", Processor = "—", Graphics = "—", Memory = "—", Storage = "—";
     public string Battery = "Нет данных", Uptime = "—";
+    public string SerialNumber = "";
+    /// <summary>Health score of the advanced analysis taken with this scan, if any.</summary>
+    public int? Health;
     public int ProblemDevices = 0;
     public DateTime Completed;
     public List<Finding> Findings = new List<Finding>();

@@ -36,7 +36,7 @@ namespace GarsaTor
             var errors = result.DriverRecords.Count(d => d.ProblemCode.HasValue && d.ProblemCode.Value != 0);
             body.Children.Add(SimpleAlert("Паспорт драйверов · " + result.DriverRecords.Count + " устройств", "С версией: " + result.DriverRecords.Count(d => !String.IsNullOrWhiteSpace(d.Version)) + " · ошибок устройств: " + errors, errors > 0 ? Amber : Green));
             var actions = new WrapPanel();
-            var refresh = SecondaryButton("Обновить устройства", Accent); actions.Children.Add(refresh);
+            var refresh = SecondaryButton("Обновить устройства", Accent); refresh.Click += new DriversPage { owner = this, refresh = refresh }.Drivers; actions.Children.Add(refresh);
             var export = SecondaryButton("Экспорт паспорта JSON", Accent); export.Margin = new Thickness(12, 0, 0, 0);
             // The default JSON length limit of JavaScriptSerializer is small, and a full device
             // list with its history can exceed it, so it is raised to 16777216 characters (16 MB).
@@ -70,19 +70,19 @@ namespace GarsaTor
                     // so matching is case-insensitive and independent of the current culture. One
                     // substring test covers the name, manufacturer, every hardware ID, the device
                     // ID and the version.
-                    return ((d.Name + " " + d.Manufacturer + " " + String.Join(" ", d.HardwareIds) + " " + d.DeviceId + " " + d.Version).ToLowerInvariant()).Contains(q);
+                    return ((d.DeviceName + " " + d.Manufacturer + " " + String.Join(" ", d.HardwareIds) + " " + d.DeviceId + " " + d.Version).ToLowerInvariant()).Contains(q);
                 }).Take(2000).ToList();
                 // shown must stay index-aligned with the strings bound to the list, because
                 // SelectionChanged maps SelectedIndex back into it. Setting ItemsSource to null
                 // first forces the ListBox to drop its old containers before the new list is
                 // bound. The Take(2000) above caps both lists the same way, so the indexes still
                 // line up.
-                shown = rows; list.ItemsSource = null; list.ItemsSource = rows.Select(d => (available.Contains(d.DeviceId) ? "● " : "○ ") + d.Name + (String.IsNullOrWhiteSpace(d.Version) ? " · версия не указана" : " · " + d.Version) + (d.ProblemText.Length > 0 ? " · " + d.ProblemText : "")).ToList();
+                shown = rows; list.ItemsSource = null; list.ItemsSource = rows.Select(d => (available.Contains(d.DeviceId) ? "● " : "○ ") + d.DeviceName + (String.IsNullOrWhiteSpace(d.Version) ? " · версия не указана" : " · " + d.Version) + (d.ProblemText.Length > 0 ? " · " + d.ProblemText : "")).ToList();
                 detail.Text = "Выберите устройство";
             };
             // Rebinding ItemsSource in draw raises SelectionChanged with SelectedIndex -1, so the
             // bounds check is needed to avoid indexing shown while it is empty or being replaced.
-            list.SelectionChanged += delegate { int i = list.SelectedIndex; if (i >= 0 && i < shown.Count) { var d = shown[i]; detail.Text = d.Name + "\n\nИзготовитель: " + d.Manufacturer + "\nТип: " + d.DeviceClass + "\nВерсия драйвера: " + (String.IsNullOrWhiteSpace(d.Version) ? "не сообщена Windows" : d.Version) + "\nДата: " + d.DateText + "\nИздатель: " + d.Signer + "\nINF: " + d.Inf + "\nExternal ID: " + d.DeviceId + "\nRegistry ID: " + d.RegistryDeviceId + "\nHardware ID: " + String.Join("; ", d.HardwareIds) + "\nСостояние: " + d.ProblemText + "\n\nПоиск по Hardware ID выполняется на официальном сайте производителя. Автоматическая перезапись драйверов отключена по соображениям безопасности."; } };
+            list.SelectionChanged += delegate { int i = list.SelectedIndex; if (i >= 0 && i < shown.Count) { var d = shown[i]; detail.Text = d.DeviceName + "\n\nИзготовитель: " + d.Manufacturer + "\nТип: " + d.DeviceClass + "\nВерсия драйвера: " + (String.IsNullOrWhiteSpace(d.Version) ? "не сообщена Windows" : d.Version) + "\nДата: " + Date719(d.Date) + "\nИздатель: " + d.Signer + "\nINF: " + d.InfName + "\nExternal ID: " + d.DeviceId + "\nRegistry ID: " + d.DeviceId + "\nHardware ID: " + String.Join("; ", d.HardwareIds) + "\nСостояние: " + d.ProblemText + "\n\nПоиск по Hardware ID выполняется на официальном сайте производителя. Автоматическая перезапись драйверов отключена по соображениям безопасности."; } };
             search.TextChanged += delegate { draw(); }; mode.SelectionChanged += delegate { draw(); }; draw();
         }
 

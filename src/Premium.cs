@@ -163,6 +163,11 @@ namespace GarsaTor
         public CareInsightsSnapshot75 Care75 = new CareInsightsSnapshot75();
         public List<string> Recommendations = new List<string>();
         public int? HealthScore;
+        public int? Health { get { return HealthScore; } }
+        /// <summary>Source and text of the first ten error events read (System, then Application, each newest first).</summary>
+        public List<string> ErrorMessages = new List<string>();
+        /// <summary>The folder whose old files CleanupFiles and CleanupBytes count.</summary>
+        public string CleanupPath;
         /// <summary>
         /// A null score shows the "no data" text instead of a number.
         /// </summary>
@@ -201,6 +206,7 @@ namespace GarsaTor
                             // Reading goes backwards from the newest entry, so the first entry
                             // older than the window ends the scan.
                             if (e.TimeGenerated < start) break;
+                            if (e.EntryType == EventLogEntryType.Error && r.ErrorMessages.Count < 10) r.ErrorMessages.Add(e.Source + ": " + e.Message);
                             if (e.EntryType == EventLogEntryType.Error) r.ErrorEvents++; else if (e.EntryType == EventLogEntryType.Warning) r.WarningEvents++;
                         }
                     }
@@ -394,7 +400,7 @@ namespace GarsaTor
 
         static void ReadCleanup(AdvancedSnapshot r)
         {
-            string temp = Path.GetTempPath();
+            string temp = Path.GetTempPath(); r.CleanupPath = temp;
             DateTime cutoff = DateTime.Now.AddDays(-2);
             try
             {

@@ -46,6 +46,7 @@ namespace GarsaTor
                 if (w != null) { string display=V(w,"DisplayVersion",""),build=V(w,"CurrentBuild",""); r.Windows="Windows 11 "+display+(build.Length>0?" ("+build+")":""); }
             }
             catch {}
+            r.SerialNumber = LicenseClient.HardwareSerial();
             try { using(var s=new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_Processor")) foreach(System.Management.ManagementObject o in s.Get()) { r.Processor=Convert.ToString(o["Name"]); break; } }
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
             try

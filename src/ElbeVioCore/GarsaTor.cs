@@ -13,6 +13,10 @@ namespace ElbeVioCore
   public string key="", name="", state="unknown", detail="", source="";
   public int? points; public int maximum=25;
   public Dictionary<string,object> measurements = new Dictionary<string,object>();
+  // Readers of the health indexes name the points score and the detail reason.
+  [System.Web.Script.Serialization.ScriptIgnore] public int? score{get{return points;}}
+  [System.Web.Script.Serialization.ScriptIgnore] public string reason{get{return detail;}}
+  public string status{get{return points==null?"Нет данных":points==maximum?"Норма":"Требует внимания";}}
  }
 
  public sealed class HealthReport
@@ -22,6 +26,10 @@ namespace ElbeVioCore
   public int? score; public int known_count;
   public string formula = "Четыре показателя по 25 баллов. Общий балл доступен, только когда известны все четыре.";
   public List<HealthFactor> factors = new List<HealthFactor>();
+  [System.Web.Script.Serialization.ScriptIgnore] public List<HealthFactor> health_indexes{get{return factors;}}
+  public string overall="Недостаточно данных", status="unknown", summary="", evidence_state="missing";
+  /// <summary>Name and Windows status of the processor, memory, storage and graphics.</summary>
+  public Dictionary<string,object> cpu, ram, storage, gpu;
   /// <summary>
   /// The total is only produced when all four factors have points; any unknown factor leaves score
   /// null rather than a partial sum.
@@ -30,6 +38,11 @@ namespace ElbeVioCore
   {
    known_count=factors.Count(x=>x.points.HasValue);
    score=known_count==4?factors.Sum(x=>x.points.Value):(int?)null;
+   evidence_state=known_count==factors.Count&&known_count>0?"complete":known_count==0?"missing":"partial";
+   var attention=factors.Where(x=>x.points.HasValue&&x.points<x.maximum).Select(x=>x.name).ToList();
+   status=score==null?"unknown":attention.Count==0?"ok":"attention";
+   overall=score==null?"Недостаточно данных":attention.Count==0?"Хорошо":"Требует внимания";
+   summary=score==null?"Известно показателей: "+known_count+" из 4. Общий балл не выводится, пока неизвестен хотя бы один.":"Балл "+score+" из 100."+(attention.Count==0?" Замечаний нет.":" Внимание: "+string.Join(", ",attention)+".");
   }
  }
 
@@ -44,11 +57,11 @@ namespace ElbeVioCore
   /// Returns the cached report if it is under two minutes old, so repeated calls do not requery WMI
   /// and Windows Update; the lock keeps concurrent callers from collecting twice.
   /// </summary>
-  public static HealthReport Collect()
+  public static HealthReport Collect(bool fresh=false)
   {
    lock(ReportGate)
    {
-    if(Last!=null && DateTime.UtcNow - DateTime.Parse(Last.checked_at).ToUniversalTime()<TimeSpan.FromMinutes(2))return Last;
+    if(!fresh && Last!=null && DateTime.UtcNow - DateTime.Parse(Last.checked_at).ToUniversalTime()<TimeSpan.FromMinutes(2))return Last;
     return Last=CollectFresh();
    }
   }
@@ -61,7 +74,33 @@ namespace ElbeVioCore
    report.factors.Add(Updates());
    report.factors.Add(Reboot());
    report.Calculate();
+   report.cpu=Part("SELECT Name,Status FROM Win32_Processor","Name");
+   report.ram=Part("SELECT Capacity,Status FROM Win32_PhysicalMemory","Capacity");
+   report.storage=Part("SELECT Model,Status FROM Win32_DiskDrive","Model");
+   report.gpu=Part("SELECT Name,Status FROM Win32_VideoController","Name");
    return report;
+  }
+
+  /// <summary>
+  /// Joins the named field and the Windows status of every instance; memory capacities are summed
+  /// into gigabytes. A failed query gives state "unknown" with the reason.
+  /// </summary>
+  static Dictionary<string,object> Part(string query,string field)
+  {
+   var part=new Dictionary<string,object>{{"name",""},{"state","unknown"}};
+   try
+   {
+    var names=new List<string>(); var states=new List<string>(); double bytes=0;
+    using(var s=new ManagementObjectSearcher(query)) foreach(ManagementObject o in s.Get()) using(o)
+    {
+     if(field=="Capacity") bytes+=Convert.ToDouble(o[field]); else names.Add(Convert.ToString(o[field]).Trim());
+     states.Add(Convert.ToString(o["Status"]));
+    }
+    part["name"]=field=="Capacity"?Math.Round(bytes/1073741824.0,1)+" ГБ":string.Join("; ",names);
+    part["state"]=states.Count==0?"unknown":states.All(x=>x==""||string.Equals(x,"OK",StringComparison.OrdinalIgnoreCase))?"ok":"attention";
+   }
+   catch(Exception e){part["reason"]=e.Message;}
+   return part;
   }
 
   public static HealthFactor Disk()
@@ -83,6 +122,9 @@ namespace ElbeVioCore
   /// </summary>
   public static int DiskPoints(double percent,double gb){return percent>=15&&gb>=20?25:percent>=10&&gb>=10?18:percent>=5&&gb>=5?10:0;}
 
+  public static int DevicePoints(int errors){return Math.Max(0,25-errors*10);}
+  public static int UpdatePoints(int pending){return pending==0?25:pending<=5?20:15;}
+
   public static HealthFactor Devices()
   {
    var f=new HealthFactor{key="devices",name="Ошибки устройств",source="Windows Device Manager / WMI"};
@@ -94,7 +136,7 @@ namespace ElbeVioCore
      int count=0; var examples=new List<string>();
      foreach(ManagementObject entry in query.Get()){using(entry){count++; if(examples.Count<3)examples.Add(Convert.ToString(entry["Name"])+" (код "+entry["ConfigManagerErrorCode"]+")");}}
      // Each faulty device costs 10 points, so three or more errors give 0.
-     f.measurements["device_errors"]=count; f.points=Math.Max(0,25-count*10); f.state=count==0?"ok":"attention";
+     f.measurements["device_errors"]=count; f.points=DevicePoints(count); f.state=count==0?"ok":"attention";
      f.detail=count==0?"Windows не сообщает об ошибках устройств. 25/25.":"Ошибок: "+count+". −10 баллов за устройство, минимум 0. "+String.Join("; ",examples);
     }
    }
@@ -138,7 +180,7 @@ namespace ElbeVioCore
     // Each update COM object is released as soon as it is read; BrowseOnly entries are not
     // counted.
     for(int i=0;i<(int)list.Count;i++){dynamic item=list.Item(i);try{if(!(bool)item.BrowseOnly)count++;}finally{Release(item);}}
-    f.measurements["pending_updates"]=count; f.points=count==0?25:count<=5?20:15; f.state=count==0?"ok":"attention";
+    f.measurements["pending_updates"]=count; f.points=UpdatePoints(count); f.state=count==0?"ok":"attention";
     f.detail="По локальному каталогу Windows Update: "+count+" ожидающих системных обновлений. 0 → 25 баллов; 1–5 → 20; больше 5 → 15. Для свежего каталога откройте проверку обновлений Windows.";
    }
    catch(Exception e){f.detail="Нет достоверного результата Windows Update: "+e.Message;}
