@@ -73,6 +73,11 @@ namespace GarsaTor {
             DriverResolutionCache.Clear(); await ScanAsync(true, false);
         }
         private async void RunScan(object sender, RoutedEventArgs e) { await ScanAsync(true, false); }
+        /// <summary>
+        /// The scan buttons of the Drivers page: a user scan (busy scan screen, Drivers page,
+        /// progress window); fresh also forgets earlier driver resolutions first.
+        /// </summary>
+        private void StartScan(Action715 action, bool fresh) { if (fresh) Rescan713(); else RunScan(this, null); }
         private async Task RunDriverSelection719(Button button, List<Finding> selected) {
             // Refuses while a scan is active too, since installing against a snapshot being
             // rebuilt could act on stale rows.
