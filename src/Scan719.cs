@@ -110,7 +110,7 @@ namespace GarsaTor
     /// </summary>
     public static class DriverLifecycle719
     {
-        public static string Stage(DriverRecord d, DateTime now)
+        static string Stage(DriverRecord d, DateTime now)
         {
             DateTime date;
             if (d.Date == null || d.Date.Length < 8 || !DateTime.TryParseExact(d.Date.Substring(0, 8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date)) return "unknown";

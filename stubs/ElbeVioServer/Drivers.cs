@@ -1,5 +1,5 @@
 // ElbeVioServer, drivers area: a stand-in for the inventory, driver-item, catalog, driver-registry,
-// component, OEM-agent, report and health services the scan and the report use. The catalog data is
+// component, OEM-agent and health services the scan uses (reports are in the install area). The catalog data is
 // what a test puts into Catalog, CatalogSources, DriverRegistry, Components and OemAgents; answers are
 // chosen from it by the hardware ids the client sends.
 using System;
@@ -23,7 +23,6 @@ namespace ElbeVio.Stubs
         /// <summary>DRV-IDs by device hash and item key, so a key keeps its id across syncs.</summary>
         public readonly Dictionary<string, string> DriverIds = new Dictionary<string, string>();
         public readonly List<Dictionary<string, object>> Inventories = new List<Dictionary<string, object>>();
-        public readonly Dictionary<string, Dictionary<string, object>> Reports = new Dictionary<string, Dictionary<string, object>>();
         public readonly List<Dictionary<string, object>> HealthSnapshots = new List<Dictionary<string, object>>();
 
         void MapDrivers()
@@ -52,14 +51,6 @@ namespace ElbeVio.Stubs
             });
             Get("/system-components", c => Ok(new Dictionary<string, object> { { "ok", true }, { "components", Components } }));
             Get("/oem-agents", c => Ok(new Dictionary<string, object> { { "ok", true }, { "agents", OemAgents } }));
-            Post("/reports", c =>
-            {
-                if (!(c.Get("report") is Dictionary<string, object>) || c.Str("consent_version").Length == 0) return Fail(400, "invalid_report");
-                var session = SessionOf(c);
-                string id = "REPORT-" + NextId().ToString("D6", CultureInfo.InvariantCulture);
-                Reports[id] = new Dictionary<string, object>(c.Body) { { "report_id", id }, { "account_id", session == null ? 0 : session.Account.Id } };
-                return Ok(new Dictionary<string, object> { { "ok", true }, { "report_id", id } });
-            });
             Post("/health/sync", c =>
             {
                 if (!(c.Get("health") is Dictionary<string, object>) || c.Str("device_hash").Length == 0) return Fail(400, "invalid_health");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ElbeVio.Stubs;
 using ElbeVioCore;
 using GarsaTor;
 using Xunit;
@@ -106,9 +107,15 @@ namespace ElbeVio.Tests
         [Fact]
         public void ReportUploadGetsTheServersReportId()
         {
+            lock (Server.Gate)
+            {
+                var account = new ElbeVioServer.Account { Id = 7, Email = "report@mail.example", Verified = true };
+                Server.Accounts.Add(account); Server.Sessions["session-7"] = new ElbeVioServer.Session { Token = "session-7", Account = account };
+            }
+            LicenseClient.Token = "session-7";
             var response = LicenseClient.ApiPost("/reports", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "consent_version", "7.11-user-report" }, { "report", new Dictionary<string, object> { { "model", "XPS 15" } } } });
             string id = Convert.ToString(response["report_id"]);
-            lock (Server.Gate) Assert.Equal("XPS 15", ((Dictionary<string, object>)Server.Reports[id]["report"])["model"]);
+            lock (Server.Gate) Assert.Equal("XPS 15", Server.Reports[id]["model"]);
         }
 
         [Fact]
