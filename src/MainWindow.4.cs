@@ -317,6 +317,19 @@ public sealed partial class MainWindow : Window
       Device = d
     })).ToList<CatalogDevice717>();
     body.Children.Add((UIElement) listBox);
+    // Searches Windows Update for the selected device only and installs what it offers; the
+    // catalog button below stays the manual way.
+    Button searchButton = SecondaryButton("Найти и установить для устройства", MainWindow.Green);
+    searchButton.Margin = new Thickness(0.0, 10.0, 0.0, 10.0);
+    searchButton.Click += (RoutedEventHandler) (async (param0, param1) =>
+    {
+      CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
+      if (selectedItem == null)
+        this.Toast("Выберите устройство", "Поиск выполняется по Hardware ID выбранного устройства.");
+      else
+        await this.SearchAndInstall713(selectedItem.Device, this.result, searchButton);
+    });
+    body.Children.Add((UIElement) searchButton);
     Button catalogButton = this.SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
     catalogButton.Click += (RoutedEventHandler) ((param0, param1) =>
     {
