@@ -115,8 +115,7 @@ namespace ElbeVio.Tests
             LicenseClient.Token = "session-7";
             var response = LicenseClient.ApiPost("/reports", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "consent_version", "7.11-user-report" }, { "report", new Dictionary<string, object> { { "model", "XPS 15" } } } });
             string id = Convert.ToString(response["report_id"]);
-            lock (Server.Gate) Assert.Contains(id, Server.Reports.Keys);
-            Assert.Single(Server.Reports);
+            lock (Server.Gate) Assert.Equal(new[] { id }, Server.Reports.Keys);
         }
 
         [Fact]
