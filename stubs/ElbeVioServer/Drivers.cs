@@ -42,12 +42,12 @@ namespace ElbeVio.Stubs
             Post("/catalog/match", c =>
             {
                 var ids = HardwareIds(c);
-                return Ok(new Dictionary<string, object> { { "ok", true }, { "sources", CatalogSources.Where(x => ids.Contains(Field(x, "hardware_id"))).ToList() }, { "matches", Catalog.Where(x => ids.Contains(Field(x, "hardware_id"))).ToList() } });
+                return Ok(new Dictionary<string, object> { { "ok", true }, { "sources", CatalogSources.Where(x => ids.Contains(Text(x, "hardware_id"))).ToList() }, { "matches", Catalog.Where(x => ids.Contains(Text(x, "hardware_id"))).ToList() } });
             });
             Post("/driver-registry", c =>
             {
                 var ids = HardwareIds(c);
-                return Ok(new Dictionary<string, object> { { "ok", true }, { "matches", DriverRegistry.Where(x => ids.Contains(Field(x, "hardware_id"))).ToList() } });
+                return Ok(new Dictionary<string, object> { { "ok", true }, { "matches", DriverRegistry.Where(x => ids.Contains(Text(x, "hardware_id"))).ToList() } });
             });
             Get("/system-components", c => Ok(new Dictionary<string, object> { { "ok", true }, { "components", Components } }));
             Get("/oem-agents", c => Ok(new Dictionary<string, object> { { "ok", true }, { "agents", OemAgents } }));
@@ -60,8 +60,6 @@ namespace ElbeVio.Stubs
             });
         }
 
-        static string Field(Dictionary<string, object> row, string key) { object value; return row.TryGetValue(key, out value) ? Convert.ToString(value, CultureInfo.InvariantCulture) ?? "" : ""; }
-
         static HashSet<string> HardwareIds(Call c)
         {
             return new HashSet<string>((c.Get("hardware_ids") as IEnumerable ?? new object[0]).Cast<object>().Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)), StringComparer.OrdinalIgnoreCase);
@@ -73,7 +71,7 @@ namespace ElbeVio.Stubs
             var ids = new Dictionary<string, object>();
             foreach (var row in (rows as IEnumerable ?? new object[0]).OfType<Dictionary<string, object>>())
             {
-                string key = Field(row, "item_key"), id;
+                string key = Text(row, "item_key"), id;
                 if (key.Length == 0) continue;
                 if (!DriverIds.TryGetValue(device + "|" + key, out id)) DriverIds[device + "|" + key] = id = "DRV-" + NextId().ToString("X24", CultureInfo.InvariantCulture);
                 ids[key] = id;
