@@ -27,10 +27,10 @@ namespace GarsaTor {
   /// </summary>
   public static string VersionFromTitle(string title){var m=Regex.Matches(title??"",@"(?<![\d.])\d+(?:\.\d+){1,3}(?![\d.])");return m.Count>0?m[m.Count-1].Value:"";}
   /// <summary>
-  /// Builds of 22000 and above need "11" in the target; builds 10240–21999 need "windows 10". An
+  /// Builds of 22000 and above need a standalone "11" in the target (not the end of "1511"); builds 10240–21999 need "windows 10". An
   /// x86 target must not mention x64.
   /// </summary>
-  public static bool TargetMatches(string target,string arch,int build){var t=(target??"").ToLowerInvariant();if(build<=0||arch=="unknown")return false;bool a=arch=="x64"?(t.Contains("x64")||t.Contains("amd64")):arch=="arm64"?t.Contains("arm64"):(t.Contains("x86")&&!t.Contains("x64"));bool w=build>=22000?Regex.IsMatch(t,@"(?:windows\s*)?11\b"):(build>=10240&&Regex.IsMatch(t,@"windows\s*10\b"));return a&&w;}
+  public static bool TargetMatches(string target,string arch,int build){var t=(target??"").ToLowerInvariant();if(build<=0||arch=="unknown")return false;bool a=arch=="x64"?(t.Contains("x64")||t.Contains("amd64")):arch=="arm64"?t.Contains("arm64"):(t.Contains("x86")&&!t.Contains("x64"));bool w=build>=22000?Regex.IsMatch(t,@"(?:windows\s*)?(?<!\d)11\b"):(build>=10240&&Regex.IsMatch(t,@"windows\s*10\b"));return a&&w;}
   public static bool Newer(string current,string available){Version c,a;return Version.TryParse(current,out c)&&Version.TryParse(available,out a)&&a.CompareTo(c)>0;}
   /// <summary>
   /// A device with problem code 28 and no installed version accepts any parseable version as

@@ -43,7 +43,7 @@ namespace GarsaTor
                     r.Bios = V(k,"BIOSVersion","—");
                 }
                 using (var w = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-                if (w != null) { string display=V(w,"DisplayVersion",""),build=V(w,"CurrentBuild",""); r.Windows="Windows 11 "+display+(build.Length>0?" ("+build+")":""); }
+                if (w != null) { string display=V(w,"DisplayVersion",""),build=V(w,"CurrentBuild",""); int number; r.Windows=(int.TryParse(build,out number)&&number<22000?"Windows 10 ":"Windows 11 ")+display+(build.Length>0?" ("+build+")":""); }
             }
             catch {}
             r.SerialNumber = LicenseClient.HardwareSerial();

@@ -52,6 +52,15 @@ namespace ElbeVio.Tests
         }
 
         [Fact]
+        public void PackageTargetsMatchTheWindowsGeneration()
+        {
+            Assert.True(DriverCandidates719.TargetMatches("Windows 11 x64", "x64", 22631));
+            Assert.False(DriverCandidates719.TargetMatches("Windows 10 x64 version 1511", "x64", 22631));
+            Assert.True(DriverCandidates719.TargetMatches("Windows 10 x64 version 1511", "x64", 19045));
+            Assert.False(DriverCandidates719.TargetMatches("Windows 11 x64", "arm64", 22631));
+        }
+
+        [Fact]
         public void DriversListFiltersByCategory()
         {
             var scan = Scan(); var update = Update(); scan.Findings.Add(update);
