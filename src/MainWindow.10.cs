@@ -134,8 +134,7 @@ namespace GarsaTor {
             private static Finding OptionalPackage(DriverCandidate719 c) { return c.Package; }
             public bool MatchesQuery(DriverCandidate719 c) { return DriverDisplay718.Matches(c.Package, "All", query.Text, owner.result); }
             /// <summary>
-            /// Index 0 means all, 1 recommended only, 12 optional only; any other index compares
-            /// the category name with the selected item's text.
+            /// The selected text: "All", "Recommended", "Optional" or a category name.
             /// </summary>
             public bool MatchesCategory(DriverCandidate719 c) { return DriverDisplay718.Matches(c.Package, Convert.ToString(categories.SelectedItem), "", owner.result); }
             public void OnShowMore(object sender, RoutedEventArgs e) { shown+=60; render(); }
