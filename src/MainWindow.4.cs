@@ -317,6 +317,19 @@ public sealed partial class MainWindow : Window
       Device = d
     })).ToList<CatalogDevice717>();
     body.Children.Add((UIElement) listBox);
+    // Searches Windows Update for the selected device only and installs what it offers; the
+    // catalog button below stays the manual way.
+    Button searchButton = SecondaryButton("Найти и установить для устройства", MainWindow.Green);
+    searchButton.Margin = new Thickness(0.0, 10.0, 0.0, 10.0);
+    searchButton.Click += (RoutedEventHandler) (async (param0, param1) =>
+    {
+      CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
+      if (selectedItem == null)
+        this.Toast("Выберите устройство", "Поиск выполняется по Hardware ID выбранного устройства.");
+      else
+        await this.SearchAndInstall713(selectedItem.Device, this.result, searchButton);
+    });
+    body.Children.Add((UIElement) searchButton);
     Button catalogButton = SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
     catalogButton.Click += (RoutedEventHandler) ((param0, param1) =>
     {
@@ -620,12 +633,12 @@ public sealed partial class MainWindow : Window
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
-            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
+            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) all);
             Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
-            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Finding)).ToList<Finding>()));
+            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
             page.Children.Add((UIElement) actions);
             ComboBox categories = new ComboBox()
