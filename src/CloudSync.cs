@@ -258,7 +258,7 @@ namespace GarsaTor
             }
             catch { }
         }
-        public static void DriverResult(Finding finding, string operationId, string state, string channel, string resultCode, string error, Dictionary<string, object> details)
+        public static void DriverResult(Finding finding, string operationId, string state, string channel, string resultCode = "", string error = "", Dictionary<string, object> details = null)
         {
             // Copies the caller's details so the identity fields written below never alter the
             // dictionary the caller passed in.
@@ -285,6 +285,16 @@ namespace GarsaTor
             }
             catch(Exception ex){UpdateLog.Write("driver.result.retry",ex.Message);}
         }
+        /// <summary>
+        /// Asks the server for the report of one install operation, built from the item results
+        /// already posted under its id; withLog attaches the local update log.
+        /// </summary>
+        public static Dictionary<string, object> CreateInstallReport(string operationId, bool withLog)
+        {
+            var report = new Dictionary<string, object> { { "action_id", operationId }, { "report_type", "driver_install" }, { "device_name", Environment.MachineName }, { "app_version", "7.14.0" } };
+            if (withLog && System.IO.File.Exists(UpdateLog.PathValue)) report["log"] = System.IO.File.ReadAllText(UpdateLog.PathValue);
+            return LicenseClient.ApiPost("/reports", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "consent_version", "7.11-user-report" }, { "report", report } });
+        }
         static bool VersionAtLeast(string installed,string available)
         {
             try
@@ -310,6 +320,21 @@ namespace GarsaTor
             }
             catch { }
             return 0;
+        }
+    }
+    /// <summary>
+    /// Adds the server catalog's exact matches for this PC that the scan does not list yet (same
+    /// source URL and Hardware ID).
+    /// </summary>
+    public static class OfficialDriverCatalog
+    {
+        public static void AddIfMissing(ScanResult scan)
+        {
+            var catalog = new ScanResult { HardwareIds = scan.HardwareIds };
+            CloudSync.EnrichCatalog(catalog);
+            foreach (var error in catalog.SourceErrors) scan.SourceErrors[error.Key] = error.Value;
+            foreach (var finding in catalog.Findings)
+                if (!scan.Findings.Any(f => string.Equals(f.SourceUrl, finding.SourceUrl, StringComparison.OrdinalIgnoreCase) && string.Equals(f.HardwareId, finding.HardwareId, StringComparison.OrdinalIgnoreCase))) scan.Findings.Add(finding);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace GarsaTor {
                     .GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
                 // Snapshot rows are appended without deduplication against Windows Update results;
                 // duplicates are resolved when merging below.
-                matches.AddRange(snapshot.Findings.Where(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim())));
+                matches.AddRange(snapshot.Findings.Where(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim())));
                 // A non-empty LastSearchError marks the search as partial even when matches were
                 // found.
                 Journal714.Record("drivers.device_search", string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError)?"completed":"partial", device.DeviceName+" · готовых пакетов: "+matches.Count, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()},{"matched", matches.Count},{"error", WindowsUpdateAgent.LastSearchError}});
@@ -48,10 +48,12 @@ namespace GarsaTor {
                 // Old DriverUpdate rows for these hardware IDs are removed before the merge;
                 // matches already include the snapshot's own rows (added above), so nothing from
                 // them is lost.
-                snapshot.Findings.RemoveAll(f => f.Category=="DriverUpdate" && ids.Contains((f.HardwareId??"").Trim()));
-                // Only rows that match on both SameRow and Identity are skipped, so the same
+                snapshot.Findings.RemoveAll(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim()));
+                // Only rows that match on both hardware family and Identity are skipped, so the same
                 // package coming from the snapshot and from Windows Update is added only once.
-                foreach (var match in matches) if (!snapshot.Findings.Any(f => DriverPermits713.SameRow(f, match) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                foreach (var match in matches) if (!snapshot.Findings.Any(f => HardwareMatches(f.HardwareId, match.HardwareId) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                // Windows Update matches arrive without a DRV-ID, which DriverSafetyPolicy requires.
+                DriverIdentity.Prepare(snapshot);
                 // Cleared before navigating because InstallSelectedCore714 runs while this method
                 // still holds the flag; driverInstallRunning stays set until the finally block.
                 scanBusy713 = false;
@@ -60,8 +62,9 @@ namespace GarsaTor {
                 // Checkboxes on the freshly rendered Drivers page are driven by identity, so only
                 // this device's matches are ticked and every other row is unticked.
                 foreach (var entry in findingChecks) entry.Item1.IsChecked = selected.Contains(DriverPermits713.Identity(entry.Item2));
-                // A null selection makes the core install use the checked rows just set above.
-                await InstallSelectedCore714(button,new RoutedEventArgs(),null);
+                // The matches are handed over as the selection, since the Drivers page keeps no
+                // checkbox rows.
+                await InstallSelectedCore714(button,new RoutedEventArgs(),matches);
             } catch (Exception ex) {
                 Journal714.Record("drivers.device_search", "failed", device.DeviceName+" · "+ex.Message, null); Toast("Поиск или установка не завершены", ex.Message);
             }

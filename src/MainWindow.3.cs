@@ -82,7 +82,7 @@ public sealed partial class MainWindow:Window{
   Process.Start(new ProcessStartInfo(){FileName=Assembly.GetExecutingAssembly().Location,Arguments=arguments,Verb="runas",UseShellExecute=true});
  }
 
- static void ElevateSelfWait(string arguments)
+ internal static void ElevateSelfWait(string arguments)
  {
   var process=Process.Start(new ProcessStartInfo(){FileName=Assembly.GetExecutingAssembly().Location,Arguments=arguments,Verb="runas",UseShellExecute=true});
   // A nonzero exit code is turned into an exception, together with the last worker.failed line

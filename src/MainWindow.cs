@@ -196,15 +196,10 @@ namespace GarsaTor
                 MessageBox.Show("Новых позиций из официальных каналов сейчас нет. Приложение выполнит повторную проверку при следующем сканировании.", "ElbeVio", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            // The restore point is optional. Declining the prompt still goes on to install, it
-            // just skips creating the point.
-            if (MessageBox.Show("Pulse AutoRoute установит " + automatic.Count + " позиций только из официальных каналов. Необязательные и справочные компоненты входят в этот набор, если они указаны производителем. Создать точку восстановления?", "ElbeVio", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) CreateRestorePoint();
-            int success = 0, web = 0;
-            // Installs run one at a time in list order. Each false result from InstallOneAsync is
-            // counted in web. Since every item lands in success or web, the third count passed
-            // below is always zero.
-            foreach (var finding in automatic) if (await InstallOneAsync(finding)) success++; else web++;
-            MessageBox.Show(BuildInstallSummaryText(success, web, automatic.Count - success - web), "ElbeVio", MessageBoxButton.OK, MessageBoxImage.Information);
+            // The whole list goes through the one driver pipeline as a queued selection: it asks
+            // for confirmation, creates the restore point before managed changes and shows the
+            // per-item result.
+            await RunDriverSelection719((Button)sender, automatic);
         }
 
         void ShowDevices()

@@ -10,6 +10,10 @@ namespace GarsaTor
 {
     public sealed partial class MainWindow
     {
+        // Every install button ends here: a given selection is queued for InstallDriversAsync, and
+        // null leaves it to the ticked rows. Callers set driverInstallRunning first.
+        Task InstallSelectedCore714(object sender, RoutedEventArgs e, List<Finding> selected = null) { pendingDriverInstall = selected; return InstallDriversAsync(); }
+
         // v7.14.0: driver pipeline is sequential and has one explicit completion state.
         async Task InstallDriversAsync()
         {
@@ -30,10 +34,10 @@ namespace GarsaTor
             // Keeps the first finding per DriverPermits713.Identity, so two findings for the same
             // target are installed and counted once.
             selected = selected.GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
-            Journal714.Record("drivers.selection", "started", "Проверка выбранных драйверов", new System.Collections.Generic.Dictionary<string, object> { ["drivers"] = selected.Select(f => new { f.UpdateId, f.VendorLineageKey, f.Version, f.AutomationMode }).ToArray() });
+            Journal714.Record("drivers.selection", "started", "Проверка выбранных драйверов", new System.Collections.Generic.Dictionary<string, object> { ["drivers"] = selected.Select(f => new { f.PublicId, f.UpdateIdentity, f.ItemKey, f.Version, f.AutomationMode }).ToArray() });
             // Refreshes installed-driver data from the last scan before policy validation, so
             // Validate sees current versions.
-            if (result != null) await Task.Run(() => EnhanceInstalledDriversWithExactOfficial713(result));
+            if (result != null) await Task.Run(() => DriverInventoryNative719.Enrich(result));
             // Any single policy denial stops the whole batch; nothing is partially installed.
             var blockedByPolicy = selected.SelectMany(DriverSafetyPolicy.Validate).ToList();
             if (blockedByPolicy.Count > 0) { Journal714.Record("drivers.validation", "denied", string.Join("; ", blockedByPolicy)); MessageBox.Show("Установка остановлена политикой совместимости:\n\n" + string.Join("\n", blockedByPolicy), "ElbeVio — проверка совместимости", MessageBoxButton.OK, MessageBoxImage.Exclamation); return; }
@@ -55,7 +59,7 @@ namespace GarsaTor
                 {
                     // The server answer is the gate; a missing "allowed" key counts as denied, and
                     // any exception (network, parse) aborts before install with nothing changed.
-                    quota = await Task.Run(() => LicenseClient.CheckWithServer(true));
+                    quota = await Task.Run(() => LicenseClient.CheckDriverQuota(quotaNeeded));
                     bool allowed = quota.ContainsKey("allowed") && LicenseClient.Bool(quota["allowed"], false);
                     // Missing "remaining" is shown as 0 and a blank "resets_at" as "уточняется",
                     // so the message always renders.
@@ -84,39 +88,41 @@ namespace GarsaTor
                 // this window on any failure; finally clears it.
                 currentInstall713 = progress719; progress719.Show(); string operationId = progress719.OperationId;
                 // Preparation failure returns before anything is announced to CloudSync or
-                // installed, so no operation record is created.
-                try { await Task.Run(() => SystemRepair.SystemRestoreHelper.PrepareForRepairOrThrow()); }
+                // installed, so no operation record is created. The server permits cover the
+                // channels whose start DriverPermits713.Transition reports.
+                try { await Task.Run(() => { SystemRepair.SystemRestoreHelper.PrepareForRepairOrThrow(); DriverPermits713.Reserve(operationId, pendingUpdates.Concat(verifiedPackages)); }); }
                 catch (Exception exception) { Journal714.Record("drivers.reserve", "failed", exception.Message, new Dictionary<string, object> { ["operation_id"] = operationId }); progress719.Complete(false, exception.Message); return; }
                 progress719.SetStage(0, "Совместимость подтверждена", "Выбранные Update ID и подписанные пакеты связаны с этим компьютером.", 8);
-                CloudSync.Operation(operationId, "drivers.auto_install", "created", new System.Collections.Generic.Dictionary<string, object> { ["driver_ids"] = selected.Select(f => f.UpdateId).ToArray(), ["windows_update"] = pendingUpdates.Count, ["oem_agents"] = oemUpdates.Count, ["verified_packages"] = verifiedPackages.Count, ["winget_packages"] = wingetPackages.Count, ["auto_resolve"] = dynamicPackages.Count });
+                CloudSync.Operation(operationId, "drivers.auto_install", "created", new System.Collections.Generic.Dictionary<string, object> { ["driver_ids"] = selected.Select(f => f.PublicId).ToArray(), ["windows_update"] = pendingUpdates.Count, ["oem_agents"] = oemUpdates.Count, ["verified_packages"] = verifiedPackages.Count, ["winget_packages"] = wingetPackages.Count, ["auto_resolve"] = dynamicPackages.Count });
                 foreach (var finding in selected) CloudSync.DriverResult(finding, operationId, "selected", finding.AutomationMode);
                 var ruMatches = new Dictionary<Finding, Finding>(); var ruPackages = new Dictionary<Finding, Finding>(); var dynamicUnresolved = new List<Finding>();
                 if (dynamicPackages.Count > 0)
                 {
-                    // Rolling updates are fetched only when auto-resolve items exist, since the
-                    // query is comparatively expensive.
-                    var rolling = await Task.Run(() => WindowsUpdateAgent.GetRollingUpdates());
+                    // Windows Update is searched only when auto-resolve items exist, since the
+                    // query is comparatively expensive. DriverAutoResolve720 adds to result.Findings
+                    // a Windows Update finding for each reference whose Hardware ID matches a device
+                    // that needs the newer version; Prepare gives the new findings their DRV-IDs.
+                    if (result != null) await Task.Run(() => { DriverAutoResolve720.Resolve(result); DriverIdentity.Prepare(result); });
                     foreach (var reference in dynamicPackages)
                     {
-                        // First preference: a Windows Update finding already in the scan result
-                        // for the same driver service.
-                        var matched = result == null ? null : result.Findings.FirstOrDefault(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "windows_update_dynamic") && f.DriverServiceName == reference.DriverServiceName);
-                        // Fallback: a rolling update matched case-insensitively on service name,
-                        // or driver class when the service name is null. It is added to
-                        // result.Findings so later steps and the rescan see it.
-                        if (matched == null) { var item = rolling.FirstOrDefault(update => !string.IsNullOrWhiteSpace(update.DriverServiceName) && string.Equals(update.ServiceName ?? update.DriverClass, reference.DriverServiceName, StringComparison.OrdinalIgnoreCase)); if (item != null) { matched = FindingFromWindowsUpdate(item); if (result != null) result.Findings.Add(matched); } }
+                        // A Windows Update finding for the same Hardware ID, already in the scan
+                        // result or just added by the search.
+                        var matched = result == null || string.IsNullOrWhiteSpace(reference.HardwareId) ? null : result.Findings.FirstOrDefault(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "windows_update_dynamic") && string.Equals(f.HardwareId, reference.HardwareId, StringComparison.OrdinalIgnoreCase));
                         // Matched references are installed through the Windows Update loop;
                         // Contains prevents a second install when the match was already selected.
                         if (matched != null) { if (!pendingUpdates.Contains(matched)) pendingUpdates.Add(matched); ruMatches[reference] = matched; continue; }
-                        // Second fallback: any OEM-agent finding with a download URL, a
-                        // 64-character SHA-256 and a service name. It is not tied to this
-                        // reference's device, which is why its outcome is never reported as this
-                        // device's install below.
-                        var exactPackage = result == null ? null : result.Findings.FirstOrDefault(finding => finding.AutomationMode == "oem_agent" && finding.AssetUrl.Length > 0 && finding.Sha256.Length == 64 && !string.IsNullOrWhiteSpace(finding.DriverServiceName));
+                        // Fallback: any OEM-agent finding with a download URL and a 64-character
+                        // SHA-256. It is not tied to this reference's device, which is why its
+                        // outcome is never reported as this device's install below.
+                        var exactPackage = result == null ? null : result.Findings.FirstOrDefault(finding => finding.AutomationMode == "oem_agent" && finding.SourceUrl.Length > 0 && finding.PackageSha256.Length == 64);
                         if (exactPackage != null) { if (!oemUpdates.Contains(exactPackage)) oemUpdates.Add(exactPackage); ruPackages[reference] = exactPackage; }
                         else dynamicUnresolved.Add(reference);
                     }
                     if (result != null) await Task.Run(() => OfficialDriverCatalog.AddIfMissing(result));
+                    // Permits for the Windows Update findings that references resolved to and
+                    // that were not selected themselves.
+                    var resolvedUpdates = ruMatches.Values.Where(f => !selected.Contains(f)).Distinct().ToList();
+                    if (resolvedUpdates.Count > 0) await Task.Run(() => DriverPermits713.Reserve(operationId, resolvedUpdates));
                 }
                 // Unresolved auto-resolve items are reported as skipped, not installed, so they
                 // are never presented as up to date.
@@ -149,17 +155,17 @@ namespace GarsaTor
                     progress719.SetStage(2, "Устанавливаем и проверяем устройство", current.Title + " · " + ordinal + " / " + pendingUpdates.Count, 38);
                     // Candidate hardware IDs are taken before install; the post-install capture
                     // and confirmation compare against these same devices.
-                    var relevantIdsBefore = DriverCandidates719.Match(current, result).Devices.Select(d => d.HardwareId).ToArray();
+                    var relevantIdsBefore = DriverCandidates719.Match(current, result).Devices.Select(d => d.DeviceId).ToArray();
                     Dictionary<string, DriverRecord> before;
                     try
                     {
-                        before = await Task.Run(() => DriverPostInstall719.Capture());
+                        before = await Task.Run(() => DriverPostInstall719.Read());
                         CloudSync.DriverResult(current, operationId, "installing", "windows_update");
                         string request = Path.Combine(resultFolder, "install-" + operationId + "-" + ordinal + ".txt");
                         File.WriteAllLines(request, new[] { current.UpdateIdentity }, System.Text.Encoding.UTF8);
                         // A nonzero runner exit throws; the catch below records it as
                         // install_failed for this item only, and the loop goes on with the next.
-                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_windows_update"), request) != 0) throw new InvalidOperationException("Windows Update не завершил выбранную операцию."); });
+                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_windows_update"), request, operationId) != 0) throw new InvalidOperationException("Windows Update не завершил выбранную операцию."); });
                         string outputFile = request + ".result";
                         if (!File.Exists(outputFile)) throw new InvalidOperationException("Windows Update не создал файл результата.");
                         var output = File.ReadAllLines(outputFile, System.Text.Encoding.UTF8);
@@ -174,9 +180,9 @@ namespace GarsaTor
                         var outcomes = ParseWindowsOutcomes(output.Skip(1));
                         // Matched by exact ordinal comparison on UpdateIdentity; an outcome for a
                         // different update does not count.
-                        var outcome = outcomes.FirstOrDefault(item => string.Equals(item.Id, current.UpdateIdentity, StringComparison.Ordinal));
+                        var outcome = outcomes.FirstOrDefault(item => string.Equals(item.UpdateId, current.UpdateIdentity, StringComparison.Ordinal));
                         if (outcome == null || !outcome.Succeeded) throw new InvalidOperationException(outcome == null ? "Windows не вернула результат выбранного UpdateIdentity." : WindowsUpdateAgent.Explain714(outcome.HResult, outcome.ResultCode));
-                        var after = await Task.Run(() => DriverPostInstall719.Capture(relevantIdsBefore));
+                        var after = await Task.Run(() => DriverPostInstall719.WaitForChange(relevantIdsBefore, before, current.Version));
                         var diagnostic = DriverPostInstall719.Report(relevantIdsBefore, before, after, commandReboot); diagnostic["update_identity"] = current.UpdateIdentity; diagnostic["hresult"] = outcome.HResult;
                         // A successful installer exit is not enough: the device must show the new
                         // version and a working state on re-read, or the item counts as a failure.
@@ -206,15 +212,15 @@ namespace GarsaTor
                     {
                         // Whole-system version snapshots around the agent run, because an OEM
                         // agent can change any driver, not just the selected one.
-                        before = await Task.Run(() => DriverCoverage712.CaptureDriverVersions());
+                        before = await Task.Run(() => DriverCoverage712.DriverVersions());
                         string resultFile = Path.Combine(resultFolder, "oem-" + operationId + "-" + oemOrdinal + ".result");
-                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_oem_agent"), resultFile) != 0) throw new InvalidOperationException("OEM-агент не вернул результат."); });
+                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_oem_agent"), current.OemAgentKey, resultFile) != 0) throw new InvalidOperationException("OEM-агент не вернул результат."); });
                         if (!File.Exists(resultFile)) throw new InvalidOperationException("OEM-агент не вернул результат.");
                         string value = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
                         if (!int.TryParse(value, out int ruCode)) throw new InvalidOperationException("Некорректный результат OEM-агента.");
                         // 3010 is the Windows installer code for success with a reboot required.
                         rebootRequired = rebootRequired || ruCode == 3010;
-                        var after = await Task.Run(() => DriverCoverage712.CaptureDriverVersions());
+                        var after = await Task.Run(() => DriverCoverage712.DriverVersions());
                         int changedDrivers = DriverCoverage712.ChangedDrivers(before, after);
                         bool driverChanged = changedDrivers > 0;
                         // Status depends only on whether a version actually changed; a zero exit
@@ -239,11 +245,11 @@ namespace GarsaTor
                     {
                         // The snapshot is taken before download so a changed driver after install
                         // can be compared against it.
-                        var before = await Task.Run(() => DriverPostInstall719.Capture());
+                        var before = await Task.Run(() => DriverPostInstall719.Read());
                         string downloaded = await DownloadVerifiedPackageAsync(finding, operationId, verifiedOrdinal);
                         string manifest = VerifiedDriverPackageInstaller.CreateManifest(finding, downloaded, operationId);
                         CloudSync.DriverResult(finding, operationId, "installing", "verified_package");
-                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_verified_driver_package"), manifest) != 0) throw new InvalidOperationException("Установщик не вернул подтверждение."); });
+                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_verified_driver_package"), manifest, operationId) != 0) throw new InvalidOperationException("Установщик не вернул подтверждение."); });
                         string resultFile = manifest + ".result";
                         if (!File.Exists(resultFile)) throw new InvalidOperationException("Установщик не вернул подтверждение.");
                         string resultText = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
@@ -256,8 +262,8 @@ namespace GarsaTor
                         if (resultCode == 259) { DriverResolutionCache.Mark(finding, "up_to_date_verified_package"); CloudSync.DriverResult(finding, operationId, "skipped", "verified_package", resultText, "Устройство уже использует более подходящий или новый драйвер."); alreadyCurrent++; continue; }
                         // Devices are matched after install, unlike the Windows Update loop,
                         // because the package may only be tied to hardware once it is installed.
-                        var relevantAfter = DriverCandidates719.Match(finding, result).Devices.Select(d => d.HardwareId).ToArray();
-                        var after = await Task.Run(() => DriverPostInstall719.Capture(relevantAfter));
+                        var relevantAfter = DriverCandidates719.Match(finding, result).Devices.Select(d => d.DeviceId).ToArray();
+                        var after = await Task.Run(() => DriverPostInstall719.WaitForChange(relevantAfter, before, finding.Version));
                         var diagnostic = DriverPostInstall719.Report(relevantAfter, before, after, resultCode == 3010 || resultCode == 1641);
                         if (!DriverPostInstall719.Confirmed(relevantAfter, before, after, finding.Version)) { string reason = "Изменение версии и исправное состояние устройства не подтверждены. Возможно, нужна перезагрузка."; failures.Add(finding.Title + ": " + reason); CloudSync.DriverResult(finding, operationId, "failed", "verified_package", "verification_pending", reason, diagnostic); continue; }
                         DriverResolutionCache.Mark(finding, "installed_verified_package"); CloudSync.DriverResult(finding, operationId, "installed", "verified_package", resultText, "Новая версия подтверждена повторным чтением Windows", diagnostic); success++;
@@ -272,7 +278,7 @@ namespace GarsaTor
                     try
                     {
                         string resultFile = Path.Combine(resultFolder, "winget-" + operationId + "-" + packageIndex + ".result");
-                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_winget_package"), resultFile) != 0) throw new InvalidOperationException("WinGet не вернул результат."); });
+                        await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_winget_package"), finding.OemAgentKey, resultFile) != 0) throw new InvalidOperationException("WinGet не вернул результат."); });
                         if (!File.Exists(resultFile)) throw new InvalidOperationException("WinGet не вернул результат.");
                         // The TryParse result is ignored. Unparsable text leaves 0 and falls into
                         // the installed branch; there is no version check for winget items.
