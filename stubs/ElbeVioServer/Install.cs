@@ -1,6 +1,7 @@
 // ElbeVioServer, install area: a stand-in for the driver install service (plan quota, single-use install
-// permits, operation records, per-item results, install journal and reports). The plan allowance is
-// billing: an account has none (every check and reservation is refused) until a test's own call grants it.
+// permits, operation records, per-item results and the install journal; the install report goes to
+// /reports of the diagnostics area). The plan allowance is billing: an account has none (every check and
+// reservation is refused) until a test's own call grants it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,8 +19,6 @@ namespace ElbeVio.Stubs
         public readonly Dictionary<string, List<Dictionary<string, object>>> Operations = new Dictionary<string, List<Dictionary<string, object>>>();
         /// <summary>Per-item results as posted to /drivers/items/result; the journal copy goes to InstallJournal.</summary>
         public readonly List<Dictionary<string, object>> ItemResults = new List<Dictionary<string, object>>(), InstallJournal = new List<Dictionary<string, object>>();
-        /// <summary>Reports by report_id.</summary>
-        public readonly Dictionary<string, Dictionary<string, object>> Reports = new Dictionary<string, Dictionary<string, object>>();
         /// <summary>Every worker authorisation asked for, with the answer given.</summary>
         public readonly List<Dictionary<string, object>> WorkerChecks = new List<Dictionary<string, object>>();
         readonly Dictionary<long, int> allowance = new Dictionary<long, int>();
@@ -99,31 +98,18 @@ namespace ElbeVio.Stubs
                 if (c.Str("operation_id").Length == 0 || c.Str("stage").Length == 0) return Fail(400, "invalid_operation");
                 List<Dictionary<string, object>> stages;
                 if (!Operations.TryGetValue(c.Str("operation_id"), out stages)) Operations[c.Str("operation_id")] = stages = new List<Dictionary<string, object>>();
-                stages.Add(new Dictionary<string, object>(c.Body));
+                stages.Add(Stored(c));
                 return Ok(new Dictionary<string, object> { { "ok", true } });
             });
             Post("/drivers/items/result", c => ItemResult(c, ItemResults));
             Post("/driver-install/journal", c => ItemResult(c, InstallJournal));
-            Post("/reports", c =>
-            {
-                var session = SessionOf(c);
-                if (session == null) return Fail(401, "unauthorized");
-                var report = c.Get("report") as Dictionary<string, object>;
-                if (report == null || c.Str("consent_version").Length == 0) return Fail(400, "invalid_report");
-                // A report for an install operation carries the item results posted under its id.
-                string action = Convert.ToString(report.ContainsKey("action_id") ? report["action_id"] : "");
-                var stored = new Dictionary<string, object>(report) { { "report_id", "REPORT-" + NextId().ToString("D6", CultureInfo.InvariantCulture) }, { "account_id", session.Account.Id }, { "device_hash", c.Str("device_hash") } };
-                stored["items"] = ItemResults.Where(r => action.Length > 0 && Convert.ToString(r["operation_id"]) == action).ToArray();
-                Reports[(string)stored["report_id"]] = stored;
-                return Ok(new Dictionary<string, object> { { "ok", true }, { "report_id", stored["report_id"] } });
-            });
         }
 
         Reply ItemResult(Call c, List<Dictionary<string, object>> into)
         {
             if (SessionOf(c) == null) return Fail(401, "unauthorized");
             if (c.Str("driver_id").Length == 0 || c.Str("operation_id").Length == 0 || c.Str("state").Length == 0 || !(c.Get("details") is Dictionary<string, object>)) return Fail(400, "invalid_result");
-            into.Add(new Dictionary<string, object>(c.Body));
+            into.Add(Stored(c));
             return Ok(new Dictionary<string, object> { { "ok", true } });
         }
     }
