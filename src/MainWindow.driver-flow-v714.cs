@@ -88,9 +88,10 @@ namespace GarsaTor
                 // this window on any failure; finally clears it.
                 currentInstall713 = progress719; progress719.Show(); string operationId = progress719.OperationId;
                 // Preparation failure returns before anything is announced to CloudSync or
-                // installed, so no operation record is created. The server permits cover the
-                // channels whose start DriverPermits713.Transition reports.
-                try { await Task.Run(() => { SystemRepair.SystemRestoreHelper.PrepareForRepairOrThrow(); DriverPermits713.Reserve(operationId, pendingUpdates.Concat(verifiedPackages)); }); }
+                // installed, so no operation record is created. Only the counted channels can
+                // need a restore point; the server permits cover the channels whose start
+                // DriverPermits713.Transition reports.
+                try { await Task.Run(() => { if (quotaNeeded > 0) SystemRepair.SystemRestoreHelper.PrepareForRepairOrThrow(); DriverPermits713.Reserve(operationId, pendingUpdates.Concat(verifiedPackages)); }); }
                 catch (Exception exception) { Journal714.Record("drivers.reserve", "failed", exception.Message, new Dictionary<string, object> { ["operation_id"] = operationId }); progress719.Complete(false, exception.Message); return; }
                 progress719.SetStage(0, "Совместимость подтверждена", "Выбранные Update ID и подписанные пакеты связаны с этим компьютером.", 8);
                 CloudSync.Operation(operationId, "drivers.auto_install", "created", new System.Collections.Generic.Dictionary<string, object> { ["driver_ids"] = selected.Select(f => f.PublicId).ToArray(), ["windows_update"] = pendingUpdates.Count, ["oem_agents"] = oemUpdates.Count, ["verified_packages"] = verifiedPackages.Count, ["winget_packages"] = wingetPackages.Count, ["auto_resolve"] = dynamicPackages.Count });
