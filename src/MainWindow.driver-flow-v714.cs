@@ -96,7 +96,7 @@ namespace GarsaTor
                 progress719.SetStage(0, "Совместимость подтверждена", "Выбранные Update ID и подписанные пакеты связаны с этим компьютером.", 8);
                 CloudSync.Operation(operationId, "drivers.auto_install", "created", new System.Collections.Generic.Dictionary<string, object> { ["driver_ids"] = selected.Select(f => f.PublicId).ToArray(), ["windows_update"] = pendingUpdates.Count, ["oem_agents"] = oemUpdates.Count, ["verified_packages"] = verifiedPackages.Count, ["winget_packages"] = wingetPackages.Count, ["auto_resolve"] = dynamicPackages.Count });
                 foreach (var finding in selected) CloudSync.DriverResult(finding, operationId, "selected", finding.AutomationMode);
-                var ruMatches = new Dictionary<Finding, Finding>(); var ruPackages = new Dictionary<Finding, Finding>(); var dynamicUnresolved = new List<Finding>();
+                var ruMatches = new Dictionary<Finding, Finding>(); var confirmedUpdates = new HashSet<Finding>(); var ruPackages = new Dictionary<Finding, Finding>(); var dynamicUnresolved = new List<Finding>();
                 if (dynamicPackages.Count > 0)
                 {
                     // Windows Update is searched only when auto-resolve items exist, since the
@@ -192,7 +192,7 @@ namespace GarsaTor
                             var pendingMessage = "Установщик завершился, но новая версия и исправное состояние выбранного устройства пока не подтверждены." + (commandReboot ? " Нужна перезагрузка и повторная проверка." : "");
                             failures.Add(current.Title + ": " + pendingMessage); CloudSync.DriverResult(current, operationId, "failed", "windows_update", "verification_pending", pendingMessage, diagnostic); continue;
                         }
-                        DriverResolutionCache.Mark(current, "installed_windows_update"); CloudSync.DriverResult(current, operationId, "installed", "windows_update", "2", "Новая версия подтверждена повторным чтением устройства", diagnostic); success++;
+                        DriverResolutionCache.Mark(current, "installed_windows_update"); CloudSync.DriverResult(current, operationId, "installed", "windows_update", "2", "Новая версия подтверждена повторным чтением устройства", diagnostic); confirmedUpdates.Add(current); success++;
                     }
                     catch (Exception exception)
                     {
@@ -201,6 +201,9 @@ namespace GarsaTor
                     }
                 }
 
+                // A reference resolved to a Windows Update finding ends with that finding's
+                // confirmed outcome.
+                foreach (var resolved in ruMatches) CloudSync.DriverResult(resolved.Key, operationId, confirmedUpdates.Contains(resolved.Value) ? "installed" : "failed", "auto_resolve", confirmedUpdates.Contains(resolved.Value) ? "resolved_windows_update" : "install_failed", "Windows Update: " + resolved.Value.Title, new Dictionary<string, object> { ["update_identity"] = resolved.Value.UpdateIdentity });
                 int oemOrdinal = 0;
                 foreach (var finding in oemUpdates)
                 {
