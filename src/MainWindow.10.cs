@@ -49,9 +49,11 @@ namespace GarsaTor {
                 // matches already include the snapshot's own rows (added above), so nothing from
                 // them is lost.
                 snapshot.Findings.RemoveAll(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim()));
-                // Only rows that match on both SameRow and Identity are skipped, so the same
+                // Only rows that match on both hardware family and Identity are skipped, so the same
                 // package coming from the snapshot and from Windows Update is added only once.
-                foreach (var match in matches) if (!snapshot.Findings.Any(f => DriverPermits713.SameRow(f, match) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                foreach (var match in matches) if (!snapshot.Findings.Any(f => HardwareMatches(f.HardwareId, match.HardwareId) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                // Windows Update matches arrive without a DRV-ID, which DriverSafetyPolicy requires.
+                DriverIdentity.Prepare(snapshot);
                 // Cleared before navigating because InstallSelectedCore714 runs while this method
                 // still holds the flag; driverInstallRunning stays set until the finally block.
                 scanBusy713 = false;
@@ -60,8 +62,9 @@ namespace GarsaTor {
                 // Checkboxes on the freshly rendered Drivers page are driven by identity, so only
                 // this device's matches are ticked and every other row is unticked.
                 foreach (var entry in findingChecks) entry.Item1.IsChecked = selected.Contains(DriverPermits713.Identity(entry.Item2));
-                // A null selection makes the core install use the checked rows just set above.
-                await InstallSelectedCore714(button,new RoutedEventArgs(),null);
+                // The matches are handed over as the selection, since the Drivers page keeps no
+                // checkbox rows.
+                await InstallSelectedCore714(button,new RoutedEventArgs(),matches);
             } catch (Exception ex) {
                 Journal714.Record("drivers.device_search", "failed", device.DeviceName+" · "+ex.Message, null); Toast("Поиск или установка не завершены", ex.Message);
             }
