@@ -5,6 +5,9 @@ using Xunit;
 
 namespace ElbeVio.Tests
 {
+    // The reboot rule writes the machine's registry, which other tests read; this collection runs
+    // its tests alone.
+    [Collection("ElbeVioServer")]
     public class HealthTests
     {
         [Fact]
