@@ -9,7 +9,8 @@ namespace GarsaTor
     /// <summary>
     /// Server enrichment of a finished scan: the verified catalog, the driver registry, system
     /// components and OEM agents each add their findings in place and record their own failure in
-    /// SourceErrors, so one unreachable source does not stop the others.
+    /// SourceErrors, so one unreachable source does not stop the others. The sources match by
+    /// hardware ids and manufacturer alone; the analysis goes to the server with the inventory.
     /// </summary>
     public static class CatalogService
     {
