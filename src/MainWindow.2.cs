@@ -154,7 +154,7 @@ namespace GarsaTor {
             stack.Children.Add(ActionCard("Помощник ElbeVio","Ответы по базе знаний ElbeVio и переход к живому специалисту.","Задать вопрос",Accent,()=>Navigate("Помощник")));
             stack.Children.Add(SectionTitle("Поддержка и отчёты","Общайтесь со специалистом в реальном времени и сами управляйте временным доступом"));
             stack.Children.Add(ActionCard("Специалист онлайн","Живой чат, очередь поддержки, безопасные запросы действий и Microsoft Quick Assist только с вашим согласием.","Открыть чат",Green,()=>LiveSupportWindow.ShowSingleton()));
-            stack.Children.Add(ActionCard("Полный диагностический отчёт","Сведения об оборудовании, драйверах, обновлениях и найденных ошибках.","Создать",Cyan,()=>ExportReport()));
+            stack.Children.Add(ActionCard("Полный диагностический отчёт","Сведения об оборудовании, драйверах, обновлениях и найденных ошибках.","Создать",Cyan,async()=>await ExportReport()));
             stack.Children.Add(ActionCard("Новое обращение","Сообщение появится в центре поддержки админ-панели.","Написать",Accent,()=>new SupportTicketWindow().ShowDialog()));
             stack.Children.Add(ActionCard("Личный кабинет и сеансы","Просмотр лицензии, компьютеров и активных входов через одноразовую ссылку этого сеанса.","Открыть",Green,()=>OpenSecureAccount()));
             stack.Children.Add(SimpleAlert("Для быстрой помощи","Приложите созданный отчёт и укажите, после какого действия появилась проблема.",Amber));

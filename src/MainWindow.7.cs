@@ -56,9 +56,10 @@ namespace GarsaTor
                     await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "accepted", new Dictionary<string, object>(), leaseToken, true));
                     await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "running", new Dictionary<string, object>(), leaseToken, true));
                     if (type == "scan") await ScanAsync(true);
-                    else if (type == "report") ExportReport();
+                    // A report or backup that the plan refused or that failed is reported as failed.
+                    else if (type == "report") { if (!await ExportReport()) throw new InvalidOperationException("Отчёт не создан."); }
                     else if (type == "windows_update") System.Diagnostics.Process.Start("ms-settings:windowsupdate");
-                    else if (type == "driver_backup") BackupDrivers();
+                    else if (type == "driver_backup") { if (!await BackupDrivers()) throw new InvalidOperationException("Резервная копия не создана."); }
                     else if (type == "cleanup") Navigate("Обслуживание");
                     else throw new InvalidOperationException("Тип команды не поддерживается этой версией клиента.");
                     // The local name "result" hides the scan result field, which must be reached

@@ -75,7 +75,7 @@ namespace GarsaTor
             }
         }
 
-        private async void BackupDrivers()
+        private async Task<bool> BackupDrivers()
         {
             try
             {
@@ -86,7 +86,7 @@ namespace GarsaTor
             catch (Exception ex)
             {
                 Toast("Функция тарифа", ex.Message);
-                return;
+                return false;
             }
 
             // Minute-level timestamp: two backups in the same minute target the same folder.
@@ -103,19 +103,21 @@ namespace GarsaTor
                 ClientTelemetry.ActionUpdate(actionId, "protection.driver_backup", "Резервная копия драйверов", "completed", 100, "Готово", 0,
                     new Dictionary<string, object> { { "path", dir } }, "");
                 Toast("Копия драйверов создана", actionId + " · " + dir);
+                return true;
             }
             catch (Exception ex)
             {
                 ClientTelemetry.ActionUpdate(actionId, "protection.driver_backup", "Резервная копия драйверов", "failed", 100, "Ошибка", 0, null, ex.Message);
                 Toast("Копия не создана", ex.Message);
+                return false;
             }
         }
 
         /// <summary>
-        /// async void: the plan gate and the missing-scan check return early before the progress
-        /// window or cloud operation are created.
+        /// False when no report was made: the plan gate and the missing-scan check return early
+        /// before the progress window or cloud operation are created, and a failed upload stops it.
         /// </summary>
-        private async void ExportReport()
+        private async Task<bool> ExportReport()
         {
             try
             {
@@ -124,7 +126,7 @@ namespace GarsaTor
             catch (Exception ex)
             {
                 Toast("Функция тарифа", ex.Message);
-                return;
+                return false;
             }
 
             // Every report field below reads from result, so a finished scan is required; advanced
@@ -132,7 +134,7 @@ namespace GarsaTor
             if (result == null)
             {
                 Toast("Сканирование не завершено", "Сначала дождитесь результатов анализа.");
-                return;
+                return false;
             }
 
             var progress = new OperationProgressWindow("Создание полного отчёта");
@@ -239,7 +241,7 @@ namespace GarsaTor
                 // report text built so far is discarded.
                 progress.Complete(false, ex.Message);
                 ClientTelemetry.ActionUpdate(actionId, "report.create", "Полный отчёт", "failed", 100, "Ошибка", 0, null, ex.Message);
-                return;
+                return false;
             }
 
             // The header is prepended only after upload because the REPORT-ID exists only in the
@@ -268,6 +270,7 @@ namespace GarsaTor
             }
             Toast("Отчёт готов · " + reportId, "ID скопирован. Файл открыт в Блокноте и сохранён в истории ElbeVio.");
             Process.Start("notepad.exe", path);
+            return true;
         }
     }
 }

@@ -253,8 +253,8 @@ namespace GarsaTor
             // The handlers are wrapped in delegates so each card's button runs its action only
             // when clicked, not while the page is being built.
             stack.Children.Add(ActionCard("Создать точку восстановления", "Сохранит состояние системных файлов и реестра перед установкой.", "Создать", Green, delegate { CreateRestorePoint(); }));
-            stack.Children.Add(ActionCard("Резервная копия драйверов", "Экспортирует установленные сторонние драйверы в папку Документы\\GarsaTor.", "Сохранить", Cyan, delegate { BackupDrivers(); }));
-            stack.Children.Add(ActionCard("Экспорт отчёта", "Создаст понятный текстовый отчёт о системе, обновлениях и ошибках устройств.", "Экспорт", Amber, delegate { ExportReport(); }));
+            stack.Children.Add(ActionCard("Резервная копия драйверов", "Экспортирует установленные сторонние драйверы в папку Документы\\GarsaTor.", "Сохранить", Cyan, async delegate { await BackupDrivers(); }));
+            stack.Children.Add(ActionCard("Экспорт отчёта", "Создаст понятный текстовый отчёт о системе, обновлениях и ошибках устройств.", "Экспорт", Amber, async delegate { await ExportReport(); }));
             stack.Children.Add(ActionCard("Журнал действий", "Открывает локальный журнал. В нём нет серийных номеров и личных данных.", "Открыть", Accent, delegate { OpenLog(); }));
             stack.Children.Add(SimpleAlert("Важно", "Обновления BIOS устанавливаются отдельно: ноутбук должен быть подключён к зарядке, а процесс нельзя прерывать.", Amber));
         }
