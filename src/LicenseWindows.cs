@@ -95,7 +95,7 @@ namespace GarsaTor
             LicenseWindows713.Field(body, "Ключ лицензии", key);
             body.Children.Add(status);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };
-            activate.IsDefault = true; activate.Click += async (sender, e) => await Activate();
+            activate.IsDefault = true; activate.Click += async (sender, e) => await ActivateKey();
             var buy = LicenseWindows713.Button("Купить или продлить", false);
             buy.Click += (sender, e) => { try { Process.Start("https://garsator.example/account"); } catch (Exception ex) { status.Text = ex.Message; } };
             var exit = LicenseWindows713.Button("Выйти", false); exit.Click += (sender, e) => Application.Current.Shutdown();
@@ -104,7 +104,7 @@ namespace GarsaTor
             Loaded += (sender, e) => key.Focus();
         }
 
-        private async Task Activate()
+        private async Task ActivateKey()
         {
             string code = key.Text.Trim();
             if (code.Length == 0) { status.Text = "Введите ключ лицензии."; return; }
