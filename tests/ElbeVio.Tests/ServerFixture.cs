@@ -5,6 +5,10 @@ using ElbeVio.Stubs;
 using GarsaTor;
 using Xunit;
 
+// The per-user folder that ServerTest switches (XDG_DATA_HOME) is process-wide, and the program's
+// classes keep static state, so no two test classes run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElbeVio.Tests
 {
     /// <summary>
