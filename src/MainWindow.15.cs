@@ -37,9 +37,7 @@ namespace GarsaTor
             contentHost.Children.Clear();
             var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Wi-Fi", "Адаптер, ответы роутера и энергосбережение Wi-Fi с возвратом прежней настройки"));
-            var panel = new StackPanel(); var result = Copy("Проверка покажет Wi-Fi-адаптер, скорость соединения и пять ответов роутера.", 13); var inspect = SecondaryButton("Проверить Wi-Fi", Cyan); inspect.HorizontalAlignment = HorizontalAlignment.Left; inspect.Margin = new Thickness(0, 12, 0, 0);
-            inspect.Click += (_, __) => InspectWifiAsync(result, inspect);
-            panel.Children.Add(result); panel.Children.Add(inspect); stack.Children.Add(PremiumCard(panel, "#1C1C25"));
+            CheckCard(stack, "Проверка покажет Wi-Fi-адаптер, скорость соединения и пять ответов роутера.", "Проверить Wi-Fi", InspectWifiAsync);
             RepairCard(stack, "Максимальная производительность Wi-Fi", "Отключает энергосбережение Wi-Fi-адаптера в текущей схеме при питании от сети; прежнее значение сохраняется.", "wifi_performance", "network_repair");
             RepairCard(stack, "Вернуть прежний режим Wi-Fi", "Восстанавливает сохранённое значение энергосбережения адаптера.", "wifi_restore", "network_repair");
         }
@@ -49,9 +47,7 @@ namespace GarsaTor
             contentHost.Children.Clear();
             var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Восстановление сети и звука", "Каждое действие выполняется с разрешения Windows и записывается в журнал"));
-            var panel = new StackPanel(); var state = Copy("Состояние сетевых адаптеров появится после проверки.", 13); var check = SecondaryButton("Проверить адаптеры", Cyan); check.HorizontalAlignment = HorizontalAlignment.Left; check.Margin = new Thickness(0, 12, 0, 0);
-            check.Click += (_, __) => CheckAdaptersAsync(state, check);
-            panel.Children.Add(state); panel.Children.Add(check); stack.Children.Add(PremiumCard(panel, "#1C1C25"));
+            CheckCard(stack, "Состояние сетевых адаптеров появится после проверки.", "Проверить адаптеры", CheckAdaptersAsync);
             RepairCard(stack, "Очистить кэш DNS", "Помогает, когда сайты не открываются по имени. IP-адрес, Wi-Fi и VPN не меняются.", "dns", "network_repair");
             RepairCard(stack, "Сбросить Winsock", "Восстанавливает сетевой каталог Windows; потребуется перезагрузка.", "winsock", "network_repair");
             RepairCard(stack, "Перезапустить службы звука", "Перезапускает Audiosrv и AudioEndpointBuilder, если звук пропал.", "audio", "audio_repair");
@@ -64,6 +60,16 @@ namespace GarsaTor
             stack.Children.Add(SectionTitle("Фоновая служба ElbeVio", "Служба Windows получает команды после перезагрузки и выполняет только разрешённую диагностику"));
             stack.Children.Add(PremiumCard(ServiceControls(860), "#1C1C25"));
             ReloadServiceStatus();
+        }
+
+        /// <summary>
+        /// One check card: the button runs the check, which writes its result into the card's text.
+        /// </summary>
+        void CheckCard(StackPanel stack, string text, string label, Action<TextBlock, Button> check)
+        {
+            var panel = new StackPanel(); var result = Copy(text, 13); var button = SecondaryButton(label, Cyan); button.HorizontalAlignment = HorizontalAlignment.Left; button.Margin = new Thickness(0, 12, 0, 0);
+            button.Click += (_, __) => check(result, button);
+            panel.Children.Add(result); panel.Children.Add(button); stack.Children.Add(PremiumCard(panel, "#1C1C25"));
         }
 
         /// <summary>
