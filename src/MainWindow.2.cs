@@ -116,7 +116,9 @@ namespace GarsaTor {
             stack.Children.Add(ActionCard("Сравнение после обслуживания","Показывает, какие измеримые показатели улучшились или ухудшились относительно сохранённого теста.","Сравнить",Cyan,()=>{try{MessageBox.Show(CareBenchmark75.Compare(advanced),"ElbeVio — до и после",MessageBoxButton.OK,MessageBoxImage.Information);}catch(Exception error){MessageBox.Show(error.Message,"ElbeVio",MessageBoxButton.OK,MessageBoxImage.Warning);}}));
             stack.Children.Add(ActionCard("Контроль дискового пространства","Открывает встроенные параметры памяти Windows для крупных файлов и приложений.","Открыть",Green,()=>Process.Start("ms-settings:storagesense")));
             stack.Children.Add(ActionCard("Расписание и правила обновлений","Частота уведомлений, автоматическая загрузка, только WHQL и час обслуживания.","Настроить",Accent,()=>new PreferencesWindow().ShowDialog()));
-            stack.Children.Add(ActionCard("Проверка системных файлов","Запускает официальный инструмент Microsoft SFC с правами администратора.","Запустить",Amber,()=>Process.Start(new ProcessStartInfo{FileName="cmd.exe",Arguments="/c sfc /scannow",Verb="runas",UseShellExecute=true})));
+            // A declined elevation prompt throws; it is shown as a warning, as above, rather than
+            // reaching the dispatcher handler, which would close the application.
+            stack.Children.Add(ActionCard("Проверка системных файлов","Запускает официальный инструмент Microsoft SFC с правами администратора.","Запустить",Amber,()=>{try{Process.Start(new ProcessStartInfo{FileName="cmd.exe",Arguments="/c sfc /scannow",Verb="runas",UseShellExecute=true});}catch(Exception error){MessageBox.Show(error.Message,"ElbeVio",MessageBoxButton.OK,MessageBoxImage.Warning);}}));
             stack.Children.Add(SimpleAlert("Защита данных","ElbeVio не удаляет пользовательские документы, не отключает службы Windows и не применяет сомнительные твики реестра.",Green));
         }
         /// <summary>
