@@ -85,8 +85,6 @@ namespace GarsaTor {
     public string Bios = "—", Processor = "—", Graphics = "—", Memory = "—", Storage = "—";
     public string Battery = "Нет данных", Uptime = "—";
     public string SerialNumber = "";
-    /// <summary>Health score of the advanced analysis taken with this scan, if any.</summary>
-    public int? Health;
     public int ProblemDevices = 0;
     public DateTime Completed;
     public List<Finding> Findings = new List<Finding>();

@@ -163,7 +163,6 @@ namespace GarsaTor
         public CareInsightsSnapshot75 Care75 = new CareInsightsSnapshot75();
         public List<string> Recommendations = new List<string>();
         public int? HealthScore;
-        public int? Health { get { return HealthScore; } }
         /// <summary>Source and text of the first ten error events read (System, then Application, each newest first).</summary>
         public List<string> ErrorMessages = new List<string>();
         /// <summary>The folder whose old files CleanupFiles and CleanupBytes count.</summary>
