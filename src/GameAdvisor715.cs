@@ -166,12 +166,17 @@ namespace GarsaTor
             string root=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","Service","7.14.0");
             System.IO.Directory.CreateDirectory(root);
             string exe=System.IO.Path.Combine(root,"ElbeVio.Service.exe");
+            byte[] payload;
             using(var resource=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ElbeVio.Service.exe"))
             {
                 if(resource==null)throw new System.IO.InvalidDataException(PulseLocalization.Text("В сборке отсутствует встроенная служба.","The embedded service payload is missing."));
-                using(var output=new System.IO.FileStream(exe,System.IO.FileMode.Create,System.IO.FileAccess.Write,System.IO.FileShare.None))
-                    resource.CopyTo(output);
+                using(var memory=new System.IO.MemoryStream()){resource.CopyTo(memory);payload=memory.ToArray();}
             }
+            // A running service holds its EXE open, so a reinstall (a new enrollment) leaves an
+            // identical copy in place instead of failing to overwrite it.
+            if(!System.IO.File.Exists(exe)||!System.IO.File.ReadAllBytes(exe).SequenceEqual(payload))
+                using(var output=new System.IO.FileStream(exe,System.IO.FileMode.Create,System.IO.FileAccess.Write,System.IO.FileShare.None))
+                    output.Write(payload,0,payload.Length);
             var enrolled=LicenseClient.ApiPost("/service/enroll",new System.Collections.Generic.Dictionary<string,object>{{"device_hash",LicenseClient.DeviceHash()},{"service_version","7.14.0"},{"allow_background_diagnostics",true},{"capabilities",new[]{"command_receipt","report","scan"}}});
             string token=Convert.ToString(enrolled["service_token"]), serviceId=Convert.ToString(enrolled["service_id"]);
             var config=new System.Collections.Generic.Dictionary<string,object>{{"api_base","https://license-service.example/api/v1"},{"service_token",token},{"service_id",serviceId},{"device_hash",LicenseClient.DeviceHash()},{"version","7.14.0"},{"capabilities",enrolled.ContainsKey("capabilities")?enrolled["capabilities"]:new[]{"command_receipt","report","scan"}}};
