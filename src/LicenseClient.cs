@@ -276,24 +276,12 @@ namespace GarsaTor
         }
         // The «Игры» page: catalogue, play, save and entries. A list that cannot be read comes back
         // empty (the page then says so); a single call reports its failure in ApiResult.
-        public static System.Threading.Tasks.Task<List<Dictionary<string, object>>> ListGamesAsync() { return System.Threading.Tasks.Task.Run(() => GameItems("/games", "games")); }
-        public static System.Threading.Tasks.Task<List<Dictionary<string, object>>> ListGameEntriesAsync() { return System.Threading.Tasks.Task.Run(() => GameItems("/games/entries", "entries")); }
+        public static System.Threading.Tasks.Task<List<Dictionary<string, object>>> ListGamesAsync() { return Call(() => ApiGet("/games"), "games").ContinueWith(t => t.Result.Items); }
+        public static System.Threading.Tasks.Task<List<Dictionary<string, object>>> ListGameEntriesAsync() { return Call(() => ApiGet("/games/entries"), "entries").ContinueWith(t => t.Result.Items); }
         // The server names the game's executable, so the sessions the game journal observes are
         // counted as this game's local playtime.
-        public static System.Threading.Tasks.Task<ApiResult> PlayGameAsync(string slug) { return System.Threading.Tasks.Task.Run(() => GameCall(() => { var r = ApiPost("/games/play", new Dictionary<string, object> { { "slug", slug }, { "device_hash", DeviceHash() } }); LocalPlayProfile.Link(slug, Convert.ToString(r.ContainsKey("executable") ? r["executable"] : "")); return r; })); }
-        public static System.Threading.Tasks.Task<ApiResult> SaveGameAsync(string slug, string name, string description, string category, string officialUrl) { return System.Threading.Tasks.Task.Run(() => GameCall(() => ApiPost("/games/save", new Dictionary<string, object> { { "slug", slug }, { "name", name }, { "description", description }, { "category", category }, { "official_url", officialUrl } }))); }
-        private static List<Dictionary<string, object>> GameItems(string path, string key)
-        {
-            var items = new List<Dictionary<string, object>>();
-            try { var list = ApiGet(path)[key] as IEnumerable; if (list != null) foreach (var item in list) if (item is Dictionary<string, object>) items.Add((Dictionary<string, object>)item); }
-            catch (Exception ex) { UpdateLog.Write("games.list", path + ": " + ex.Message); }
-            return items;
-        }
-        private static ApiResult GameCall(Func<Dictionary<string, object>> call)
-        {
-            try { var r = call(); return new ApiResult { Success = true, Message = Convert.ToString(r.ContainsKey("message") ? r["message"] : "") }; }
-            catch (Exception ex) { return new ApiResult { Message = ex.Message }; }
-        }
+        public static System.Threading.Tasks.Task<ApiResult> PlayGameAsync(string slug) { return Call(() => { var r = ApiPost("/games/play", new Dictionary<string, object> { { "slug", slug }, { "device_hash", DeviceHash() } }); LocalPlayProfile.Link(slug, Convert.ToString(r.ContainsKey("executable") ? r["executable"] : "")); return r; }); }
+        public static System.Threading.Tasks.Task<ApiResult> SaveGameAsync(string slug, string name, string description, string category, string officialUrl) { return Call(() => ApiPost("/games/save", new Dictionary<string, object> { { "slug", slug }, { "name", name }, { "description", description }, { "category", category }, { "official_url", officialUrl } })); }
         public static bool Activate(string code)
         {
             Post("/license/activate", new Dictionary<string, object> { { "code", code }, { "device_hash", DeviceHash() }, { "device_name", Environment.MachineName }, { "os_version", Environment.OSVersion.VersionString }, { "app_version", AppVersion } }, Token);
