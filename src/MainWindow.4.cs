@@ -640,6 +640,12 @@ public sealed partial class MainWindow : Window
             optional.IsEnabled = updates.Count > 0;
             optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
+            // WinGet, OEM-agent and auto-resolve items are not part of Update All: they are installed
+            // from the page that lists every official channel ("Установить всё официальное").
+            Button channels = SecondaryButton("Все официальные каналы", MainWindow.Green);
+            channels.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
+            channels.Click += (RoutedEventHandler) ((param0, param1) => this.ShowUpdatesLegacy());
+            actions.Children.Add((UIElement) channels);
             page.Children.Add((UIElement) actions);
             ComboBox categories = new ComboBox()
             {
