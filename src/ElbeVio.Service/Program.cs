@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 
@@ -27,15 +28,24 @@ namespace ElbeVio.Service
         }
 
         /// <summary>
-        /// Checks the enrollment, moves it to where the service reads it, registers this EXE as an
-        /// automatic service (updating an existing registration) and starts it. The original file
-        /// is deleted by ServiceBridge.
+        /// Checks the enrollment, moves it to where the service reads it, copies this EXE beside it,
+        /// registers that copy as an automatic service (updating an existing registration) and
+        /// starts it. The original file is deleted by ServiceBridge.
         /// </summary>
         public static void Install(string source, string target)
         {
             var config = ServiceConfig.Read(source);
             config.Save(target);
-            string exe = Process.GetCurrentProcess().MainModule.FileName, sc = Path.Combine(Environment.SystemDirectory, "sc.exe");
+            // The service runs as LocalSystem, so it runs from the configuration's folder and not from
+            // the user's writable copy. A running service holds its EXE open: an identical copy stays,
+            // another one is replaced once the service has stopped.
+            string self = Process.GetCurrentProcess().MainModule.FileName, exe = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(target)), "ElbeVio.Service.exe"), sc = Path.Combine(Environment.SystemDirectory, "sc.exe");
+            if (!File.Exists(exe) || !File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(self)))
+            {
+                try { using (var running = new ServiceController(Name)) if (running.Status == ServiceControllerStatus.Running) { running.Stop(); running.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); } }
+                catch (InvalidOperationException) { } // not installed yet
+                File.Copy(self, exe, true);
+            }
             string settings = " binPath= \"\\\"" + exe + "\\\"\" start= auto DisplayName= \"ElbeVio Service\"";
             // 1073: the service exists already, so its registration is updated instead.
             int code = Run(sc, "create " + Name + settings);
