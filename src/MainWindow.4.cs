@@ -638,7 +638,8 @@ public sealed partial class MainWindow : Window
             Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
-            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
+            // Packages for this computer only, and no beta, firmware or BIOS (DriverBatch720.Allowed).
+            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
             // WinGet, OEM-agent and auto-resolve items are not part of Update All: they are installed
             // from the page that lists every official channel ("Установить всё официальное").

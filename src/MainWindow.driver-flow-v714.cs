@@ -32,8 +32,9 @@ namespace GarsaTor
             // quota.
             if (selected.Any(f => f.AutomationMode == "oem_catalog_search" || f.AutomationMode == "oem_support_assist")) { DriverNotice714("Выберите готовые пакеты", "Поиск по устройствам и массовые OEM-утилиты не являются отдельными подтверждёнными обновлениями. Выполните проверку Windows Update и выберите готовые пакеты."); return; }
             // Keeps the first finding per DriverPermits713.Identity, so two findings for the same
-            // target are installed and counted once.
-            selected = selected.GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
+            // target are installed and counted once. Items without an update id or package hash
+            // (WinGet, OEM agent) have no identity and are all kept.
+            selected = selected.Select((f, i) => new { f, key = string.IsNullOrWhiteSpace(f.AutomationMode == "windows_update" ? f.UpdateIdentity : f.PackageSha256) ? "#" + i : DriverPermits713.Identity(f) }).GroupBy(x => x.key).Select(g => g.First().f).ToList();
             Journal714.Record("drivers.selection", "started", "Проверка выбранных драйверов", new System.Collections.Generic.Dictionary<string, object> { ["drivers"] = selected.Select(f => new { f.PublicId, f.UpdateIdentity, f.ItemKey, f.Version, f.AutomationMode }).ToArray() });
             // Refreshes installed-driver data from the last scan before policy validation, so
             // Validate sees current versions.
