@@ -60,18 +60,24 @@ namespace GarsaTor
             submit.IsEnabled = mode.IsEnabled = false;
             status.Text = register ? "Создаём аккаунт…" : "Проверяем данные входа…";
             bool twoFactor = false, verify = false;
+            // A session captured by this sign-in whose licence was then refused goes on to the key
+            // window, as StartupWindow does for a session that did not validate; a refusal with no
+            // new session (a wrong password, an unknown code) stays here. LicenseRequiredWindow is
+            // opened directly, since the failed status call left LicenseClient.Active as it was.
+            string before = LicenseClient.Token;
             try
             {
                 await Task.Run(() => { if (register) LicenseClient.Register(user, mail, secret); else LicenseClient.Login(mail, secret); });
             }
             catch (TwoFactorNeededException) { twoFactor = true; }
             catch (EmailVerificationNeededException) { verify = true; }
-            catch (Exception ex) { status.Text = ex.Message; return; }
+            catch (Exception ex) { status.Text = ex.Message; if (LicenseClient.HasSession && LicenseClient.Token != before) LicenseWindows713.Open(this, new LicenseRequiredWindow(ex.Message)); return; }
             finally { submit.IsEnabled = mode.IsEnabled = true; }
             // The code window signs in itself (Login with the code, or VerifyEmail); closing it
-            // without a code leaves this window open.
+            // without a session leaves this window open.
             if ((twoFactor || verify) && new VerifyEmailWindow712(mail, secret, twoFactor) { Owner = this }.ShowDialog() != true)
             {
+                if (LicenseClient.HasSession && LicenseClient.Token != before) { LicenseWindows713.Open(this, new LicenseRequiredWindow("Для продолжения требуется активная лицензия.")); return; }
                 status.Text = twoFactor ? "Вход не подтверждён кодом." : "Почта не подтверждена.";
                 return;
             }
@@ -101,6 +107,11 @@ namespace GarsaTor
             var exit = LicenseWindows713.Button("Выйти", false); exit.Click += (sender, e) => Application.Current.Shutdown();
             buttons.Children.Add(activate); buttons.Children.Add(buy); buttons.Children.Add(exit);
             body.Children.Add(buttons);
+            // A session ended elsewhere ("Сессия истекла") or another account: back to sign-in, as the
+            // maintenance window's admin button does.
+            var signIn = LicenseWindows713.Button("Войти снова", false); signIn.Margin = new Thickness(0, 12, 0, 0); signIn.HorizontalAlignment = HorizontalAlignment.Center;
+            signIn.Click += (sender, e) => LicenseWindows713.Open(this, new LicenseGateWindow());
+            body.Children.Add(signIn);
             Loaded += (sender, e) => key.Focus();
         }
 

@@ -197,9 +197,10 @@ namespace GarsaTor
         }
 
         // Both hand the application to another window first, so the tray's Closing handler lets
-        // this window close instead of hiding it.
-        void ShowActivationRequired(string message) { LicenseWindows713.Open(this, new LicenseRequiredWindow(message)); }
+        // this window close instead of hiding it. A window that refused to close (a driver install
+        // or Game Boost running) has handed over already, so its later checks open no second window.
+        void ShowActivationRequired(string message) { if (Application.Current.MainWindow == this) LicenseWindows713.Open(this, new LicenseRequiredWindow(message)); }
 
-        void OpenConnectivityBlock(string reason) { LicenseWindows713.Open(this, new ConnectivityRequiredWindow(reason)); }
+        void OpenConnectivityBlock(string reason) { if (Application.Current.MainWindow == this) LicenseWindows713.Open(this, new ConnectivityRequiredWindow(reason)); }
     }
 }
