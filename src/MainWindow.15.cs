@@ -14,8 +14,7 @@ namespace GarsaTor
     {
         void ShowAssistant()
         {
-            contentHost.Children.Clear();
-            var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
+            var stack = PremiumPage();
             stack.Children.Add(SectionTitle("Помощник ElbeVio", "Pulse AI и база знаний: вопросы о компьютере, Windows и играх"));
             var conversation = new StackPanel(); stack.Children.Add(conversation);
             foreach (var message in aiMessages) conversation.Children.Add(PremiumCard(Copy((message["role"] == "user" ? "Вы\n" : "Ответ\n") + message["content"], 13), message["role"] == "user" ? "#1C1C25" : "#24202E"));
@@ -34,8 +33,7 @@ namespace GarsaTor
 
         void ShowWifi()
         {
-            contentHost.Children.Clear();
-            var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
+            var stack = PremiumPage();
             stack.Children.Add(SectionTitle("Wi-Fi", "Адаптер, ответы роутера и энергосбережение Wi-Fi с возвратом прежней настройки"));
             CheckCard(stack, "Проверка покажет Wi-Fi-адаптер, скорость соединения и пять ответов роутера.", "Проверить Wi-Fi", InspectWifiAsync);
             RepairCard(stack, "Максимальная производительность Wi-Fi", "Отключает энергосбережение Wi-Fi-адаптера в текущей схеме при питании от сети; прежнее значение сохраняется.", "wifi_performance", "network_repair");
@@ -44,8 +42,7 @@ namespace GarsaTor
 
         void ShowRepair()
         {
-            contentHost.Children.Clear();
-            var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
+            var stack = PremiumPage();
             stack.Children.Add(SectionTitle("Восстановление сети и звука", "Каждое действие выполняется с разрешения Windows и записывается в журнал"));
             CheckCard(stack, "Состояние сетевых адаптеров появится после проверки.", "Проверить адаптеры", CheckAdaptersAsync);
             RepairCard(stack, "Очистить кэш DNS", "Помогает, когда сайты не открываются по имени. IP-адрес, Wi-Fi и VPN не меняются.", "dns", "network_repair");
@@ -55,8 +52,7 @@ namespace GarsaTor
 
         void ShowService()
         {
-            contentHost.Children.Clear();
-            var scroll = Scroll(); var stack = new StackPanel(); scroll.Content = stack; contentHost.Children.Add(scroll);
+            var stack = PremiumPage();
             stack.Children.Add(SectionTitle("Фоновая служба ElbeVio", "Служба Windows получает команды после перезагрузки и выполняет только разрешённую диагностику"));
             stack.Children.Add(PremiumCard(ServiceControls(860), "#1C1C25"));
             ReloadServiceStatus();
