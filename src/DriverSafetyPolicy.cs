@@ -34,9 +34,9 @@ namespace GarsaTor {
             // with a letter or digit.
             if (item.AutomationMode == "winget_package" && !Regex.IsMatch(item.OemAgentKey ?? "", "^[A-Za-z0-9][A-Za-z0-9._+\\-]{2,119}$"))
                 yield return item.Title + ": отсутствует точный Package ID.";
-            // Any mode outside this list, including null, is refused even when the checks above
-            // passed.
-            if (!new[] { "windows_update", "oem_agent", "verified_package", "auto_resolve", "winget_package" }.Contains(item.AutomationMode, StringComparer.OrdinalIgnoreCase))
+            // Any mode outside this list, including null or a differently cased name that the
+            // checks above did not apply to, is refused even when those checks passed.
+            if (!new[] { "windows_update", "oem_agent", "verified_package", "auto_resolve", "winget_package" }.Contains(item.AutomationMode))
                 yield return item.Title + ": канал автоустановки запрещён.";
         }
     }

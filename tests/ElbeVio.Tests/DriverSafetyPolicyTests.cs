@@ -28,6 +28,7 @@ namespace ElbeVio.Tests
             Assert.Single(DriverSafetyPolicy.Validate(new Finding { Title = "W", PublicId = "DRV-6", AutomationMode = "winget_package", OemAgentKey = "-x" }));
             Assert.Single(DriverSafetyPolicy.Validate(new Finding { Title = "M", PublicId = "DRV-7", AutomationMode = "manual" }));
             Assert.Single(DriverSafetyPolicy.Validate(new Finding { Title = "M", PublicId = "DRV-8" }));
+            Assert.NotEmpty(DriverSafetyPolicy.Validate(new Finding { Title = "V", PublicId = "DRV-9", AutomationMode = "Verified_Package" }));
         }
     }
 }
