@@ -250,7 +250,17 @@ namespace GarsaTor
             progress.SetStage(4, "Записываем локальную копию", path, 91);
             // File.WriteAllText with Encoding.UTF8 writes a byte order mark, which helps Notepad
             // detect the Cyrillic text correctly.
-            File.WriteAllText(path, text.ToString(), Encoding.UTF8);
+            try
+            {
+                File.WriteAllText(path, text.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                // The report is already on the server; only the local copy failed.
+                progress.Complete(false, "REPORT-ID: " + reportId + "\n" + ex.Message);
+                CloudSync.Operation(actionId, "report.create", "failed", new Dictionary<string, object> { { "report_id", reportId }, { "error", ex.Message } });
+                return false;
+            }
             Log("Экспортирован отчёт: " + path);
             HistoryStore.Add("support_report", reportId + " · " + actionId + " · " + path, "created");
             CloudSync.Operation(actionId, "report.create", "completed", new Dictionary<string, object>
