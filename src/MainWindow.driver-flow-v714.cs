@@ -285,9 +285,11 @@ namespace GarsaTor
                         string resultFile = Path.Combine(resultFolder, "winget-" + operationId + "-" + packageIndex + ".result");
                         await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_winget_package"), finding.OemAgentKey, resultFile) != 0) throw new InvalidOperationException("WinGet не вернул результат."); });
                         if (!File.Exists(resultFile)) throw new InvalidOperationException("WinGet не вернул результат.");
-                        // The TryParse result is ignored. Unparsable text leaves 0 and falls into
-                        // the installed branch; there is no version check for winget items.
-                        string ruText = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile); int.TryParse(ruText, out int ruCode);
+                        // Only the worker's success codes (0, 3010, 1641, and 259 for already
+                        // current) count; unparsable text or any other code is a failure. There is
+                        // no version check for winget items.
+                        string ruText = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
+                        if (!int.TryParse(ruText, out int ruCode) || ruCode != 0 && ruCode != 3010 && ruCode != 1641 && ruCode != 259) throw new InvalidOperationException("Некорректный результат WinGet: " + ruText);
                         if (ruCode == 259) { DriverResolutionCache.Mark(finding, "up_to_date_winget"); CloudSync.DriverResult(finding, operationId, "skipped", "winget_package", ruText, "Компонент уже актуален.", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); alreadyCurrent++; }
                         else { DriverResolutionCache.Mark(finding, "installed_winget"); CloudSync.DriverResult(finding, operationId, "installed", "winget_package", ruText, "", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); success++; }
                     }
