@@ -62,7 +62,9 @@ namespace GarsaTor
             // Only this one title fragment is replaced; other title text stays as written.
             if(w!=null&&w.Title.Contains(" — "))w.Title=w.Title.Replace("динамическая автоустановка драйверов","safe driver installation");
             var tb=root as TextBlock;
-            if(tb!=null)tb.Text=Translate(tb.Text);
+            // A data-bound text, or one built from several inlines, links or formatting, is left
+            // as it is, since assigning Text would replace the binding or the inlines.
+            if(tb!=null&&!System.Windows.Data.BindingOperations.IsDataBound(tb,TextBlock.TextProperty)&&tb.Inlines.Count<=1&&!(tb.Inlines.FirstInline is System.Windows.Documents.Span))tb.Text=Translate(tb.Text);
             var button=root as Button;
             if(button!=null)
             {
