@@ -162,9 +162,9 @@ namespace GarsaTor
             if (allowed)
             {
                 state.Text = "Проверяем обязательную версию…";
-                // When GameBoost713.Active is true the second version check is skipped, and a
-                // false result returns leaving this splash open with no other window shown.
-                if (!GameBoost713.Active && !ClientUpdater.EnsureCurrentVersion()) return;
+                // When GameBoost713.Active is true the second version check is skipped; a false
+                // result ends the application here, as the first check does.
+                if (!GameBoost713.Active && !ClientUpdater.EnsureCurrentVersion()) { Application.Current.Shutdown(); return; }
                 state.Text = "Загружаем центр компьютера…";
                 MainWindow main = new MainWindow();
                 // The new window is made MainWindow before this splash closes, so the application
