@@ -32,6 +32,7 @@ namespace GarsaTor {
             // GameBoost713.Enable to leave it).
             var savedProfile = selectedGame == null ? null : Games715.Load().FirstOrDefault(x => selectedGame.Path.Length > 0 && string.Equals(x.Path, selectedGame.Path, StringComparison.OrdinalIgnoreCase));
             bool raisePriority = savedProfile == null || savedProfile.Priority;
+            bool ownsBusy = false;
             try {
                 // Restore or another boost in progress blocks both directions; scans and driver
                 // installs only block enabling.
@@ -39,9 +40,10 @@ namespace GarsaTor {
                 if (!active && scanBusy713) throw new InvalidOperationException("Дождитесь завершения проверки компьютера.");
                 if (!active && driverInstallRunning) throw new InvalidOperationException("Дождитесь окончания установки драйверов.");
                 if (!active && selected.Count > 0 && MessageBox.Show("Приоритет отмеченных приложений временно снизится. Они продолжат работу. Продолжить?", "Game Boost", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-                // Set only after every check passes; the finally block always clears it and
-                // re-enables the buttons, including on the early return when the user declines.
-                gameWatchBusy713 = true;
+                // Set only after every check passes; the finally block clears it only when this
+                // click set it, and always re-enables the buttons, including on the early return
+                // when the user declines.
+                gameWatchBusy713 = ownsBusy = true;
                 await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], string, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), raisePriority ? "High" : "Normal", boostPreset));
                 // The integrity check runs 2 seconds after a fresh enable, and only if the boost
                 // is still active.
@@ -53,7 +55,7 @@ namespace GarsaTor {
             } catch (Exception exception) {
                 report.Text = exception.Message;
                 Journal714.Record(active ? "boost_restore" : "game_boost", "failed", exception.Message);
-            } finally { gameWatchBusy713 = false; toggle.IsEnabled = true; configure.IsEnabled = true; }
+            } finally { if (ownsBusy) gameWatchBusy713 = false; toggle.IsEnabled = true; configure.IsEnabled = true; }
         }
 
         void PowerChoice713(string choice) {
