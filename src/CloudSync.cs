@@ -179,7 +179,7 @@ namespace GarsaTor
                     if (category == "oem_utility")
                     {
                         string url = Convert.ToString(m.ContainsKey("official_url") ? m["official_url"] : "");
-                        scan.Findings.Add(new Finding { Title = Convert.ToString(m["component_name"]), Source = vendor, Kind = "Companion", AutomationMode="manual", SourceUrl = url, Selected = false });
+                        scan.Findings.Add(new Finding { Title = Convert.ToString(m.ContainsKey("component_name") ? m["component_name"] : "Системный компонент"), Source = vendor, Kind = "Companion", AutomationMode="manual", SourceUrl = url, Selected = false });
                     }
                     else
                     {

@@ -47,31 +47,31 @@ namespace GarsaTor {
         var values = Read();
         // The window is clamped to at least 0.05 hours (3 minutes), so zero or a negative value
         // cannot make every entry count as stale at once.
-        DateTime stamp; return values.TryGetValue(key, out stamp) && stamp > DateTime.UtcNow.AddHours(-Math.Max(0.05, hours));
+        DateTime stamp; return values != null && values.TryGetValue(key, out stamp) && stamp > DateTime.UtcNow.AddHours(-Math.Max(0.05, hours));
       }
     }
     public static void Mark(Finding finding, string state) { MarkKey(Key(finding), state); }
     public static void MarkKey(string key, string state) {
       if (string.IsNullOrWhiteSpace(key)) return;
       // The state is only logged; the file stores just the time, so every state counts the same
-      // for IsFresh.
-      lock (Gate) { var values = Read(); values[key] = DateTime.UtcNow; Write(values);
+      // for IsFresh. A file that cannot be read is left as it is rather than overwritten.
+      lock (Gate) { var values = Read(); if (values != null) { values[key] = DateTime.UtcNow; Write(values); }
         // Only the first 12 hex characters of the key go to the log.
         UpdateLog.Write("driver.cache", state + " · " + key.Substring(0, Math.Min(12, key.Length))); }
     }
     private static Dictionary<string, DateTime> Read() {
       var values = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+      // A file that cannot be read gives null: no entry counts as fresh and none is written over it.
       try {
         if (!File.Exists(FilePath)) return values;
         foreach (var raw in File.ReadAllLines(FilePath, Encoding.UTF8)) {
           var parts = raw.Split('\t'); long ticks; DateTime value;
           if (parts.Length >= 2 && long.TryParse(parts[1], out ticks)) {
-            // Entries older than 7 days are dropped on read, and ticks out of range are skipped,
-            // so an unreadable file acts as an empty cache.
+            // Entries older than 7 days are dropped on read, and ticks out of range are skipped.
             try { value = new DateTime(ticks, DateTimeKind.Utc); if (value > DateTime.UtcNow.AddDays(-7)) values[parts[0]] = value; } catch { }
           }
         }
-      } catch { }
+      } catch { return null; }
       return values;
     }
     private static void Write(Dictionary<string, DateTime> values) {

@@ -30,10 +30,10 @@ namespace GarsaTor
     {
         private static bool IsWithin(string file, string root)
         {
-            // A trailing separator is appended so that, for example, C:\Temp2\x does not count as
-            // being inside C:\Temp.
+            // A trailing separator is appended to both so that, for example, C:\Temp2\x does not
+            // count as being inside C:\Temp, while C:\Temp itself does.
             var folder = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(file).StartsWith(folder, StringComparison.OrdinalIgnoreCase);
+            return (Path.GetFullPath(file).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(folder, StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool NeedsWorkingCopy(string file, string temporaryRoot)

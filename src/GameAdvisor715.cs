@@ -66,7 +66,7 @@ namespace GarsaTor
                     if(profile!=null)title=profile.Name;
                     var advice=new GameAdvice{Name=title,Executable=name+".exe"};
                     advice.Facts["pid"]=process.Id;advice.Facts["executable_path"]=Games715.ProcessPath(process);
-                    advice.Facts["process_started_utc"]=process.StartTime.ToUniversalTime().ToString("o");
+                    try{advice.Facts["process_started_utc"]=process.StartTime.ToUniversalTime().ToString("o");}catch{}
                     advice.Facts["observed_at"]=DateTime.UtcNow.ToString("o");
                     // Working set in MiB to one decimal, e.g. 2,147,483,648 bytes gives 2048.0.
                     advice.Facts["working_set_mb"]=Math.Round(process.WorkingSet64/1048576.0,1);
@@ -142,14 +142,14 @@ namespace GarsaTor
             DateTime? scheduled=null;
             // Any pending shutdown is cancelled first so a new choice replaces rather than stacks
             // with an earlier schedule; failure is ignored since often none exists.
-            try{Process.Start(new ProcessStartInfo{FileName="shutdown.exe",Arguments="/a",UseShellExecute=false,CreateNoWindow=true}).WaitForExit(3000);}catch{}
+            try{using(var abort=Process.Start(new ProcessStartInfo{FileName="shutdown.exe",Arguments="/a",UseShellExecute=false,CreateNoWindow=true}))abort.WaitForExit(3000);}catch{}
             if(choice=="now")scheduled=DateTime.Now.AddSeconds(15);else if(choice=="10m")scheduled=DateTime.Now.AddMinutes(10);
             else if(choice=="night"){scheduled=DateTime.Today.AddHours(3);if(scheduled<=DateTime.Now)scheduled=scheduled.Value.AddDays(1);}
             if(scheduled!=null)
             {
                 // Delay is at least 15 seconds; for "10m" it is about 600 seconds.
                 int delay=Math.Max(15,(int)(scheduled.Value-DateTime.Now).TotalSeconds);
-                Process.Start(new ProcessStartInfo{FileName="shutdown.exe",Arguments="/r /t "+delay+" /c \"ElbeVio: restart required to finish installation\"",UseShellExecute=false,CreateNoWindow=true});
+                Process.Start(new ProcessStartInfo{FileName="shutdown.exe",Arguments="/r /t "+delay+" /c \"ElbeVio: restart required to finish installation\"",UseShellExecute=false,CreateNoWindow=true})?.Dispose();
             }
             // "later" and "declined" schedule nothing; only "declined" clears reboot_required, so
             // "later" still records a pending restart.

@@ -80,7 +80,7 @@ namespace GarsaTor
                     await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "succeeded", result, leaseToken, true));
                     handledDeviceCommands.Add(id); Toast("Команда выполнена", publicId + " · " + title);
                 }
-                catch (Exception ex) { try { LicenseClient.UpdateDeviceCommand(id, "failed", new Dictionary<string, object> { { "error", ex.Message }, { "error_type", ex.GetType().Name }, { "app_version", "7.14.0" } }, leaseToken, true); handledDeviceCommands.Add(id); } catch (Exception reportingError) { UpdateLog.Write("command.failure_ack_failed", publicId + " · " + reportingError.Message); } Toast("Команда не выполнена", publicId + " · " + ex.Message); }
+                catch (Exception ex) { try { await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "failed", new Dictionary<string, object> { { "error", ex.Message }, { "error_type", ex.GetType().Name }, { "app_version", "7.14.0" } }, leaseToken, true)); handledDeviceCommands.Add(id); } catch (Exception reportingError) { UpdateLog.Write("command.failure_ack_failed", publicId + " · " + reportingError.Message); } Toast("Команда не выполнена", publicId + " · " + ex.Message); }
             }
         }
     }

@@ -84,7 +84,7 @@ namespace GarsaTor
                 {
                     // In Win32_Battery a BatteryStatus of 2 means on AC power. Only the first
                     // battery is reported.
-                    r.Battery=Convert.ToString(o["EstimatedChargeRemaining"])+"%"+(Convert.ToInt32(o["BatteryStatus"])==2?" • зарядка":"");
+                    r.Battery=Convert.ToString(o["EstimatedChargeRemaining"])+"%"+(Convert.ToInt32(o["BatteryStatus"])==2?" • от сети":"");
                     break;
                 }
             }

@@ -65,7 +65,7 @@ public sealed class UpdateProgressWindow : Window
         var head=new StackPanel();
         head.Children.Add(new TextBlock{Text="ОБЯЗАТЕЛЬНАЯ ВЕРСИЯ",Foreground=Brush("#96DDBB"),FontSize=11,FontWeight=FontWeights.Bold});
         head.Children.Add(new TextBlock{Text="ElbeVio "+LicenseClient.LatestVersion,FontSize=34,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,7,0,8)});
-        head.Children.Add(new TextBlock{Text="Установленная версия 7.14.0 отличается от версии, опубликованной администратором. Для продолжения новая версия должна заменить старое приложение.",Foreground=Brush("#9AA9C3"),TextWrapping=TextWrapping.Wrap,LineHeight=20});
+        head.Children.Add(new TextBlock{Text="Установленная версия "+LicenseClient.AppVersion+" отличается от версии, опубликованной администратором. Для продолжения новая версия должна заменить старое приложение.",Foreground=Brush("#9AA9C3"),TextWrapping=TextWrapping.Wrap,LineHeight=20});
         g.Children.Add(head);
         var card=new Border{Background=Brush("#101A2A"),BorderBrush=Brush("#2B4162"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(18),Padding=new Thickness(24),Margin=new Thickness(0,24,0,0)};
         Grid.SetRow(card,1);g.Children.Add(card);
@@ -135,11 +135,11 @@ public sealed class UpdateProgressWindow : Window
                         // verification and launch. For example, 50 MB of 200 MB gives 23.75.
                         progress.Value=total>0?Math.Min(95,received*95.0/total):0;
                         // Seconds left are the remaining bytes divided by the current speed. For
-                        // example, 150 MB left at 5 MB/s gives 30 s, shown as 00:30. The value is
-                        // 0 when the speed or total is unknown.
+                        // example, 150 MB left at 5 MB/s gives 30 s, shown as 00:30; an hour or more
+                        // is shown with its hours. The value is 0 when the speed or total is unknown.
                         double left=speed>0&&total>0?(total-received)/speed:0;
                         detail.Text=AdvancedFormat.Bytes(received)+" / "+(total>0?AdvancedFormat.Bytes(total):"неизвестно")+" · "+AdvancedFormat.Bytes((long)speed)+"/с";
-                        eta.Text=left>0?"Осталось примерно: "+TimeSpan.FromSeconds(left).ToString("mm\\:ss"):"Проверяем соединение…";
+                        eta.Text=left>0?"Осталось примерно: "+TimeSpan.FromSeconds(left).ToString(left>=3600?"h\\:mm\\:ss":"mm\\:ss"):"Проверяем соединение…";
                     });
                 });
             });

@@ -81,14 +81,15 @@ namespace GarsaTor {
 			if (ext == ".msi") psi = new ProcessStartInfo { FileName = Path.Combine(Environment.SystemDirectory, "msiexec.exe"), Arguments = "/i \"" + file + "\" " + (string.IsNullOrWhiteSpace(args) ? "/qn /norestart" : args), UseShellExecute = false, CreateNoWindow = true };
 			else if (ext == ".exe") psi = new ProcessStartInfo { FileName = file, Arguments = RequiredExeArguments718(args), UseShellExecute = false, CreateNoWindow = true };
 			else throw new InvalidOperationException("Автоматически разрешены только подписанные EXE, MSI и CAB/INF.");
-			var p = Process.Start(psi);
-			// The timeout is 3,600,000 ms, which is 60 minutes. A failed Kill is ignored so that
-			// the timeout exception is still thrown.
-			if (!p.WaitForExit(3600000)) { try { p.Kill(); } catch {} throw new TimeoutException("Установщик не завершился за 60 минут."); }
-			// 3010 and 1641 are the standard Windows "reboot required" and "reboot initiated"
-			// codes. They count as success and go back to the caller so it can request a restart.
-			if (p.ExitCode != 0 && p.ExitCode != 3010 && p.ExitCode != 1641) throw new InvalidOperationException("Установщик завершился с кодом " + p.ExitCode + ".");
-			return p.ExitCode;
+			using (var p = Process.Start(psi)) {
+				// The timeout is 3,600,000 ms, which is 60 minutes. A failed Kill is ignored so that
+				// the timeout exception is still thrown.
+				if (!p.WaitForExit(3600000)) { try { p.Kill(); } catch {} throw new TimeoutException("Установщик не завершился за 60 минут."); }
+				// 3010 and 1641 are the standard Windows "reboot required" and "reboot initiated"
+				// codes. They count as success and go back to the caller so it can request a restart.
+				if (p.ExitCode != 0 && p.ExitCode != 3010 && p.ExitCode != 1641) throw new InvalidOperationException("Установщик завершился с кодом " + p.ExitCode + ".");
+				return p.ExitCode;
+			}
 		}
 
 		static string RequiredExeArguments718(string args)
@@ -201,10 +202,11 @@ namespace GarsaTor {
 		{
 			// Process.Start can return null. Here that becomes an explicit error instead of a
 			// later NullReferenceException.
-			var p = Process.Start(new ProcessStartInfo { FileName = file, Arguments = args, UseShellExecute = false, CreateNoWindow = true })
-				?? throw new InvalidOperationException("Windows не запустила " + file + ".");
-			if (!p.WaitForExit(timeout)) { try { p.Kill(); } catch {} throw new TimeoutException(file + " не завершился вовремя."); }
-			return p.ExitCode;
+			using (var p = Process.Start(new ProcessStartInfo { FileName = file, Arguments = args, UseShellExecute = false, CreateNoWindow = true })
+				?? throw new InvalidOperationException("Windows не запустила " + file + ".")) {
+				if (!p.WaitForExit(timeout)) { try { p.Kill(); } catch {} throw new TimeoutException(file + " не завершился вовремя."); }
+				return p.ExitCode;
+			}
 		}
 		static string B(string value) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(value ?? "")); }
 		static string U(string value) { return Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
