@@ -36,14 +36,14 @@ namespace GarsaTor {
             try {
                 // Restore or another boost in progress blocks both directions; scans and driver
                 // installs only block enabling.
-                if (gameWatchBusy713) throw new InvalidOperationException("Дождитесь восстановления предыдущего сеанса.");
-                if (!active && scanBusy713) throw new InvalidOperationException("Дождитесь завершения проверки компьютера.");
+                if (gameWatchBusy) throw new InvalidOperationException("Дождитесь восстановления предыдущего сеанса.");
+                if (!active && scanBusy) throw new InvalidOperationException("Дождитесь завершения проверки компьютера.");
                 if (!active && driverInstallRunning) throw new InvalidOperationException("Дождитесь окончания установки драйверов.");
                 if (!active && selected.Count > 0 && MessageBox.Show("Приоритет отмеченных приложений временно снизится. Они продолжат работу. Продолжить?", "Game Boost", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                 // Set only after every check passes; the finally block clears it only when this
                 // click set it, and always re-enables the buttons, including on the early return
                 // when the user declines.
-                gameWatchBusy713 = ownsBusy = true;
+                gameWatchBusy = ownsBusy = true;
                 await Task.Run(() => (active ? GameBoost713.Disable : (Action<bool, BoostProcess713, BoostProcess713[], string, string>)((power, game, apps, priority, profile) => GameBoost713.Enable(power, game, apps, priority, profile)))(usePower, selectedGame, selected.ToArray(), raisePriority ? "High" : "Normal", boostPreset));
                 // The integrity check runs 2 seconds after a fresh enable, and only if the boost
                 // is still active.
@@ -55,7 +55,7 @@ namespace GarsaTor {
             } catch (Exception exception) {
                 report.Text = exception.Message;
                 Journal714.Record(active ? "boost_restore" : "game_boost", "failed", exception.Message);
-            } finally { if (ownsBusy) gameWatchBusy713 = false; toggle.IsEnabled = true; configure.IsEnabled = true; }
+            } finally { if (ownsBusy) gameWatchBusy = false; toggle.IsEnabled = true; configure.IsEnabled = true; }
         }
 
         void PowerChoice713(string choice) {
@@ -83,21 +83,21 @@ namespace GarsaTor {
             } catch (Exception exc) { answer.Text = exc.Message; } finally { button.IsEnabled = true; }
         }
 
-        bool gamesPoll715;
-        readonly Dictionary<string, BoostProcess713> gameSessions715 = new Dictionary<string, BoostProcess713>();
-        readonly Dictionary<string, string> gameNames715 = new Dictionary<string, string>();
-        readonly HashSet<string> attemptedBoost718 = new HashSet<string>();
-        readonly long gamesStartedAt717 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        long gamesOwner715;
+        bool gamesPoll;
+        readonly Dictionary<string, BoostProcess713> gameSessions = new Dictionary<string, BoostProcess713>();
+        readonly Dictionary<string, string> gameNames = new Dictionary<string, string>();
+        readonly HashSet<string> attemptedBoost = new HashSet<string>();
+        readonly long gamesStartedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        long gamesOwner;
 
         async Task PollGames715() {
             // The flag stops timer ticks from overlapping, because each await lets the next tick
             // enter; it is reset in the finally block even when polling fails.
-            if (gamesPoll715 || LicenseClient.AccountId <= 0) return; gamesPoll715 = true;
+            if (gamesPoll || LicenseClient.AccountId <= 0) return; gamesPoll = true;
             try {
                 // Switching accounts clears the tracked sessions and names, so the new owner gets
                 // no end entries for games seen under the old one.
-                var owner = LicenseClient.AccountId; if (owner != gamesOwner715) { gameSessions715.Clear(); gameNames715.Clear(); gamesOwner715 = owner; }
+                var owner = LicenseClient.AccountId; if (owner != gamesOwner) { gameSessions.Clear(); gameNames.Clear(); gamesOwner = owner; }
                 var profiles = Games715.Load();
                 var detected = await Task.Run(() => Games715.Detect().Select(g => Tuple.Create(g, profiles.Where(x => string.Equals(x.Path, g.Path, StringComparison.OrdinalIgnoreCase)).Select(x => x.Name).FirstOrDefault() ?? g.Name)).ToList());
                 // If the account changed during detection, this round's results belong to the
@@ -106,7 +106,7 @@ namespace GarsaTor {
                 foreach (var item in detected) {
                     // The session key pairs process id with start time, so a reused process id
                     // from a later launch counts as a new session and gets its own start entry.
-                    var currentGame = item.Item1; var key = currentGame.Id + "-" + currentGame.Started; bool firstObservation = !gameSessions715.ContainsKey(key); gameSessions715[key] = currentGame; gameNames715[key] = item.Item2;
+                    var currentGame = item.Item1; var key = currentGame.Id + "-" + currentGame.Started; bool firstObservation = !gameSessions.ContainsKey(key); gameSessions[key] = currentGame; gameNames[key] = item.Item2;
                     var details = Games715.Details(currentGame, item.Item2);
                     // A game seen less than 12 seconds after it started is logged as started; an
                     // older one was already running when detection first saw it.
@@ -119,10 +119,10 @@ namespace GarsaTor {
                     // auto-boosted.
                     var profile = profiles.FirstOrDefault(x => currentGame.Path.Length > 0 && string.Equals(x.Path, currentGame.Path, StringComparison.OrdinalIgnoreCase));
                     // Auto-boost runs at most once per session key, and only when nothing else
-                    // holds the shared busy flags; a failed attempt stays in attemptedBoost718, so
+                    // holds the shared busy flags; a failed attempt stays in attemptedBoost, so
                     // it is not retried until the session ends.
-                    if (profile != null && profile.Auto && !attemptedBoost718.Contains(key) && !GameBoost713.Active && !gameWatchBusy713 && !scanBusy713 && !driverInstallRunning) {
-                        gameWatchBusy713 = true; attemptedBoost718.Add(key);
+                    if (profile != null && profile.Auto && !attemptedBoost.Contains(key) && !GameBoost713.Active && !gameWatchBusy && !scanBusy && !driverInstallRunning) {
+                        gameWatchBusy = true; attemptedBoost.Add(key);
                         try { await Task.Run(() => {
                             GameBoost713.RequireFeature("game_boost");
                             // Power mode is never switched on while on battery, even for the
@@ -134,23 +134,23 @@ namespace GarsaTor {
                             GameBoost713.Report("game_boost", "active", "Автопрофиль " + profile.Name + "\n" + string.Join("\n", GameBoost713.Engine.Log));
                         }); WatchGame713(currentGame, profile.AutoStop); if (currentPage == "Game Boost") ShowGameBoost713(); }
                         catch (Exception exc) { Journal714.Record("game.boost_auto", "failed", exc.Message, details); }
-                        finally { gameWatchBusy713 = false; }
+                        finally { gameWatchBusy = false; }
                     }
                 }
                 // Keys are copied to an array first because entries are removed while iterating;
                 // all three collections drop the key together so they stay aligned.
-                foreach (var old in gameSessions715.Keys.ToArray()) { var game = gameSessions715[old]; if (!SameGame713(game)) {
-                    var details = Games715.Details(game, gameNames715[old]);
+                foreach (var old in gameSessions.Keys.ToArray()) { var game = gameSessions[old]; if (!SameGame713(game)) {
+                    var details = Games715.Details(game, gameNames[old]);
                     details["ended_observed_at"] = DateTime.UtcNow.ToString("o");
                     // Clamped at zero so a start time later than now never gives a negative
                     // duration.
                     details["duration_seconds"] = Math.Max(0d, (DateTime.UtcNow - new DateTime(game.Started, DateTimeKind.Utc)).TotalSeconds);
-                    Journal714.Record("game.ended", "completed", "Игра завершилась: " + gameNames715[old], details);
+                    Journal714.Record("game.ended", "completed", "Игра завершилась: " + gameNames[old], details);
                     // The session also counts as local playtime of the catalogue game started as this process.
                     LocalPlayProfile.Add(game.Name, (double)details["duration_seconds"] / 3600);
-                    gameSessions715.Remove(old); attemptedBoost718.Remove(old); gameNames715.Remove(old);
+                    gameSessions.Remove(old); attemptedBoost.Remove(old); gameNames.Remove(old);
                 } }
-            } catch (Exception exc) { UpdateLog.Write("game.monitor", exc.Message); } finally { gamesPoll715 = false; }
+            } catch (Exception exc) { UpdateLog.Write("game.monitor", exc.Message); } finally { gamesPoll = false; }
         }
 
         async void NewsTimer712(object sender, EventArgs arguments) {

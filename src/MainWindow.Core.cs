@@ -17,42 +17,42 @@ namespace GarsaTor
         HealthReport honestHealth;
         string currentPage = "Центр ПК";
         readonly List<Tuple<CheckBox, Finding>> findingChecks = new List<Tuple<CheckBox, Finding>>();
-        string driversTab719 = "Updates";
-        bool scanBusy713, driverInstallRunning;
-        TextBlock scanStage713;
+        string driversTab = "Updates";
+        bool scanBusy, driverInstallRunning;
+        TextBlock scanStage;
         ProgressBar scanProgress;
         List<Finding> pendingDriverInstall;
-        OperationProgressWindow currentInstall713;
+        OperationProgressWindow currentInstall;
 
         // Licence check, service status and games timers. The signed licence lease lasts at most
         // 300 s (UpdateTrust.VerifyLease), so the licence is checked every minute.
         bool entitlementBusy;
         readonly DispatcherTimer entitlementTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         readonly DispatcherTimer serviceTimer = new DispatcherTimer();
-        readonly DispatcherTimer gamesTimer715 = new DispatcherTimer();
+        readonly DispatcherTimer gamesTimer = new DispatcherTimer();
 
         // Game Boost watcher and its telemetry.
-        readonly DispatcherTimer gameWatcher713 = new DispatcherTimer();
-        bool gameWatcherReady713, gameWatchBusy713;
-        BoostProcess713 watchedGame713, telemetryGame715;
-        DateTime telemetryAt715, telemetryReport715, boostStarted713;
-        double telemetryCpu715 = -1;
-        TextBlock boostTelemetry713;
+        readonly DispatcherTimer gameWatcher = new DispatcherTimer();
+        bool gameWatcherReady, gameWatchBusy;
+        BoostProcess713 watchedGame, telemetryGame;
+        DateTime telemetryAt, telemetryReport, boostStarted;
+        double telemetryCpu = -1;
+        TextBlock boostTelemetry;
 
         // Tray icon.
-        System.Windows.Forms.NotifyIcon tray713;
-        System.Drawing.Icon trayIcon713;
-        bool trayClose713 = true, trayNotice713, exitRequested713;
+        System.Windows.Forms.NotifyIcon tray;
+        System.Drawing.Icon trayIcon;
+        bool trayClose = true, trayNotice, exitRequested;
 
         // Device commands, health, news, service and assistant.
         readonly HashSet<int> handledDeviceCommands = new HashSet<int>();
-        bool healthBusy, newsBusy712;
-        DateTime newsChecked712 = DateTime.MinValue;
-        List<Dictionary<string, object>> newsPosts712 = new List<Dictionary<string, object>>();
-        System.Windows.Forms.NotifyIcon newsIcon712;
-        string newsClickUrl712, newsClickId712;
-        Window newsToast712;
-        Action newsToastAction712;
+        bool healthBusy, newsBusy;
+        DateTime newsChecked = DateTime.MinValue;
+        List<Dictionary<string, object>> newsPosts = new List<Dictionary<string, object>>();
+        System.Windows.Forms.NotifyIcon newsIcon;
+        string newsClickUrl, newsClickId;
+        Window newsToast;
+        Action newsToastAction;
         string serviceState, serviceContact;
         TextBlock serviceLine, serviceLast;
         readonly List<Dictionary<string, string>> aiMessages = new List<Dictionary<string, string>>();
@@ -121,7 +121,7 @@ namespace GarsaTor
             EnableTray713();
             Closed += OnWindowClosed;
             entitlementTimer.Tick += OnEntitlementCheckRequested;
-            gamesTimer715.Tick += NewsTimer712;
+            gamesTimer.Tick += NewsTimer712;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             Navigate(currentPage);
         }

@@ -85,9 +85,9 @@ namespace GarsaTor
                 var failures = new List<string>();
                 int success = 0, alreadyCurrent = 0;
                 var progress719 = new OperationProgressWindow("Pulse AutoRoute — установка драйверов") { Owner = this };
-                // currentInstall713 is set before the first await so the outer catch can close
+                // currentInstall is set before the first await so the outer catch can close
                 // this window on any failure; finally clears it.
-                currentInstall713 = progress719; progress719.Show(); string operationId = progress719.OperationId;
+                currentInstall = progress719; progress719.Show(); string operationId = progress719.OperationId;
                 // Preparation failure returns before anything is announced to CloudSync or
                 // installed, so no operation record is created. Only the counted channels can
                 // need a restore point; the server permits cover the channels whose start
@@ -316,8 +316,8 @@ namespace GarsaTor
                 // after a run that got past the restore point.
                 foreach (var blocked in manualPackages) CloudSync.DriverResult(blocked, operationId, "skipped", "manual", "blocked_by_policy", "");
             }
-            catch (Exception exception) { currentInstall713?.Complete(false, exception.Message); DriverNotice714("Установка остановлена", exception.Message); }
-            finally { DriverPermits713.ReleaseUnstarted(); currentInstall713 = null; }
+            catch (Exception exception) { currentInstall?.Complete(false, exception.Message); DriverNotice714("Установка остановлена", exception.Message); }
+            finally { DriverPermits713.ReleaseUnstarted(); currentInstall = null; }
         }
     }
 }

@@ -438,9 +438,9 @@ public sealed partial class MainWindow : Window
     border.Child = (UIElement) button;
     grid.Children.Add((UIElement) border);
     header.Children.Add((UIElement) grid);
-    this.scanStage713 = this.Copy(running ? "Windows собирает данные. Продолжительность зависит от компьютера и сети." : "Установка начнётся только после вашего выбора.", 13.0);
-    this.scanStage713.HorizontalAlignment = HorizontalAlignment.Center;
-    header.Children.Add((UIElement) this.scanStage713);
+    this.scanStage = this.Copy(running ? "Windows собирает данные. Продолжительность зависит от компьютера и сети." : "Установка начнётся только после вашего выбора.", 13.0);
+    this.scanStage.HorizontalAlignment = HorizontalAlignment.Center;
+    header.Children.Add((UIElement) this.scanStage);
     if (running)
     {
       double width = 25.0;
@@ -525,14 +525,14 @@ public sealed partial class MainWindow : Window
 
   /// <summary>
   /// Rebuilds the whole drivers page; every tab click calls it again, with the selected tab kept in
-  /// driversTab719.
+  /// driversTab.
   /// </summary>
   private void ShowDrivers719()
   {
     // Without a result, or while a scan is busy, the scan screen is shown in place of the tabs.
-    if (this.result == null || this.scanBusy713)
+    if (this.result == null || this.scanBusy)
     {
-      this.ShowDriverScan713(this.scanBusy713);
+      this.ShowDriverScan713(this.scanBusy);
     }
     else
     {
@@ -561,17 +561,17 @@ public sealed partial class MainWindow : Window
       {
         // Copied per iteration so each click handler sets its own tab name.
         string tab = key;
-        Button button = SecondaryButton(tab, this.driversTab719 == tab ? MainWindow.Accent : MainWindow.Muted);
+        Button button = SecondaryButton(tab, this.driversTab == tab ? MainWindow.Accent : MainWindow.Muted);
         button.Margin = new Thickness(0.0, 0.0, 10.0, 8.0);
         button.Click += (RoutedEventHandler) ((param0, param1) =>
         {
-          this.driversTab719 = tab;
+          this.driversTab = tab;
           this.ShowDrivers719();
         });
         tabs.Children.Add((UIElement) button);
       }
       page.Children.Add((UIElement) tabs);
-      if (this.driversTab719 == "Актуальные")
+      if (this.driversTab == "Актуальные")
       {
         List<DriverRecord> list = this.result.DriverRecords.Where<DriverRecord>((Func<DriverRecord, bool>) (d => DriverCandidates719.CurrentInCatalog(d, this.result))).ToList<DriverRecord>();
         page.Children.Add((UIElement) this.Copy("Версия равна или новее проверенного пакета в каталоге ElbeVio. Это сравнение с известным пакетом, а не подтверждение проверки всех сайтов производителей.", 13.0));
@@ -580,25 +580,25 @@ public sealed partial class MainWindow : Window
         foreach (DriverRecord driverRecord in list)
           page.Children.Add((UIElement) this.SimpleAlert(driverRecord.DeviceName, driverRecord.Version + " · " + driverRecord.Provider + " · " + MainWindow.Date719(driverRecord.Date), MainWindow.Green));
       }
-      else if (this.driversTab719 == "Установленные")
+      else if (this.driversTab == "Установленные")
       {
         this.ShowInstalled7140(page);
       }
       else
       {
-        if (this.driversTab719 == "Manual Sources")
+        if (this.driversTab == "Manual Sources")
         {
           page.Children.Add((UIElement) this.Copy("Здесь только подбор для обнаруженного оборудования. Эти страницы не считаются обновлениями и не входят в Update All.", 13.0));
           this.AddDriverCatalog717(page);
           this.AddDriverSources715(page, true);
         }
-        else if (this.driversTab719 == "Gaming Components")
+        else if (this.driversTab == "Gaming Components")
         {
           this.ShowGamingComponents719(page);
         }
         else
         {
-          if (this.driversTab719 == "Не удалось подобрать")
+          if (this.driversTab == "Не удалось подобрать")
           {
             // "auto_resolve" findings are the ones for which no specific package was matched.
             List<Finding> list = this.result.Findings.Where<Finding>((Func<Finding, bool>) (f => f.AutomationMode == "auto_resolve")).ToList<Finding>();

@@ -16,11 +16,11 @@ namespace GarsaTor {
         private async Task SearchAndInstall713(DriverRecord device, ScanResult snapshot, Button button) {
             // Search and install share one guard: either flag blocks both paths, so only one
             // operation runs at a time.
-            if (scanBusy713 || driverInstallRunning) { Toast("Операция выполняется", "Дождитесь поиска или установки."); return; }
+            if (scanBusy || driverInstallRunning) { Toast("Операция выполняется", "Дождитесь поиска или установки."); return; }
             if (GameBoost713.Active) { Toast("Идёт игровой сеанс", "Выключите Game Boost перед поиском и установкой."); return; }
             // Both flags are set because this method searches and then installs; the finally block
             // resets both and restores the button whatever the outcome.
-            scanBusy713 = true; driverInstallRunning = true; button.IsEnabled = false; button.Content = "Поиск в Windows Update…";
+            scanBusy = true; driverInstallRunning = true; button.IsEnabled = false; button.Content = "Поиск в Windows Update…";
             try {
                 var ids = new HashSet<string>(device.HardwareIds, StringComparer.OrdinalIgnoreCase);
                 Journal714.Record("drivers.device_search", "started", device.DeviceName, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()}});
@@ -56,7 +56,7 @@ namespace GarsaTor {
                 DriverIdentity.Prepare(snapshot);
                 // Cleared before navigating because InstallSelectedCore714 runs while this method
                 // still holds the flag; driverInstallRunning stays set until the finally block.
-                scanBusy713 = false;
+                scanBusy = false;
                 currentPage="Драйверы"; Navigate(currentPage);
                 var selected = new HashSet<string>(matches.Select(DriverPermits713.Identity));
                 // Checkboxes on the freshly rendered Drivers page are driven by identity, so only
@@ -68,7 +68,7 @@ namespace GarsaTor {
             } catch (Exception ex) {
                 Journal714.Record("drivers.device_search", "failed", device.DeviceName+" · "+ex.Message, null); Toast("Поиск или установка не завершены", ex.Message);
             }
-            finally { scanBusy713 = false; driverInstallRunning=false; button.IsEnabled=true; button.Content="Найти и установить для устройства"; }
+            finally { scanBusy = false; driverInstallRunning=false; button.IsEnabled=true; button.Content="Найти и установить для устройства"; }
         }
         private async void Rescan713() {
             // The resolution cache is cleared first so a rescan resolves drivers again instead of
@@ -84,7 +84,7 @@ namespace GarsaTor {
         private async Task RunDriverSelection719(Button button, List<Finding> selected) {
             // Refuses while a scan is active too, since installing against a snapshot being
             // rebuilt could act on stale rows.
-            if (driverInstallRunning || scanBusy713) { Toast("Дождитесь завершения операции", "Проверка или установка уже выполняется."); return; }
+            if (driverInstallRunning || scanBusy) { Toast("Дождитесь завершения операции", "Проверка или установка уже выполняется."); return; }
             driverInstallRunning = true; button.IsEnabled = false;
             try {
                 await InstallSelectedCore714(button, new RoutedEventArgs(), selected);
@@ -145,7 +145,7 @@ namespace GarsaTor {
         private sealed class DriverTabSwitch {
             public DriverUpdatesView view; public string tab;
             public DriverTabSwitch(){}
-            public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab719=tab; view.owner.ShowUpdates712(); }
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab=tab; view.owner.ShowUpdates712(); }
         }
         private sealed class CatalogLink {
             public DriverUpdatesView view; public Finding f;

@@ -20,18 +20,18 @@ namespace GarsaTor {
         async void GameWatch713(object o, EventArgs e) {
             // Restore is awaited below, so a later tick can fire before it finishes; this flag
             // keeps a second restore from starting.
-            if (gameWatchBusy713) return;
+            if (gameWatchBusy) return;
             if (!GameBoost713.Active) { StopGameWatcher713(); return; }
             try {
-                if (boostTelemetry713 != null)
-                    boostTelemetry713.Text = "Сеанс: " + (DateTime.Now - boostStarted713).ToString("hh\\:mm\\:ss") + " · доступно RAM: " +
+                if (boostTelemetry != null)
+                    boostTelemetry.Text = "Сеанс: " + (DateTime.Now - boostStarted).ToString("hh\\:mm\\:ss") + " · доступно RAM: " +
                                              new WindowsBoost713().FreeMemory() + " МБ";
             } catch { }
             MeasureGame715();
             // Nothing changes while the watched game is still running. A null watched game also
             // returns here, so restore never runs without a game to compare against.
-            if (watchedGame713 == null || SameGame713(watchedGame713)) return;
-            gameWatchBusy713 = true;
+            if (watchedGame == null || SameGame713(watchedGame)) return;
+            gameWatchBusy = true;
             try {
                 bool restored = await Task.Run(() => GameBoost713.Engine.Restore());
                 // A partial restore leaves settings mixed. The window is brought back from the
@@ -49,7 +49,7 @@ namespace GarsaTor {
                 await Task.Run(() => Journal714.Flush());
                 await Task.Run(() => GameBoost713.Report("boost_restore", "restored", "Игра завершилась. Прежние настройки восстановлены."));
                 if (currentPage == "Game Boost") ShowGameBoost713();
-                if (tray713 != null) tray713.ShowBalloonTip(4000, "Игровой сеанс завершён", "Питание и приоритет восстановлены.", System.Windows.Forms.ToolTipIcon.Info);
+                if (tray != null) tray.ShowBalloonTip(4000, "Игровой сеанс завершён", "Питание и приоритет восстановлены.", System.Windows.Forms.ToolTipIcon.Info);
             } catch (Exception ex) {
                 StopGameWatcher713();
                 Journal714.Record("boost_restore", "failed", ex.Message, null);
@@ -59,7 +59,7 @@ namespace GarsaTor {
             } finally {
                 // Cleared on every path, including failures, so a later session can be watched
                 // again.
-                gameWatchBusy713 = false;
+                gameWatchBusy = false;
             }
         }
 
@@ -75,7 +75,7 @@ namespace GarsaTor {
             }
             // Installing cannot overlap a scan, another install or a boost session, because each
             // of them changes system state.
-            if (driverInstallRunning || scanBusy713 || GameBoost713.Active) {
+            if (driverInstallRunning || scanBusy || GameBoost713.Active) {
                 Toast("Операция недоступна", "Завершите проверку, установку или игровой сеанс.");
                 return;
             }

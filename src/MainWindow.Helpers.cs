@@ -120,33 +120,33 @@ public sealed partial class MainWindow:Window{
  void WatchGame713(BoostProcess713 game,bool autoStop)
  {
   // When autoStop is false, no game is watched for auto-restore, but telemetry still targets it.
-  // Setting telemetryCpu715 to -1 marks that no CPU baseline exists yet, so the first measurement
+  // Setting telemetryCpu to -1 marks that no CPU baseline exists yet, so the first measurement
   // only records one.
-  watchedGame713=autoStop?game:null;telemetryGame715=game;telemetryAt715=DateTime.UtcNow;telemetryReport715=DateTime.UtcNow;telemetryCpu715=-1;boostStarted713=DateTime.Now;
-  // The Tick handler, GameWatch713, is attached only once because gameWatcherReady713 guards it;
+  watchedGame=autoStop?game:null;telemetryGame=game;telemetryAt=DateTime.UtcNow;telemetryReport=DateTime.UtcNow;telemetryCpu=-1;boostStarted=DateTime.Now;
+  // The Tick handler, GameWatch713, is attached only once because gameWatcherReady guards it;
   // later calls only swap the watched game and restart the timer, so events never pile up across
   // sessions.
-  if(!gameWatcherReady713){gameWatcherReady713=true;gameWatcher713.Interval=TimeSpan.FromSeconds(5);gameWatcher713.Tick+=GameWatch713;}
-  gameWatcher713.Start();
+  if(!gameWatcherReady){gameWatcherReady=true;gameWatcher.Interval=TimeSpan.FromSeconds(5);gameWatcher.Tick+=GameWatch713;}
+  gameWatcher.Start();
  }
 
  void MeasureGame715()
  {
   // Memory values are whole megabytes because of integer division by 1048576; for example
   // 3221225472 bytes gives 3072.
-  if(telemetryGame715==null||!SameGame713(telemetryGame715))return;try{using(Process p=Process.GetProcessById(telemetryGame715.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt715).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted713).TotalSeconds;
+  if(telemetryGame==null||!SameGame713(telemetryGame))return;try{using(Process p=Process.GetProcessById(telemetryGame.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted).TotalSeconds;
   // CPU share is the growth in processor time divided by wall time and by core count, clamped to
   // 0..100. Example: 4000 ms of CPU over 5000 ms on 8 cores gives 4000/5000/8*100 = 10.0%.
-  if(telemetryCpu715>=0&&elapsed>0){double cpuPercent=Math.Min(100,Math.Max(0,(cpuMs-telemetryCpu715)/elapsed/Environment.ProcessorCount*100));GameBoost713.Engine.Metrics["game_cpu_percent"]=Math.Round(cpuPercent,1);if(boostTelemetry713!=null)boostTelemetry713.Text+= " · игра: "+mb+" МБ RAM · CPU "+cpuPercent.ToString("0.0")+"% от всего ПК";}
+  if(telemetryCpu>=0&&elapsed>0){double cpuPercent=Math.Min(100,Math.Max(0,(cpuMs-telemetryCpu)/elapsed/Environment.ProcessorCount*100));GameBoost713.Engine.Metrics["game_cpu_percent"]=Math.Round(cpuPercent,1);if(boostTelemetry!=null)boostTelemetry.Text+= " · игра: "+mb+" МБ RAM · CPU "+cpuPercent.ToString("0.0")+"% от всего ПК";}
    // The baseline moves forward on every tick, but the journal gets a snapshot only once 60
    // seconds have passed. The metrics are copied into a new dictionary so later updates do not
    // change entries already recorded.
-   telemetryCpu715=cpuMs;telemetryAt715=now;if((now-telemetryReport715).TotalSeconds>=60){telemetryReport715=now;Journal714.Record("game.metrics","running","Измерения игрового сеанса: "+telemetryGame715.Name,new Dictionary<string,object>(GameBoost713.Engine.Metrics));}}}catch(Exception failure){UpdateLog.Write("game.metrics",failure.Message);}
+   telemetryCpu=cpuMs;telemetryAt=now;if((now-telemetryReport).TotalSeconds>=60){telemetryReport=now;Journal714.Record("game.metrics","running","Измерения игрового сеанса: "+telemetryGame.Name,new Dictionary<string,object>(GameBoost713.Engine.Metrics));}}}catch(Exception failure){UpdateLog.Write("game.metrics",failure.Message);}
  }
 
  void StopGameWatcher713()
  {
-  gameWatcher713.Stop();watchedGame713=null;
+  gameWatcher.Stop();watchedGame=null;
  }
 
  void ShowComponents720(StackPanel body)

@@ -166,9 +166,9 @@ namespace GarsaTor
             // notice replaces the empty list.
             checks=new List<Tuple<CheckBox,BoostProcess713>>();foreach(var item in processes.Where(x=>WindowsBoost713.Closable(x.Name))){var ch=new CheckBox{Content=item.ToString(),Foreground=B(Text),Margin=new Thickness(0,5,0,5)};checks.Add(Tuple.Create(ch,item));config.Children.Add(ch);}if(checks.Count==0)config.Children.Add(Copy("Нет необязательных приложений из разрешённого списка.",13));
             configure=new Expander{Header="Настроить игровой сеанс",Foreground=B(Text),Content=config,IsExpanded=false,MaxWidth=570,Margin=new Thickness(0,12,0,12)};
-            toggle=PrimaryButton(GameBoost713.Active?"Выключить и восстановить":"Включить Game Boost");boostTelemetry713=Copy(GameBoost713.Active?"Измеряем ресурсы игрового сеанса…":"Доступная RAM измеряется при запуске сеанса. Это не показатель FPS.",13);
+            toggle=PrimaryButton(GameBoost713.Active?"Выключить и восстановить":"Включить Game Boost");boostTelemetry=Copy(GameBoost713.Active?"Измеряем ресурсы игрового сеанса…":"Доступная RAM измеряется при запуске сеанса. Это не показатель FPS.",13);
             toggle.Background=B(C("#FF363D"));toggle.Width=265;toggle.Height=50;toggle.Margin=new Thickness(0,24,0,10);stack.Children.Add(toggle);
-            var hero=PremiumCard(stack,"#29292C");hero.MaxWidth=520;hero.HorizontalAlignment=HorizontalAlignment.Center;hero.Width=520;body.Children.Add(hero);body.Children.Add(configure);body.Children.Add(boostTelemetry713);
+            var hero=PremiumCard(stack,"#29292C");hero.MaxWidth=520;hero.HorizontalAlignment=HorizontalAlignment.Center;hero.Width=520;body.Children.Add(hero);body.Children.Add(configure);body.Children.Add(boostTelemetry);
             report=Copy(GameBoost713.Engine.Log.Count==0?"Питание · приоритет игры · выбранные приложения\nПеред изменениями сохраняется снимок настроек. Можно включить автоматическое восстановление после выхода из выбранной игры или нажать «Выключить и восстановить». Настройте процесс игры и список закрытия перед первым включением.":String.Join("\n",GameBoost713.Engine.Log),13);var reportCard=PremiumCard(report,"#1C1C25");body.Children.Add(reportCard);
             toggle.Click+=Boost713;
             var apps=new WrapPanel();foreach(var link in new[]{new[]{"Игровой режим Windows","ms-settings:gaming-gamemode"},new[]{"Графика и GPU","ms-settings:display-advancedgraphics"},new[]{"Питание Windows","ms-settings:powersleep"},new[]{"Экран и частота обновления","ms-settings:display-advanced"},new[]{"Захват игры и записи","ms-settings:gaming-gamedvr"},new[]{"Приложения автозагрузки","ms-settings:startupapps"}}){var b=SecondaryButton(link[0],Muted);b.Margin=new Thickness(0,0,10,10);b.Click+=delegate{try{Process.Start(link[1]);}catch(Exception ex){MessageBox.Show(ex.Message,"ElbeVio");}};apps.Children.Add(b);}    
@@ -179,13 +179,13 @@ namespace GarsaTor
         private void StartGames715()
         {
             // While the timer runs, it ticks every 5 seconds.
-            gamesTimer715.Interval = TimeSpan.FromSeconds(5);
-            gamesTimer715.Start();
+            gamesTimer.Interval = TimeSpan.FromSeconds(5);
+            gamesTimer.Start();
         }
 
         private void StopGames715()
         {
-            gamesTimer715.Stop();
+            gamesTimer.Stop();
         }
     }
 }

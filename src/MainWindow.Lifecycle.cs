@@ -23,7 +23,7 @@ namespace GarsaTor
         /// </summary>
         private void OnWindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (gameWatchBusy713) { e.Cancel = true; Toast("Game Boost", "Дождитесь применения или восстановления настроек."); return; }
+            if (gameWatchBusy) { e.Cancel = true; Toast("Game Boost", "Дождитесь применения или восстановления настроек."); return; }
             if (driverInstallRunning) { e.Cancel = true; Toast("Идёт установка", "Дождитесь завершения установки драйверов перед закрытием приложения."); }
         }
         private async void OnEntitlementCheckRequested(object sender, System.EventArgs e)

@@ -15,8 +15,8 @@ namespace GarsaTor
             // Skips if a poll is already running, or if the last successful fetch is too recent:
             // 55 s normally, 300 s while GameBoost713 is active. force bypasses only the interval,
             // never the busy flag.
-            if (newsBusy712 || (!force && DateTime.UtcNow - newsChecked712 < TimeSpan.FromSeconds(GameBoost713.Active ? 300 : 55))) return;
-            newsBusy712 = true;
+            if (newsBusy || (!force && DateTime.UtcNow - newsChecked < TimeSpan.FromSeconds(GameBoost713.Active ? 300 : 55))) return;
+            newsBusy = true;
             // The account is captured before the request so a response that arrives after an
             // account switch can be dropped.
             var account = LicenseClient.AccountId;
@@ -33,12 +33,12 @@ namespace GarsaTor
                     if (posts == null) throw new InvalidOperationException("Сервер не вернул ленту новостей.");
                     // Posts without both "slug" and "title" are dropped, which lets the code below
                     // index those keys directly.
-                    newsPosts712 = posts.Cast<object>().OfType<Dictionary<string, object>>().Where(x => x.ContainsKey("slug") && x.ContainsKey("title")).ToList();
+                    newsPosts = posts.Cast<object>().OfType<Dictionary<string, object>>().Where(x => x.ContainsKey("slug") && x.ContainsKey("title")).ToList();
                     // The check time advances only after a usable feed arrives, so a failed
                     // request is retried on the next call rather than after the full interval.
-                    newsChecked712 = DateTime.UtcNow;
+                    newsChecked = DateTime.UtcNow;
                     var state = NewsState712.Load();
-                    var unread = newsPosts712.Where(x => state.ShouldNotify(NewsState712.Key(x))).ToList();
+                    var unread = newsPosts.Where(x => state.ShouldNotify(NewsState712.Key(x))).ToList();
                     if (unread.Count > 0)
                     {
                         // Picks a single post for the balloon, preferring one whose severity is
@@ -47,21 +47,21 @@ namespace GarsaTor
                         var note = unread.OrderByDescending(x => Convert.ToString(x.ContainsKey("severity") ? x["severity"] : "") == "critical" ? 1 : 0).First();
                         // The tray icon is created once and reused. Its click handler reads the
                         // newsClick fields, so later polls retarget it without adding handlers.
-                        if (newsIcon712 == null)
+                        if (newsIcon == null)
                         {
-                            newsIcon712 = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Visible = true };
-                            newsIcon712.BalloonTipClicked += (_, __) => OpenNews712(newsClickUrl712, newsClickId712);
-                            Closed += (_, __) => { try { newsIcon712.Visible = false; newsIcon712.Dispose(); } catch { } };
+                            newsIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Visible = true };
+                            newsIcon.BalloonTipClicked += (_, __) => OpenNews712(newsClickUrl, newsClickId);
+                            Closed += (_, __) => { try { newsIcon.Visible = false; newsIcon.Dispose(); } catch { } };
                         }
-                        newsClickUrl712 = Convert.ToString(note["slug"]);
-                        newsClickId712 = NewsState712.Key(note);
-                        newsIcon712.BalloonTipTitle = "ElbeVio · " + Convert.ToString(note["title"]);
+                        newsClickUrl = Convert.ToString(note["slug"]);
+                        newsClickId = NewsState712.Key(note);
+                        newsIcon.BalloonTipTitle = "ElbeVio · " + Convert.ToString(note["title"]);
                         var body = Convert.ToString(note.ContainsKey("summary") ? note["summary"] : "");
                         // The summary is cut to 200 characters and the count of other unread posts
                         // is appended. With 3 unread posts this adds " · ещё новых: 2".
-                        newsIcon712.BalloonTipText = (body.Length > 200 ? body.Substring(0, 200) : body) + (unread.Count > 1 ? " · ещё новых: " + (unread.Count - 1) : "");
-                        newsIcon712.BalloonTipIcon = Convert.ToString(note.ContainsKey("severity") ? note["severity"] : "") == "critical" ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info;
-                        newsIcon712.ShowBalloonTip(8000);
+                        newsIcon.BalloonTipText = (body.Length > 200 ? body.Substring(0, 200) : body) + (unread.Count > 1 ? " · ещё новых: " + (unread.Count - 1) : "");
+                        newsIcon.BalloonTipIcon = Convert.ToString(note.ContainsKey("severity") ? note["severity"] : "") == "critical" ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info;
+                        newsIcon.ShowBalloonTip(8000);
                         ShowInAppNewsToast712(Convert.ToString(note["title"]), body, "Читать новость", () => OpenNews712(Convert.ToString(note["slug"]), NewsState712.Key(note)));
                         // Every unread post is marked notified, not only the one shown, so the
                         // rest are not announced again on the next poll.
@@ -71,7 +71,7 @@ namespace GarsaTor
                 }
                 catch (Exception ex) { UpdateLog.Write("news.feed", ex.Message); }
             }
-            finally { newsBusy712 = false; }
+            finally { newsBusy = false; }
         }
         private async void AddPublicNews712(StackPanel body)
         {
@@ -82,7 +82,7 @@ namespace GarsaTor
             // the list shows the posts cached so far.
             await PollNews712(true);
             var state = NewsState712.Load();
-            foreach (var item in newsPosts712)
+            foreach (var item in newsPosts)
             {
                 var row = new StackPanel(); var slug = Convert.ToString(item["slug"]); var id = NewsState712.Key(item);
                 row.Children.Add(T((state.Read.Contains(id) ? "" : "● ") + Convert.ToString(item["title"]), 19, Text, FontWeights.SemiBold));
@@ -91,9 +91,9 @@ namespace GarsaTor
                 var read = SecondaryButton("Читать статью", Accent); read.Click += (_, __) => OpenNews712(slug, id); row.Children.Add(read);
                 box.Children.Add(PremiumCard(row, "#1C1C25"));
             }
-            // newsChecked712 stays at DateTime.MinValue until the first successful fetch, so that
+            // newsChecked stays at DateTime.MinValue until the first successful fetch, so that
             // value marks the feed as unreachable rather than empty.
-            status.Text = newsPosts712.Count > 0 ? "Непрочитано: " + newsPosts712.Count(x => !state.Read.Contains(NewsState712.Key(x))) : (newsChecked712 == DateTime.MinValue ? "Сервис новостей недоступен. Повторите позже." : "Опубликованных новостей пока нет.");
+            status.Text = newsPosts.Count > 0 ? "Непрочитано: " + newsPosts.Count(x => !state.Read.Contains(NewsState712.Key(x))) : (newsChecked == DateTime.MinValue ? "Сервис новостей недоступен. Повторите позже." : "Опубликованных новостей пока нет.");
         }
 
         private async System.Threading.Tasks.Task RefreshHonestHealth()

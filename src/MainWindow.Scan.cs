@@ -21,10 +21,10 @@ namespace GarsaTor
         {
             // Returns without scanning while a scan is running, or while drivers are being
             // installed unless this is the rescan after an install.
-            if (scanBusy713 || (driverInstallRunning && !afterInstall)) return;
-            // Game Boost blocks scans before scanBusy713 is set, so nothing needs undoing here.
+            if (scanBusy || (driverInstallRunning && !afterInstall)) return;
+            // Game Boost blocks scans before scanBusy is set, so nothing needs undoing here.
             if (GameBoost713.Active) { statusText.Text = "Проверки приостановлены на время Game Boost"; return; }
-            scanBusy713 = true;
+            scanBusy = true;
             if (userInitiated) { currentPage = "Драйверы"; pageTitle.Text = currentPage; UpdateNavStyles(); ShowDriverScan713(true); }
             ScanProgress714 progress = null;
             if (userInitiated) { progress = new ScanProgress714 { Owner = this }; progress.Show(); }
@@ -53,7 +53,7 @@ namespace GarsaTor
                 if (progress != null) progress.Step(2, "Определяем точные модели и параметры компонентов…");
                 var hardwareIntelligence = await Task.Run(() => HardwareIntelligence719.Snapshot());
                 if (progress != null) progress.Step(3, "Сверяем совместимость и проверенные источники…");
-                if (scanStage713 != null) scanStage713.Text = "Устройства определены. Сверяем каталог и официальные источники…";
+                if (scanStage != null) scanStage.Text = "Устройства определены. Сверяем каталог и официальные источники…";
                 // Enrichment changes result in place, so automaticUpdates below must be counted
                 // after this step.
                 await Task.Run(() => CatalogService.Enrich(result, advanced));
@@ -66,7 +66,7 @@ namespace GarsaTor
                 // The search is marked partial whenever Windows Update reported an error. Zero
                 // offers without an error still does not prove every OEM driver is current.
                 Journal714.Record("drivers.search", string.IsNullOrWhiteSpace(WindowsUpdateAgent.LastSearchError) ? "completed" : "partial", "Поиск готовых драйверов: " + automaticUpdates + ". Установленных устройств: " + result.DriverRecords.Count + ". " + (string.IsNullOrWhiteSpace(WindowsUpdateAgent.LastSearchError) ? "Windows Update не сообщил об ошибке. Ноль предложений не подтверждает актуальность всех OEM-драйверов." : WindowsUpdateAgent.LastSearchError), new Dictionary<string,object>{{"ready_updates",automaticUpdates},{"installed_devices",result.DriverRecords.Count},{"hardware_ids",result.HardwareIds.Count},{"manufacturer",result.Manufacturer},{"model",result.Model},{"windows_update_error",WindowsUpdateAgent.LastSearchError},{"automatic_channels",new string[]{"windows_update_including_optional","verified_server_catalog"}},{"manual_channels",new string[]{"microsoft_update_catalog_web","oem_vendor_web"}},{"catalog_error",result.SourceErrors.ContainsKey("EnrichCatalog") ? result.SourceErrors["EnrichCatalog"] : ""}});
-                if (scanStage713 != null) scanStage713.Text = "Сохраняем инвентаризацию и результаты проверки…";
+                if (scanStage != null) scanStage.Text = "Сохраняем инвентаризацию и результаты проверки…";
                 await Task.Run(() => SaveInventorySnapshot());
                 if (progress != null) progress.Step(5, "Сохраняем полный результат проверки…");
                 Journal714.Record("system.scan.report", "completed", "Результат проверки компьютера", ComputerContext714.Health(honestHealth));
@@ -84,7 +84,7 @@ namespace GarsaTor
                 if (progress != null) progress.Step(7, "Проверка завершена");
                 // Cleared before Navigate so the page it opens sees the scan as finished. finally
                 // clears it again on every path.
-                scanBusy713 = false;
+                scanBusy = false;
                 Navigate(currentPage);
                 if (userInitiated) Toast("Сканирование завершено", "Автоматических обновлений: " + automaticUpdates + ". Проблемных устройств: " + result.ProblemDevices + ".");
             }
@@ -92,7 +92,7 @@ namespace GarsaTor
                 ClientTelemetry.ActionUpdate(telemetryCode, "system.scan", "Сканирование компьютера", "failed", 100, "Ошибка", 0, null, ex.Message);
                 statusText.Text = "Ошибка проверки"; statusDot.Background = B(Red); if (userInitiated) ShowDriverScan713(false); Toast("Не удалось завершить проверку", ex.Message);
             }
-            finally { if (progress != null) progress.Finish(); scanBusy713 = false; scanButton.IsEnabled = true; contentHost.Children.Remove(scanProgress); }
+            finally { if (progress != null) progress.Finish(); scanBusy = false; scanButton.IsEnabled = true; contentHost.Children.Remove(scanProgress); }
         }
 
         /// <summary>
