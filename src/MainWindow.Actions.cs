@@ -187,7 +187,7 @@ namespace GarsaTor
 
             try
             {
-                await InstallSelectedCore714(sender, e);
+                await InstallSelectedCore(sender, e);
             }
             catch (Exception ex)
             {

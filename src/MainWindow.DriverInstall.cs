@@ -12,7 +12,7 @@ namespace GarsaTor
     {
         // Every install button ends here: a given selection is queued for InstallDriversAsync, and
         // null leaves it to the ticked rows. Callers set driverInstallRunning first.
-        Task InstallSelectedCore714(object sender, RoutedEventArgs e, List<Finding> selected = null) { pendingDriverInstall = selected; return InstallDriversAsync(); }
+        Task InstallSelectedCore(object sender, RoutedEventArgs e, List<Finding> selected = null) { pendingDriverInstall = selected; return InstallDriversAsync(); }
 
         // v7.14.0: driver pipeline is sequential and has one explicit completion state.
         async Task InstallDriversAsync()
@@ -25,12 +25,12 @@ namespace GarsaTor
             // Distinct removes the same finding checked twice; duplicates by identity are
             // collapsed again after the guards below.
             var selected = requested719 ?? findingChecks.Where(p => p.Item1.IsChecked == true).Select(p => p.Item2).Distinct().ToList();
-            if (selected.Count == 0) { DriverNotice714("Ничего не выбрано", "Отметьте хотя бы одно обновление или нажмите «Установить всё официальное». "); return; }
-            if (GameBoost713.Active) { DriverNotice714("Идёт игровой сеанс", "Выключите Game Boost перед установкой драйверов."); return; }
+            if (selected.Count == 0) { DriverNotice("Ничего не выбрано", "Отметьте хотя бы одно обновление или нажмите «Установить всё официальное». "); return; }
+            if (GameBoost713.Active) { DriverNotice("Идёт игровой сеанс", "Выключите Game Boost перед установкой драйверов."); return; }
             // Catalog-search and support-assist modes are not single confirmed updates, so one
             // such item stops the whole run before anything is recorded or counted against the
             // quota.
-            if (selected.Any(f => f.AutomationMode == "oem_catalog_search" || f.AutomationMode == "oem_support_assist")) { DriverNotice714("Выберите готовые пакеты", "Поиск по устройствам и массовые OEM-утилиты не являются отдельными подтверждёнными обновлениями. Выполните проверку Windows Update и выберите готовые пакеты."); return; }
+            if (selected.Any(f => f.AutomationMode == "oem_catalog_search" || f.AutomationMode == "oem_support_assist")) { DriverNotice("Выберите готовые пакеты", "Поиск по устройствам и массовые OEM-утилиты не являются отдельными подтверждёнными обновлениями. Выполните проверку Windows Update и выберите готовые пакеты."); return; }
             // Keeps the first finding per DriverPermits713.Identity, so two findings for the same
             // target are installed and counted once. Items without an update id or package hash
             // (WinGet, OEM agent) have no identity and are all kept.
@@ -74,7 +74,7 @@ namespace GarsaTor
             if (MessageBox.Show(message + "\n\nPulse Care проверит совместимость, подпись и хеш, создаст точку восстановления и запишет точный результат каждого элемента. Продолжить?", "ElbeVio — установка выбранных драйверов", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             // License and update lease are rechecked after the confirmation dialog, because the
             // user may leave it open long enough for either to lapse.
-            if (!LicenseClient.Active || !UpdateTrust.LeaseValid) { DriverNotice714("Нужно подтвердить лицензию", "Повторите проверку аккаунта перед установкой."); return; }
+            if (!LicenseClient.Active || !UpdateTrust.LeaseValid) { DriverNotice("Нужно подтвердить лицензию", "Повторите проверку аккаунта перед установкой."); return; }
 
             try
             {
@@ -316,7 +316,7 @@ namespace GarsaTor
                 // after a run that got past the restore point.
                 foreach (var blocked in manualPackages) CloudSync.DriverResult(blocked, operationId, "skipped", "manual", "blocked_by_policy", "");
             }
-            catch (Exception exception) { currentInstall?.Complete(false, exception.Message); DriverNotice714("Установка остановлена", exception.Message); }
+            catch (Exception exception) { currentInstall?.Complete(false, exception.Message); DriverNotice("Установка остановлена", exception.Message); }
             finally { DriverPermits713.ReleaseUnstarted(); currentInstall = null; }
         }
     }

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
   /// Formats one hardware field as "label: value", with a translated label and, for known size and
   /// speed keys, a unit-scaled value.
   /// </summary>
-  private static string EquipmentField714(string key, object value)
+  private static string EquipmentField(string key, object value)
   {
     // Rebuilt on every call; several source keys map to the same label ("Модель", "Объём").
     Dictionary<string, string> dictionary = new Dictionary<string, string>()
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
   /// Renders one alert per hardware group from the computer snapshot, followed by one amber alert
   /// per collection error.
   /// </summary>
-  private void AddEquipment714(StackPanel body)
+  private void AddEquipment(StackPanel body)
   {
     Dictionary<string, object> dictionary = ComputerContext714.Snapshot();
     // With no "hardware" key nothing is rendered, not even the section title or the collection
@@ -246,7 +246,7 @@ public sealed partial class MainWindow : Window
           foreach (object obj in items)
           {
             if (obj is Dictionary<string, object> fields)
-              values.Add(string.Join(" · ", fields.Select<KeyValuePair<string, object>, string>((Func<KeyValuePair<string, object>, string>) (x => MainWindow.EquipmentField714(x.Key, x.Value)))));
+              values.Add(string.Join(" · ", fields.Select<KeyValuePair<string, object>, string>((Func<KeyValuePair<string, object>, string>) (x => MainWindow.EquipmentField(x.Key, x.Value)))));
           }
         }
         body.Children.Add((UIElement) this.SimpleAlert((groupTitles.ContainsKey(keyValuePair.Key) ? groupTitles[keyValuePair.Key] : keyValuePair.Key) ?? "", values.Count > 0 ? string.Join("\n", (IEnumerable<string>) values) : "Нет данных от Windows", MainWindow.Accent));
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
   /// <summary>
   /// Opens a source page in the default browser and journals it as opened, never as installed.
   /// </summary>
-  private void OpenCatalog717(string url, string title)
+  private void OpenCatalog(string url, string title)
   {
     try
     {
@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Window
     }
   }
 
-  private void AddDriverCatalog717(StackPanel body)
+  private void AddDriverCatalog(StackPanel body)
   {
     body.Children.Add((UIElement) this.Copy("Автоматическая проверка Windows Update (включая Optional) и проверенного каталога выполнена при полном сканировании. У Microsoft Update Catalog и большинства сайтов OEM в этой версии есть только ручной доступ: их содержимое не выдаётся за автоматически проверенные обновления.", 13.0));
     // Only devices with at least one Hardware ID are listed, so the catalog button can safely
@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
       if (selectedItem == null)
         this.Toast("Выберите устройство", "Поиск выполняется по Hardware ID выбранного устройства.");
       else
-        await this.SearchAndInstall713(selectedItem.Device, this.result, searchButton);
+        await this.SearchAndInstall(selectedItem.Device, this.result, searchButton);
     });
     body.Children.Add((UIElement) searchButton);
     Button catalogButton = SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
@@ -337,26 +337,26 @@ public sealed partial class MainWindow : Window
       if (selectedItem == null)
         this.Toast("Выберите устройство", "Справочная страница открывается по Hardware ID выбранного устройства.");
       else
-        this.OpenCatalog717("https://www.catalog.update.microsoft.com/Search.aspx?q=" + Uri.EscapeDataString(selectedItem.Device.HardwareIds[0]), selectedItem.Device.DeviceName);
+        this.OpenCatalog("https://www.catalog.update.microsoft.com/Search.aspx?q=" + Uri.EscapeDataString(selectedItem.Device.HardwareIds[0]), selectedItem.Device.DeviceName);
     });
     body.Children.Add((UIElement) catalogButton);
   }
 
-  private void ShowUpdates712()
+  private void ShowDriverUpdates()
   {
-    this.ShowDrivers719();
+    this.ShowDrivers();
   }
 
   /// <summary>
   /// Counts distinct permitted findings by identity, so duplicate findings for one package count
   /// once.
   /// </summary>
-  private static int readyCount716(ScanResult scan) => scan.Findings.Where<Finding>((Func<Finding, bool>) (f => DriverPermits713.ForComputer714(f, scan))).GroupBy<Finding, string>(new Func<Finding, string>(DriverPermits713.Identity)).Count<IGrouping<string, Finding>>();
+  private static int readyCount(ScanResult scan) => scan.Findings.Where<Finding>((Func<Finding, bool>) (f => DriverPermits713.ForComputer714(f, scan))).GroupBy<Finding, string>(new Func<Finding, string>(DriverPermits713.Identity)).Count<IGrouping<string, Finding>>();
 
   /// <summary>
   /// Draws the scan landing page; when running, the button is disabled and the ring spins.
   /// </summary>
-  private void ShowDriverScan713(bool running)
+  private void ShowDriverScan(bool running)
   {
     StackPanel page = this.PremiumPage();
     StackPanel header = new StackPanel()
@@ -464,7 +464,7 @@ public sealed partial class MainWindow : Window
   /// Adds an expander listing vendor pages for the scanned hardware; these are lookups, never
   /// installable updates.
   /// </summary>
-  private void AddDriverSources715(StackPanel body, bool expanded = false)
+  private void AddDriverSources(StackPanel body, bool expanded = false)
   {
     StackPanel content = new StackPanel();
     content.Children.Add((UIElement) T("Официальные страницы для этого оборудования", 21.0, MainWindow.Text, FontWeights.SemiBold));
@@ -482,7 +482,7 @@ public sealed partial class MainWindow : Window
       {
         try
         {
-          // Unlike OpenCatalog717, this URL is passed to the shell without the https check.
+          // Unlike OpenCatalog, this URL is passed to the shell without the https check.
           Process.Start(new ProcessStartInfo()
           {
             FileName = driverSource.Url,
@@ -527,12 +527,12 @@ public sealed partial class MainWindow : Window
   /// Rebuilds the whole drivers page; every tab click calls it again, with the selected tab kept in
   /// driversTab.
   /// </summary>
-  private void ShowDrivers719()
+  private void ShowDrivers()
   {
     // Without a result, or while a scan is busy, the scan screen is shown in place of the tabs.
     if (this.result == null || this.scanBusy)
     {
-      this.ShowDriverScan713(this.scanBusy);
+      this.ShowDriverScan(this.scanBusy);
     }
     else
     {
@@ -566,7 +566,7 @@ public sealed partial class MainWindow : Window
         button.Click += (RoutedEventHandler) ((param0, param1) =>
         {
           this.driversTab = tab;
-          this.ShowDrivers719();
+          this.ShowDrivers();
         });
         tabs.Children.Add((UIElement) button);
       }
@@ -578,23 +578,23 @@ public sealed partial class MainWindow : Window
         if (list.Count == 0)
           page.Children.Add((UIElement) this.Empty("В каталоге нет достаточных данных для подтверждения актуальности. Все устройства остаются во вкладке «Установленные»."));
         foreach (DriverRecord driverRecord in list)
-          page.Children.Add((UIElement) this.SimpleAlert(driverRecord.DeviceName, driverRecord.Version + " · " + driverRecord.Provider + " · " + MainWindow.Date719(driverRecord.Date), MainWindow.Green));
+          page.Children.Add((UIElement) this.SimpleAlert(driverRecord.DeviceName, driverRecord.Version + " · " + driverRecord.Provider + " · " + MainWindow.DisplayDate(driverRecord.Date), MainWindow.Green));
       }
       else if (this.driversTab == "Установленные")
       {
-        this.ShowInstalled7140(page);
+        this.ShowInstalled(page);
       }
       else
       {
         if (this.driversTab == "Manual Sources")
         {
           page.Children.Add((UIElement) this.Copy("Здесь только подбор для обнаруженного оборудования. Эти страницы не считаются обновлениями и не входят в Update All.", 13.0));
-          this.AddDriverCatalog717(page);
-          this.AddDriverSources715(page, true);
+          this.AddDriverCatalog(page);
+          this.AddDriverSources(page, true);
         }
         else if (this.driversTab == "Gaming Components")
         {
-          this.ShowGamingComponents719(page);
+          this.ShowGamingComponents(page);
         }
         else
         {
@@ -615,7 +615,7 @@ public sealed partial class MainWindow : Window
               if (!string.IsNullOrWhiteSpace(finding.SourceUrl))
               {
                 Button child = SecondaryButton("Открыть официальный источник", MainWindow.Accent);
-                child.Click += (RoutedEventHandler) ((param0, param1) => this.OpenCatalog717(finding.SourceUrl, finding.Title));
+                child.Click += (RoutedEventHandler) ((param0, param1) => this.OpenCatalog(finding.SourceUrl, finding.Title));
                 stackPanel.Children.Add((UIElement) child);
               }
               page.Children.Add((UIElement) this.PremiumCard((UIElement) stackPanel, "#1C1C25"));
@@ -633,13 +633,13 @@ public sealed partial class MainWindow : Window
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
-            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
+            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) all);
             Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
             // Packages for this computer only, and no beta, firmware or BIOS (DriverBatch720.Allowed).
-            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection719(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
+            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
             // WinGet, OEM-agent and auto-resolve items are not part of Update All: they are installed
             // from the page that lists every official channel ("Установить всё официальное").
@@ -693,9 +693,9 @@ public sealed partial class MainWindow : Window
               string text = (query.Text ?? "").Trim();
               List<DriverCandidate719> visible = updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Matches(c.Package, category, text, this.result))).ToList<DriverCandidate719>();
               if (visible.Count == 0)
-                rows.Children.Add((UIElement) this.Empty(this.DriverScanMessage719()));
+                rows.Children.Add((UIElement) this.Empty(this.DriverScanMessage()));
               foreach (DriverCandidate719 candidate in visible.Take<DriverCandidate719>(shown))
-                rows.Children.Add((UIElement) this.DriverRow719(candidate));
+                rows.Children.Add((UIElement) this.DriverRow(candidate));
               // The "more" button appears only while hidden matches remain.
               if (visible.Count <= shown)
                 return;
@@ -733,7 +733,7 @@ public sealed partial class MainWindow : Window
   /// Picks the empty-list explanation, checking causes from the most basic (no devices) to the most
   /// specific.
   /// </summary>
-  private string DriverScanMessage719()
+  private string DriverScanMessage()
   {
     if (this.result.DriverRecords.Count == 0)
       return "Driver scan failed: Windows не вернула устройства. Повторите проверку.";
@@ -747,16 +747,16 @@ public sealed partial class MainWindow : Window
     return num <= 0 ? "В проверенных каналах новых совместимых пакетов не найдено. Это не подтверждает актуальность всех версий на сайтах OEM. Устройства доступны во вкладке «Установленные»." : "Готовых совместимых пакетов нет. Кандидатов, требующих уточнения совместимости: " + (object) num + ". См. Manual Sources; устройства не скрыты.";
   }
 
-  private static string Value719(string text) => !string.IsNullOrWhiteSpace(text) ? text : "не предоставлена источником";
+  private static string DisplayValue(string text) => !string.IsNullOrWhiteSpace(text) ? text : "не предоставлена источником";
 
   /// <summary>
   /// Values whose first 8 characters are digits are read as yyyyMMdd, e.g. "20230115..." becomes
   /// "2023-01-15"; anything else is shown as is.
   /// </summary>
-  private static string Date719(string text)
+  private static string DisplayDate(string text)
   {
     return string.IsNullOrWhiteSpace(text) ? "не предоставлена" : (text.Length >= 8 && text.Take<char>(8).All<char>(new Func<char, bool>(char.IsDigit)) ? text.Substring(0, 4) + "-" + text.Substring(4, 2) + "-" + text.Substring(6, 2) : text);
   }
 
-  private void ShowGamingComponents719(StackPanel body) => this.ShowComponents720(body);
+  private void ShowGamingComponents(StackPanel body) => this.ShowComponents(body);
 }

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace GarsaTor {
     public sealed partial class MainWindow : Window {
-        private async Task SearchAndInstall713(DriverRecord device, ScanResult snapshot, Button button) {
+        private async Task SearchAndInstall(DriverRecord device, ScanResult snapshot, Button button) {
             // Search and install share one guard: either flag blocks both paths, so only one
             // operation runs at a time.
             if (scanBusy || driverInstallRunning) { Toast("Операция выполняется", "Дождитесь поиска или установки."); return; }
@@ -54,7 +54,7 @@ namespace GarsaTor {
                 foreach (var match in matches) if (!snapshot.Findings.Any(f => HardwareMatches(f.HardwareId, match.HardwareId) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
                 // Windows Update matches arrive without a DRV-ID, which DriverSafetyPolicy requires.
                 DriverIdentity.Prepare(snapshot);
-                // Cleared before navigating because InstallSelectedCore714 runs while this method
+                // Cleared before navigating because InstallSelectedCore runs while this method
                 // still holds the flag; driverInstallRunning stays set until the finally block.
                 scanBusy = false;
                 currentPage="Драйверы"; Navigate(currentPage);
@@ -64,13 +64,13 @@ namespace GarsaTor {
                 foreach (var entry in findingChecks) entry.Item1.IsChecked = selected.Contains(DriverPermits713.Identity(entry.Item2));
                 // The matches are handed over as the selection, since the Drivers page keeps no
                 // checkbox rows.
-                await InstallSelectedCore714(button,new RoutedEventArgs(),matches);
+                await InstallSelectedCore(button,new RoutedEventArgs(),matches);
             } catch (Exception ex) {
                 Journal714.Record("drivers.device_search", "failed", device.DeviceName+" · "+ex.Message, null); Toast("Поиск или установка не завершены", ex.Message);
             }
             finally { scanBusy = false; driverInstallRunning=false; button.IsEnabled=true; button.Content="Найти и установить для устройства"; }
         }
-        private async void Rescan713() {
+        private async void Rescan() {
             // The resolution cache is cleared first so a rescan resolves drivers again instead of
             // reusing earlier answers.
             DriverResolutionCache.Clear(); await ScanAsync(true, false);
@@ -80,14 +80,14 @@ namespace GarsaTor {
         /// The scan buttons of the Drivers page: a user scan (busy scan screen, Drivers page,
         /// progress window); fresh also forgets earlier driver resolutions first.
         /// </summary>
-        private void StartScan(Action715 action, bool fresh) { if (fresh) Rescan713(); else RunScan(this, null); }
-        private async Task RunDriverSelection719(Button button, List<Finding> selected) {
+        private void StartScan(Action715 action, bool fresh) { if (fresh) Rescan(); else RunScan(this, null); }
+        private async Task RunDriverSelection(Button button, List<Finding> selected) {
             // Refuses while a scan is active too, since installing against a snapshot being
             // rebuilt could act on stale rows.
             if (driverInstallRunning || scanBusy) { Toast("Дождитесь завершения операции", "Проверка или установка уже выполняется."); return; }
             driverInstallRunning = true; button.IsEnabled = false;
             try {
-                await InstallSelectedCore714(button, new RoutedEventArgs(), selected);
+                await InstallSelectedCore(button, new RoutedEventArgs(), selected);
             } catch (Exception ex) {
                 Journal714.Record("drivers.install", "failed", ex.Message, null); Toast("Установка не завершена", ex.Message);
             }
@@ -98,16 +98,16 @@ namespace GarsaTor {
         /// per-device search and the install buttons act on the rows of the current page. The
         /// card shows the first device of the candidate, which has at least one.
         /// </summary>
-        private UIElement DriverRow719(DriverCandidate719 candidate) {
+        private UIElement DriverRow(DriverCandidate719 candidate) {
             DriverRecord dr=candidate.Devices.First(); var row=new StackPanel();
             var check=new CheckBox{Content=dr.DeviceName,IsChecked=candidate.Package.Selected,Foreground=B(Text),FontSize=19,FontWeight=FontWeights.SemiBold,VerticalContentAlignment=VerticalAlignment.Center};
             check.Checked+=delegate{candidate.Package.Selected=true;}; check.Unchecked+=delegate{candidate.Package.Selected=false;};
             findingChecks.Add(Tuple.Create(check,candidate.Package)); row.Children.Add(check);
             row.Children.Add(Copy(DriverCandidates719.Category(candidate)+" · "+(DriverDisplay718.Recommended(candidate.Package, result)?"Recommended":"Optional"),12));
-            row.Children.Add(Copy("Версия: "+Value719(dr.Version)+" → "+Value719(candidate.Package.Version)+"\nДата: "+Date719(dr.Date)+" → "+Date719(candidate.Package.AvailableDate)+"\nИздатель: "+Value719(candidate.Package.DriverProvider)+" · Источник: "+candidate.Package.Source+"\n"+candidate.Package.HardwareId,13));
+            row.Children.Add(Copy("Версия: "+DisplayValue(dr.Version)+" → "+DisplayValue(candidate.Package.Version)+"\nДата: "+DisplayDate(dr.Date)+" → "+DisplayDate(candidate.Package.AvailableDate)+"\nИздатель: "+DisplayValue(candidate.Package.DriverProvider)+" · Источник: "+candidate.Package.Source+"\n"+candidate.Package.HardwareId,13));
             Button install = PrimaryButton("Обновить");
             install.HorizontalAlignment = HorizontalAlignment.Left; install.Margin = new Thickness(0,10,0,0);
-            install.Click += async delegate { await RunDriverSelection719(install, new List<Finding>{candidate.Package}); };
+            install.Click += async delegate { await RunDriverSelection(install, new List<Finding>{candidate.Package}); };
             row.Children.Add(install);
             return PremiumCard(row,"#1C1C25");
         }
@@ -117,17 +117,17 @@ namespace GarsaTor {
             public ComboBox categories; public TextBox query; public StackPanel rows;
             public int shown; public Action render; public MainWindow owner;
             public DriverUpdatesView(){}
-            public async void InstallRecommended(object sender, RoutedEventArgs e) { await owner.RunDriverSelection719(all, updates.Where(new Func<DriverCandidate719, bool>(IsRecommended)).Select(RecommendedPackage).ToList()); }
-            public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection719(optional, updates.Where(new Func<DriverCandidate719, bool>(IsOptionalAllowed)).Select(OptionalPackage).ToList()); }
+            public async void InstallRecommended(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(all, updates.Where(new Func<DriverCandidate719, bool>(IsRecommended)).Select(RecommendedPackage).ToList()); }
+            public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(optional, updates.Where(new Func<DriverCandidate719, bool>(IsOptionalAllowed)).Select(OptionalPackage).ToList()); }
             public void Render() {
             rows.Children.Clear();
             var visible = updates.Where(new Func<DriverCandidate719, bool>(MatchesQuery)).Where(new Func<DriverCandidate719, bool>(MatchesCategory)).ToList();
             // Paging: only the first `shown` rows are built; each "show more" adds 60.
-            foreach (DriverCandidate719 candidate in visible.Take(shown)) rows.Children.Add(owner.DriverRow719(candidate));
+            foreach (DriverCandidate719 candidate in visible.Take(shown)) rows.Children.Add(owner.DriverRow(candidate));
             if (visible.Count>shown) { Button more=MainWindow.SecondaryButton("Показать ещё",MainWindow.Accent); more.Click += delegate {shown+=60;render();}; rows.Children.Add(more); }
             // An empty list with no updates at all shows the scan message; an empty list with
             // updates means the filter hid them.
-            if (visible.Count==0) rows.Children.Add(owner.Empty(updates.Count > 0 ? "По выбранному фильтру нет обновлений." : owner.DriverScanMessage719()));
+            if (visible.Count==0) rows.Children.Add(owner.Empty(updates.Count > 0 ? "По выбранному фильтру нет обновлений." : owner.DriverScanMessage()));
             }
             public void OnCategoryChanged(object sender, SelectionChangedEventArgs e) { render(); }
             public void OnQueryChanged(object sender, TextChangedEventArgs e) { render(); }
@@ -145,12 +145,12 @@ namespace GarsaTor {
         private sealed class DriverTabSwitch {
             public DriverUpdatesView view; public string tab;
             public DriverTabSwitch(){}
-            public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab=tab; view.owner.ShowUpdates712(); }
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab=tab; view.owner.ShowDriverUpdates(); }
         }
         private sealed class CatalogLink {
             public DriverUpdatesView view; public Finding f;
             public CatalogLink(){}
-            public void OnClick(object sender, RoutedEventArgs e) { view.owner.OpenCatalog717(f.SourceUrl,f.Title); }
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.OpenCatalog(f.SourceUrl,f.Title); }
         }
     }
 }

@@ -67,7 +67,7 @@ namespace GarsaTor {
         /// Installs each chosen component through the elevated helper, one at a time. A failure in
         /// one component is recorded and the loop moves on to the next.
         /// </summary>
-        async Task InstallComponents720(Button button, IEnumerable<Component720> values) {
+        async Task InstallComponents(Button button, IEnumerable<Component720> values) {
             var items = values.ToArray();
             if (items.Length == 0) {
                 Toast("Ничего не выбрано", "Отметьте нужные игровые компоненты.");

@@ -46,7 +46,7 @@ public sealed partial class MainWindow:Window{
   // handles only this finding.
   var tag=new Border{Background=B(C("#252D49")),CornerRadius=new CornerRadius(10),Padding=new Thickness(12,7,12,7),VerticalAlignment=VerticalAlignment.Center};tag.Child=T(string.IsNullOrWhiteSpace(f.Version)?f.Severity:f.Version,11,Cyan,FontWeights.Bold);Grid.SetColumn(tag,2);g.Children.Add(tag);if(selectable){var install=SecondaryButton("Установить",Green);install.Margin=new Thickness(12,0,0,0);install.MinWidth=112;install.Click+=(_,__)=>{foreach(var item in findingChecks)item.Item1.IsChecked=false;cb.IsChecked=true;InstallSelected(install,new RoutedEventArgs());};Grid.SetColumn(install,3);g.Children.Add(install);}b.Child=g;return b;}
 
- private void DriverNotice714(string title,string message)
+ private void DriverNotice(string title,string message)
  {
   Journal714.Record("drivers.preflight","denied",title+" · "+message,null);Toast(title,message);
  }
@@ -149,14 +149,14 @@ public sealed partial class MainWindow:Window{
   gameWatcher.Stop();watchedGame=null;
  }
 
- void ShowComponents720(StackPanel body)
+ void ShowComponents(StackPanel body)
  {
   body.Children.Add(Copy("Установка выполняется здесь: менеджер пакетов Windows скачивает пакет, проверяет его хеш и запускает тихую установку. После неё ElbeVio проверяет результат. Это игровые компоненты, не драйверы.",13));
   var selected=new List<Tuple<CheckBox,Component720>>();var installAll=PrimaryButton("Установить / обновить выбранные");body.Children.Add(installAll);
   // Each card's own button installs only its component, regardless of the checkbox.
-  foreach(var component in ComponentInstall720.Catalog()){var card=new StackPanel();var check=new CheckBox{Content=component.Name,Foreground=B(Text),FontSize=17,Margin=new Thickness(0,0,0,8)};selected.Add(Tuple.Create(check,component));card.Children.Add(check);var existing=ComponentInstall720.Read(component);card.Children.Add(Copy(existing.Length>0?"Установлено: "+string.Join("; ",existing):"Наличие не подтверждено. Устанавливайте, если требуется игре.",13));var one=PrimaryButton(existing.Length>0?"Проверить обновление и установить":"Установить");one.Click+= async (_,__)=>{await InstallComponents720(one,new[]{component});};card.Children.Add(one);body.Children.Add(PremiumCard(card,"#1C1C25"));}
+  foreach(var component in ComponentInstall720.Catalog()){var card=new StackPanel();var check=new CheckBox{Content=component.Name,Foreground=B(Text),FontSize=17,Margin=new Thickness(0,0,0,8)};selected.Add(Tuple.Create(check,component));card.Children.Add(check);var existing=ComponentInstall720.Read(component);card.Children.Add(Copy(existing.Length>0?"Установлено: "+string.Join("; ",existing):"Наличие не подтверждено. Устанавливайте, если требуется игре.",13));var one=PrimaryButton(existing.Length>0?"Проверить обновление и установить":"Установить");one.Click+= async (_,__)=>{await InstallComponents(one,new[]{component});};card.Children.Add(one);body.Children.Add(PremiumCard(card,"#1C1C25"));}
   // The selection is read when the button is clicked, not when the cards are built.
-  installAll.Click+= async (_,__)=>{await InstallComponents720(installAll,selected.Where(x=>x.Item1.IsChecked==true).Select(x=>x.Item2));};
+  installAll.Click+= async (_,__)=>{await InstallComponents(installAll,selected.Where(x=>x.Item1.IsChecked==true).Select(x=>x.Item2));};
  }
 }
 }

@@ -28,7 +28,7 @@ namespace GarsaTor
 {
     public sealed partial class MainWindow : Window
     {
-        private void ShowInstalled7140(StackPanel body)
+        private void ShowInstalled(StackPanel body)
         {
             body.Children.Add(Copy("Все подключённые устройства Windows: текущая версия, издатель, INF и состояние. Устройства без отдельного драйвера тоже видны.", 13));
             // A missing ProblemCode and a ProblemCode of 0 both count as no error. The filter for
@@ -82,7 +82,7 @@ namespace GarsaTor
             };
             // Rebinding ItemsSource in draw raises SelectionChanged with SelectedIndex -1, so the
             // bounds check is needed to avoid indexing shown while it is empty or being replaced.
-            list.SelectionChanged += delegate { int i = list.SelectedIndex; if (i >= 0 && i < shown.Count) { var d = shown[i]; detail.Text = d.DeviceName + "\n\nИзготовитель: " + d.Manufacturer + "\nТип: " + d.DeviceClass + "\nВерсия драйвера: " + (String.IsNullOrWhiteSpace(d.Version) ? "не сообщена Windows" : d.Version) + "\nДата: " + Date719(d.Date) + "\nИздатель: " + d.Signer + "\nINF: " + d.InfName + "\nExternal ID: " + d.DeviceId + "\nRegistry ID: " + d.DeviceId + "\nHardware ID: " + String.Join("; ", d.HardwareIds) + "\nСостояние: " + d.ProblemText + "\n\nПоиск по Hardware ID выполняется на официальном сайте производителя. Автоматическая перезапись драйверов отключена по соображениям безопасности."; } };
+            list.SelectionChanged += delegate { int i = list.SelectedIndex; if (i >= 0 && i < shown.Count) { var d = shown[i]; detail.Text = d.DeviceName + "\n\nИзготовитель: " + d.Manufacturer + "\nТип: " + d.DeviceClass + "\nВерсия драйвера: " + (String.IsNullOrWhiteSpace(d.Version) ? "не сообщена Windows" : d.Version) + "\nДата: " + DisplayDate(d.Date) + "\nИздатель: " + d.Signer + "\nINF: " + d.InfName + "\nExternal ID: " + d.DeviceId + "\nRegistry ID: " + d.DeviceId + "\nHardware ID: " + String.Join("; ", d.HardwareIds) + "\nСостояние: " + d.ProblemText + "\n\nПоиск по Hardware ID выполняется на официальном сайте производителя. Автоматическая перезапись драйверов отключена по соображениям безопасности."; } };
             search.TextChanged += delegate { draw(); }; mode.SelectionChanged += delegate { draw(); }; draw();
         }
 
@@ -117,7 +117,7 @@ namespace GarsaTor
         void ShowGameBoost713()
         {
             var body = PremiumPage(); body.Children.Add(T("GAME BOOST", 11, C("#FF454A"), FontWeights.Bold)); body.Children.Add(T("Больше ресурсов для игры.", 32, Text, FontWeights.SemiBold)); body.Children.Add(Copy("Настройте игровой сеанс. ElbeVio сохранит прежнее питание и приоритет, чтобы вернуть их после игры.", 13)); AddProfiles715(body); body.Children.Add(Copy("Windows Game Mode: " + Games715.GameModeStatus() + ". Изменить можно кнопкой параметров Windows ниже. Safe: приоритет игры и пауза задач ElbeVio; Balanced: также выбранные фоновые приоритеты; Maximum: также производительное питание от сети. Системные службы не изменяются.", 13));
-            if (result != null && (result.ProblemDevices > 0 || readyCount716(result) > 0)) body.Children.Add(SimpleAlert("Драйверы после игры", "Пакетов обновлений: " + readyCount716(result) + " · устройств с ошибкой: " + result.ProblemDevices + ". Обновление будет доступно после игрового сеанса.", Amber));
+            if (result != null && (result.ProblemDevices > 0 || readyCount(result) > 0)) body.Children.Add(SimpleAlert("Драйверы после игры", "Пакетов обновлений: " + readyCount(result) + " · устройств с ошибкой: " + result.ProblemDevices + ". Обновление будет доступно после игрового сеанса.", Amber));
             // 8192 MB of available memory is the threshold between the green "enough" message and
             // the amber advice to close applications. If measuring fails, an amber alert is shown
             // instead of ending page construction.

@@ -34,7 +34,7 @@ namespace GarsaTor {
                     await System.Threading.Tasks.Task.Run(()=>DriverInventoryNative719.Enrich(owner.result));
                     DriverSnapshot7140.Capture(owner.result.DriverRecords);
                     await System.Threading.Tasks.Task.Run(()=>CloudSync.SyncDriverItems(owner.result));
-                    owner.ShowDrivers719();
+                    owner.ShowDrivers();
                 }catch(Exception x){owner.Toast("Не удалось обновить",x.Message);}
                 finally{refresh.IsEnabled=true;}
             }
@@ -63,9 +63,9 @@ namespace GarsaTor {
                 if(list.SelectedIndex<0 || list.SelectedIndex>=shown.Count)return;
                 DriverRecord d=shown[list.SelectedIndex];
                 detail.Text=d.DeviceName+
-                    "\nВерсия: "+Value719(d.Version)+" · "+Date719(d.Date)+
-                    "\nИздатель: "+Value719(d.Provider)+
-                    "\nINF: "+Value719(d.InfName)+
+                    "\nВерсия: "+DisplayValue(d.Version)+" · "+DisplayDate(d.Date)+
+                    "\nИздатель: "+DisplayValue(d.Provider)+
+                    "\nINF: "+DisplayValue(d.InfName)+
                     "\nУстройство: "+d.DeviceId+
                     "\nHardware ID: "+string.Join("; ",d.HardwareIds)+
                     "\nCompatible ID: "+string.Join("; ",d.CompatibleIds)+

@@ -25,7 +25,7 @@ namespace GarsaTor
             // Game Boost blocks scans before scanBusy is set, so nothing needs undoing here.
             if (GameBoost713.Active) { statusText.Text = "Проверки приостановлены на время Game Boost"; return; }
             scanBusy = true;
-            if (userInitiated) { currentPage = "Драйверы"; pageTitle.Text = currentPage; UpdateNavStyles(); ShowDriverScan713(true); }
+            if (userInitiated) { currentPage = "Драйверы"; pageTitle.Text = currentPage; UpdateNavStyles(); ShowDriverScan(true); }
             ScanProgress714 progress = null;
             if (userInitiated) { progress = new ScanProgress714 { Owner = this }; progress.Show(); }
             string telemetryCode = ClientTelemetry.Action("system.scan", "Сканирование компьютера", "created", 0, "Сбор сведений", 45, new Dictionary<string,object>{{"user_initiated",userInitiated}});
@@ -90,7 +90,7 @@ namespace GarsaTor
             }
             catch (Exception ex) {
                 ClientTelemetry.ActionUpdate(telemetryCode, "system.scan", "Сканирование компьютера", "failed", 100, "Ошибка", 0, null, ex.Message);
-                statusText.Text = "Ошибка проверки"; statusDot.Background = B(Red); if (userInitiated) ShowDriverScan713(false); Toast("Не удалось завершить проверку", ex.Message);
+                statusText.Text = "Ошибка проверки"; statusDot.Background = B(Red); if (userInitiated) ShowDriverScan(false); Toast("Не удалось завершить проверку", ex.Message);
             }
             finally { if (progress != null) progress.Finish(); scanBusy = false; scanButton.IsEnabled = true; contentHost.Children.Remove(scanProgress); }
         }

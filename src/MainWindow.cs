@@ -124,7 +124,7 @@ namespace GarsaTor
 
         void ShowUpdates()
         {
-            ShowUpdates712();
+            ShowDriverUpdates();
         }
 
         void ShowUpdatesLegacy()
@@ -210,7 +210,7 @@ namespace GarsaTor
             // The whole list goes through the one driver pipeline as a queued selection: it asks
             // for confirmation, creates the restore point before managed changes and shows the
             // per-item result.
-            await RunDriverSelection719((Button)sender, automatic);
+            await RunDriverSelection((Button)sender, automatic);
         }
 
         void ShowDevices()
@@ -224,7 +224,7 @@ namespace GarsaTor
             stack.Children.Add(InfoGrid());
             // The equipment section is added before the diagnostics, so it shows even while the
             // scan is still running.
-            AddEquipment714(stack); stack.Children.Add(SectionTitle("Диагностика устройств", "Windows сообщает о сбоях запуска и отсутствующих драйверах"));
+            AddEquipment(stack); stack.Children.Add(SectionTitle("Диагностика устройств", "Windows сообщает о сбоях запуска и отсутствующих драйверах"));
             if (result == null) stack.Children.Add(Empty("Сведения собираются…"));
             else if (result.Problems.Count == 0) stack.Children.Add(Empty("Все обнаруженные устройства работают нормально."));
             else foreach (var problem in result.Problems) stack.Children.Add(SimpleAlert("Требует внимания", problem, Red));
