@@ -104,7 +104,7 @@ public sealed class BoostEngine713 {
         // measured.
         if (snapshot == null) return;
         long after = system.FreeMemory(); long changed = after - snapshot.MemoryBefore; Metrics["memory_after_mb"] = after; Metrics["memory_change_mb"] = changed;
-        int closed = 0; foreach (var process in selected) if (!MainWindow.SameGame713(process)) closed++; Metrics["confirmed_closed"] = closed;
+        int closed = 0; foreach (var process in selected) if (!MainWindow.SameGame(process)) closed++; Metrics["confirmed_closed"] = closed;
         Log.Add("Повторное измерение: доступно " + after + " МБ, изменение " + (changed>=0? "+":"") + changed + " МБ. Завершение подтверждено для " + closed + " выбранных приложений. Изменение RAM не равно приросту FPS.");
     }
     public bool Restore() {

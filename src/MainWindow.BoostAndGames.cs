@@ -10,11 +10,11 @@ using System.Windows.Threading;
 
 namespace GarsaTor {
     public sealed partial class MainWindow : Window {
-        // The Game Boost page's controls, set each time ShowGameBoost713 builds the page and read by
+        // The Game Boost page's controls, set each time ShowGameBoost builds the page and read by
         // its toggle and power-profile handlers below.
         CheckBox power, autoStop; ComboBox boostProfile, game; List<Tuple<CheckBox, BoostProcess713>> checks; Expander configure; Button toggle; TextBlock report;
 
-        async void Boost713(object sender, RoutedEventArgs arguments) {
+        async void ToggleBoost(object sender, RoutedEventArgs arguments) {
             toggle.IsEnabled = false;
             configure.IsEnabled = false;
             // The state is read before the await, so the same click both picks Enable or Disable
@@ -50,23 +50,23 @@ namespace GarsaTor {
                 if (GameBoost713.Active && !active) { await Task.Delay(2000); await Task.Run(() => GameBoost713.CheckIntegrity()); }
                 // A watcher starts only on a fresh enable; the watcher stops once boost is no
                 // longer active.
-                if (GameBoost713.Active && !active) WatchGame713(selectedGame, autoStopMode); else if (!GameBoost713.Active) StopGameWatcher713();
-                ShowGameBoost713();
+                if (GameBoost713.Active && !active) WatchGame(selectedGame, autoStopMode); else if (!GameBoost713.Active) StopGameWatcher();
+                ShowGameBoost();
             } catch (Exception exception) {
                 report.Text = exception.Message;
                 Journal714.Record(active ? "boost_restore" : "game_boost", "failed", exception.Message);
             } finally { if (ownsBusy) gameWatchBusy = false; toggle.IsEnabled = true; configure.IsEnabled = true; }
         }
 
-        void PowerChoice713(string choice) {
+        void PowerChoice(string choice) {
             power.IsChecked = choice == "Производительный";
         }
 
-        void OpenLink713(string url) {
+        void OpenUrl(string url) {
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
 
-        async void Ask713(Button button, TextBlock answer) {
+        async void AskPulseAi(Button button, TextBlock answer) {
             button.IsEnabled = false; answer.Text = "Pulse AI изучает показатели…";
             try {
                 answer.Text = "Обновляем диагностику перед разбором…";
@@ -90,7 +90,7 @@ namespace GarsaTor {
         readonly long gamesStartedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         long gamesOwner;
 
-        async Task PollGames715() {
+        async Task PollGames() {
             // The flag stops timer ticks from overlapping, because each await lets the next tick
             // enter; it is reset in the finally block even when polling fails.
             if (gamesPoll || LicenseClient.AccountId <= 0) return; gamesPoll = true;
@@ -132,14 +132,14 @@ namespace GarsaTor {
                             GameBoost713.Engine.Enable(powerOn, currentGame, selected, profile.Priority, profile.BoostProfile);
                             GameBoost713.Engine.Metrics["profile"] = profile.Preset;
                             GameBoost713.Report("game_boost", "active", "Автопрофиль " + profile.Name + "\n" + string.Join("\n", GameBoost713.Engine.Log));
-                        }); WatchGame713(currentGame, profile.AutoStop); if (currentPage == "Game Boost") ShowGameBoost713(); }
+                        }); WatchGame(currentGame, profile.AutoStop); if (currentPage == "Game Boost") ShowGameBoost(); }
                         catch (Exception exc) { Journal714.Record("game.boost_auto", "failed", exc.Message, details); }
                         finally { gameWatchBusy = false; }
                     }
                 }
                 // Keys are copied to an array first because entries are removed while iterating;
                 // all three collections drop the key together so they stay aligned.
-                foreach (var old in gameSessions.Keys.ToArray()) { var game = gameSessions[old]; if (!SameGame713(game)) {
+                foreach (var old in gameSessions.Keys.ToArray()) { var game = gameSessions[old]; if (!SameGame(game)) {
                     var details = Games715.Details(game, gameNames[old]);
                     details["ended_observed_at"] = DateTime.UtcNow.ToString("o");
                     // Clamped at zero so a start time later than now never gives a negative
@@ -153,8 +153,8 @@ namespace GarsaTor {
             } catch (Exception exc) { UpdateLog.Write("game.monitor", exc.Message); } finally { gamesPoll = false; }
         }
 
-        async void NewsTimer712(object sender, EventArgs arguments) {
-            await PollGames715();
+        async void GamesTimerTick(object sender, EventArgs arguments) {
+            await PollGames();
         }
     }
 }

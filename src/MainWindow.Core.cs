@@ -67,7 +67,7 @@ namespace GarsaTor
         /// <summary>
         /// Builds the layout and attaches the lifecycle handlers; the slow work (licence check,
         /// journal, first scan) starts in OnWindowLoaded. OnWindowClosing is attached before
-        /// EnableTray713 because the tray's Closing handler skips a close that was already
+        /// EnableTray because the tray's Closing handler skips a close that was already
         /// cancelled.
         /// </summary>
         public MainWindow()
@@ -118,10 +118,10 @@ namespace GarsaTor
 
             Loaded += OnWindowLoaded;
             Closing += OnWindowClosing;
-            EnableTray713();
+            EnableTray();
             Closed += OnWindowClosed;
             entitlementTimer.Tick += OnEntitlementCheckRequested;
-            gamesTimer.Tick += NewsTimer712;
+            gamesTimer.Tick += GamesTimerTick;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             Navigate(currentPage);
         }
@@ -141,7 +141,7 @@ namespace GarsaTor
                 case "Безопасность": ShowProtection(); break;
                 case "Диагностика": ShowDiagnostics(); break;
                 case "Обслуживание": ShowOptimization(); break;
-                case "Game Boost": ShowGameBoost713(); break;
+                case "Game Boost": ShowGameBoost(); break;
                 case "Игры": ShowGames(); break;
                 case "Поддержка": ShowSupport(); break;
                 case "История": ShowHistory(); break;
@@ -156,7 +156,7 @@ namespace GarsaTor
         }
 
         /// <summary>
-        /// Brushes only: the unread badge that UpdateNewsBadge712 writes into the news button's
+        /// Brushes only: the unread badge that UpdateNewsBadge writes into the news button's
         /// content stays.
         /// </summary>
         void UpdateNavStyles()

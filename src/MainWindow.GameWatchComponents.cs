@@ -17,20 +17,20 @@ namespace GarsaTor {
         /// Timer callback for an active boost session. Once the watched game is gone it restores
         /// the previous settings once, stops the watcher and reports the outcome.
         /// </summary>
-        async void GameWatch713(object o, EventArgs e) {
+        async void GameWatch(object o, EventArgs e) {
             // Restore is awaited below, so a later tick can fire before it finishes; this flag
             // keeps a second restore from starting.
             if (gameWatchBusy) return;
-            if (!GameBoost713.Active) { StopGameWatcher713(); return; }
+            if (!GameBoost713.Active) { StopGameWatcher(); return; }
             try {
                 if (boostTelemetry != null)
                     boostTelemetry.Text = "Сеанс: " + (DateTime.Now - boostStarted).ToString("hh\\:mm\\:ss") + " · доступно RAM: " +
                                              new WindowsBoost713().FreeMemory() + " МБ";
             } catch { }
-            MeasureGame715();
+            MeasureGame();
             // Nothing changes while the watched game is still running. A null watched game also
             // returns here, so restore never runs without a game to compare against.
-            if (watchedGame == null || SameGame713(watchedGame)) return;
+            if (watchedGame == null || SameGame(watchedGame)) return;
             gameWatchBusy = true;
             try {
                 bool restored = await Task.Run(() => GameBoost713.Engine.Restore());
@@ -38,23 +38,23 @@ namespace GarsaTor {
                 // tray so the user sees the engine log and can finish the recovery.
                 if (!restored) {
                     Journal714.Record("boost_restore", "partial", String.Join("\n", GameBoost713.Engine.Log), GameBoost713.Engine.Metrics);
-                    StopGameWatcher713();
-                    ShowFromTray713();
+                    StopGameWatcher();
+                    ShowFromTray();
                     Toast("Нужно восстановление", String.Join("\n", GameBoost713.Engine.Log));
                     return;
                 }
-                StopGameWatcher713();
+                StopGameWatcher();
                 // The journal is flushed before the success report, so the restore entry is
                 // already saved when the report is made.
                 await Task.Run(() => Journal714.Flush());
                 await Task.Run(() => GameBoost713.Report("boost_restore", "restored", "Игра завершилась. Прежние настройки восстановлены."));
-                if (currentPage == "Game Boost") ShowGameBoost713();
+                if (currentPage == "Game Boost") ShowGameBoost();
                 if (tray != null) tray.ShowBalloonTip(4000, "Игровой сеанс завершён", "Питание и приоритет восстановлены.", System.Windows.Forms.ToolTipIcon.Info);
             } catch (Exception ex) {
-                StopGameWatcher713();
+                StopGameWatcher();
                 Journal714.Record("boost_restore", "failed", ex.Message, null);
                 UpdateLog.Write("boost.autorestore", ex.Message);
-                ShowFromTray713();
+                ShowFromTray();
                 Toast("Восстановление Game Boost", ex.Message);
             } finally {
                 // Cleared on every path, including failures, so a later session can be watched

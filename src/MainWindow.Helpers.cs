@@ -108,7 +108,7 @@ public sealed partial class MainWindow:Window{
  static string LogPath(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","activity.log");}
  static void Log(string text){try{string path=LogPath();Directory.CreateDirectory(Path.GetDirectoryName(path));File.AppendAllText(path,DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"  "+text+Environment.NewLine,Encoding.UTF8);}catch{}}
 
- public static bool SameGame713(BoostProcess713 game)
+ public static bool SameGame(BoostProcess713 game)
  {
   // A process that has exited or whose ID was reused by another program has a different start
   // time, so comparing UTC ticks detects both. ArgumentException means the ID no longer exists,
@@ -117,24 +117,24 @@ public sealed partial class MainWindow:Window{
   if(game==null)return false;try{using(Process p=Process.GetProcessById(game.Id)){return !p.HasExited&&p.StartTime.ToUniversalTime().Ticks==game.Started;}}catch(ArgumentException){return false;}catch(InvalidOperationException){return false;}catch{return true;}
  }
 
- void WatchGame713(BoostProcess713 game,bool autoStop)
+ void WatchGame(BoostProcess713 game,bool autoStop)
  {
   // When autoStop is false, no game is watched for auto-restore, but telemetry still targets it.
   // Setting telemetryCpu to -1 marks that no CPU baseline exists yet, so the first measurement
   // only records one.
   watchedGame=autoStop?game:null;telemetryGame=game;telemetryAt=DateTime.UtcNow;telemetryReport=DateTime.UtcNow;telemetryCpu=-1;boostStarted=DateTime.Now;
-  // The Tick handler, GameWatch713, is attached only once because gameWatcherReady guards it;
+  // The Tick handler, GameWatch, is attached only once because gameWatcherReady guards it;
   // later calls only swap the watched game and restart the timer, so events never pile up across
   // sessions.
-  if(!gameWatcherReady){gameWatcherReady=true;gameWatcher.Interval=TimeSpan.FromSeconds(5);gameWatcher.Tick+=GameWatch713;}
+  if(!gameWatcherReady){gameWatcherReady=true;gameWatcher.Interval=TimeSpan.FromSeconds(5);gameWatcher.Tick+=GameWatch;}
   gameWatcher.Start();
  }
 
- void MeasureGame715()
+ void MeasureGame()
  {
   // Memory values are whole megabytes because of integer division by 1048576; for example
   // 3221225472 bytes gives 3072.
-  if(telemetryGame==null||!SameGame713(telemetryGame))return;try{using(Process p=Process.GetProcessById(telemetryGame.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted).TotalSeconds;
+  if(telemetryGame==null||!SameGame(telemetryGame))return;try{using(Process p=Process.GetProcessById(telemetryGame.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted).TotalSeconds;
   // CPU share is the growth in processor time divided by wall time and by core count, clamped to
   // 0..100. Example: 4000 ms of CPU over 5000 ms on 8 cores gives 4000/5000/8*100 = 10.0%.
   if(telemetryCpu>=0&&elapsed>0){double cpuPercent=Math.Min(100,Math.Max(0,(cpuMs-telemetryCpu)/elapsed/Environment.ProcessorCount*100));GameBoost713.Engine.Metrics["game_cpu_percent"]=Math.Round(cpuPercent,1);if(boostTelemetry!=null)boostTelemetry.Text+= " · игра: "+mb+" МБ RAM · CPU "+cpuPercent.ToString("0.0")+"% от всего ПК";}
@@ -144,7 +144,7 @@ public sealed partial class MainWindow:Window{
    telemetryCpu=cpuMs;telemetryAt=now;if((now-telemetryReport).TotalSeconds>=60){telemetryReport=now;Journal714.Record("game.metrics","running","Измерения игрового сеанса: "+telemetryGame.Name,new Dictionary<string,object>(GameBoost713.Engine.Metrics));}}}catch(Exception failure){UpdateLog.Write("game.metrics",failure.Message);}
  }
 
- void StopGameWatcher713()
+ void StopGameWatcher()
  {
   gameWatcher.Stop();watchedGame=null;
  }

@@ -37,7 +37,7 @@ namespace GarsaTor
             if (ReleaseTourWindow.ShouldShow()) { var tour = new ReleaseTourWindow { Owner = this }; tour.ShowDialog(); }
             entitlementTimer.Start();
             Journal714.Start();
-            StartGames715();
+            StartGames();
             StartPremiumStatus();
             PulseLocalization.Apply(this);
             await ForceEntitlementCheckAsync();
@@ -49,7 +49,7 @@ namespace GarsaTor
         {
             // A failed settings restore is logged so the rest of shutdown still runs.
             try { GameBoost713.Recover(); } catch (Exception ex) { UpdateLog.Write("boost.restore", ex.Message); }
-            StopGames715();
+            StopGames();
             Journal714.Record("app.exit", "completed", "Приложение завершило работу", null);
             entitlementTimer.Stop();
             StopPremiumStatus();
@@ -73,8 +73,8 @@ namespace GarsaTor
                 bool ok = await Task.Run(delegate { return LicenseClient.RefreshOnline(); });
                 bool usable = ok;
                 var announcements = NotificationCenter.ShowNew(LicenseClient.Announcements);
-                ShowLegacyNewsToast712(announcements);
-                await PollNews712(false);
+                ShowLegacyNewsToast(announcements);
+                await PollNews(false);
                 // Announcements and news are shown even when the license is not usable, because
                 // they run before this early return.
                 if (!usable) { ShowActivationRequired("Пробный период или лицензия завершены. Введите ключ либо откройте страницу покупки."); return; }

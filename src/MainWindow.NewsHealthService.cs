@@ -10,7 +10,7 @@ namespace GarsaTor
 {
     public sealed partial class MainWindow : Window
     {
-        private async System.Threading.Tasks.Task PollNews712(bool force = false)
+        private async System.Threading.Tasks.Task PollNews(bool force = false)
         {
             // Skips if a poll is already running, or if the last successful fetch is too recent:
             // 55 s normally, 300 s while GameBoost713 is active. force bypasses only the interval,
@@ -50,7 +50,7 @@ namespace GarsaTor
                         if (newsIcon == null)
                         {
                             newsIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Visible = true };
-                            newsIcon.BalloonTipClicked += (_, __) => OpenNews712(newsClickUrl, newsClickId);
+                            newsIcon.BalloonTipClicked += (_, __) => OpenNews(newsClickUrl, newsClickId);
                             Closed += (_, __) => { try { newsIcon.Visible = false; newsIcon.Dispose(); } catch { } };
                         }
                         newsClickUrl = Convert.ToString(note["slug"]);
@@ -62,25 +62,25 @@ namespace GarsaTor
                         newsIcon.BalloonTipText = (body.Length > 200 ? body.Substring(0, 200) : body) + (unread.Count > 1 ? " · ещё новых: " + (unread.Count - 1) : "");
                         newsIcon.BalloonTipIcon = Convert.ToString(note.ContainsKey("severity") ? note["severity"] : "") == "critical" ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info;
                         newsIcon.ShowBalloonTip(8000);
-                        ShowInAppNewsToast712(Convert.ToString(note["title"]), body, "Читать новость", () => OpenNews712(Convert.ToString(note["slug"]), NewsState712.Key(note)));
+                        ShowInAppNewsToast(Convert.ToString(note["title"]), body, "Читать новость", () => OpenNews(Convert.ToString(note["slug"]), NewsState712.Key(note)));
                         // Every unread post is marked notified, not only the one shown, so the
                         // rest are not announced again on the next poll.
                         foreach (var item in unread) state.MarkNotified(NewsState712.Key(item));
                     }
-                    UpdateNewsBadge712();
+                    UpdateNewsBadge();
                 }
                 catch (Exception ex) { UpdateLog.Write("news.feed", ex.Message); }
             }
             finally { newsBusy = false; }
         }
-        private async void AddPublicNews712(StackPanel body)
+        private async void AddPublicNews(StackPanel body)
         {
             var box = new StackPanel(); body.Children.Add(box);
             box.Children.Add(T("Pulse Journal", 25, Text, FontWeights.SemiBold));
             var status = Copy("Загружаем публикации…", 13); box.Children.Add(status);
             // Forces a fetch on page open. If a poll is already in flight this returns at once and
             // the list shows the posts cached so far.
-            await PollNews712(true);
+            await PollNews(true);
             var state = NewsState712.Load();
             foreach (var item in newsPosts)
             {
@@ -88,7 +88,7 @@ namespace GarsaTor
                 row.Children.Add(T((state.Read.Contains(id) ? "" : "● ") + Convert.ToString(item["title"]), 19, Text, FontWeights.SemiBold));
                 row.Children.Add(Copy(Convert.ToString(item.ContainsKey("summary") ? item["summary"] : ""), 12));
                 row.Children.Add(Copy(Convert.ToString(item.ContainsKey("published_at") ? item["published_at"] : "") + " UTC · " + Convert.ToString(item.ContainsKey("severity") ? item["severity"] : "normal"), 10));
-                var read = SecondaryButton("Читать статью", Accent); read.Click += (_, __) => OpenNews712(slug, id); row.Children.Add(read);
+                var read = SecondaryButton("Читать статью", Accent); read.Click += (_, __) => OpenNews(slug, id); row.Children.Add(read);
                 box.Children.Add(PremiumCard(row, "#1C1C25"));
             }
             // newsChecked stays at DateTime.MinValue until the first successful fetch, so that

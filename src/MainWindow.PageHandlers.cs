@@ -95,7 +95,7 @@ namespace GarsaTor {
                     sync.Text=Journal714.LastStatus;
                 }finally{retry.IsEnabled=true;}
             }
-            public async System.Threading.Tasks.Task LoadLimits715(){
+            public async System.Threading.Tasks.Task LoadLimits(){
                 refresh.IsEnabled=false;
                 try{
                     // The limits request is sent with the device hash and runs off the UI thread;

@@ -166,7 +166,7 @@ namespace GarsaTor {
             contentHost.Children.Clear();
             var scroll=Scroll(); var stack=new StackPanel(); scroll.Content=stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Новости и уведомления","Публикации администратора, обязательные изменения и сообщения поддержки"));
-            AddPublicNews712(stack);
+            AddPublicNews(stack);
             // Public news is added before this check, so it still appears when there are no
             // announcements.
             if(LicenseClient.Announcements.Count==0){return;}
@@ -243,7 +243,7 @@ namespace GarsaTor {
             grid.Children.Add(StatCard("ТАРИФ",LicenseClient.Plan,Green,value,1));
             grid.Children.Add(StatCard("ВЕРСИЯ","7.14.0",Accent,"защищённое обновление",2));
             stack.Children.Add(grid);
-            AddLimits715(stack);
+            AddLimits(stack);
             // Only the first 24 characters of the device hash are displayed.
             stack.Children.Add(SimpleAlert("ID компьютера",LicenseClient.DeviceHash().Substring(0,24)+"…",Cyan));
             // A negative remaining count means driver installs are unlimited. Otherwise a trial

@@ -85,7 +85,7 @@ namespace GarsaTor
         /// Runs the elevated `--repair713` worker of this EXE and waits; the worker writes the
         /// result file that RepairAsync reads.
         /// </summary>
-        static void RunRepairWorker715(string action, string resultFile)
+        static void RunRepairWorker(string action, string resultFile)
         {
             ElevateSelfWait("--repair713 " + action + " \"" + resultFile + "\"");
         }

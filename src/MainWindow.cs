@@ -103,7 +103,7 @@ namespace GarsaTor
                 foreach (var index in honestHealth.health_indexes) { indexes.ColumnDefinitions.Add(new ColumnDefinition()); indexes.Children.Add(StatCard(index.name.ToUpperInvariant(), index.score == null ? "—" : index.score + " / " + index.maximum, index.score == null ? Muted : index.score == index.maximum ? Green : Amber, index.reason, indexes.ColumnDefinitions.Count - 1)); }
                 stack.Children.Add(indexes);
             }
-            AddHealthAssistant712(stack);
+            AddHealthAssistant(stack);
 
             stack.Children.Add(SectionTitle("Приоритетные действия", "Самое важное по результатам анализа"));
             // Return early so no action rows are built before a scan result exists. The stat cards
