@@ -20,11 +20,11 @@ namespace GarsaTor
             // Consumed once: a queued request (e.g. "install all official") wins over the checkbox
             // selection and is cleared up front, so a later call falls back to the checkboxes
             // instead of replaying it.
-            var requested719 = pendingDriverInstall;
+            var requested = pendingDriverInstall;
             pendingDriverInstall = null;
             // Distinct removes the same finding checked twice; duplicates by identity are
             // collapsed again after the guards below.
-            var selected = requested719 ?? findingChecks.Where(p => p.Item1.IsChecked == true).Select(p => p.Item2).Distinct().ToList();
+            var selected = requested ?? findingChecks.Where(p => p.Item1.IsChecked == true).Select(p => p.Item2).Distinct().ToList();
             if (selected.Count == 0) { DriverNotice("Ничего не выбрано", "Отметьте хотя бы одно обновление или нажмите «Установить всё официальное». "); return; }
             if (GameBoost713.Active) { DriverNotice("Идёт игровой сеанс", "Выключите Game Boost перед установкой драйверов."); return; }
             // Catalog-search and support-assist modes are not single confirmed updates, so one
@@ -80,24 +80,24 @@ namespace GarsaTor
             {
                 // Snapshot of driver records before any change; an empty array when no scan result
                 // exists.
-                var beforeDrivers718 = result == null ? new object[0] : result.DriverRecords.Select(driver => (object)driver).ToArray();
+                var beforeDrivers = result == null ? new object[0] : result.DriverRecords.Select(driver => (object)driver).ToArray();
                 bool rebootRequired = false;
                 var failures = new List<string>();
                 int success = 0, alreadyCurrent = 0;
-                var progress719 = new OperationProgressWindow("Pulse AutoRoute — установка драйверов") { Owner = this };
+                var progress = new OperationProgressWindow("Pulse AutoRoute — установка драйверов") { Owner = this };
                 // currentInstall is set before the first await so the outer catch can close
                 // this window on any failure; finally clears it.
-                currentInstall = progress719; progress719.Show(); string operationId = progress719.OperationId;
+                currentInstall = progress; progress.Show(); string operationId = progress.OperationId;
                 // Preparation failure returns before anything is announced to CloudSync or
                 // installed, so no operation record is created. Only the counted channels can
                 // need a restore point; the server permits cover the channels whose start
                 // DriverPermits713.Transition reports.
                 try { await Task.Run(() => { if (quotaNeeded > 0) SystemRepair.SystemRestoreHelper.PrepareForRepairOrThrow(); DriverPermits713.Reserve(operationId, pendingUpdates.Concat(verifiedPackages)); }); }
-                catch (Exception exception) { Journal714.Record("drivers.reserve", "failed", exception.Message, new Dictionary<string, object> { ["operation_id"] = operationId }); progress719.Complete(false, exception.Message); return; }
-                progress719.SetStage(0, "Совместимость подтверждена", "Выбранные Update ID и подписанные пакеты связаны с этим компьютером.", 8);
+                catch (Exception exception) { Journal714.Record("drivers.reserve", "failed", exception.Message, new Dictionary<string, object> { ["operation_id"] = operationId }); progress.Complete(false, exception.Message); return; }
+                progress.SetStage(0, "Совместимость подтверждена", "Выбранные Update ID и подписанные пакеты связаны с этим компьютером.", 8);
                 CloudSync.Operation(operationId, "drivers.auto_install", "created", new System.Collections.Generic.Dictionary<string, object> { ["driver_ids"] = selected.Select(f => f.PublicId).ToArray(), ["windows_update"] = pendingUpdates.Count, ["oem_agents"] = oemUpdates.Count, ["verified_packages"] = verifiedPackages.Count, ["winget_packages"] = wingetPackages.Count, ["auto_resolve"] = dynamicPackages.Count });
                 foreach (var finding in selected) CloudSync.DriverResult(finding, operationId, "selected", finding.AutomationMode);
-                var ruMatches = new Dictionary<Finding, Finding>(); var confirmedUpdates = new HashSet<Finding>(); var ruPackages = new Dictionary<Finding, Finding>(); var dynamicUnresolved = new List<Finding>();
+                var referenceMatches = new Dictionary<Finding, Finding>(); var confirmedUpdates = new HashSet<Finding>(); var referencePackages = new Dictionary<Finding, Finding>(); var dynamicUnresolved = new List<Finding>();
                 if (dynamicPackages.Count > 0)
                 {
                     // Windows Update is searched only when auto-resolve items exist, since the
@@ -112,18 +112,18 @@ namespace GarsaTor
                         var matched = result == null || string.IsNullOrWhiteSpace(reference.HardwareId) ? null : result.Findings.FirstOrDefault(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "windows_update_dynamic") && string.Equals(f.HardwareId, reference.HardwareId, StringComparison.OrdinalIgnoreCase));
                         // Matched references are installed through the Windows Update loop;
                         // Contains prevents a second install when the match was already selected.
-                        if (matched != null) { if (!pendingUpdates.Contains(matched)) pendingUpdates.Add(matched); ruMatches[reference] = matched; continue; }
+                        if (matched != null) { if (!pendingUpdates.Contains(matched)) pendingUpdates.Add(matched); referenceMatches[reference] = matched; continue; }
                         // Fallback: any OEM-agent finding with a download URL and a 64-character
                         // SHA-256. It is not tied to this reference's device, which is why its
                         // outcome is never reported as this device's install below.
                         var exactPackage = result == null ? null : result.Findings.FirstOrDefault(finding => finding.AutomationMode == "oem_agent" && finding.SourceUrl.Length > 0 && finding.PackageSha256.Length == 64);
-                        if (exactPackage != null) { if (!oemUpdates.Contains(exactPackage)) oemUpdates.Add(exactPackage); ruPackages[reference] = exactPackage; }
+                        if (exactPackage != null) { if (!oemUpdates.Contains(exactPackage)) oemUpdates.Add(exactPackage); referencePackages[reference] = exactPackage; }
                         else dynamicUnresolved.Add(reference);
                     }
                     if (result != null) await Task.Run(() => OfficialDriverCatalog.AddIfMissing(result));
                     // Permits for the Windows Update findings that references resolved to and
                     // that were not selected themselves.
-                    var resolvedUpdates = ruMatches.Values.Where(f => !selected.Contains(f)).Distinct().ToList();
+                    var resolvedUpdates = referenceMatches.Values.Where(f => !selected.Contains(f)).Distinct().ToList();
                     if (resolvedUpdates.Count > 0) await Task.Run(() => DriverPermits713.Reserve(operationId, resolvedUpdates));
                 }
                 // Unresolved auto-resolve items are reported as skipped, not installed, so they
@@ -137,10 +137,10 @@ namespace GarsaTor
                 {
                     // The restore point must exist before the first install; a failure throws to
                     // the outer catch, which ends the whole run.
-                    try { progress719.SetStage(1, "Создаём точку восстановления", "Защита Windows перед изменениями.", 20); await Task.Run(() => SystemRepair.SystemRestoreHelper.CreatePointOrThrow("ElbeVio before driver changes")); }
+                    try { progress.SetStage(1, "Создаём точку восстановления", "Защита Windows перед изменениями.", 20); await Task.Run(() => SystemRepair.SystemRestoreHelper.CreatePointOrThrow("ElbeVio before driver changes")); }
                     catch (Exception exception)
                     {
-                        UpdateLog.Write("drivers.restore_point_required", exception.ToString()); progress719.Complete(false, "Windows не создала точку восстановления. Установка драйверов остановлена до исправления защиты системы.\n\n" + exception.Message);
+                        UpdateLog.Write("drivers.restore_point_required", exception.ToString()); progress.Complete(false, "Windows не создала точку восстановления. Установка драйверов остановлена до исправления защиты системы.\n\n" + exception.Message);
                         // Every managed item is marked failed with rollback_available=false so the
                         // server record matches that nothing was attempted.
                         foreach (var rejected in managedChanges) CloudSync.DriverResult(rejected, operationId, "failed", rejected.AutomationMode, "restore_point_required", exception.Message, new Dictionary<string, object> { ["rollback_available"] = false });
@@ -154,7 +154,7 @@ namespace GarsaTor
                 foreach (var finding in pendingUpdates)
                 {
                     ordinal++; var current = finding;
-                    progress719.SetStage(2, "Устанавливаем и проверяем устройство", current.Title + " · " + ordinal + " / " + pendingUpdates.Count, 38);
+                    progress.SetStage(2, "Устанавливаем и проверяем устройство", current.Title + " · " + ordinal + " / " + pendingUpdates.Count, 38);
                     // Candidate hardware IDs are taken before install; the post-install capture
                     // and confirmation compare against these same devices.
                     var relevantIdsBefore = DriverCandidates719.Match(current, result).Devices.Select(d => d.DeviceId).ToArray();
@@ -204,13 +204,13 @@ namespace GarsaTor
 
                 // A reference resolved to a Windows Update finding ends with that finding's
                 // confirmed outcome.
-                foreach (var resolved in ruMatches) CloudSync.DriverResult(resolved.Key, operationId, confirmedUpdates.Contains(resolved.Value) ? "installed" : "failed", "auto_resolve", confirmedUpdates.Contains(resolved.Value) ? "resolved_windows_update" : "install_failed", "Windows Update: " + resolved.Value.Title, new Dictionary<string, object> { ["update_identity"] = resolved.Value.UpdateIdentity });
+                foreach (var resolved in referenceMatches) CloudSync.DriverResult(resolved.Key, operationId, confirmedUpdates.Contains(resolved.Value) ? "installed" : "failed", "auto_resolve", confirmedUpdates.Contains(resolved.Value) ? "resolved_windows_update" : "install_failed", "Windows Update: " + resolved.Value.Title, new Dictionary<string, object> { ["update_identity"] = resolved.Value.UpdateIdentity });
                 int oemOrdinal = 0;
                 foreach (var finding in oemUpdates)
                 {
                     oemOrdinal++;
                     var current = finding;
-                    progress719.SetStage(2, "Официальный OEM-агент", current.Title + " · " + oemOrdinal + " из " + oemUpdates.Count, 52);
+                    progress.SetStage(2, "Официальный OEM-агент", current.Title + " · " + oemOrdinal + " из " + oemUpdates.Count, 52);
                     CloudSync.DriverResult(current, operationId, "installing", "oem_agent");
                     Dictionary<string, string> before;
                     try
@@ -222,9 +222,9 @@ namespace GarsaTor
                         await Task.Run(() => { if (OperationRunner.Run(OperationRegistry.Find("install_oem_agent"), current.OemAgentKey, resultFile) != 0) throw new InvalidOperationException("OEM-агент не вернул результат."); });
                         if (!File.Exists(resultFile)) throw new InvalidOperationException("OEM-агент не вернул результат.");
                         string value = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
-                        if (!int.TryParse(value, out int ruCode)) throw new InvalidOperationException("Некорректный результат OEM-агента.");
+                        if (!int.TryParse(value, out int resultCode)) throw new InvalidOperationException("Некорректный результат OEM-агента.");
                         // 3010 is the Windows installer code for success with a reboot required.
-                        rebootRequired = rebootRequired || ruCode == 3010;
+                        rebootRequired = rebootRequired || resultCode == 3010;
                         var after = await Task.Run(() => DriverCoverage712.DriverVersions());
                         int changedDrivers = DriverCoverage712.ChangedDrivers(before, after);
                         bool driverChanged = changedDrivers > 0;
@@ -232,19 +232,19 @@ namespace GarsaTor
                         // without changes is "skipped", not success, and is not added to failures.
                         string status = driverChanged ? "installed" : "skipped";
                         // 259 is read here as "no applicable recommendations".
-                        string ruMessage = driverChanged ? "Изменение версий драйверов подтверждено: " + changedDrivers : ruCode == 259 ? "Агент не нашёл подходящих рекомендаций." : "Агент завершился. Изменение версий драйверов пока не подтверждено; может потребоваться перезагрузка.";
-                        CloudSync.DriverResult(current, operationId, status, "oem_agent", value, ruMessage, new Dictionary<string, object> { ["agent"] = current.OemAgentKey, ["changed_drivers"] = changedDrivers, ["reboot_required"] = ruCode == 3010 });
+                        string resultMessage = driverChanged ? "Изменение версий драйверов подтверждено: " + changedDrivers : resultCode == 259 ? "Агент не нашёл подходящих рекомендаций." : "Агент завершился. Изменение версий драйверов пока не подтверждено; может потребоваться перезагрузка.";
+                        CloudSync.DriverResult(current, operationId, status, "oem_agent", value, resultMessage, new Dictionary<string, object> { ["agent"] = current.OemAgentKey, ["changed_drivers"] = changedDrivers, ["reboot_required"] = resultCode == 3010 });
                         if (driverChanged) { success++; DriverResolutionCache.Mark(current, "installed_oem_agent"); }
                         // A broad OEM scan is useful evidence, but its exit code is not an item-level
                         // version proof. Never upgrade unresolved devices from a successful check.
-                        foreach (var resolved in ruPackages.Where(entry => entry.Value == current).ToList()) CloudSync.DriverResult(resolved.Key, operationId, "skipped", "auto_resolve", "oem_check_completed", "Проверка OEM завершена; отдельный результат для этого устройства не подтверждён.", new Dictionary<string, object> { ["agent"] = current.OemAgentKey });
+                        foreach (var resolved in referencePackages.Where(entry => entry.Value == current).ToList()) CloudSync.DriverResult(resolved.Key, operationId, "skipped", "auto_resolve", "oem_check_completed", "Проверка OEM завершена; отдельный результат для этого устройства не подтверждён.", new Dictionary<string, object> { ["agent"] = current.OemAgentKey });
                     }
-                    catch (Exception exception) { failures.Add(current.Title + ": " + exception.Message); CloudSync.DriverResult(current, operationId, "failed", "oem_agent", "install_failed", exception.Message); foreach (var resolved in ruPackages.Where(entry => entry.Value == current).ToList()) CloudSync.DriverResult(resolved.Key, operationId, "failed", "auto_resolve", "install_failed", exception.Message); }
+                    catch (Exception exception) { failures.Add(current.Title + ": " + exception.Message); CloudSync.DriverResult(current, operationId, "failed", "oem_agent", "install_failed", exception.Message); foreach (var resolved in referencePackages.Where(entry => entry.Value == current).ToList()) CloudSync.DriverResult(resolved.Key, operationId, "failed", "auto_resolve", "install_failed", exception.Message); }
                 }
                 int verifiedOrdinal = 0;
                 foreach (var finding in verifiedPackages)
                 {
-                    verifiedOrdinal++; progress719.SetStage(2, "Проверенный OEM-пакет", finding.Title + " · загрузка, SHA-256 и подпись", 64);
+                    verifiedOrdinal++; progress.SetStage(2, "Проверенный OEM-пакет", finding.Title + " · загрузка, SHA-256 и подпись", 64);
                     CloudSync.DriverResult(finding, operationId, "downloading", "verified_package");
                     try
                     {
@@ -278,7 +278,7 @@ namespace GarsaTor
                 int packageIndex = 0;
                 foreach (var finding in wingetPackages)
                 {
-                    packageIndex++; progress719.SetStage(2, "Официальный компонент", finding.Title + " · " + packageIndex + " из " + wingetPackages.Count, 72);
+                    packageIndex++; progress.SetStage(2, "Официальный компонент", finding.Title + " · " + packageIndex + " из " + wingetPackages.Count, 72);
                     CloudSync.DriverResult(finding, operationId, "installing", "winget_package", "", "", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey });
                     try
                     {
@@ -288,24 +288,24 @@ namespace GarsaTor
                         // Only the worker's success codes (0, 3010, 1641, and 259 for already
                         // current) count; unparsable text or any other code is a failure. There is
                         // no version check for winget items.
-                        string ruText = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
-                        if (!int.TryParse(ruText, out int ruCode) || ruCode != 0 && ruCode != 3010 && ruCode != 1641 && ruCode != 259) throw new InvalidOperationException("Некорректный результат WinGet: " + ruText);
-                        if (ruCode == 259) { DriverResolutionCache.Mark(finding, "up_to_date_winget"); CloudSync.DriverResult(finding, operationId, "skipped", "winget_package", ruText, "Компонент уже актуален.", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); alreadyCurrent++; }
-                        else { DriverResolutionCache.Mark(finding, "installed_winget"); CloudSync.DriverResult(finding, operationId, "installed", "winget_package", ruText, "", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); success++; }
+                        string resultText = File.ReadAllText(resultFile, System.Text.Encoding.UTF8); File.Delete(resultFile);
+                        if (!int.TryParse(resultText, out int resultCode) || resultCode != 0 && resultCode != 3010 && resultCode != 1641 && resultCode != 259) throw new InvalidOperationException("Некорректный результат WinGet: " + resultText);
+                        if (resultCode == 259) { DriverResolutionCache.Mark(finding, "up_to_date_winget"); CloudSync.DriverResult(finding, operationId, "skipped", "winget_package", resultText, "Компонент уже актуален.", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); alreadyCurrent++; }
+                        else { DriverResolutionCache.Mark(finding, "installed_winget"); CloudSync.DriverResult(finding, operationId, "installed", "winget_package", resultText, "", new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); success++; }
                     }
                     catch (Exception exception) { failures.Add(finding.Title + ": " + exception.Message); CloudSync.DriverResult(finding, operationId, "failed", "winget_package", "install_failed", exception.Message, new System.Collections.Generic.Dictionary<string, object> { ["package_id"] = finding.OemAgentKey }); }
                 }
                 // The rescan removes confirmed updates from the list before the report is built,
                 // so the report reflects the state after install.
-                progress719.SetStage(3, "Проверяем компьютер после установки", "Успешные Update ID убираются из списка; ошибки остаются с точным кодом.", 82); await ScanAsync(false, true);
-                progress719.SetStage(4, "Сохраняем полный отчёт", "Результаты доступны в админке по OP-ID и REPORT-ID.", 94);
+                progress.SetStage(3, "Проверяем компьютер после установки", "Успешные Update ID убираются из списка; ошибки остаются с точным кодом.", 82); await ScanAsync(false, true);
+                progress.SetStage(4, "Сохраняем полный отчёт", "Результаты доступны в админке по OP-ID и REPORT-ID.", 94);
                 string reportId = "";
                 try { var report = await Task.Run(() => CloudSync.CreateInstallReport(operationId, withLog: false)); object value = report.ContainsKey("report_id") ? report["report_id"] : ""; reportId = Convert.ToString(value); }
                 catch (Exception exception) { failures.Add("Отчёт: " + exception.Message); }
                 string finalStatus = failures.Count == 0 ? "completed" : "failed";
                 CloudSync.Operation(operationId, "drivers.auto_install", finalStatus, new System.Collections.Generic.Dictionary<string, object> { ["report_id"] = reportId, ["success_count"] = success, ["already_current"] = alreadyCurrent, ["failure_count"] = failures.Count, ["reboot_required"] = rebootRequired });
                 HistoryStore.Add("driver_install", operationId + " · " + reportId, finalStatus);
-                progress719.Complete(failures.Count == 0, "Установлено и подтверждено: " + success + ". Уже актуальны: " + alreadyCurrent + ". Ошибок: " + failures.Count + ". REPORT-ID: " + reportId + (failures.Count > 0 ? "\n" + string.Join("\n", failures) : ""));
+                progress.Complete(failures.Count == 0, "Установлено и подтверждено: " + success + ". Уже актуальны: " + alreadyCurrent + ". Ошибок: " + failures.Count + ". REPORT-ID: " + reportId + (failures.Count > 0 ? "\n" + string.Join("\n", failures) : ""));
                 // Rollback is offered only when a restore point was made for managed changes and
                 // something failed.
                 if (failures.Count > 0 && managedChanges.Count > 0 && MessageBox.Show("Некоторые пакеты не подтвердили установку. Открыть восстановление Windows?", "ElbeVio — доступен откат", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes) Process.Start(new ProcessStartInfo { FileName = "rstrui.exe", UseShellExecute = true });

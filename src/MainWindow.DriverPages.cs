@@ -243,9 +243,9 @@ public sealed partial class MainWindow : Window
         // alert, showing the no-data text.
         if (keyValuePair.Value is IEnumerable items)
         {
-          foreach (object obj in items)
+          foreach (object item in items)
           {
-            if (obj is Dictionary<string, object> fields)
+            if (item is Dictionary<string, object> fields)
               values.Add(string.Join(" · ", fields.Select<KeyValuePair<string, object>, string>((Func<KeyValuePair<string, object>, string>) (x => MainWindow.EquipmentField(x.Key, x.Value)))));
           }
         }
@@ -321,7 +321,7 @@ public sealed partial class MainWindow : Window
     // catalog button below stays the manual way.
     Button searchButton = SecondaryButton("Найти и установить для устройства", MainWindow.Green);
     searchButton.Margin = new Thickness(0.0, 10.0, 0.0, 10.0);
-    searchButton.Click += (RoutedEventHandler) (async (param0, param1) =>
+    searchButton.Click += (RoutedEventHandler) (async (_, __) =>
     {
       CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
       if (selectedItem == null)
@@ -331,7 +331,7 @@ public sealed partial class MainWindow : Window
     });
     body.Children.Add((UIElement) searchButton);
     Button catalogButton = SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
-    catalogButton.Click += (RoutedEventHandler) ((param0, param1) =>
+    catalogButton.Click += (RoutedEventHandler) ((_, __) =>
     {
       CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
       if (selectedItem == null)
@@ -400,10 +400,10 @@ public sealed partial class MainWindow : Window
     // reduced-motion setting.
     if (running && SystemParameters.ClientAreaAnimation)
     {
-      RotateTransform element = new RotateTransform();
-      canvas.RenderTransform = (Transform) element;
+      RotateTransform rotation = new RotateTransform();
+      canvas.RenderTransform = (Transform) rotation;
       // One turn every 5 seconds, repeated until the page is replaced.
-      element.BeginAnimation(RotateTransform.AngleProperty, (AnimationTimeline) new DoubleAnimation(0.0, 360.0, (Duration) TimeSpan.FromSeconds(5.0))
+      rotation.BeginAnimation(RotateTransform.AngleProperty, (AnimationTimeline) new DoubleAnimation(0.0, 360.0, (Duration) TimeSpan.FromSeconds(5.0))
       {
         RepeatBehavior = RepeatBehavior.Forever
       });
@@ -434,7 +434,7 @@ public sealed partial class MainWindow : Window
     button.IsEnabled = !running;
     button.ToolTip = (object) "Начать реальную проверку устройств и обновлений";
     // The same full-scan action as the "Полная проверка" button.
-    button.Click += (RoutedEventHandler) ((param0, param1) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
+    button.Click += (RoutedEventHandler) ((_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
     border.Child = (UIElement) button;
     grid.Children.Add((UIElement) border);
     header.Children.Add((UIElement) grid);
@@ -476,9 +476,9 @@ public sealed partial class MainWindow : Window
       StackPanel stackPanel = new StackPanel();
       stackPanel.Children.Add((UIElement) T(driverSource.Name, 17.0, MainWindow.Text, FontWeights.SemiBold));
       stackPanel.Children.Add((UIElement) this.Copy(driverSource.Reason, 12.0));
-      Button child = SecondaryButton("Открыть официальный подбор", MainWindow.Accent);
-      child.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
-      child.Click += (RoutedEventHandler) ((param0, param1) =>
+      Button sourceButton = SecondaryButton("Открыть официальный подбор", MainWindow.Accent);
+      sourceButton.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
+      sourceButton.Click += (RoutedEventHandler) ((_, __) =>
       {
         try
         {
@@ -509,7 +509,7 @@ public sealed partial class MainWindow : Window
           this.Toast("Источник не открыт", ex.Message);
         }
       });
-      stackPanel.Children.Add((UIElement) child);
+      stackPanel.Children.Add((UIElement) sourceButton);
       content.Children.Add((UIElement) this.PremiumCard((UIElement) stackPanel, "#1C1C25"));
     }
     Thickness thickness = new Thickness(0.0, 16.0, 0.0, 15.0);
@@ -563,7 +563,7 @@ public sealed partial class MainWindow : Window
         string tab = key;
         Button button = SecondaryButton(tab, this.driversTab == tab ? MainWindow.Accent : MainWindow.Muted);
         button.Margin = new Thickness(0.0, 0.0, 10.0, 8.0);
-        button.Click += (RoutedEventHandler) ((param0, param1) =>
+        button.Click += (RoutedEventHandler) ((_, __) =>
         {
           this.driversTab = tab;
           this.ShowDrivers();
@@ -614,9 +614,9 @@ public sealed partial class MainWindow : Window
               stackPanel.Children.Add((UIElement) this.Copy("Hardware ID: " + finding.HardwareId + "\n" + finding.Subtitle, 13.0));
               if (!string.IsNullOrWhiteSpace(finding.SourceUrl))
               {
-                Button child = SecondaryButton("Открыть официальный источник", MainWindow.Accent);
-                child.Click += (RoutedEventHandler) ((param0, param1) => this.OpenCatalog(finding.SourceUrl, finding.Title));
-                stackPanel.Children.Add((UIElement) child);
+                Button sourceButton = SecondaryButton("Открыть официальный источник", MainWindow.Accent);
+                sourceButton.Click += (RoutedEventHandler) ((_, __) => this.OpenCatalog(finding.SourceUrl, finding.Title));
+                stackPanel.Children.Add((UIElement) sourceButton);
               }
               page.Children.Add((UIElement) this.PremiumCard((UIElement) stackPanel, "#1C1C25"));
             }
@@ -625,7 +625,7 @@ public sealed partial class MainWindow : Window
           {
             WrapPanel actions = new WrapPanel();
             Button button = SecondaryButton("Полная проверка", MainWindow.Accent);
-            button.Click += (RoutedEventHandler) ((param0, param1) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
+            button.Click += (RoutedEventHandler) ((_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
             actions.Children.Add((UIElement) button);
             Button all = PrimaryButton("Update All · " + (object) num);
             // Disabled when no recommended update exists, so an empty selection is never started.
@@ -633,19 +633,19 @@ public sealed partial class MainWindow : Window
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
-            all.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
+            all.Click += (RoutedEventHandler) ((_, __) => this.RunDriverSelection(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) all);
             Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
             // Packages for this computer only, and no beta, firmware or BIOS (DriverBatch720.Allowed).
-            optional.Click += (RoutedEventHandler) ((param0, param1) => this.RunDriverSelection(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
+            optional.Click += (RoutedEventHandler) ((_, __) => this.RunDriverSelection(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
             actions.Children.Add((UIElement) optional);
             // WinGet, OEM-agent and auto-resolve items are not part of Update All: they are installed
             // from the page that lists every official channel ("Установить всё официальное").
             Button channels = SecondaryButton("Все официальные каналы", MainWindow.Green);
             channels.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
-            channels.Click += (RoutedEventHandler) ((param0, param1) => this.ShowUpdatesLegacy());
+            channels.Click += (RoutedEventHandler) ((_, __) => this.ShowUpdatesLegacy());
             actions.Children.Add((UIElement) channels);
             page.Children.Add((UIElement) actions);
             ComboBox categories = new ComboBox()
@@ -700,20 +700,20 @@ public sealed partial class MainWindow : Window
               if (visible.Count <= shown)
                 return;
               Button more = SecondaryButton("Показать ещё", MainWindow.Muted);
-              more.Click += (RoutedEventHandler) ((param0, param1) =>
+              more.Click += (RoutedEventHandler) ((_, __) =>
               {
                 shown += 60;
                 render();
               });
               rows.Children.Add((UIElement) more);
             });
-            categories.SelectionChanged += (SelectionChangedEventHandler) ((param0, param1) =>
+            categories.SelectionChanged += (SelectionChangedEventHandler) ((_, __) =>
             {
               // A filter change starts paging over from the first 60.
               shown = 60;
               render();
             });
-            query.TextChanged += (TextChangedEventHandler) ((param0, param1) =>
+            query.TextChanged += (TextChangedEventHandler) ((_, __) =>
             {
               shown = 60;
               render();

@@ -34,7 +34,7 @@ namespace GarsaTor {
                     .GroupBy(DriverPermits713.Identity).Select(g => g.First()).ToList();
                 // Snapshot rows are appended without deduplication against Windows Update results;
                 // duplicates are resolved when merging below.
-                matches.AddRange(snapshot.Findings.Where(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim())));
+                matches.AddRange(snapshot.Findings.Where(finding => finding.Kind=="Driver" && ids.Contains((finding.HardwareId??"").Trim())));
                 // A non-empty LastSearchError marks the search as partial even when matches were
                 // found.
                 Journal714.Record("drivers.device_search", string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError)?"completed":"partial", device.DeviceName+" · готовых пакетов: "+matches.Count, new Dictionary<string,object>{{"hardware_ids", ids.ToArray()},{"matched", matches.Count},{"error", WindowsUpdateAgent.LastSearchError}});
@@ -48,10 +48,10 @@ namespace GarsaTor {
                 // Old DriverUpdate rows for these hardware IDs are removed before the merge;
                 // matches already include the snapshot's own rows (added above), so nothing from
                 // them is lost.
-                snapshot.Findings.RemoveAll(f => f.Kind=="Driver" && ids.Contains((f.HardwareId??"").Trim()));
+                snapshot.Findings.RemoveAll(finding => finding.Kind=="Driver" && ids.Contains((finding.HardwareId??"").Trim()));
                 // Only rows that match on both hardware family and Identity are skipped, so the same
                 // package coming from the snapshot and from Windows Update is added only once.
-                foreach (var match in matches) if (!snapshot.Findings.Any(f => HardwareMatches(f.HardwareId, match.HardwareId) && DriverPermits713.Identity(f)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
+                foreach (var match in matches) if (!snapshot.Findings.Any(finding => HardwareMatches(finding.HardwareId, match.HardwareId) && DriverPermits713.Identity(finding)==DriverPermits713.Identity(match))) snapshot.Findings.Add(match);
                 // Windows Update matches arrive without a DRV-ID, which DriverSafetyPolicy requires.
                 DriverIdentity.Prepare(snapshot);
                 // Cleared before navigating because InstallSelectedCore runs while this method
@@ -148,9 +148,9 @@ namespace GarsaTor {
             public void OnClick(object sender, RoutedEventArgs e) { view.owner.driversTab=tab; view.owner.ShowDriverUpdates(); }
         }
         private sealed class CatalogLink {
-            public DriverUpdatesView view; public Finding f;
+            public DriverUpdatesView view; public Finding finding;
             public CatalogLink(){}
-            public void OnClick(object sender, RoutedEventArgs e) { view.owner.OpenCatalog(f.SourceUrl,f.Title); }
+            public void OnClick(object sender, RoutedEventArgs e) { view.owner.OpenCatalog(finding.SourceUrl,finding.Title); }
         }
     }
 }

@@ -192,14 +192,14 @@ namespace GarsaTor
 
             // Without the complete_diagnostics feature an empty dictionary is serialized, so the
             // section still appears, as "{}".
-            Dictionary<string, object> technical710 = LicenseClient.FeatureAvailable("complete_diagnostics") ? TechnicalReport710.Collect() : new Dictionary<string, object>();
+            Dictionary<string, object> technical = LicenseClient.FeatureAvailable("complete_diagnostics") ? TechnicalReport710.Collect() : new Dictionary<string, object>();
             text.AppendLine();
             text.AppendLine("ТЕХНИЧЕСКИЙ БЛОК 7.11");
             var serializer = new JavaScriptSerializer();
             // Raises the serializer limit to 8 MB (8388608 characters) so a large technical block
             // does not throw during serialization.
             serializer.MaxJsonLength = 8388608;
-            text.AppendLine(serializer.Serialize(technical710));
+            text.AppendLine(serializer.Serialize(technical));
 
             progress.SetStage(2, "Сохраняем в Operations Center", "Отчёт получит постоянный REPORT-ID и будет доступен в админке.", 62);
             string reportId = "";
@@ -227,7 +227,7 @@ namespace GarsaTor
                             { "drivers", result.DriverRecords.Select(x => x.ToDictionary()).ToArray() },
                             { "problems", result.Problems.ToArray() },
                             { "recommendations", advanced == null ? new string[0] : advanced.Recommendations.ToArray() },
-                            { "technical_710", technical710 }
+                            { "technical_710", technical }
                         }
                     }
                 }));

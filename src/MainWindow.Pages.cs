@@ -68,15 +68,15 @@ namespace GarsaTor {
             if(advanced.Care75!=null && LicenseClient.FeatureAvailable("complete_diagnostics")){
                 var care=advanced.Care75;
                 stack.Children.Add(SectionTitle("Интерактивная карта здоровья","SMART/NVMe, батарея, стабильность, задержки, автозагрузка и среды выполнения"));
-                var c75=new Grid{Margin=new Thickness(0,0,0,18)};for(int i=0;i<3;i++)c75.ColumnDefinitions.Add(new ColumnDefinition());
-                c75.Children.Add(StatCard("CARE SCORE",care.HealthText,care.HealthScore>=85?Green:care.HealthScore>=65?Amber:Red,care.HealthLabel,0));
+                var careGrid=new Grid{Margin=new Thickness(0,0,0,18)};for(int i=0;i<3;i++)careGrid.ColumnDefinitions.Add(new ColumnDefinition());
+                careGrid.Children.Add(StatCard("CARE SCORE",care.HealthText,care.HealthScore>=85?Green:care.HealthScore>=65?Amber:Red,care.HealthLabel,0));
                 // Blue screens and unexpected shutdowns are added together. For example, 1 + 1
                 // shows "СОБЫТИЙ 2" in red, and only a total of 0 counts as stable.
-                c75.Children.Add(StatCard("СТАБИЛЬНОСТЬ",care.BlueScreens+care.UnexpectedShutdowns==0?"СТАБИЛЬНО":"СОБЫТИЙ "+(care.BlueScreens+care.UnexpectedShutdowns),care.BlueScreens+care.UnexpectedShutdowns==0?Green:Red,"за 7 дней",1));
+                careGrid.Children.Add(StatCard("СТАБИЛЬНОСТЬ",care.BlueScreens+care.UnexpectedShutdowns==0?"СТАБИЛЬНО":"СОБЫТИЙ "+(care.BlueScreens+care.UnexpectedShutdowns),care.BlueScreens+care.UnexpectedShutdowns==0?Green:Red,"за 7 дней",1));
                 // An entry counts as high impact at a score of 45 or more. The card turns amber
                 // only when more than two entries reach that score; the full count is shown either
                 // way.
-                c75.Children.Add(StatCard("АВТОЗАГРУЗКА",care.Startup.Count.ToString(),care.Startup.Count(x=>x.ImpactScore>=45)>2?Amber:Cyan,"высокое влияние: "+care.Startup.Count(x=>x.ImpactScore>=45),2));stack.Children.Add(c75);
+                careGrid.Children.Add(StatCard("АВТОЗАГРУЗКА",care.Startup.Count.ToString(),care.Startup.Count(x=>x.ImpactScore>=45)>2?Amber:Cyan,"высокое влияние: "+care.Startup.Count(x=>x.ImpactScore>=45),2));stack.Children.Add(careGrid);
                 stack.Children.Add(SimpleAlert("Прогноз состояния",care.Forecast,care.HealthScore>=75?Green:Red));
                 // A predicted failure shows red whatever the status says. Otherwise a status of
                 // "OK" in any letter case is green and every other status is amber.
