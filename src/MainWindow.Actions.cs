@@ -116,7 +116,7 @@ namespace GarsaTor
                 s.Children.Add(new TextBlock() { Text = string.IsNullOrWhiteSpace(report) ? PulseLocalization.Text("Отчёт сохранится при следующей связи.", "The report will be saved at the next connection.") : "REPORT-ID: " + report, Foreground = B(Cyan), Margin = new Thickness(0,12,0,0) });
                 card.Child = s; root.Children.Add(card);
             }
-            root.Children.Add(ActionCard(PulseLocalization.Text("Обновить анализ", "Refresh analysis"), PulseLocalization.Text("Повторно прочитать только запущенные процессы и системные параметры.", "Read running processes and system settings again."), PulseLocalization.Text("Обновить", "Refresh"), Green, new Action(OpenGameAdvisor)));
+            root.Children.Add(ActionCard(PulseLocalization.Text("Обновить анализ", "Refresh analysis"), PulseLocalization.Text("Повторно прочитать только запущенные процессы и системные параметры.", "Read running processes and system settings again."), PulseLocalization.Text("Обновить", "Refresh"), Green, OpenGameAdvisor));
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace GarsaTor
         // null leaves it to the ticked rows. Callers set driverInstallRunning first.
         Task InstallSelectedCore(object sender, RoutedEventArgs e, List<Finding> selected = null) { pendingDriverInstall = selected; return InstallDriversAsync(); }
 
-        // v7.14.0: driver pipeline is sequential and has one explicit completion state.
+        // The driver pipeline is sequential and has one explicit completion state.
         async Task InstallDriversAsync()
         {
             // Consumed once: a queued request (e.g. "install all official") wins over the checkbox
@@ -151,9 +151,9 @@ namespace GarsaTor
                 // Per-user request and result files are named by operation id plus ordinal, so
                 // parallel or repeated runs do not read each other's results.
                 string resultFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarsaTor"); Directory.CreateDirectory(resultFolder); int ordinal = 0;
-                foreach (var finding in pendingUpdates)
+                foreach (var current in pendingUpdates)
                 {
-                    ordinal++; var current = finding;
+                    ordinal++;
                     progress.SetStage(2, "Устанавливаем и проверяем устройство", current.Title + " · " + ordinal + " / " + pendingUpdates.Count, 38);
                     // Candidate hardware IDs are taken before install; the post-install capture
                     // and confirmation compare against these same devices.
@@ -206,10 +206,9 @@ namespace GarsaTor
                 // confirmed outcome.
                 foreach (var resolved in referenceMatches) CloudSync.DriverResult(resolved.Key, operationId, confirmedUpdates.Contains(resolved.Value) ? "installed" : "failed", "auto_resolve", confirmedUpdates.Contains(resolved.Value) ? "resolved_windows_update" : "install_failed", "Windows Update: " + resolved.Value.Title, new Dictionary<string, object> { ["update_identity"] = resolved.Value.UpdateIdentity });
                 int oemOrdinal = 0;
-                foreach (var finding in oemUpdates)
+                foreach (var current in oemUpdates)
                 {
                     oemOrdinal++;
-                    var current = finding;
                     progress.SetStage(2, "Официальный OEM-агент", current.Title + " · " + oemOrdinal + " из " + oemUpdates.Count, 52);
                     CloudSync.DriverResult(current, operationId, "installing", "oem_agent");
                     Dictionary<string, string> before;
@@ -300,7 +299,7 @@ namespace GarsaTor
                 progress.SetStage(3, "Проверяем компьютер после установки", "Успешные Update ID убираются из списка; ошибки остаются с точным кодом.", 82); await ScanAsync(false, true);
                 progress.SetStage(4, "Сохраняем полный отчёт", "Результаты доступны в админке по OP-ID и REPORT-ID.", 94);
                 string reportId = "";
-                try { var report = await Task.Run(() => CloudSync.CreateInstallReport(operationId, withLog: false)); object value = report.ContainsKey("report_id") ? report["report_id"] : ""; reportId = Convert.ToString(value); }
+                try { var report = await Task.Run(() => CloudSync.CreateInstallReport(operationId, withLog: false)); reportId = Convert.ToString(report.ContainsKey("report_id") ? report["report_id"] : ""); }
                 catch (Exception exception) { failures.Add("Отчёт: " + exception.Message); }
                 string finalStatus = failures.Count == 0 ? "completed" : "failed";
                 CloudSync.Operation(operationId, "drivers.auto_install", finalStatus, new System.Collections.Generic.Dictionary<string, object> { ["report_id"] = reportId, ["success_count"] = success, ["already_current"] = alreadyCurrent, ["failure_count"] = failures.Count, ["reboot_required"] = rebootRequired });

@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
     {
       // These keys arrive in bytes, so dividing by 2^30 gives GB; e.g. 17179869184 becomes "16
       // ГБ".
-      if (((IEnumerable<string>) new string[4]
+      if ((new string[4]
       {
         "Capacity",
         "Size",
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
     // errors.
     if (!dictionary.ContainsKey("hardware"))
       return;
-    body.Children.Add((UIElement) this.SectionTitle("Компоненты вашего ПК", "Названия и параметры, которые вернула Windows. Отсутствующие сведения отмечены отдельно."));
+    body.Children.Add(this.SectionTitle("Компоненты вашего ПК", "Названия и параметры, которые вернула Windows. Отсутствующие сведения отмечены отдельно."));
     Dictionary<string, string> groupTitles = new Dictionary<string, string>()
     {
       {
@@ -246,18 +246,18 @@ public sealed partial class MainWindow : Window
           foreach (object item in items)
           {
             if (item is Dictionary<string, object> fields)
-              values.Add(string.Join(" · ", fields.Select<KeyValuePair<string, object>, string>((Func<KeyValuePair<string, object>, string>) (x => MainWindow.EquipmentField(x.Key, x.Value)))));
+              values.Add(string.Join(" · ", fields.Select<KeyValuePair<string, object>, string>(x => MainWindow.EquipmentField(x.Key, x.Value))));
           }
         }
-        body.Children.Add((UIElement) this.SimpleAlert((groupTitles.ContainsKey(keyValuePair.Key) ? groupTitles[keyValuePair.Key] : keyValuePair.Key) ?? "", values.Count > 0 ? string.Join("\n", (IEnumerable<string>) values) : "Нет данных от Windows", MainWindow.Accent));
+        body.Children.Add(this.SimpleAlert((groupTitles.ContainsKey(keyValuePair.Key) ? groupTitles[keyValuePair.Key] : keyValuePair.Key) ?? "", values.Count > 0 ? string.Join("\n", values) : "Нет данных от Windows", MainWindow.Accent));
       }
     }
     // Collection errors are optional; a missing key or a non-enumerable value ends rendering here.
-    IEnumerable errors = dictionary.ContainsKey("collection_errors") ? dictionary["collection_errors"] as IEnumerable : (IEnumerable) null;
+    IEnumerable errors = dictionary.ContainsKey("collection_errors") ? dictionary["collection_errors"] as IEnumerable : null;
     if (errors == null)
       return;
     foreach (object message in errors)
-      body.Children.Add((UIElement) this.SimpleAlert("Ограничение проверки", Convert.ToString(message), MainWindow.Amber));
+      body.Children.Add(this.SimpleAlert("Ограничение проверки", Convert.ToString(message), MainWindow.Amber));
   }
 
   /// <summary>
@@ -284,11 +284,11 @@ public sealed partial class MainWindow : Window
       {
         {
           "url",
-          (object) result.AbsoluteUri
+          result.AbsoluteUri
         },
         {
           "installation_confirmed",
-          (object) false
+          false
         }
       });
     }
@@ -300,10 +300,10 @@ public sealed partial class MainWindow : Window
 
   private void AddDriverCatalog(StackPanel body)
   {
-    body.Children.Add((UIElement) this.Copy("Автоматическая проверка Windows Update (включая Optional) и проверенного каталога выполнена при полном сканировании. У Microsoft Update Catalog и большинства сайтов OEM в этой версии есть только ручной доступ: их содержимое не выдаётся за автоматически проверенные обновления.", 13.0));
+    body.Children.Add(this.Copy("Автоматическая проверка Windows Update (включая Optional) и проверенного каталога выполнена при полном сканировании. У Microsoft Update Catalog и большинства сайтов OEM в этой версии есть только ручной доступ: их содержимое не выдаётся за автоматически проверенные обновления.", 13.0));
     // Only devices with at least one Hardware ID are listed, so the catalog button can safely
     // index HardwareIds[0].
-    List<DriverRecord> list = this.result.DriverRecords.Where<DriverRecord>((Func<DriverRecord, bool>) (d => d.HardwareIds.Count > 0)).OrderBy<DriverRecord, int>(new Func<DriverRecord, int>(DriverInventory716.Rank)).ToList<DriverRecord>();
+    List<DriverRecord> list = this.result.DriverRecords.Where<DriverRecord>(d => d.HardwareIds.Count > 0).OrderBy<DriverRecord, int>(DriverInventory716.Rank).ToList<DriverRecord>();
     ListBox listBox = new ListBox()
     {
       Height = 300.0,
@@ -311,35 +311,35 @@ public sealed partial class MainWindow : Window
       Foreground = MainWindow.B(MainWindow.Text)
     };
     // Virtualization keeps a long device list from creating a container for every item.
-    VirtualizingPanel.SetIsVirtualizing((DependencyObject) listBox, true);
-    listBox.ItemsSource = (IEnumerable) list.Select<DriverRecord, CatalogDevice717>((Func<DriverRecord, CatalogDevice717>) (d => new CatalogDevice717()
+    VirtualizingPanel.SetIsVirtualizing(listBox, true);
+    listBox.ItemsSource = list.Select<DriverRecord, CatalogDevice717>(d => new CatalogDevice717()
     {
       Device = d
-    })).ToList<CatalogDevice717>();
-    body.Children.Add((UIElement) listBox);
+    }).ToList<CatalogDevice717>();
+    body.Children.Add(listBox);
     // Searches Windows Update for the selected device only and installs what it offers; the
     // catalog button below stays the manual way.
     Button searchButton = SecondaryButton("Найти и установить для устройства", MainWindow.Green);
     searchButton.Margin = new Thickness(0.0, 10.0, 0.0, 10.0);
-    searchButton.Click += (RoutedEventHandler) (async (_, __) =>
+    searchButton.Click += async (_, __) =>
     {
       CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
       if (selectedItem == null)
         this.Toast("Выберите устройство", "Поиск выполняется по Hardware ID выбранного устройства.");
       else
         await this.SearchAndInstall(selectedItem.Device, this.result, searchButton);
-    });
-    body.Children.Add((UIElement) searchButton);
+    };
+    body.Children.Add(searchButton);
     Button catalogButton = SecondaryButton("Открыть официальный Microsoft Update Catalog", MainWindow.Accent);
-    catalogButton.Click += (RoutedEventHandler) ((_, __) =>
+    catalogButton.Click += (_, __) =>
     {
       CatalogDevice717 selectedItem = listBox.SelectedItem as CatalogDevice717;
       if (selectedItem == null)
         this.Toast("Выберите устройство", "Справочная страница открывается по Hardware ID выбранного устройства.");
       else
         this.OpenCatalog("https://www.catalog.update.microsoft.com/Search.aspx?q=" + Uri.EscapeDataString(selectedItem.Device.HardwareIds[0]), selectedItem.Device.DeviceName);
-    });
-    body.Children.Add((UIElement) catalogButton);
+    };
+    body.Children.Add(catalogButton);
   }
 
   private void ShowDriverUpdates()
@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
   /// Counts distinct permitted findings by identity, so duplicate findings for one package count
   /// once.
   /// </summary>
-  private static int readyCount(ScanResult scan) => scan.Findings.Where<Finding>((Func<Finding, bool>) (f => DriverPermits713.ForComputer714(f, scan))).GroupBy<Finding, string>(new Func<Finding, string>(DriverPermits713.Identity)).Count<IGrouping<string, Finding>>();
+  private static int readyCount(ScanResult scan) => scan.Findings.Where<Finding>(f => DriverPermits713.ForComputer714(f, scan)).GroupBy<Finding, string>(DriverPermits713.Identity).Count<IGrouping<string, Finding>>();
 
   /// <summary>
   /// Draws the scan landing page; when running, the button is disabled and the ring spins.
@@ -365,8 +365,8 @@ public sealed partial class MainWindow : Window
       Margin = new Thickness(0.0, 26.0, 0.0, 25.0),
       MaxWidth = 650.0
     };
-    header.Children.Add((UIElement) T(!running ? "Проверьте состояние драйверов" : "Поиск подходящих обновлений", 23.0, MainWindow.Text, FontWeights.SemiBold, HorizontalAlignment.Center));
-    header.Children.Add((UIElement) this.Copy("Устройства · Windows Update · проверенные источники", 13.0));
+    header.Children.Add(T(!running ? "Проверьте состояние драйверов" : "Поиск подходящих обновлений", 23.0, MainWindow.Text, FontWeights.SemiBold, HorizontalAlignment.Center));
+    header.Children.Add(this.Copy("Устройства · Windows Update · проверенные источники", 13.0));
     Grid grid = new Grid()
     {
       Width = 320.0,
@@ -393,17 +393,17 @@ public sealed partial class MainWindow : Window
         Stroke = MainWindow.B(MainWindow.C(index < 25 ? "#FF4A52" : "#49434C")),
         StrokeThickness = 3.0
       };
-      canvas.Children.Add((UIElement) line);
+      canvas.Children.Add(line);
     }
-    grid.Children.Add((UIElement) canvas);
+    grid.Children.Add(canvas);
     // The spin only runs when Windows client-area animation is enabled, honouring the user's
     // reduced-motion setting.
     if (running && SystemParameters.ClientAreaAnimation)
     {
       RotateTransform rotation = new RotateTransform();
-      canvas.RenderTransform = (Transform) rotation;
+      canvas.RenderTransform = rotation;
       // One turn every 5 seconds, repeated until the page is replaced.
-      rotation.BeginAnimation(RotateTransform.AngleProperty, (AnimationTimeline) new DoubleAnimation(0.0, 360.0, (Duration) TimeSpan.FromSeconds(5.0))
+      rotation.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0.0, 360.0, TimeSpan.FromSeconds(5.0))
       {
         RepeatBehavior = RepeatBehavior.Forever
       });
@@ -415,8 +415,8 @@ public sealed partial class MainWindow : Window
       CornerRadius = new CornerRadius(130.0),
       BorderThickness = new Thickness(3.0),
       BorderBrush = MainWindow.B(MainWindow.C("#FF363D")),
-      Background = (Brush) new RadialGradientBrush(MainWindow.C("#81131D"), MainWindow.C("#220C13")),
-      Effect = (Effect) new DropShadowEffect()
+      Background = new RadialGradientBrush(MainWindow.C("#81131D"), MainWindow.C("#220C13")),
+      Effect = new DropShadowEffect()
       {
         Color = MainWindow.C("#FF303C"),
         BlurRadius = 22.0,
@@ -425,27 +425,26 @@ public sealed partial class MainWindow : Window
       }
     };
     Button button = new Button();
-    button.Content = (object) (running ? "ПОИСК…" : "СКАНИРОВАТЬ");
+    button.Content = running ? "ПОИСК…" : "СКАНИРОВАТЬ";
     button.FontSize = 21.0;
     button.FontWeight = FontWeights.SemiBold;
-    button.Background = (Brush) Brushes.Transparent;
-    button.Foreground = (Brush) Brushes.White;
+    button.Background = Brushes.Transparent;
+    button.Foreground = Brushes.White;
     button.BorderThickness = new Thickness(0.0);
     button.IsEnabled = !running;
-    button.ToolTip = (object) "Начать реальную проверку устройств и обновлений";
+    button.ToolTip = "Начать реальную проверку устройств и обновлений";
     // The same full-scan action as the "Полная проверка" button.
-    button.Click += (RoutedEventHandler) ((_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
-    border.Child = (UIElement) button;
-    grid.Children.Add((UIElement) border);
-    header.Children.Add((UIElement) grid);
+    button.Click += (_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true);
+    border.Child = button;
+    grid.Children.Add(border);
+    header.Children.Add(grid);
     this.scanStage = this.Copy(running ? "Windows собирает данные. Продолжительность зависит от компьютера и сети." : "Установка начнётся только после вашего выбора.", 13.0);
     this.scanStage.HorizontalAlignment = HorizontalAlignment.Center;
-    header.Children.Add((UIElement) this.scanStage);
+    header.Children.Add(this.scanStage);
     if (running)
     {
       double width = 25.0;
-      Thickness thickness = new Thickness(width, 20.0, width, 15.0);
-      header.Children.Add((UIElement) new ProgressBar()
+      header.Children.Add(new ProgressBar()
       {
         // An indeterminate bar is used because no completion fraction is available, as the text
         // below states.
@@ -453,11 +452,11 @@ public sealed partial class MainWindow : Window
         Height = 4.0,
         Foreground = MainWindow.B(MainWindow.Red),
         Background = MainWindow.B(MainWindow.Panel2),
-        Margin = thickness
+        Margin = new Thickness(width, 20.0, width, 15.0)
       });
-      header.Children.Add((UIElement) this.Copy("Процент не показывается: Windows не сообщает точную долю завершения поиска.", 13.0));
+      header.Children.Add(this.Copy("Процент не показывается: Windows не сообщает точную долю завершения поиска.", 13.0));
     }
-    page.Children.Add((UIElement) header);
+    page.Children.Add(header);
   }
 
   /// <summary>
@@ -467,18 +466,16 @@ public sealed partial class MainWindow : Window
   private void AddDriverSources(StackPanel body, bool expanded = false)
   {
     StackPanel content = new StackPanel();
-    content.Children.Add((UIElement) T("Официальные страницы для этого оборудования", 21.0, MainWindow.Text, FontWeights.SemiBold));
-    content.Children.Add((UIElement) this.Copy("Это страницы подбора, а не подтверждённые обновления. Проверьте точную модель, ревизию платы, версию Windows и уже установленный драйвер. ElbeVio не запускает неподтверждённые пакеты автоматически.", 13.0));
-    foreach (DriverSource715 source in DriverSources715.For(this.result))
+    content.Children.Add(T("Официальные страницы для этого оборудования", 21.0, MainWindow.Text, FontWeights.SemiBold));
+    content.Children.Add(this.Copy("Это страницы подбора, а не подтверждённые обновления. Проверьте точную модель, ревизию платы, версию Windows и уже установленный драйвер. ElbeVio не запускает неподтверждённые пакеты автоматически.", 13.0));
+    foreach (DriverSource715 driverSource in DriverSources715.For(this.result))
     {
-      // Copied into a loop-local variable so each button's handler captures its own source.
-      DriverSource715 driverSource = source;
       StackPanel stackPanel = new StackPanel();
-      stackPanel.Children.Add((UIElement) T(driverSource.Name, 17.0, MainWindow.Text, FontWeights.SemiBold));
-      stackPanel.Children.Add((UIElement) this.Copy(driverSource.Reason, 12.0));
+      stackPanel.Children.Add(T(driverSource.Name, 17.0, MainWindow.Text, FontWeights.SemiBold));
+      stackPanel.Children.Add(this.Copy(driverSource.Reason, 12.0));
       Button sourceButton = SecondaryButton("Открыть официальный подбор", MainWindow.Accent);
       sourceButton.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
-      sourceButton.Click += (RoutedEventHandler) ((_, __) =>
+      sourceButton.Click += (_, __) =>
       {
         try
         {
@@ -492,15 +489,15 @@ public sealed partial class MainWindow : Window
           {
             {
               "source_url",
-              (object) driverSource.Url
+              driverSource.Url
             },
             {
               "reason",
-              (object) driverSource.Reason
+              driverSource.Reason
             },
             {
               "installation_confirmed",
-              (object) false
+              false
             }
           });
         }
@@ -508,18 +505,17 @@ public sealed partial class MainWindow : Window
         {
           this.Toast("Источник не открыт", ex.Message);
         }
-      });
-      stackPanel.Children.Add((UIElement) sourceButton);
-      content.Children.Add((UIElement) this.PremiumCard((UIElement) stackPanel, "#1C1C25"));
+      };
+      stackPanel.Children.Add(sourceButton);
+      content.Children.Add(this.PremiumCard(stackPanel, "#1C1C25"));
     }
-    Thickness thickness = new Thickness(0.0, 16.0, 0.0, 15.0);
-    body.Children.Add((UIElement) new Expander()
+    body.Children.Add(new Expander()
     {
-      Header = (object) "Источники производителя · видеокарта, чипсет, сеть и звук",
-      Content = (object) content,
+      Header = "Источники производителя · видеокарта, чипсет, сеть и звук",
+      Content = content,
       IsExpanded = expanded,
       Foreground = MainWindow.B(MainWindow.Text),
-      Margin = thickness
+      Margin = new Thickness(0.0, 16.0, 0.0, 15.0)
     });
   }
 
@@ -539,17 +535,17 @@ public sealed partial class MainWindow : Window
       StackPanel page = this.PremiumPage();
       // Cleared before rebuilding so checkboxes from the previous render do not linger.
       this.findingChecks.Clear();
-      page.Children.Add((UIElement) T("Драйверы вашего компьютера", 30.0, MainWindow.Text, FontWeights.SemiBold));
+      page.Children.Add(T("Драйверы вашего компьютера", 30.0, MainWindow.Text, FontWeights.SemiBold));
       var updates = DriverCandidates719.Updates(this.result);
       // The recommended count drives both the summary and the Update All button, so both use the
       // same predicate.
-      int num = updates.Count<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result)));
-      page.Children.Add((UIElement) this.Copy("Устройств: " + (object) this.result.DriverRecords.Count + " · совместимых обновлений: " + (object) updates.Count + " · рекомендуемых: " + (object) num + " · необязательных: " + (object) (updates.Count - num), 13.0));
+      int num = updates.Count<DriverCandidate719>(c => DriverDisplay718.Recommended(c.Package, this.result));
+      page.Children.Add(this.Copy("Устройств: " + this.result.DriverRecords.Count + " · совместимых обновлений: " + updates.Count + " · рекомендуемых: " + num + " · необязательных: " + (updates.Count - num), 13.0));
       WrapPanel tabs = new WrapPanel()
       {
         Margin = new Thickness(0.0, 16.0, 0.0, 16.0)
       };
-      foreach (string key in new string[6]
+      foreach (string tab in new string[6]
       {
         "Updates",
         "Установленные",
@@ -559,26 +555,24 @@ public sealed partial class MainWindow : Window
         "Manual Sources"
       })
       {
-        // Copied per iteration so each click handler sets its own tab name.
-        string tab = key;
         Button button = SecondaryButton(tab, this.driversTab == tab ? MainWindow.Accent : MainWindow.Muted);
         button.Margin = new Thickness(0.0, 0.0, 10.0, 8.0);
-        button.Click += (RoutedEventHandler) ((_, __) =>
+        button.Click += (_, __) =>
         {
           this.driversTab = tab;
           this.ShowDrivers();
-        });
-        tabs.Children.Add((UIElement) button);
+        };
+        tabs.Children.Add(button);
       }
-      page.Children.Add((UIElement) tabs);
+      page.Children.Add(tabs);
       if (this.driversTab == "Актуальные")
       {
-        List<DriverRecord> list = this.result.DriverRecords.Where<DriverRecord>((Func<DriverRecord, bool>) (d => DriverCandidates719.CurrentInCatalog(d, this.result))).ToList<DriverRecord>();
-        page.Children.Add((UIElement) this.Copy("Версия равна или новее проверенного пакета в каталоге ElbeVio. Это сравнение с известным пакетом, а не подтверждение проверки всех сайтов производителей.", 13.0));
+        List<DriverRecord> list = this.result.DriverRecords.Where<DriverRecord>(d => DriverCandidates719.CurrentInCatalog(d, this.result)).ToList<DriverRecord>();
+        page.Children.Add(this.Copy("Версия равна или новее проверенного пакета в каталоге ElbeVio. Это сравнение с известным пакетом, а не подтверждение проверки всех сайтов производителей.", 13.0));
         if (list.Count == 0)
-          page.Children.Add((UIElement) this.Empty("В каталоге нет достаточных данных для подтверждения актуальности. Все устройства остаются во вкладке «Установленные»."));
+          page.Children.Add(this.Empty("В каталоге нет достаточных данных для подтверждения актуальности. Все устройства остаются во вкладке «Установленные»."));
         foreach (DriverRecord driverRecord in list)
-          page.Children.Add((UIElement) this.SimpleAlert(driverRecord.DeviceName, driverRecord.Version + " · " + driverRecord.Provider + " · " + MainWindow.DisplayDate(driverRecord.Date), MainWindow.Green));
+          page.Children.Add(this.SimpleAlert(driverRecord.DeviceName, driverRecord.Version + " · " + driverRecord.Provider + " · " + MainWindow.DisplayDate(driverRecord.Date), MainWindow.Green));
       }
       else if (this.driversTab == "Установленные")
       {
@@ -588,7 +582,7 @@ public sealed partial class MainWindow : Window
       {
         if (this.driversTab == "Manual Sources")
         {
-          page.Children.Add((UIElement) this.Copy("Здесь только подбор для обнаруженного оборудования. Эти страницы не считаются обновлениями и не входят в Update All.", 13.0));
+          page.Children.Add(this.Copy("Здесь только подбор для обнаруженного оборудования. Эти страницы не считаются обновлениями и не входят в Update All.", 13.0));
           this.AddDriverCatalog(page);
           this.AddDriverSources(page, true);
         }
@@ -601,56 +595,54 @@ public sealed partial class MainWindow : Window
           if (this.driversTab == "Не удалось подобрать")
           {
             // "auto_resolve" findings are the ones for which no specific package was matched.
-            List<Finding> list = this.result.Findings.Where<Finding>((Func<Finding, bool>) (f => f.AutomationMode == "auto_resolve")).ToList<Finding>();
-            page.Children.Add((UIElement) this.Copy("Эти устройства уже проверены автоматически через доступные каналы, но конкретный совместимый пакет не найден. Они не входят в Update All и не считаются устаревшими без версии кандидата.", 13.0));
+            List<Finding> list = this.result.Findings.Where<Finding>(f => f.AutomationMode == "auto_resolve").ToList<Finding>();
+            page.Children.Add(this.Copy("Эти устройства уже проверены автоматически через доступные каналы, но конкретный совместимый пакет не найден. Они не входят в Update All и не считаются устаревшими без версии кандидата.", 13.0));
             if (list.Count == 0)
-              page.Children.Add((UIElement) this.Empty("Все устройства либо получили конкретное обновление, либо не требуют ручного подбора."));
-            foreach (Finding f in list)
+              page.Children.Add(this.Empty("Все устройства либо получили конкретное обновление, либо не требуют ручного подбора."));
+            foreach (Finding finding in list)
             {
-              // Loop-local copy so each source button opens its own finding's URL.
-              Finding finding = f;
               StackPanel stackPanel = new StackPanel();
-              stackPanel.Children.Add((UIElement) T(finding.Title, 18.0, MainWindow.Text, FontWeights.SemiBold));
-              stackPanel.Children.Add((UIElement) this.Copy("Hardware ID: " + finding.HardwareId + "\n" + finding.Subtitle, 13.0));
+              stackPanel.Children.Add(T(finding.Title, 18.0, MainWindow.Text, FontWeights.SemiBold));
+              stackPanel.Children.Add(this.Copy("Hardware ID: " + finding.HardwareId + "\n" + finding.Subtitle, 13.0));
               if (!string.IsNullOrWhiteSpace(finding.SourceUrl))
               {
                 Button sourceButton = SecondaryButton("Открыть официальный источник", MainWindow.Accent);
-                sourceButton.Click += (RoutedEventHandler) ((_, __) => this.OpenCatalog(finding.SourceUrl, finding.Title));
-                stackPanel.Children.Add((UIElement) sourceButton);
+                sourceButton.Click += (_, __) => this.OpenCatalog(finding.SourceUrl, finding.Title);
+                stackPanel.Children.Add(sourceButton);
               }
-              page.Children.Add((UIElement) this.PremiumCard((UIElement) stackPanel, "#1C1C25"));
+              page.Children.Add(this.PremiumCard(stackPanel, "#1C1C25"));
             }
           }
           else
           {
             WrapPanel actions = new WrapPanel();
             Button button = SecondaryButton("Полная проверка", MainWindow.Accent);
-            button.Click += (RoutedEventHandler) ((_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true));
-            actions.Children.Add((UIElement) button);
-            Button all = PrimaryButton("Update All · " + (object) num);
+            button.Click += (_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true);
+            actions.Children.Add(button);
+            Button all = PrimaryButton("Update All · " + num);
             // Disabled when no recommended update exists, so an empty selection is never started.
             all.IsEnabled = num > 0;
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
-            all.Click += (RoutedEventHandler) ((_, __) => this.RunDriverSelection(all, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Recommended(c.Package, this.result))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
-            actions.Children.Add((UIElement) all);
+            all.Click += (_, __) => this.RunDriverSelection(all, updates.Where<DriverCandidate719>(c => DriverDisplay718.Recommended(c.Package, this.result)).Select<DriverCandidate719, Finding>(c => c.Package).ToList<Finding>());
+            actions.Children.Add(all);
             Button optional = SecondaryButton("Установить всё, включая необязательные", MainWindow.Accent);
             optional.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             optional.IsEnabled = updates.Count > 0;
             // Packages for this computer only, and no beta, firmware or BIOS (DriverBatch720.Allowed).
-            optional.Click += (RoutedEventHandler) ((_, __) => this.RunDriverSelection(optional, updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverBatch720.Allowed(c.Package, this.result, true))).Select<DriverCandidate719, Finding>((Func<DriverCandidate719, Finding>) (c => c.Package)).ToList<Finding>()));
-            actions.Children.Add((UIElement) optional);
+            optional.Click += (_, __) => this.RunDriverSelection(optional, updates.Where<DriverCandidate719>(c => DriverBatch720.Allowed(c.Package, this.result, true)).Select<DriverCandidate719, Finding>(c => c.Package).ToList<Finding>());
+            actions.Children.Add(optional);
             // WinGet, OEM-agent and auto-resolve items are not part of Update All: they are installed
             // from the page that lists every official channel ("Установить всё официальное").
             Button channels = SecondaryButton("Все официальные каналы", MainWindow.Green);
             channels.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
-            channels.Click += (RoutedEventHandler) ((_, __) => this.ShowUpdatesLegacy());
-            actions.Children.Add((UIElement) channels);
-            page.Children.Add((UIElement) actions);
+            channels.Click += (_, __) => this.ShowUpdatesLegacy();
+            actions.Children.Add(channels);
+            page.Children.Add(actions);
             ComboBox categories = new ComboBox()
             {
-              ItemsSource = (IEnumerable) new string[13]
+              ItemsSource = new string[13]
               {
                 "All",
                 "Recommended",
@@ -670,59 +662,59 @@ public sealed partial class MainWindow : Window
               Height = 35.0,
               Margin = new Thickness(0.0, 16.0, 0.0, 8.0)
             };
-            page.Children.Add((UIElement) categories);
+            page.Children.Add(categories);
             TextBox query = new TextBox()
             {
               Padding = new Thickness(10.0),
               Margin = new Thickness(0.0, 0.0, 0.0, 12.0),
-              ToolTip = (object) "Поиск по устройству, версии, Hardware ID"
+              ToolTip = "Поиск по устройству, версии, Hardware ID"
             };
-            page.Children.Add((UIElement) query);
+            page.Children.Add(query);
             StackPanel rows = new StackPanel();
-            page.Children.Add((UIElement) rows);
+            page.Children.Add(rows);
             // Rows are paged in steps of 60 to keep the page light; "Показать ещё" adds another
             // 60.
             int shown = 60;
             // Declared first so the lambda can call itself from the "more" button.
-            Action render = (Action) null;
-            render = (Action) (() =>
+            Action render = null;
+            render = () =>
             {
               rows.Children.Clear();
               string category = Convert.ToString(categories.SelectedItem);
               // A null query is treated as empty; surrounding spaces are ignored.
               string text = (query.Text ?? "").Trim();
-              List<DriverCandidate719> visible = updates.Where<DriverCandidate719>((Func<DriverCandidate719, bool>) (c => DriverDisplay718.Matches(c.Package, category, text, this.result))).ToList<DriverCandidate719>();
+              List<DriverCandidate719> visible = updates.Where<DriverCandidate719>(c => DriverDisplay718.Matches(c.Package, category, text, this.result)).ToList<DriverCandidate719>();
               if (visible.Count == 0)
-                rows.Children.Add((UIElement) this.Empty(this.DriverScanMessage()));
+                rows.Children.Add(this.Empty(this.DriverScanMessage()));
               foreach (DriverCandidate719 candidate in visible.Take<DriverCandidate719>(shown))
-                rows.Children.Add((UIElement) this.DriverRow(candidate));
+                rows.Children.Add(this.DriverRow(candidate));
               // The "more" button appears only while hidden matches remain.
               if (visible.Count <= shown)
                 return;
               Button more = SecondaryButton("Показать ещё", MainWindow.Muted);
-              more.Click += (RoutedEventHandler) ((_, __) =>
+              more.Click += (_, __) =>
               {
                 shown += 60;
                 render();
-              });
-              rows.Children.Add((UIElement) more);
-            });
-            categories.SelectionChanged += (SelectionChangedEventHandler) ((_, __) =>
+              };
+              rows.Children.Add(more);
+            };
+            categories.SelectionChanged += (_, __) =>
             {
               // A filter change starts paging over from the first 60.
               shown = 60;
               render();
-            });
-            query.TextChanged += (TextChangedEventHandler) ((_, __) =>
+            };
+            query.TextChanged += (_, __) =>
             {
               shown = 60;
               render();
-            });
+            };
             render();
             if (this.result.SourceErrors.Count > 0)
-              page.Children.Add((UIElement) this.SimpleAlert("Driver service unavailable · часть источников недоступна", string.Join("; ", this.result.SourceErrors.Select<KeyValuePair<string, string>, string>((Func<KeyValuePair<string, string>, string>) (e => e.Key + ": " + e.Value))), MainWindow.Amber));
+              page.Children.Add(this.SimpleAlert("Driver service unavailable · часть источников недоступна", string.Join("; ", this.result.SourceErrors.Select<KeyValuePair<string, string>, string>(e => e.Key + ": " + e.Value)), MainWindow.Amber));
             if (!string.IsNullOrEmpty(WindowsUpdateAgent.LastSearchError))
-              page.Children.Add((UIElement) this.SimpleAlert("Driver scan failed · Windows Update", WindowsUpdateAgent.LastSearchError, MainWindow.Amber));
+              page.Children.Add(this.SimpleAlert("Driver scan failed · Windows Update", WindowsUpdateAgent.LastSearchError, MainWindow.Amber));
           }
         }
       }
@@ -743,8 +735,8 @@ public sealed partial class MainWindow : Window
       return "Driver service unavailable: часть источников недоступна. Устройства доступны во вкладке «Установленные».";
     // Counts automatic-channel findings whose match is not installable, so they can be reported as
     // needing manual checking.
-    int num = this.result.Findings.Count<Finding>((Func<Finding, bool>) (f => (f.AutomationMode == "windows_update" || f.AutomationMode == "verified_package") && !DriverCandidates719.Match(f, this.result).Installable));
-    return num <= 0 ? "В проверенных каналах новых совместимых пакетов не найдено. Это не подтверждает актуальность всех версий на сайтах OEM. Устройства доступны во вкладке «Установленные»." : "Готовых совместимых пакетов нет. Кандидатов, требующих уточнения совместимости: " + (object) num + ". См. Manual Sources; устройства не скрыты.";
+    int num = this.result.Findings.Count<Finding>(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "verified_package") && !DriverCandidates719.Match(f, this.result).Installable);
+    return num <= 0 ? "В проверенных каналах новых совместимых пакетов не найдено. Это не подтверждает актуальность всех версий на сайтах OEM. Устройства доступны во вкладке «Установленные»." : "Готовых совместимых пакетов нет. Кандидатов, требующих уточнения совместимости: " + num + ". См. Manual Sources; устройства не скрыты.";
   }
 
   private static string DisplayValue(string text) => !string.IsNullOrWhiteSpace(text) ? text : "не предоставлена источником";
@@ -755,7 +747,7 @@ public sealed partial class MainWindow : Window
   /// </summary>
   private static string DisplayDate(string text)
   {
-    return string.IsNullOrWhiteSpace(text) ? "не предоставлена" : (text.Length >= 8 && text.Take<char>(8).All<char>(new Func<char, bool>(char.IsDigit)) ? text.Substring(0, 4) + "-" + text.Substring(4, 2) + "-" + text.Substring(6, 2) : text);
+    return string.IsNullOrWhiteSpace(text) ? "не предоставлена" : (text.Length >= 8 && text.Take<char>(8).All<char>(char.IsDigit) ? text.Substring(0, 4) + "-" + text.Substring(4, 2) + "-" + text.Substring(6, 2) : text);
   }
 
   private void ShowGamingComponents(StackPanel body) => this.ShowComponents(body);

@@ -177,7 +177,7 @@ namespace GarsaTor {
                 stack.Children.Add(SimpleAlert("NOTE-"+id+" · "+title,body+"\n"+when,Convert.ToString(item.ContainsKey("severity")?item["severity"]:"")=="critical"?Red:Accent));
                 // The link is opened only if it parses as an absolute https URI. Any other scheme
                 // or malformed text does nothing when clicked.
-                if(!string.IsNullOrWhiteSpace(url)){var safe=url;stack.Children.Add(ActionCard("Подробнее",safe,"Открыть",Cyan,()=>{Uri destination;if(Uri.TryCreate(safe,UriKind.Absolute,out destination)&&destination.Scheme==Uri.UriSchemeHttps)Process.Start(destination.AbsoluteUri);}));}
+                if(!string.IsNullOrWhiteSpace(url)){stack.Children.Add(ActionCard("Подробнее",url,"Открыть",Cyan,()=>{Uri destination;if(Uri.TryCreate(url,UriKind.Absolute,out destination)&&destination.Scheme==Uri.UriSchemeHttps)Process.Start(destination.AbsoluteUri);}));}
                 // Each announcement is marked as seen as soon as it has been rendered on this
                 // page.
                 NotificationCenter.MarkSeen(id);

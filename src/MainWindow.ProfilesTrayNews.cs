@@ -14,9 +14,7 @@ namespace GarsaTor { public sealed partial class MainWindow : Window {
  // "quality", and the power plan is switched unless it is "balanced". The view is then rebuilt so
  // the new card shows up; a profile Games715.Save refuses (a launcher or system EXE) is reported.
  add.Click+= (_,__)=>{var dialog=new Microsoft.Win32.OpenFileDialog{Filter="Игра (*.exe)|*.exe",CheckFileExists=true,Title="Выберите основной EXE игры, а не лаунчер"};if(dialog.ShowDialog(this)==true){var profile=new GameProfile715{Path=dialog.FileName,Name=System.IO.Path.GetFileNameWithoutExtension(dialog.FileName),Preset=Games715.Preset(System.IO.Path.GetFileNameWithoutExtension(dialog.FileName))};profile.Priority=profile.Preset!="quality";profile.Power=profile.Preset!="balanced";try{Games715.Save(profile);}catch(Exception saveError){Toast("Профиль не добавлен",saveError.Message);return;}ShowGameBoost();}};
- // The loop variable is copied into profile so that each card's handlers capture their own
- // profile.
- foreach(var stored in Games715.Load()){var profile=stored;var row=new System.Windows.Controls.StackPanel();row.Children.Add(T(profile.Name,17,Text,System.Windows.FontWeights.SemiBold));row.Children.Add(Copy(profile.Path,11));
+ foreach(var profile in Games715.Load()){var row=new System.Windows.Controls.StackPanel();row.Children.Add(T(profile.Name,17,Text,System.Windows.FontWeights.SemiBold));row.Children.Add(Copy(profile.Path,11));
   var modes=new System.Windows.Controls.ComboBox{ItemsSource=new[]{"Сбалансированный","Соревновательный","Тяжёлая графика"},SelectedIndex=profile.Preset=="competitive"?1:profile.Preset=="quality"?2:0,Margin=new System.Windows.Thickness(0,10,0,6)};row.Children.Add(modes);
   var advice=Copy(Games715.Advice(profile.Preset),12);row.Children.Add(advice);
   var boostMode=new System.Windows.Controls.ComboBox{ItemsSource=new[]{"Safe","Balanced","Maximum Performance"},SelectedIndex=profile.BoostProfile=="maximum"?2:profile.BoostProfile=="balanced"?1:0,Margin=new System.Windows.Thickness(0,8,0,8)};row.Children.Add(boostMode);

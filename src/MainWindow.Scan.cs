@@ -43,13 +43,11 @@ namespace GarsaTor
                 Task<ScanResult> scanTask = Task.Run(() => SystemScanner.Scan());
                 Task<AdvancedSnapshot> advancedTask = Task.Run(() => AdvancedAnalyzer.Analyze());
                 await Task.WhenAll(scanTask, advancedTask);
-                var completedResult = scanTask.Result;
-                var completedAdvanced = advancedTask.Result;
                 // result is stored before warranty lookup and enrichment, so a failure after this
                 // point leaves a partly processed result in place.
-                result = completedResult;
+                result = scanTask.Result;
                 await Task.Run(() => WarrantyHelper713.Apply(result.Manufacturer + " " + result.Model + " " + result.SerialNumber));
-                advanced = completedAdvanced;
+                advanced = advancedTask.Result;
                 if (progress != null) progress.Step(2, "Определяем точные модели и параметры компонентов…");
                 var hardwareIntelligence = await Task.Run(() => HardwareIntelligence719.Snapshot());
                 if (progress != null) progress.Step(3, "Сверяем совместимость и проверенные источники…");

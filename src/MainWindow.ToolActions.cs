@@ -96,7 +96,7 @@ namespace GarsaTor
                 // file.
                 var resultFile = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".txt");
                 status.Text = "Ожидаем разрешение Windows и результат операции…";
-                try { Action worker = () => RunRepairWorker(action, resultFile); await Task.Run(worker); }
+                try { await Task.Run(() => RunRepairWorker(action, resultFile)); }
                 catch { if (!File.Exists(resultFile)) throw; }
                 if (!File.Exists(resultFile)) throw new InvalidOperationException("Windows не вернула результат.");
                 var result = File.ReadAllText(resultFile);

@@ -74,12 +74,11 @@ namespace GarsaTor
                     var action = Convert.ToString(message.ContainsKey("action_url") ? message["action_url"] : "");
                     if (action.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
-                        var safeUrl = action;  // lambda closure capture
                         var button = SecondaryButton("Открыть сообщение", color);
                         button.Margin = new Thickness(0, -8, 0, 14); button.HorizontalAlignment = HorizontalAlignment.Left;
                         // Process.Start hands the address to the shell, which opens it in the
                         // default browser.
-                        button.Click += (_, __) => Process.Start(safeUrl);
+                        button.Click += (_, __) => Process.Start(action);
                         stack.Children.Add(button);
                     }
                 }
