@@ -64,7 +64,7 @@ namespace GarsaTor
                     else throw new InvalidOperationException("Тип команды не поддерживается этой версией клиента.");
                     // The local name "result" hides the scan result field, which must be reached
                     // as this.result.
-                    var result = new Dictionary<string, object> { { "status","succeeded" }, { "completed_locally_at", DateTime.UtcNow.ToString("s")+"Z" }, { "app_version", "7.14.0" } };
+                    var result = new Dictionary<string, object> { { "status","succeeded" }, { "completed_locally_at", DateTime.UtcNow.ToString("s")+"Z" }, { "app_version", LicenseClient.AppVersion } };
                     // Scan counts are added only when the scan left a result. ScanAsync can return
                     // early without scanning, and this.result may then hold an earlier scan.
                     if (type == "scan" && this.result != null)
@@ -80,7 +80,7 @@ namespace GarsaTor
                     await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "succeeded", result, leaseToken, true));
                     handledDeviceCommands.Add(id); Toast("Команда выполнена", publicId + " · " + title);
                 }
-                catch (Exception ex) { try { await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "failed", new Dictionary<string, object> { { "error", ex.Message }, { "error_type", ex.GetType().Name }, { "app_version", "7.14.0" } }, leaseToken, true)); handledDeviceCommands.Add(id); } catch (Exception reportingError) { UpdateLog.Write("command.failure_ack_failed", publicId + " · " + reportingError.Message); } Toast("Команда не выполнена", publicId + " · " + ex.Message); }
+                catch (Exception ex) { try { await Task.Run(() => LicenseClient.UpdateDeviceCommand(id, "failed", new Dictionary<string, object> { { "error", ex.Message }, { "error_type", ex.GetType().Name }, { "app_version", LicenseClient.AppVersion } }, leaseToken, true)); handledDeviceCommands.Add(id); } catch (Exception reportingError) { UpdateLog.Write("command.failure_ack_failed", publicId + " · " + reportingError.Message); } Toast("Команда не выполнена", publicId + " · " + ex.Message); }
             }
         }
     }

@@ -39,7 +39,7 @@ namespace GarsaTor
 
             using (var client = new WebClient())
             {
-                client.Headers[HttpRequestHeader.UserAgent] = "ElbeVio/7.14.0";
+                client.Headers[HttpRequestHeader.UserAgent] = "ElbeVio/" + LicenseClient.AppVersion;
                 await client.DownloadFileTaskAsync(uri, file);
             }
 

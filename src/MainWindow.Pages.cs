@@ -241,7 +241,7 @@ namespace GarsaTor {
             // when that number is positive, and "без ограничения" otherwise.
             var value=string.Equals(LicenseClient.Plan,"Trial",StringComparison.OrdinalIgnoreCase)?Math.Max(0,LicenseClient.MinutesLeft)+" минут":LicenseClient.DaysLeft>0?LicenseClient.DaysLeft+" дней":"без ограничения";
             grid.Children.Add(StatCard("ТАРИФ",LicenseClient.Plan,Green,value,1));
-            grid.Children.Add(StatCard("ВЕРСИЯ","7.14.0",Accent,"защищённое обновление",2));
+            grid.Children.Add(StatCard("ВЕРСИЯ",LicenseClient.AppVersion,Accent,"защищённое обновление",2));
             stack.Children.Add(grid);
             AddLimits(stack);
             // Only the first 24 characters of the device hash are displayed.
