@@ -8,7 +8,7 @@ namespace GarsaTor
 {
     /// <summary>
     /// The pages «Помощник», «Wi-Fi», «Восстановление» and «Служба»: each hosts the pieces that
-    /// MainWindow.13/14 already hold.
+    /// MainWindow.NewsHealthService.cs and MainWindow.ToolActions.cs already hold.
     /// </summary>
     public sealed partial class MainWindow : Window
     {
