@@ -117,11 +117,11 @@ namespace GarsaTor {
             public ComboBox categories; public TextBox query; public StackPanel rows;
             public int shown; public Action render; public MainWindow owner;
             public DriverUpdatesView(){}
-            public async void InstallRecommended(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(all, updates.Where(new Func<DriverCandidate719, bool>(IsRecommended)).Select(RecommendedPackage).ToList()); }
-            public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(optional, updates.Where(new Func<DriverCandidate719, bool>(IsOptionalAllowed)).Select(OptionalPackage).ToList()); }
+            public async void InstallRecommended(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(all, updates.Where(IsRecommended).Select(RecommendedPackage).ToList()); }
+            public async void InstallOptional(object sender, RoutedEventArgs e) { await owner.RunDriverSelection(optional, updates.Where(IsOptionalAllowed).Select(OptionalPackage).ToList()); }
             public void Render() {
             rows.Children.Clear();
-            var visible = updates.Where(new Func<DriverCandidate719, bool>(MatchesQuery)).Where(new Func<DriverCandidate719, bool>(MatchesCategory)).ToList();
+            var visible = updates.Where(MatchesQuery).Where(MatchesCategory).ToList();
             // Paging: only the first `shown` rows are built; each "show more" adds 60.
             foreach (DriverCandidate719 candidate in visible.Take(shown)) rows.Children.Add(owner.DriverRow(candidate));
             if (visible.Count>shown) { Button more=MainWindow.SecondaryButton("Показать ещё",MainWindow.Accent); more.Click += delegate {shown+=60;render();}; rows.Children.Add(more); }
