@@ -74,12 +74,11 @@ namespace GarsaTor
                     var action = Convert.ToString(message.ContainsKey("action_url") ? message["action_url"] : "");
                     if (action.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
-                        var safeUrl = action;  // lambda closure capture
                         var button = SecondaryButton("Открыть сообщение", color);
                         button.Margin = new Thickness(0, -8, 0, 14); button.HorizontalAlignment = HorizontalAlignment.Left;
                         // Process.Start hands the address to the shell, which opens it in the
                         // default browser.
-                        button.Click += (_, __) => Process.Start(safeUrl);
+                        button.Click += (_, __) => Process.Start(action);
                         stack.Children.Add(button);
                     }
                 }
@@ -103,7 +102,7 @@ namespace GarsaTor
                 foreach (var index in honestHealth.health_indexes) { indexes.ColumnDefinitions.Add(new ColumnDefinition()); indexes.Children.Add(StatCard(index.name.ToUpperInvariant(), index.score == null ? "—" : index.score + " / " + index.maximum, index.score == null ? Muted : index.score == index.maximum ? Green : Amber, index.reason, indexes.ColumnDefinitions.Count - 1)); }
                 stack.Children.Add(indexes);
             }
-            AddHealthAssistant712(stack);
+            AddHealthAssistant(stack);
 
             stack.Children.Add(SectionTitle("Приоритетные действия", "Самое важное по результатам анализа"));
             // Return early so no action rows are built before a scan result exists. The stat cards
@@ -124,7 +123,7 @@ namespace GarsaTor
 
         void ShowUpdates()
         {
-            ShowUpdates712();
+            ShowDriverUpdates();
         }
 
         void ShowUpdatesLegacy()
@@ -210,7 +209,7 @@ namespace GarsaTor
             // The whole list goes through the one driver pipeline as a queued selection: it asks
             // for confirmation, creates the restore point before managed changes and shows the
             // per-item result.
-            await RunDriverSelection719((Button)sender, automatic);
+            await RunDriverSelection((Button)sender, automatic);
         }
 
         void ShowDevices()
@@ -224,7 +223,7 @@ namespace GarsaTor
             stack.Children.Add(InfoGrid());
             // The equipment section is added before the diagnostics, so it shows even while the
             // scan is still running.
-            AddEquipment714(stack); stack.Children.Add(SectionTitle("Диагностика устройств", "Windows сообщает о сбоях запуска и отсутствующих драйверах"));
+            AddEquipment(stack); stack.Children.Add(SectionTitle("Диагностика устройств", "Windows сообщает о сбоях запуска и отсутствующих драйверах"));
             if (result == null) stack.Children.Add(Empty("Сведения собираются…"));
             else if (result.Problems.Count == 0) stack.Children.Add(Empty("Все обнаруженные устройства работают нормально."));
             else foreach (var problem in result.Problems) stack.Children.Add(SimpleAlert("Требует внимания", problem, Red));

@@ -68,15 +68,15 @@ namespace GarsaTor {
             if(advanced.Care75!=null && LicenseClient.FeatureAvailable("complete_diagnostics")){
                 var care=advanced.Care75;
                 stack.Children.Add(SectionTitle("Интерактивная карта здоровья","SMART/NVMe, батарея, стабильность, задержки, автозагрузка и среды выполнения"));
-                var c75=new Grid{Margin=new Thickness(0,0,0,18)};for(int i=0;i<3;i++)c75.ColumnDefinitions.Add(new ColumnDefinition());
-                c75.Children.Add(StatCard("CARE SCORE",care.HealthText,care.HealthScore>=85?Green:care.HealthScore>=65?Amber:Red,care.HealthLabel,0));
+                var careGrid=new Grid{Margin=new Thickness(0,0,0,18)};for(int i=0;i<3;i++)careGrid.ColumnDefinitions.Add(new ColumnDefinition());
+                careGrid.Children.Add(StatCard("CARE SCORE",care.HealthText,care.HealthScore>=85?Green:care.HealthScore>=65?Amber:Red,care.HealthLabel,0));
                 // Blue screens and unexpected shutdowns are added together. For example, 1 + 1
                 // shows "СОБЫТИЙ 2" in red, and only a total of 0 counts as stable.
-                c75.Children.Add(StatCard("СТАБИЛЬНОСТЬ",care.BlueScreens+care.UnexpectedShutdowns==0?"СТАБИЛЬНО":"СОБЫТИЙ "+(care.BlueScreens+care.UnexpectedShutdowns),care.BlueScreens+care.UnexpectedShutdowns==0?Green:Red,"за 7 дней",1));
+                careGrid.Children.Add(StatCard("СТАБИЛЬНОСТЬ",care.BlueScreens+care.UnexpectedShutdowns==0?"СТАБИЛЬНО":"СОБЫТИЙ "+(care.BlueScreens+care.UnexpectedShutdowns),care.BlueScreens+care.UnexpectedShutdowns==0?Green:Red,"за 7 дней",1));
                 // An entry counts as high impact at a score of 45 or more. The card turns amber
                 // only when more than two entries reach that score; the full count is shown either
                 // way.
-                c75.Children.Add(StatCard("АВТОЗАГРУЗКА",care.Startup.Count.ToString(),care.Startup.Count(x=>x.ImpactScore>=45)>2?Amber:Cyan,"высокое влияние: "+care.Startup.Count(x=>x.ImpactScore>=45),2));stack.Children.Add(c75);
+                careGrid.Children.Add(StatCard("АВТОЗАГРУЗКА",care.Startup.Count.ToString(),care.Startup.Count(x=>x.ImpactScore>=45)>2?Amber:Cyan,"высокое влияние: "+care.Startup.Count(x=>x.ImpactScore>=45),2));stack.Children.Add(careGrid);
                 stack.Children.Add(SimpleAlert("Прогноз состояния",care.Forecast,care.HealthScore>=75?Green:Red));
                 // A predicted failure shows red whatever the status says. Otherwise a status of
                 // "OK" in any letter case is green and every other status is amber.
@@ -166,7 +166,7 @@ namespace GarsaTor {
             contentHost.Children.Clear();
             var scroll=Scroll(); var stack=new StackPanel(); scroll.Content=stack; contentHost.Children.Add(scroll);
             stack.Children.Add(SectionTitle("Новости и уведомления","Публикации администратора, обязательные изменения и сообщения поддержки"));
-            AddPublicNews712(stack);
+            AddPublicNews(stack);
             // Public news is added before this check, so it still appears when there are no
             // announcements.
             if(LicenseClient.Announcements.Count==0){return;}
@@ -177,7 +177,7 @@ namespace GarsaTor {
                 stack.Children.Add(SimpleAlert("NOTE-"+id+" · "+title,body+"\n"+when,Convert.ToString(item.ContainsKey("severity")?item["severity"]:"")=="critical"?Red:Accent));
                 // The link is opened only if it parses as an absolute https URI. Any other scheme
                 // or malformed text does nothing when clicked.
-                if(!string.IsNullOrWhiteSpace(url)){var safe=url;stack.Children.Add(ActionCard("Подробнее",safe,"Открыть",Cyan,()=>{Uri destination;if(Uri.TryCreate(safe,UriKind.Absolute,out destination)&&destination.Scheme==Uri.UriSchemeHttps)Process.Start(destination.AbsoluteUri);}));}
+                if(!string.IsNullOrWhiteSpace(url)){stack.Children.Add(ActionCard("Подробнее",url,"Открыть",Cyan,()=>{Uri destination;if(Uri.TryCreate(url,UriKind.Absolute,out destination)&&destination.Scheme==Uri.UriSchemeHttps)Process.Start(destination.AbsoluteUri);}));}
                 // Each announcement is marked as seen as soon as it has been rendered on this
                 // page.
                 NotificationCenter.MarkSeen(id);
@@ -241,9 +241,9 @@ namespace GarsaTor {
             // when that number is positive, and "без ограничения" otherwise.
             var value=string.Equals(LicenseClient.Plan,"Trial",StringComparison.OrdinalIgnoreCase)?Math.Max(0,LicenseClient.MinutesLeft)+" минут":LicenseClient.DaysLeft>0?LicenseClient.DaysLeft+" дней":"без ограничения";
             grid.Children.Add(StatCard("ТАРИФ",LicenseClient.Plan,Green,value,1));
-            grid.Children.Add(StatCard("ВЕРСИЯ","7.14.0",Accent,"защищённое обновление",2));
+            grid.Children.Add(StatCard("ВЕРСИЯ",LicenseClient.AppVersion,Accent,"защищённое обновление",2));
             stack.Children.Add(grid);
-            AddLimits715(stack);
+            AddLimits(stack);
             // Only the first 24 characters of the device hash are displayed.
             stack.Children.Add(SimpleAlert("ID компьютера",LicenseClient.DeviceHash().Substring(0,24)+"…",Cyan));
             // A negative remaining count means driver installs are unlimited. Otherwise a trial

@@ -36,9 +36,9 @@ public sealed partial class MainWindow:Window{
  /// finding. If the caller allows it but the permit is refused, a disabled checkbox with the reason
  /// is shown instead of the severity dot.
  /// </summary>
- Border FindingRow(Finding f,bool selectable){var om=selectable;selectable=selectable&&DriverPermits713.Confirmed(f);Border b=Card(new Thickness(0,0,0,11));b.Padding=new Thickness(18,16,18,16);b.BorderBrush=B(C("#304968"));
+ Border FindingRow(Finding f,bool selectable){var requested=selectable;selectable=selectable&&DriverPermits713.Confirmed(f);Border b=Card(new Thickness(0,0,0,11));b.Padding=new Thickness(18,16,18,16);b.BorderBrush=B(C("#304968"));
   Grid g=new Grid();g.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});g.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});g.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-  CheckBox cb=null;if(selectable){cb=new CheckBox{Content="ВЫБРАТЬ",IsChecked=f.Selected,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,18,0),Foreground=B(Text),FontSize=11,FontWeight=FontWeights.Bold,Cursor=Cursors.Hand,Padding=new Thickness(5)};cb.Checked+=(_,__)=>f.Selected=true;cb.Unchecked+=(_,__)=>f.Selected=false;findingChecks.Add(Tuple.Create(cb,f));g.Children.Add(cb);}else if(om){g.Children.Add(new CheckBox{IsEnabled=false,ToolTip=f.Kind=="BIOS"?"BIOS устанавливается отдельно":"Это справочная страница без проверенного установочного пакета",VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,15,0)});}else g.Children.Add(new System.Windows.Shapes.Ellipse{Width=10,Height=10,Fill=B(f.Severity=="Критическое"?Red:Amber),Margin=new Thickness(2,0,16,0),VerticalAlignment=VerticalAlignment.Center});
+  CheckBox cb=null;if(selectable){cb=new CheckBox{Content="ВЫБРАТЬ",IsChecked=f.Selected,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,18,0),Foreground=B(Text),FontSize=11,FontWeight=FontWeights.Bold,Cursor=Cursors.Hand,Padding=new Thickness(5)};cb.Checked+=(_,__)=>f.Selected=true;cb.Unchecked+=(_,__)=>f.Selected=false;findingChecks.Add(Tuple.Create(cb,f));g.Children.Add(cb);}else if(requested){g.Children.Add(new CheckBox{IsEnabled=false,ToolTip=f.Kind=="BIOS"?"BIOS устанавливается отдельно":"Это справочная страница без проверенного установочного пакета",VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,15,0)});}else g.Children.Add(new System.Windows.Shapes.Ellipse{Width=10,Height=10,Fill=B(f.Severity=="Критическое"?Red:Amber),Margin=new Thickness(2,0,16,0),VerticalAlignment=VerticalAlignment.Center});
   // Clicking the text toggles the same checkbox; cb is not null here because selectable also
   // controls whether it was created.
   var info=new StackPanel();info.Children.Add(T(f.Title,14,Text,FontWeights.SemiBold));info.Children.Add(new TextBlock{Text=(string.IsNullOrWhiteSpace(f.PublicId)?"DRV-PENDING":f.PublicId)+"  •  "+f.Subtitle+"  •  "+f.Source+"  •  АВТО: "+f.AutomationMode,Foreground=B(Cyan),FontSize=11,Margin=new Thickness(0,5,0,0),TextWrapping=TextWrapping.Wrap});if(selectable){info.Cursor=Cursors.Hand;info.ToolTip="Нажмите, чтобы выбрать или отменить выбор";info.MouseLeftButtonUp+=(_,__)=>cb.IsChecked=!(cb.IsChecked==true);}Grid.SetColumn(info,1);g.Children.Add(info);
@@ -46,7 +46,7 @@ public sealed partial class MainWindow:Window{
   // handles only this finding.
   var tag=new Border{Background=B(C("#252D49")),CornerRadius=new CornerRadius(10),Padding=new Thickness(12,7,12,7),VerticalAlignment=VerticalAlignment.Center};tag.Child=T(string.IsNullOrWhiteSpace(f.Version)?f.Severity:f.Version,11,Cyan,FontWeights.Bold);Grid.SetColumn(tag,2);g.Children.Add(tag);if(selectable){var install=SecondaryButton("Установить",Green);install.Margin=new Thickness(12,0,0,0);install.MinWidth=112;install.Click+=(_,__)=>{foreach(var item in findingChecks)item.Item1.IsChecked=false;cb.IsChecked=true;InstallSelected(install,new RoutedEventArgs());};Grid.SetColumn(install,3);g.Children.Add(install);}b.Child=g;return b;}
 
- private void DriverNotice714(string title,string message)
+ private void DriverNotice(string title,string message)
  {
   Journal714.Record("drivers.preflight","denied",title+" · "+message,null);Toast(title,message);
  }
@@ -108,7 +108,7 @@ public sealed partial class MainWindow:Window{
  static string LogPath(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","activity.log");}
  static void Log(string text){try{string path=LogPath();Directory.CreateDirectory(Path.GetDirectoryName(path));File.AppendAllText(path,DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"  "+text+Environment.NewLine,Encoding.UTF8);}catch{}}
 
- public static bool SameGame713(BoostProcess713 game)
+ public static bool SameGame(BoostProcess713 game)
  {
   // A process that has exited or whose ID was reused by another program has a different start
   // time, so comparing UTC ticks detects both. ArgumentException means the ID no longer exists,
@@ -117,46 +117,46 @@ public sealed partial class MainWindow:Window{
   if(game==null)return false;try{using(Process p=Process.GetProcessById(game.Id)){return !p.HasExited&&p.StartTime.ToUniversalTime().Ticks==game.Started;}}catch(ArgumentException){return false;}catch(InvalidOperationException){return false;}catch{return true;}
  }
 
- void WatchGame713(BoostProcess713 game,bool autoStop)
+ void WatchGame(BoostProcess713 game,bool autoStop)
  {
   // When autoStop is false, no game is watched for auto-restore, but telemetry still targets it.
-  // Setting telemetryCpu715 to -1 marks that no CPU baseline exists yet, so the first measurement
+  // Setting telemetryCpu to -1 marks that no CPU baseline exists yet, so the first measurement
   // only records one.
-  watchedGame713=autoStop?game:null;telemetryGame715=game;telemetryAt715=DateTime.UtcNow;telemetryReport715=DateTime.UtcNow;telemetryCpu715=-1;boostStarted713=DateTime.Now;
-  // The Tick handler, GameWatch713, is attached only once because gameWatcherReady713 guards it;
+  watchedGame=autoStop?game:null;telemetryGame=game;telemetryAt=DateTime.UtcNow;telemetryReport=DateTime.UtcNow;telemetryCpu=-1;boostStarted=DateTime.Now;
+  // The Tick handler, GameWatch, is attached only once because gameWatcherReady guards it;
   // later calls only swap the watched game and restart the timer, so events never pile up across
   // sessions.
-  if(!gameWatcherReady713){gameWatcherReady713=true;gameWatcher713.Interval=TimeSpan.FromSeconds(5);gameWatcher713.Tick+=GameWatch713;}
-  gameWatcher713.Start();
+  if(!gameWatcherReady){gameWatcherReady=true;gameWatcher.Interval=TimeSpan.FromSeconds(5);gameWatcher.Tick+=GameWatch;}
+  gameWatcher.Start();
  }
 
- void MeasureGame715()
+ void MeasureGame()
  {
   // Memory values are whole megabytes because of integer division by 1048576; for example
   // 3221225472 bytes gives 3072.
-  if(telemetryGame715==null||!SameGame713(telemetryGame715))return;try{using(Process p=Process.GetProcessById(telemetryGame715.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt715).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted713).TotalSeconds;
+  if(telemetryGame==null||!SameGame(telemetryGame))return;try{using(Process p=Process.GetProcessById(telemetryGame.Id)){double cpuMs=p.TotalProcessorTime.TotalMilliseconds;DateTime now=DateTime.UtcNow;double elapsed=(now-telemetryAt).TotalMilliseconds;long mb=p.WorkingSet64/1048576;using(Process self=Process.GetCurrentProcess())GameBoost713.Engine.Metrics["pulse_memory_mb"]=self.WorkingSet64/1048576;GameBoost713.Engine.Metrics["game_memory_mb"]=mb;GameBoost713.Engine.Metrics["duration_seconds"]=(DateTime.Now-boostStarted).TotalSeconds;
   // CPU share is the growth in processor time divided by wall time and by core count, clamped to
   // 0..100. Example: 4000 ms of CPU over 5000 ms on 8 cores gives 4000/5000/8*100 = 10.0%.
-  if(telemetryCpu715>=0&&elapsed>0){double cpuPercent=Math.Min(100,Math.Max(0,(cpuMs-telemetryCpu715)/elapsed/Environment.ProcessorCount*100));GameBoost713.Engine.Metrics["game_cpu_percent"]=Math.Round(cpuPercent,1);if(boostTelemetry713!=null)boostTelemetry713.Text+= " · игра: "+mb+" МБ RAM · CPU "+cpuPercent.ToString("0.0")+"% от всего ПК";}
+  if(telemetryCpu>=0&&elapsed>0){double cpuPercent=Math.Min(100,Math.Max(0,(cpuMs-telemetryCpu)/elapsed/Environment.ProcessorCount*100));GameBoost713.Engine.Metrics["game_cpu_percent"]=Math.Round(cpuPercent,1);if(boostTelemetry!=null)boostTelemetry.Text+= " · игра: "+mb+" МБ RAM · CPU "+cpuPercent.ToString("0.0")+"% от всего ПК";}
    // The baseline moves forward on every tick, but the journal gets a snapshot only once 60
    // seconds have passed. The metrics are copied into a new dictionary so later updates do not
    // change entries already recorded.
-   telemetryCpu715=cpuMs;telemetryAt715=now;if((now-telemetryReport715).TotalSeconds>=60){telemetryReport715=now;Journal714.Record("game.metrics","running","Измерения игрового сеанса: "+telemetryGame715.Name,new Dictionary<string,object>(GameBoost713.Engine.Metrics));}}}catch(Exception failure){UpdateLog.Write("game.metrics",failure.Message);}
+   telemetryCpu=cpuMs;telemetryAt=now;if((now-telemetryReport).TotalSeconds>=60){telemetryReport=now;Journal714.Record("game.metrics","running","Измерения игрового сеанса: "+telemetryGame.Name,new Dictionary<string,object>(GameBoost713.Engine.Metrics));}}}catch(Exception failure){UpdateLog.Write("game.metrics",failure.Message);}
  }
 
- void StopGameWatcher713()
+ void StopGameWatcher()
  {
-  gameWatcher713.Stop();watchedGame713=null;
+  gameWatcher.Stop();watchedGame=null;
  }
 
- void ShowComponents720(StackPanel body)
+ void ShowComponents(StackPanel body)
  {
   body.Children.Add(Copy("Установка выполняется здесь: менеджер пакетов Windows скачивает пакет, проверяет его хеш и запускает тихую установку. После неё ElbeVio проверяет результат. Это игровые компоненты, не драйверы.",13));
   var selected=new List<Tuple<CheckBox,Component720>>();var installAll=PrimaryButton("Установить / обновить выбранные");body.Children.Add(installAll);
   // Each card's own button installs only its component, regardless of the checkbox.
-  foreach(var component in ComponentInstall720.Catalog()){var card=new StackPanel();var check=new CheckBox{Content=component.Name,Foreground=B(Text),FontSize=17,Margin=new Thickness(0,0,0,8)};selected.Add(Tuple.Create(check,component));card.Children.Add(check);var existing=ComponentInstall720.Read(component);card.Children.Add(Copy(existing.Length>0?"Установлено: "+string.Join("; ",existing):"Наличие не подтверждено. Устанавливайте, если требуется игре.",13));var one=PrimaryButton(existing.Length>0?"Проверить обновление и установить":"Установить");one.Click+= async (_,__)=>{await InstallComponents720(one,new[]{component});};card.Children.Add(one);body.Children.Add(PremiumCard(card,"#1C1C25"));}
+  foreach(var component in ComponentInstall720.Catalog()){var card=new StackPanel();var check=new CheckBox{Content=component.Name,Foreground=B(Text),FontSize=17,Margin=new Thickness(0,0,0,8)};selected.Add(Tuple.Create(check,component));card.Children.Add(check);var existing=ComponentInstall720.Read(component);card.Children.Add(Copy(existing.Length>0?"Установлено: "+string.Join("; ",existing):"Наличие не подтверждено. Устанавливайте, если требуется игре.",13));var one=PrimaryButton(existing.Length>0?"Проверить обновление и установить":"Установить");one.Click+= async (_,__)=>{await InstallComponents(one,new[]{component});};card.Children.Add(one);body.Children.Add(PremiumCard(card,"#1C1C25"));}
   // The selection is read when the button is clicked, not when the cards are built.
-  installAll.Click+= async (_,__)=>{await InstallComponents720(installAll,selected.Where(x=>x.Item1.IsChecked==true).Select(x=>x.Item2));};
+  installAll.Click+= async (_,__)=>{await InstallComponents(installAll,selected.Where(x=>x.Item1.IsChecked==true).Select(x=>x.Item2));};
  }
 }
 }
