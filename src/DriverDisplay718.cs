@@ -3,7 +3,7 @@ using System.Linq;
 namespace GarsaTor {
  public static class DriverDisplay718 {
   public static bool DisplayFinding(Finding f){return f!=null&&new[]{"windows_update","verified_package","auto_resolve","oem_agent","winget_package","manual"}.Contains(f.AutomationMode);}
-  public static bool CanInstallFinding(Finding f,ScanResult scan){return f!=null&&DriverPermits713.ForComputer714(f,scan);}
+  public static bool CanInstallFinding(Finding f,ScanResult scan){return f!=null&&DriverPermits713.ForComputer(f,scan);}
   /// <summary>
   /// The Russian words are matched as stems so every inflected form is caught.
   /// </summary>

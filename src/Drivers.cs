@@ -137,7 +137,7 @@ namespace GarsaTor {
                 {"device_hash",LicenseClient.DeviceHash()},{"operation_id",operation},{"mode",mode},{"identities",identities}});
             if(!response.ContainsKey("allowed")||!LicenseClient.Bool(response["allowed"],false)) throw new InvalidOperationException("Сервер не разрешил системную установку.");
         }
-        public static bool ForComputer714(Finding f,ScanResult scan)=>
+        public static bool ForComputer(Finding f,ScanResult scan)=>
             DriverCandidates719.Match(f,scan,null,0).Installable;
         public static bool Confirmed(Finding f){
             // BIOS and firmware findings are never confirmed; others need an update identity or a

@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
   /// Counts distinct permitted findings by identity, so duplicate findings for one package count
   /// once.
   /// </summary>
-  private static int readyCount716(ScanResult scan) => scan.Findings.Where<Finding>((Func<Finding, bool>) (f => DriverPermits713.ForComputer714(f, scan))).GroupBy<Finding, string>(new Func<Finding, string>(DriverPermits713.Identity)).Count<IGrouping<string, Finding>>();
+  private static int readyCount716(ScanResult scan) => scan.Findings.Where<Finding>((Func<Finding, bool>) (f => DriverPermits713.ForComputer(f, scan))).GroupBy<Finding, string>(new Func<Finding, string>(DriverPermits713.Identity)).Count<IGrouping<string, Finding>>();
 
   /// <summary>
   /// Draws the scan landing page; when running, the button is disabled and the ring spins.

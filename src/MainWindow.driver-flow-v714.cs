@@ -183,7 +183,7 @@ namespace GarsaTor
                         // Matched by exact ordinal comparison on UpdateIdentity; an outcome for a
                         // different update does not count.
                         var outcome = outcomes.FirstOrDefault(item => string.Equals(item.UpdateId, current.UpdateIdentity, StringComparison.Ordinal));
-                        if (outcome == null || !outcome.Succeeded) throw new InvalidOperationException(outcome == null ? "Windows не вернула результат выбранного UpdateIdentity." : WindowsUpdateAgent.Explain714(outcome.HResult, outcome.ResultCode));
+                        if (outcome == null || !outcome.Succeeded) throw new InvalidOperationException(outcome == null ? "Windows не вернула результат выбранного UpdateIdentity." : WindowsUpdateAgent.Explain(outcome.HResult, outcome.ResultCode));
                         var after = await Task.Run(() => DriverPostInstall719.WaitForChange(relevantIdsBefore, before, current.Version));
                         var diagnostic = DriverPostInstall719.Report(relevantIdsBefore, before, after, commandReboot); diagnostic["update_identity"] = current.UpdateIdentity; diagnostic["hresult"] = outcome.HResult;
                         // A successful installer exit is not enough: the device must show the new

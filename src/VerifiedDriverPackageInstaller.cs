@@ -79,7 +79,7 @@ namespace GarsaTor {
 			// An MSI with no stored arguments gets a silent, no-reboot install. An EXE has no
 			// default and must carry vendor arguments.
 			if (ext == ".msi") psi = new ProcessStartInfo { FileName = Path.Combine(Environment.SystemDirectory, "msiexec.exe"), Arguments = "/i \"" + file + "\" " + (string.IsNullOrWhiteSpace(args) ? "/qn /norestart" : args), UseShellExecute = false, CreateNoWindow = true };
-			else if (ext == ".exe") psi = new ProcessStartInfo { FileName = file, Arguments = RequiredExeArguments718(args), UseShellExecute = false, CreateNoWindow = true };
+			else if (ext == ".exe") psi = new ProcessStartInfo { FileName = file, Arguments = RequiredExeArguments(args), UseShellExecute = false, CreateNoWindow = true };
 			else throw new InvalidOperationException("Автоматически разрешены только подписанные EXE, MSI и CAB/INF.");
 			using (var p = Process.Start(psi)) {
 				// The timeout is 3,600,000 ms, which is 60 minutes. A failed Kill is ignored so that
@@ -92,7 +92,7 @@ namespace GarsaTor {
 			}
 		}
 
-		static string RequiredExeArguments718(string args)
+		static string RequiredExeArguments(string args)
 		{
 			if (string.IsNullOrWhiteSpace(args))
 				throw new InvalidOperationException("Для EXE не заданы проверенные аргументы производителя. Автоматическая установка запрещена.");

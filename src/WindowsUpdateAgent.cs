@@ -69,7 +69,7 @@ namespace GarsaTor
             return found;
         }
 
-        public static string Explain714(int hr, int code)
+        public static string Explain(int hr, int code)
         {
             // The uint cast prints negative HRESULTs as eight hex digits, so -2147024891 becomes
             // 0x80070005.
@@ -145,7 +145,7 @@ namespace GarsaTor
                 if (dc != 2)
                 {
                     int dhr = Convert.ToInt32(Invoke(d, "HResult", Get));
-                    throw new InvalidOperationException("Загрузка пакета: " + Explain714(dhr, dc));
+                    throw new InvalidOperationException("Загрузка пакета: " + Explain(dhr, dc));
                 }
             }
             if (downloadCode != 2 && downloadCode != 3)
