@@ -7,7 +7,7 @@ namespace GarsaTor { public static class ResumableDownloader {
    Directory.CreateDirectory(Path.GetDirectoryName(partFile)); long existing = File.Exists(partFile)?new FileInfo(partFile).Length:0;
    // For that one host redirects are not followed, so the response must come from the host that
    // was asked.
-   var r=(HttpWebRequest)WebRequest.Create(uri); if(uri.Host.Equals("downloads.example",StringComparison.OrdinalIgnoreCase))r.AllowAutoRedirect=false; r.UserAgent="ElbeVio/7.14.0"; r.Timeout=30000; r.ReadWriteTimeout=30000; if(existing>0)r.AddRange(existing);
+   var r=(HttpWebRequest)WebRequest.Create(uri); if(uri.Host.Equals("downloads.example",StringComparison.OrdinalIgnoreCase))r.AllowAutoRedirect=false; r.UserAgent="ElbeVio/"+LicenseClient.AppVersion; r.Timeout=30000; r.ReadWriteTimeout=30000; if(existing>0)r.AddRange(existing);
    var sw=Stopwatch.StartNew();
    // If a resume is requested but the server answers without 206, the partial file is discarded
    // and rewritten from byte 0. Total is 0 when the length is unknown. Rate counts only bytes from

@@ -6,7 +6,7 @@ public static class TechnicalReport710 {
  /// </summary>
  public static Dictionary<string,object> Collect(){
   var report=new Dictionary<string,object>{
-   {"schema","elbevio-technical-report/7.11"},{"created_at",DateTime.UtcNow.ToString("o")},{"app_version","7.14.0"},{"device_hash",LicenseClient.DeviceHash()},{"locale",PulseLocalization.Current},
+   {"schema","elbevio-technical-report/7.11"},{"created_at",DateTime.UtcNow.ToString("o")},{"app_version",LicenseClient.AppVersion},{"device_hash",LicenseClient.DeviceHash()},{"locale",PulseLocalization.Current},
    {"offline_policy","blocked-requires-api"},{"command_delivery","leased-v2-with-legacy-fallback"},{"windows_service",ServiceStatus()},
    {"reboot",ReadJson(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","reboot-state.json"))},
    {"update_log_tail",Tail(UpdateLog.PathValue,80)},
