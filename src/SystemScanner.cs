@@ -114,7 +114,7 @@ namespace GarsaTor
                     if(!string.IsNullOrWhiteSpace(name)&&!string.IsNullOrWhiteSpace(o["DriverVersion"] as string))
                     {
                         // A missing IsSigned value is read as false, so it shows as unsigned.
-                        string signed=Convert.ToBoolean((o["IsSigned"] ?? false))?"подписан":"НЕТ ПОДПИСИ";
+                        string signed=Convert.ToBoolean(o["IsSigned"] ?? false)?"подписан":"НЕТ ПОДПИСИ";
                         // The display list stops at 500 lines and the structured records at 1200.
                         // Past the caps, drivers are read but dropped.
                         if(r.Drivers.Count<500) r.Drivers.Add(name+" — "+Convert.ToString(o["DriverVersion"])+" ("+provider+", "+signed+", "+cls+")");
@@ -128,7 +128,7 @@ namespace GarsaTor
                                 Date=Convert.ToString(o["DriverDate"]),
                                 InfName=Convert.ToString(o["InfName"]),
                                 Signer=Convert.ToString(o["Signer"]),
-                                IsSigned=Convert.ToBoolean((o["IsSigned"] ?? false)),
+                                IsSigned=Convert.ToBoolean(o["IsSigned"] ?? false),
                                 Status="installed"});
                     }
                 }
@@ -169,17 +169,16 @@ namespace GarsaTor
                         // Both are merged into one list with case-insensitive duplicates removed,
                         // hardware IDs first.
                         var hidBase = (o["HardwareID"] as string[] ?? new string[0]).Concat(o["CompatibleID"] as string[] ?? new string[0]).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                        var hidsArr = hidBase;
                         installed.Manufacturer = Convert.ToString(o["Manufacturer"]);
                         installed.Status = Convert.ToString(o["Status"]);
                         installed.ProblemCode = o["ConfigManagerErrorCode"]!=null?Convert.ToInt32(o["ConfigManagerErrorCode"]):(int?)null;
                         installed.CompatibleIds = (o["CompatibleID"] as string[] ?? new string[0]).ToList();
                         // Only the SUBSYS_ token with its 8 hex digits is taken. For example
                         // "PCI\VEN_8086&DEV_A0F0&SUBSYS_00748086" gives "SUBSYS_00748086".
-                        installed.Subsys = string.Join(", ", hidsArr.Select(id=>System.Text.RegularExpressions.Regex.Match(id,@"SUBSYS_[A-Fa-f0-9]{8}").Value).Where(x=>x.Length>0).Distinct());
-                        if(hidsArr.Length>0)
+                        installed.Subsys = string.Join(", ", hidBase.Select(id=>System.Text.RegularExpressions.Regex.Match(id,@"SUBSYS_[A-Fa-f0-9]{8}").Value).Where(x=>x.Length>0).Distinct());
+                        if(hidBase.Length>0)
                         {
-                            foreach(string hwid in hidsArr)
+                            foreach(string hwid in hidBase)
                             {
                                 var clean=(hwid??"").Trim(); if(clean.Length==0) continue;
                                 // The HashSet makes the global list unique without regard to case.

@@ -5,13 +5,12 @@ public static class TechnicalReport710 {
  /// Builds the diagnostic report as a dictionary of plain values ready for JSON serialization.
  /// </summary>
  public static Dictionary<string,object> Collect(){
-  var report=new Dictionary<string,object>{
+  return new Dictionary<string,object>{
    {"schema","elbevio-technical-report/7.11"},{"created_at",DateTime.UtcNow.ToString("o")},{"app_version",LicenseClient.AppVersion},{"device_hash",LicenseClient.DeviceHash()},{"locale",PulseLocalization.Current},
    {"offline_policy","blocked-requires-api"},{"command_delivery","leased-v2-with-legacy-fallback"},{"windows_service",ServiceStatus()},
    {"reboot",ReadJson(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","reboot-state.json"))},
    {"update_log_tail",Tail(UpdateLog.PathValue,80)},
    {"game_analysis",GameAdvisor.Analyze().Select(x=>new Dictionary<string,object>{{"name",x.Name},{"executable",x.Executable},{"facts",x.Facts},{"recommendations",x.Recommendations.ToArray()}}).ToArray()}};
-  return report;
  }
  /// <summary>
  /// Any failure opening the service, not only absence, is reported as "not_installed".

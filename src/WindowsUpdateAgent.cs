@@ -45,8 +45,7 @@ namespace GarsaTor
                     object cat = Invoke(categories, "Item", Get, c);
                     catNames.Add(Convert.ToString(Invoke(cat, "Name", Get)));
                 }
-                string categoryText = String.Join(",", catNames.ToArray());
-                var item = new WindowsUpdateItem { Title = title, Categories = categoryText };
+                var item = new WindowsUpdateItem { Title = title, Categories = String.Join(",", catNames.ToArray()) };
                 // Driver-specific properties can be missing or unreadable on some updates. Each
                 // one is read on its own, so one failure leaves only that field at its default.
                 try { object identity = Invoke(update, "Identity", Get); item.UpdateId = Convert.ToString(Invoke(identity, "UpdateID", Get)); } catch { }
