@@ -11,43 +11,43 @@ namespace GarsaTor
     {
         public static ScanResult Scan()
         {
-            var r = new ScanResult();
+            var scan = new ScanResult();
             // The order matters. ReadMachine fills DriverRecords from Win32_PnPSignedDriver first,
             // so ReadHardwareIds can match PnP entities to those records by DeviceID before adding
             // placeholders for the rest.
-            ReadMachine(r);
-            ReadHardwareIds(r);
-            DriverInventoryNative719.Enrich(r);
-            ReadProblemDevices(r);
-            ReadWindowsUpdates(r);
-            ReadLenovoUpdates(r);
+            ReadMachine(scan);
+            ReadHardwareIds(scan);
+            DriverInventoryNative719.Enrich(scan);
+            ReadProblemDevices(scan);
+            ReadWindowsUpdates(scan);
+            ReadLenovoUpdates(scan);
             // Findings with an UpdateIdentity are merged on that identity alone, and the rest on
             // title plus source, compared case-insensitively. The first entry of each group is
             // kept, so Windows Update items, added before the Lenovo ones, win on ties.
-            r.Findings = r.Findings.GroupBy(x=>string.IsNullOrWhiteSpace(x.UpdateIdentity)?x.Title+"|"+x.Source:x.UpdateIdentity, StringComparer.OrdinalIgnoreCase).Select(x=>x.First()).ToList();
-            r.Completed = DateTime.Now;
-            return r;
+            scan.Findings = scan.Findings.GroupBy(x=>string.IsNullOrWhiteSpace(x.UpdateIdentity)?x.Title+"|"+x.Source:x.UpdateIdentity, StringComparer.OrdinalIgnoreCase).Select(x=>x.First()).ToList();
+            scan.Completed = DateTime.Now;
+            return scan;
         }
 
-        static void ReadMachine(ScanResult r)
+        static void ReadMachine(ScanResult scan)
         {
             try
             {
                 using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
                 if (k != null)
                 {
-                    r.Manufacturer = V(k,"SystemManufacturer",r.Manufacturer);
+                    scan.Manufacturer = ReadValue(k,"SystemManufacturer",scan.Manufacturer);
                     // SystemFamily is preferred, then SystemProductName, then whatever Model
                     // already held.
-                    r.Model = V(k,"SystemFamily",V(k,"SystemProductName",r.Model));
-                    r.Bios = V(k,"BIOSVersion","—");
+                    scan.Model = ReadValue(k,"SystemFamily",ReadValue(k,"SystemProductName",scan.Model));
+                    scan.Bios = ReadValue(k,"BIOSVersion","—");
                 }
                 using (var w = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-                if (w != null) { string display=V(w,"DisplayVersion",""),build=V(w,"CurrentBuild",""); int number; r.Windows=(int.TryParse(build,out number)&&number<22000?"Windows 10 ":"Windows 11 ")+display+(build.Length>0?" ("+build+")":""); }
+                if (w != null) { string display=ReadValue(w,"DisplayVersion",""),build=ReadValue(w,"CurrentBuild",""); int number; scan.Windows=(int.TryParse(build,out number)&&number<22000?"Windows 10 ":"Windows 11 ")+display+(build.Length>0?" ("+build+")":""); }
             }
             catch {}
-            r.SerialNumber = LicenseClient.HardwareSerial();
-            try { using(var s=new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_Processor")) foreach(System.Management.ManagementObject o in s.Get()) { r.Processor=Convert.ToString(o["Name"]); break; } }
+            scan.SerialNumber = LicenseClient.HardwareSerial();
+            try { using(var s=new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_Processor")) foreach(System.Management.ManagementObject o in s.Get()) { scan.Processor=Convert.ToString(o["Name"]); break; } }
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
             try
             {
@@ -55,13 +55,13 @@ namespace GarsaTor
                 {
                     var gpu = new System.Collections.Generic.List<string>();
                     foreach(System.Management.ManagementObject o in s.Get()) gpu.Add(Convert.ToString(o["Name"]));
-                    if(gpu.Count>0) r.Graphics=string.Join(", ",gpu);
+                    if(gpu.Count>0) scan.Graphics=string.Join(", ",gpu);
                 }
             }
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
             // This converts bytes to GiB with 1073741824 = 2^30 and rounds. For example,
             // 17029296128 bytes is about 15.86, shown as 16.
-            try { using(var s=new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem")) foreach(System.Management.ManagementObject o in s.Get()) { double b=Convert.ToDouble(o["TotalPhysicalMemory"])/1073741824.0; r.Memory=Math.Round(b)+" ГБ ОЗУ"; break; } }
+            try { using(var s=new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem")) foreach(System.Management.ManagementObject o in s.Get()) { double gb=Convert.ToDouble(o["TotalPhysicalMemory"])/1073741824.0; scan.Memory=Math.Round(gb)+" ГБ ОЗУ"; break; } }
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
             try
             {
@@ -73,7 +73,7 @@ namespace GarsaTor
                         double total=Convert.ToDouble(o["Size"])/1073741824.0, free=Convert.ToDouble(o["FreeSpace"])/1073741824.0;
                         disks.Add(Math.Round(free)+" ГБ свободно из "+Math.Round(total)+" ГБ");
                     }
-                    if(disks.Count>0) r.Storage=string.Join("; ",disks);
+                    if(disks.Count>0) scan.Storage=string.Join("; ",disks);
                 }
             }
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
@@ -84,7 +84,7 @@ namespace GarsaTor
                 {
                     // In Win32_Battery a BatteryStatus of 2 means on AC power. Only the first
                     // battery is reported.
-                    r.Battery=Convert.ToString(o["EstimatedChargeRemaining"])+"%"+(Convert.ToInt32(o["BatteryStatus"])==2?" • от сети":"");
+                    scan.Battery=Convert.ToString(o["EstimatedChargeRemaining"])+"%"+(Convert.ToInt32(o["BatteryStatus"])==2?" • от сети":"");
                     break;
                 }
             }
@@ -98,7 +98,7 @@ namespace GarsaTor
                     // Local time on both sides, so with a boot 2 days 5 hours 40 minutes ago the
                     // text reads "2 дн. 5 ч." and the minutes are dropped.
                     var up=DateTime.Now-boot;
-                    r.Uptime=up.Days+" дн. "+up.Hours+" ч.";
+                    scan.Uptime=up.Days+" дн. "+up.Hours+" ч.";
                     break;
                 }
             }
@@ -117,9 +117,9 @@ namespace GarsaTor
                         string signed=Convert.ToBoolean(o["IsSigned"] ?? false)?"подписан":"НЕТ ПОДПИСИ";
                         // The display list stops at 500 lines and the structured records at 1200.
                         // Past the caps, drivers are read but dropped.
-                        if(r.Drivers.Count<500) r.Drivers.Add(name+" — "+Convert.ToString(o["DriverVersion"])+" ("+provider+", "+signed+", "+cls+")");
-                        if(r.DriverRecords.Count<1200)
-                            r.DriverRecords.Add(new DriverRecord{
+                        if(scan.Drivers.Count<500) scan.Drivers.Add(name+" — "+Convert.ToString(o["DriverVersion"])+" ("+provider+", "+signed+", "+cls+")");
+                        if(scan.DriverRecords.Count<1200)
+                            scan.DriverRecords.Add(new DriverRecord{
                                 DeviceId=Convert.ToString(o["DeviceID"]),
                                 DeviceName=name,
                                 Provider=provider,
@@ -136,7 +136,7 @@ namespace GarsaTor
             catch(Exception ex){UpdateLog.Write("hardware.query",ex.Message);}
         }
 
-        static void ReadHardwareIds(ScanResult r)
+        static void ReadHardwareIds(ScanResult scan)
         {
             try
             {
@@ -149,7 +149,7 @@ namespace GarsaTor
                         // This is a linear search per entity, so the cost grows with devices times
                         // records. Matching ignores case because DeviceID casing can differ
                         // between the two WMI classes.
-                        var installed=r.DriverRecords.FirstOrDefault(x=>string.Equals(x.DeviceId,devId,StringComparison.OrdinalIgnoreCase));
+                        var installed=scan.DriverRecords.FirstOrDefault(x=>string.Equals(x.DeviceId,devId,StringComparison.OrdinalIgnoreCase));
                         // Devices with no signed-driver entry still get a record so that their
                         // hardware IDs are kept. These additions are not held to the 1200 cap used
                         // in ReadMachine.
@@ -163,28 +163,28 @@ namespace GarsaTor
                                 DeviceClass=Convert.ToString(o["PNPClass"]),
                                 Status="Данные драйвера отсутствуют"
                             };
-                            r.DriverRecords.Add(installed);
+                            scan.DriverRecords.Add(installed);
                         }
                         // HardwareID and CompatibleID are string arrays in WMI and may be null.
                         // Both are merged into one list with case-insensitive duplicates removed,
                         // hardware IDs first.
-                        var hidBase = (o["HardwareID"] as string[] ?? new string[0]).Concat(o["CompatibleID"] as string[] ?? new string[0]).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                        var deviceIds = (o["HardwareID"] as string[] ?? new string[0]).Concat(o["CompatibleID"] as string[] ?? new string[0]).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                         installed.Manufacturer = Convert.ToString(o["Manufacturer"]);
                         installed.Status = Convert.ToString(o["Status"]);
                         installed.ProblemCode = o["ConfigManagerErrorCode"]!=null?Convert.ToInt32(o["ConfigManagerErrorCode"]):(int?)null;
                         installed.CompatibleIds = (o["CompatibleID"] as string[] ?? new string[0]).ToList();
                         // Only the SUBSYS_ token with its 8 hex digits is taken. For example
                         // "PCI\VEN_8086&DEV_A0F0&SUBSYS_00748086" gives "SUBSYS_00748086".
-                        installed.Subsys = string.Join(", ", hidBase.Select(id=>System.Text.RegularExpressions.Regex.Match(id,@"SUBSYS_[A-Fa-f0-9]{8}").Value).Where(x=>x.Length>0).Distinct());
-                        if(hidBase.Length>0)
+                        installed.Subsys = string.Join(", ", deviceIds.Select(id=>System.Text.RegularExpressions.Regex.Match(id,@"SUBSYS_[A-Fa-f0-9]{8}").Value).Where(x=>x.Length>0).Distinct());
+                        if(deviceIds.Length>0)
                         {
-                            foreach(string hwid in hidBase)
+                            foreach(string hwid in deviceIds)
                             {
                                 var clean=(hwid??"").Trim(); if(clean.Length==0) continue;
                                 // The HashSet makes the global list unique without regard to case.
                                 // An ID counts as seen even after the 2500 cap stops it from being
                                 // stored.
-                                if(ids.Add(clean) && r.HardwareIds.Count<2500) r.HardwareIds.Add(clean);
+                                if(ids.Add(clean) && scan.HardwareIds.Count<2500) scan.HardwareIds.Add(clean);
                                 // At most 30 IDs are kept per device, with no duplicates that
                                 // differ only in case.
                                 if(installed!=null && installed.HardwareIds.Count<30 && !installed.HardwareIds.Contains(clean,StringComparer.OrdinalIgnoreCase)) installed.HardwareIds.Add(clean);
@@ -196,7 +196,7 @@ namespace GarsaTor
             catch{}
         }
 
-        static void ReadProblemDevices(ScanResult r)
+        static void ReadProblemDevices(ScanResult scan)
         {
             try
             {
@@ -204,15 +204,15 @@ namespace GarsaTor
                 {
                     foreach(System.Management.ManagementObject o in s.Get())
                     {
-                        r.ProblemDevices++;
-                        r.Problems.Add(Convert.ToString(o["Name"])+" — код "+Convert.ToString(o["ConfigManagerErrorCode"]));
+                        scan.ProblemDevices++;
+                        scan.Problems.Add(Convert.ToString(o["Name"])+" — код "+Convert.ToString(o["ConfigManagerErrorCode"]));
                     }
                 }
             }
             catch{}
         }
 
-        static void ReadWindowsUpdates(ScanResult r)
+        static void ReadWindowsUpdates(ScanResult scan)
         {
             try
             {
@@ -221,13 +221,13 @@ namespace GarsaTor
                     bool isDriver=item.IsDriver;
                     // Only non-optional driver updates are preselected. Non-driver updates are set
                     // to manual automation.
-                    r.Findings.Add(new Finding{Title=item.Title,Subtitle=isDriver?(item.IsOptional?"Необязательный официальный драйвер Microsoft":"Рекомендуемый совместимый драйвер Microsoft")+" · "+string.Join(" · ",new[]{item.Manufacturer,item.Model,item.DriverClass}.Where(x=>!string.IsNullOrWhiteSpace(x))):"Системное обновление",Version=item.Version,AvailableDate=item.Date,DriverProvider=item.Manufacturer,DriverClass=item.DriverClass,Source="Windows Update",Severity=item.IsOptional?"Необязательно":"Рекомендуется",Kind=isDriver?"Driver":"Windows",HardwareId=item.HardwareId,UpdateIdentity=item.UpdateId,InstallType="windows_update",AutomationMode=isDriver?"windows_update":"manual",Selected=isDriver&&!item.IsOptional});
+                    scan.Findings.Add(new Finding{Title=item.Title,Subtitle=isDriver?(item.IsOptional?"Необязательный официальный драйвер Microsoft":"Рекомендуемый совместимый драйвер Microsoft")+" · "+string.Join(" · ",new[]{item.Manufacturer,item.Model,item.DriverClass}.Where(x=>!string.IsNullOrWhiteSpace(x))):"Системное обновление",Version=item.Version,AvailableDate=item.Date,DriverProvider=item.Manufacturer,DriverClass=item.DriverClass,Source="Windows Update",Severity=item.IsOptional?"Необязательно":"Рекомендуется",Kind=isDriver?"Driver":"Windows",HardwareId=item.HardwareId,UpdateIdentity=item.UpdateId,InstallType="windows_update",AutomationMode=isDriver?"windows_update":"manual",Selected=isDriver&&!item.IsOptional});
                 }
             }
             catch(Exception ex){ WindowsUpdateAgent.LastSearchError="Ошибка поиска: "+ex.Message+". Проверьте интернет и состояние Windows Update.";}
         }
 
-        static void ReadLenovoUpdates(ScanResult r)
+        static void ReadLenovoUpdates(ScanResult scan)
         {
             try
             {
@@ -243,12 +243,12 @@ namespace GarsaTor
                     // A title containing BIOS, or a version starting with LZCN, is treated as
                     // system firmware.
                     bool firmware=title.IndexOf("BIOS",StringComparison.OrdinalIgnoreCase)>=0 || version.StartsWith("LZCN",StringComparison.OrdinalIgnoreCase);
-                    r.Findings.Add(new Finding{Title=title,Subtitle=firmware?"Прошивка системной платы":"Обновление Lenovo",Version=version,Source="Lenovo Vantage",Severity=firmware?"Важное":"Рекомендуется",Kind=firmware?"BIOS":"OEM",SourceUrl="https://pcsupport.lenovo.com/",Selected=false});
+                    scan.Findings.Add(new Finding{Title=title,Subtitle=firmware?"Прошивка системной платы":"Обновление Lenovo",Version=version,Source="Lenovo Vantage",Severity=firmware?"Важное":"Рекомендуется",Kind=firmware?"BIOS":"OEM",SourceUrl="https://pcsupport.lenovo.com/",Selected=false});
                 }
                 // A fallback BIOS entry is added only when the marker appears in the file but no
                 // finding already has that exact version, compared case-sensitively here.
-                if(json.IndexOf("LZCN44WW",StringComparison.OrdinalIgnoreCase)>=0 && !r.Findings.Any(x=>x.Version=="LZCN44WW"))
-                    r.Findings.Add(new Finding{Title="BIOS Update Utility",Subtitle="Официальное обновление Lenovo",Version="LZCN44WW",Source="Lenovo Vantage",Severity="Важное",Kind="BIOS",SourceUrl="https://pcsupport.lenovo.com/",Selected=false});
+                if(json.IndexOf("LZCN44WW",StringComparison.OrdinalIgnoreCase)>=0 && !scan.Findings.Any(x=>x.Version=="LZCN44WW"))
+                    scan.Findings.Add(new Finding{Title="BIOS Update Utility",Subtitle="Официальное обновление Lenovo",Version="LZCN44WW",Source="Lenovo Vantage",Severity="Важное",Kind="BIOS",SourceUrl="https://pcsupport.lenovo.com/",Selected=false});
             }
             catch{}
         }
@@ -257,7 +257,7 @@ namespace GarsaTor
         /// Returns the fallback when the value is missing or whitespace. Otherwise the value is
         /// trimmed.
         /// </summary>
-        static string V(Microsoft.Win32.RegistryKey k,string name,string fallback){ object v=k.GetValue(name); string s=v==null?"":Convert.ToString(v); return string.IsNullOrWhiteSpace(s)?fallback:s.Trim(); }
+        static string ReadValue(Microsoft.Win32.RegistryKey k,string name,string fallback){ object v=k.GetValue(name); string s=v==null?"":Convert.ToString(v); return string.IsNullOrWhiteSpace(s)?fallback:s.Trim(); }
         static string ExtractVersion(string s){ var m=System.Text.RegularExpressions.Regex.Match(s,@"\(([0-9][0-9\.]+)\)"); return m.Success?m.Groups[1].Value:"Новое"; }
         static string Decode(string s){ return s.Replace("\\u0026","&").Replace("\\/","/").Replace("\\\"","\""); }
     }

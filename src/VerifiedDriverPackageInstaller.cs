@@ -31,8 +31,8 @@ namespace GarsaTor {
 			// one operation never overwrite each other's manifest.
 			var manifest = Path.Combine(dir, "manifest-" + operationId + "-" + Guid.NewGuid().ToString("N") + ".txt");
 			File.WriteAllLines(manifest, new[] {
-				B(packageFile), B(finding.PackageSha256), B(finding.SignerSubject), B(finding.SignerThumbprint),
-				B(finding.InstallArguments ?? ""), B(finding.ExpectedFileVersion ?? ""), B(finding.HardwareId ?? ""), B(finding.TargetOs ?? "")
+				EncodeField(packageFile), EncodeField(finding.PackageSha256), EncodeField(finding.SignerSubject), EncodeField(finding.SignerThumbprint),
+				EncodeField(finding.InstallArguments ?? ""), EncodeField(finding.ExpectedFileVersion ?? ""), EncodeField(finding.HardwareId ?? ""), EncodeField(finding.TargetOs ?? "")
 			}, Encoding.UTF8);
 			return manifest;
 		}
@@ -41,16 +41,16 @@ namespace GarsaTor {
 		{
 			var lines = File.ReadAllLines(manifest, Encoding.UTF8);
 			// Fewer than eight lines means the manifest was truncated or not made by
-			// CreateManifest. Malformed Base64 throws FormatException in U.
+			// CreateManifest. Malformed Base64 throws FormatException in DecodeField.
 			if (lines.Length < 8) throw new InvalidOperationException("Повреждён манифест установки.");
 			// The OS and architecture check runs before any field is decoded or any file is
 			// touched, so a manifest for another Windows build fails without hashing or starting
 			// anything.
-			if (!DriverCandidates719.TargetMatches(U(lines[7]), DriverCandidates719.Architecture(), DriverCandidates719.WindowsBuild()))
+			if (!DriverCandidates719.TargetMatches(DecodeField(lines[7]), DriverCandidates719.Architecture(), DriverCandidates719.WindowsBuild()))
 				throw new InvalidOperationException("Windows / архитектура не совпадают с пакетом.");
-			var file = U(lines[0]); var sha = U(lines[1]); var subject = U(lines[2]); var thumb = U(lines[3]);
-			var args = U(lines[4]); var expectedVersion = lines.Length > 5 ? U(lines[5]) : "";
-			var hardwareId = lines.Length > 6 ? U(lines[6]) : "";
+			var file = DecodeField(lines[0]); var sha = DecodeField(lines[1]); var subject = DecodeField(lines[2]); var thumb = DecodeField(lines[3]);
+			var args = DecodeField(lines[4]); var expectedVersion = lines.Length > 5 ? DecodeField(lines[5]) : "";
+			var hardwareId = lines.Length > 6 ? DecodeField(lines[6]) : "";
 			var root = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarsaTor", "Packages")) + Path.DirectorySeparatorChar;
 			file = Path.GetFullPath(file);
 			// The full path is compared against the package root with a trailing separator, so a
@@ -208,8 +208,8 @@ namespace GarsaTor {
 				return p.ExitCode;
 			}
 		}
-		static string B(string value) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(value ?? "")); }
-		static string U(string value) { return Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
+		static string EncodeField(string value) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(value ?? "")); }
+		static string DecodeField(string value) { return Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
 	}
 
 	public static class NativeTasks {

@@ -105,17 +105,17 @@ namespace ElbeVioCore
 
   public static HealthFactor Disk()
   {
-   var f=new HealthFactor{key="disk",name="Свободное место",source="Windows: системный диск"};
+   var factor=new HealthFactor{key="disk",name="Свободное место",source="Windows: системный диск"};
    try
    {
-    var root=System.IO.Path.GetPathRoot(Environment.SystemDirectory); var d=new System.IO.DriveInfo(root);
-    double percent=d.AvailableFreeSpace*100.0/d.TotalSize; double gb=d.AvailableFreeSpace/(1024.0*1024*1024);
-    f.measurements["free_gb"]=Math.Round(gb,1); f.measurements["free_percent"]=Math.Round(percent,1);
-    f.points=DiskPoints(percent,gb); f.state=f.points==25?"ok":"attention";
-    f.detail=d.Name+": свободно "+gb.ToString("0.0")+" ГБ ("+percent.ToString("0.0")+"%). 25 баллов при ≥15% и ≥20 ГБ; 18 при ≥10% и ≥10 ГБ; 10 при ≥5% и ≥5 ГБ; иначе 0.";
+    var root=System.IO.Path.GetPathRoot(Environment.SystemDirectory); var drive=new System.IO.DriveInfo(root);
+    double percent=drive.AvailableFreeSpace*100.0/drive.TotalSize; double gb=drive.AvailableFreeSpace/(1024.0*1024*1024);
+    factor.measurements["free_gb"]=Math.Round(gb,1); factor.measurements["free_percent"]=Math.Round(percent,1);
+    factor.points=DiskPoints(percent,gb); factor.state=factor.points==25?"ok":"attention";
+    factor.detail=drive.Name+": свободно "+gb.ToString("0.0")+" ГБ ("+percent.ToString("0.0")+"%). 25 баллов при ≥15% и ≥20 ГБ; 18 при ≥10% и ≥10 ГБ; 10 при ≥5% и ≥5 ГБ; иначе 0.";
    }
-   catch(Exception e){f.detail="Не удалось прочитать диск: "+e.Message;}
-   return f;
+   catch(Exception e){factor.detail="Не удалось прочитать диск: "+e.Message;}
+   return factor;
   }
   /// <summary>
   /// Both thresholds must hold: 12% free with 50 GB gives 18, and 30% free with 8 GB gives 10.
@@ -127,7 +127,7 @@ namespace ElbeVioCore
 
   public static HealthFactor Devices()
   {
-   var f=new HealthFactor{key="devices",name="Ошибки устройств",source="Windows Device Manager / WMI"};
+   var factor=new HealthFactor{key="devices",name="Ошибки устройств",source="Windows Device Manager / WMI"};
    try
    {
     using(var query=new ManagementObjectSearcher("SELECT Name,ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0"))
@@ -136,12 +136,12 @@ namespace ElbeVioCore
      int count=0; var examples=new List<string>();
      foreach(ManagementObject entry in query.Get()){using(entry){count++; if(examples.Count<3)examples.Add(Convert.ToString(entry["Name"])+" (код "+entry["ConfigManagerErrorCode"]+")");}}
      // Each faulty device costs 10 points, so three or more errors give 0.
-     f.measurements["device_errors"]=count; f.points=DevicePoints(count); f.state=count==0?"ok":"attention";
-     f.detail=count==0?"Windows не сообщает об ошибках устройств. 25/25.":"Ошибок: "+count+". −10 баллов за устройство, минимум 0. "+String.Join("; ",examples);
+     factor.measurements["device_errors"]=count; factor.points=DevicePoints(count); factor.state=count==0?"ok":"attention";
+     factor.detail=count==0?"Windows не сообщает об ошибках устройств. 25/25.":"Ошибок: "+count+". −10 баллов за устройство, минимум 0. "+String.Join("; ",examples);
     }
    }
-   catch(Exception e){f.detail="Проверка устройств недоступна: "+e.Message;}
-   return f;
+   catch(Exception e){factor.detail="Проверка устройств недоступна: "+e.Message;}
+   return factor;
   }
 
   /// <summary>
@@ -163,7 +163,7 @@ namespace ElbeVioCore
 
   static HealthFactor ReadUpdates()
   {
-   var f=new HealthFactor{key="updates",name="Обновления Windows",source="Windows Update Agent"};
+   var factor=new HealthFactor{key="updates",name="Обновления Windows",source="Windows Update Agent"};
    object session=null, searcher=null, result=null, updates=null;
    try
    {
@@ -180,12 +180,12 @@ namespace ElbeVioCore
     // Each update COM object is released as soon as it is read; BrowseOnly entries are not
     // counted.
     for(int i=0;i<(int)list.Count;i++){dynamic item=list.Item(i);try{if(!(bool)item.BrowseOnly)count++;}finally{Release(item);}}
-    f.measurements["pending_updates"]=count; f.points=UpdatePoints(count); f.state=count==0?"ok":"attention";
-    f.detail="По локальному каталогу Windows Update: "+count+" ожидающих системных обновлений. 0 → 25 баллов; 1–5 → 20; больше 5 → 15. Для свежего каталога откройте проверку обновлений Windows.";
+    factor.measurements["pending_updates"]=count; factor.points=UpdatePoints(count); factor.state=count==0?"ok":"attention";
+    factor.detail="По локальному каталогу Windows Update: "+count+" ожидающих системных обновлений. 0 → 25 баллов; 1–5 → 20; больше 5 → 15. Для свежего каталога откройте проверку обновлений Windows.";
    }
-   catch(Exception e){f.detail="Нет достоверного результата Windows Update: "+e.Message;}
+   catch(Exception e){factor.detail="Нет достоверного результата Windows Update: "+e.Message;}
    finally{Release(updates);Release(result);Release(searcher);Release(session);}
-   return f;
+   return factor;
   }
 
   /// <summary>
@@ -196,7 +196,7 @@ namespace ElbeVioCore
 
   public static HealthFactor Reboot()
   {
-   var f=new HealthFactor{key="reboot",name="Перезагрузка",source="Windows Update / CBS / Session Manager"};
+   var factor=new HealthFactor{key="reboot",name="Перезагрузка",source="Windows Update / CBS / Session Manager"};
    try
    {
     bool required=false;
@@ -205,11 +205,11 @@ namespace ElbeVioCore
      using(var key=Registry.LocalMachine.OpenSubKey(path))required|=key!=null;
     // Pending file renames count only when the value is a non-empty string list.
     using(var key=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager")) { if(key!=null && key.GetValue("PendingFileRenameOperations") is string[] pending && pending.Length>0) required=true; }
-    f.measurements["reboot_required"]=required; f.points=required?0:25; f.state=required?"attention":"ok";
-    f.detail=required?"Windows отмечает незавершённые изменения. Сохраните документы и перезагрузите ПК. 0/25 до завершения.":"В проверенных системных признаках перезагрузка не запрошена. 25/25.";
+    factor.measurements["reboot_required"]=required; factor.points=required?0:25; factor.state=required?"attention":"ok";
+    factor.detail=required?"Windows отмечает незавершённые изменения. Сохраните документы и перезагрузите ПК. 0/25 до завершения.":"В проверенных системных признаках перезагрузка не запрошена. 25/25.";
    }
-   catch(Exception e){f.detail="Состояние перезагрузки недоступно: "+e.Message;}
-   return f;
+   catch(Exception e){factor.detail="Состояние перезагрузки недоступно: "+e.Message;}
+   return factor;
   }
  }
 }
