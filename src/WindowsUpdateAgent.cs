@@ -45,8 +45,7 @@ namespace GarsaTor
                     object cat = Invoke(categories, "Item", Get, c);
                     catNames.Add(Convert.ToString(Invoke(cat, "Name", Get)));
                 }
-                string categoryText = String.Join(",", catNames.ToArray());
-                var item = new WindowsUpdateItem { Title = title, Categories = categoryText };
+                var item = new WindowsUpdateItem { Title = title, Categories = String.Join(",", catNames.ToArray()) };
                 // Driver-specific properties can be missing or unreadable on some updates. Each
                 // one is read on its own, so one failure leaves only that field at its default.
                 try { object identity = Invoke(update, "Identity", Get); item.UpdateId = Convert.ToString(Invoke(identity, "UpdateID", Get)); } catch { }
@@ -69,7 +68,7 @@ namespace GarsaTor
             return found;
         }
 
-        public static string Explain714(int hr, int code)
+        public static string Explain(int hr, int code)
         {
             // The uint cast prints negative HRESULTs as eight hex digits, so -2147024891 becomes
             // 0x80070005.
@@ -145,7 +144,7 @@ namespace GarsaTor
                 if (dc != 2)
                 {
                     int dhr = Convert.ToInt32(Invoke(d, "HResult", Get));
-                    throw new InvalidOperationException("Загрузка пакета: " + Explain714(dhr, dc));
+                    throw new InvalidOperationException("Загрузка пакета: " + Explain(dhr, dc));
                 }
             }
             if (downloadCode != 2 && downloadCode != 3)
