@@ -43,7 +43,7 @@ public sealed class BoostEngine713 {
         // still leaves a record that Restore can act on. PriorityTarget 128 is the numeric value
         // of ProcessPriorityClass.High.
         snapshot = new BoostSnapshot713 { StartedUtc = DateTime.UtcNow.ToString("o"), MemoryBefore = system.FreeMemory(), Game = game, Profile = profile, PriorityTarget = 128 };
-        Save(); GameBoostActivity.Set(true); double? cpuBefore = system is WindowsBoost713 ? WindowsBoost713.CpuLoad718() : null;
+        Save(); GameBoostActivity.Set(true); double? cpuBefore = system is WindowsBoost713 ? WindowsBoost713.CpuLoad() : null;
         if (power) {
             try {
                 snapshot.Power = system.ActivePower(); string target = system.PerformancePower(); snapshot.PowerTarget = target; snapshot.PowerCreated = system.PowerWasCreated(target); Save();
@@ -84,11 +84,11 @@ public sealed class BoostEngine713 {
         Log.Add("Проверки ElbeVio приостановлены до выключения Game Boost.");
         // A positive change means more memory is free after boosting, for example 5000 → 5400
         // gives +400.
-        long after = system.FreeMemory(); long changed = after - snapshot.MemoryBefore; double? cpuAfter = system is WindowsBoost713 ? WindowsBoost713.CpuLoad718() : null;
+        long after = system.FreeMemory(); long changed = after - snapshot.MemoryBefore; double? cpuAfter = system is WindowsBoost713 ? WindowsBoost713.CpuLoad() : null;
         Metrics["system_cpu_before_percent"] = cpuBefore; Metrics["system_cpu_after_percent"] = cpuAfter; Log.Add("CPU системы: " + (cpuBefore.HasValue ? cpuBefore.Value.ToString("0.0") + "%" : "нет данных") + " → " + (cpuAfter.HasValue ? cpuAfter.Value.ToString("0.0") + "%" : "нет данных") + ". Короткие замеры, не доказательство прироста FPS.");
         Metrics["memory_before_mb"] = snapshot.MemoryBefore; Metrics["memory_after_mb"] = after; Metrics["memory_change_mb"] = changed; Metrics["processes_optimized"] = count; Metrics["profile"] = profile; Metrics["close_requests"] = 0; Metrics["power_changed"] = snapshot.PowerChanged; Metrics["priority_changed"] = snapshot.PriorityChanged; Metrics["fps_gain_percent"] = null;
         if (system is WindowsBoost713) {
-            long totalMemory = ((WindowsBoost713)system).TotalMemory718();
+            long totalMemory = ((WindowsBoost713)system).TotalMemory();
             // Used RAM is derived as total minus free. For example, 16384 MB total with 6000 MB
             // free gives 10384 MB used.
             Metrics["ram_used_before_mb"] = totalMemory - snapshot.MemoryBefore; Metrics["ram_used_after_mb"] = totalMemory - after;
@@ -99,7 +99,7 @@ public sealed class BoostEngine713 {
         if (snapshot.MemoryBefore>=8192 && count==0) Log.Add("RAM: свободно не менее 8 ГБ; принудительная очистка не нужна и может ухудшить плавность игры.");
         Log.Add("Прирост производительности: не измерен. Для процента FPS нужны сопоставимые замеры в одной игре до и после.");
     }
-    public void MeasureAfter714(IEnumerable<BoostProcess713> selected) {
+    public void MeasureAfter(IEnumerable<BoostProcess713> selected) {
         // Without an active session there is no baseline to compare against, so nothing is
         // measured.
         if (snapshot == null) return;

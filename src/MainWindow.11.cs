@@ -190,7 +190,7 @@ namespace GarsaTor {
                     if(!active){
                         await System.Threading.Tasks.Task.Delay(500);
                         await System.Threading.Tasks.Task.Run(()=>{
-                            GameBoost713.Engine.MeasureAfter714(selected);
+                            GameBoost713.Engine.MeasureAfter(selected);
                             GameBoost713.Report("game_boost","active",string.Join("\n",GameBoost713.Engine.Log));
                         });
                     }

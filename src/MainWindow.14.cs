@@ -90,7 +90,7 @@ namespace GarsaTor
                 // Wi-Fi restore runs without the authorization step; every other action is
                 // authorized before the worker starts.
                 if (action != "wifi_restore") { authorize = () => Repairs713.Authorize715(feature); await Task.Run(authorize); }
-                var folder = Repairs713.ResultFolder715();
+                var folder = Repairs713.ResultFolder();
                 Directory.CreateDirectory(folder);
                 // A fresh GUID name per run keeps one repair from reading another run's result
                 // file.

@@ -61,7 +61,7 @@ public sealed class PreferencesWindow:Window{
 
 public static class Repairs713{
  public static void Authorize715(string feature){GameBoost713.RequireFeature(feature);}
- public static string ResultFolder715(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","RepairResults");}
+ public static string ResultFolder(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","RepairResults");}
  public static string Run(string action){
   // The Wi-Fi tweak is refused up front when no 802.11 adapter is present, rather than letting the
   // engine run against nothing.

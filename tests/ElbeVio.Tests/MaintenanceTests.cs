@@ -40,7 +40,7 @@ namespace ElbeVio.Tests
         [Fact]
         public void RepairWorkerWritesOnlyInsideItsFolder()
         {
-            var folder = Repairs713.ResultFolder715(); Directory.CreateDirectory(folder);
+            var folder = Repairs713.ResultFolder(); Directory.CreateDirectory(folder);
             Assert.Throws<InvalidOperationException>(() => Repairs713.Worker("wifi_restore", Path.Combine(Path.GetTempPath(), "x.txt")));
             Assert.Throws<InvalidOperationException>(() => Repairs713.Worker("wifi_restore", Path.Combine(folder, "..", "x.txt")));
             var ok = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".txt");
