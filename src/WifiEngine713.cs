@@ -49,10 +49,10 @@ public sealed class WifiEngine713 {
         if(!File.Exists(file))return "Сохранённого изменения Wi-Fi нет.";
         // A restore file that is a reparse point is refused.
         if((File.GetAttributes(file)&FileAttributes.ReparsePoint)!=0)throw new InvalidOperationException("Небезопасный файл восстановления.");
-        var s=new JavaScriptSerializer().Deserialize<WifiSnapshot713>(File.ReadAllText(file));Guid scheme;
+        var snapshot=new JavaScriptSerializer().Deserialize<WifiSnapshot713>(File.ReadAllText(file));Guid scheme;
         // A null snapshot, a GUID not in "D" format, or a value above 3 is rejected.
-        if(s==null||!Guid.TryParseExact(s.Scheme,"D",out scheme)||s.Value>3)throw new InvalidOperationException("Снимок Wi-Fi повреждён.");
-        system.Write(scheme,s.Value);if(system.Read(scheme)!=s.Value)throw new InvalidOperationException("Windows не подтвердила восстановление. Снимок сохранён.");
+        if(snapshot==null||!Guid.TryParseExact(snapshot.Scheme,"D",out scheme)||snapshot.Value>3)throw new InvalidOperationException("Снимок Wi-Fi повреждён.");
+        system.Write(scheme,snapshot.Value);if(system.Read(scheme)!=snapshot.Value)throw new InvalidOperationException("Windows не подтвердила восстановление. Снимок сохранён.");
         // The snapshot is deleted only after the read-back matches, so a failed restore can be
         // retried.
         File.Delete(file);return "Прежний режим энергосбережения Wi-Fi восстановлен. Текущая схема питания не переключалась.";
