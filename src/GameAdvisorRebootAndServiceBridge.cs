@@ -163,7 +163,7 @@ namespace GarsaTor
     {
         public static string ConfigureAndInstall()
         {
-            string root=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","Service","7.14.0");
+            string root=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GarsaTor","Service",LicenseClient.AppVersion);
             System.IO.Directory.CreateDirectory(root);
             string exe=System.IO.Path.Combine(root,"ElbeVio.Service.exe");
             byte[] payload;
@@ -177,9 +177,9 @@ namespace GarsaTor
             if(!System.IO.File.Exists(exe)||!System.IO.File.ReadAllBytes(exe).SequenceEqual(payload))
                 using(var output=new System.IO.FileStream(exe,System.IO.FileMode.Create,System.IO.FileAccess.Write,System.IO.FileShare.None))
                     output.Write(payload,0,payload.Length);
-            var enrolled=LicenseClient.ApiPost("/service/enroll",new System.Collections.Generic.Dictionary<string,object>{{"device_hash",LicenseClient.DeviceHash()},{"service_version","7.14.0"},{"allow_background_diagnostics",true},{"capabilities",new[]{"command_receipt","report","scan"}}});
+            var enrolled=LicenseClient.ApiPost("/service/enroll",new System.Collections.Generic.Dictionary<string,object>{{"device_hash",LicenseClient.DeviceHash()},{"service_version",LicenseClient.AppVersion},{"allow_background_diagnostics",true},{"capabilities",new[]{"command_receipt","report","scan"}}});
             string token=Convert.ToString(enrolled["service_token"]), serviceId=Convert.ToString(enrolled["service_id"]);
-            var config=new System.Collections.Generic.Dictionary<string,object>{{"api_base","https://license-service.example/api/v1"},{"service_token",token},{"service_id",serviceId},{"device_hash",LicenseClient.DeviceHash()},{"version","7.14.0"},{"capabilities",enrolled.ContainsKey("capabilities")?enrolled["capabilities"]:new[]{"command_receipt","report","scan"}}};
+            var config=new System.Collections.Generic.Dictionary<string,object>{{"api_base","https://license-service.example/api/v1"},{"service_token",token},{"service_id",serviceId},{"device_hash",LicenseClient.DeviceHash()},{"version",LicenseClient.AppVersion},{"capabilities",enrolled.ContainsKey("capabilities")?enrolled["capabilities"]:new[]{"command_receipt","report","scan"}}};
             byte[] plain=System.Text.Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(config));
             // LocalMachine scope lets another account on this machine, such as the service,
             // decrypt the file.
