@@ -42,7 +42,7 @@ public sealed class BoostEngine713 {
         // The snapshot is written to disk before anything is changed. A crash at any later point
         // still leaves a record that Restore can act on. PriorityTarget 128 is the numeric value
         // of ProcessPriorityClass.High.
-        snapshot = new BoostSnapshot713 { StartedUtc = DateTime.UtcNow.ToString("o"), MemoryBefore = system.FreeMemory(), Game = game, Profile = profile, PriorityTarget = 128 };
+        snapshot = new BoostSnapshot713 { StartedUtc = DateTime.UtcNow.ToString("o"), MemoryBefore = system.FreeMemory(), Game = game, Profile = profile, PriorityTarget = (int)ProcessPriorityClass.High };
         Save(); GameBoostActivity.Set(true); double? cpuBefore = system is WindowsBoost713 ? WindowsBoost713.CpuLoad() : null;
         if (power) {
             try {

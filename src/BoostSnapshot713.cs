@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 
 namespace GarsaTor
 {
@@ -21,7 +22,7 @@ namespace GarsaTor
         /// <summary>
         /// 32768 is the Win32 ABOVE_NORMAL_PRIORITY_CLASS value used as the default target.
         /// </summary>
-        public int PriorityTarget = 32768;
+        public int PriorityTarget = (int)ProcessPriorityClass.AboveNormal;
         public List<BoostProcess713> Background = new List<BoostProcess713>();
         public long MemoryBefore;
         /// <summary>
