@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -50,7 +51,7 @@ namespace ElbeVioCore
    var processes=System.Diagnostics.Process.GetProcesses();
    try
    {
-    sessions=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(processes,p=>{try{return p.SessionId;}catch{return -1;}}),id=>id>0)));
+    sessions=processes.Select(p=>{try{return p.SessionId;}catch{return -1;}}).Where(id=>id>0).Distinct().ToArray();
    }
    finally
    {
