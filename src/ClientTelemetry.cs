@@ -14,7 +14,7 @@ namespace GarsaTor
             // The journal status is "failed" only when the event type contains "failed"; otherwise
             // it is "completed".
             Journal714.Record(type,type.Contains("failed")?"failed":"completed",title,details);
-            try { LicenseClient.ApiPost("/events", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "event_type", type }, { "title", title }, { "details", details ?? new Dictionary<string, object>() }, { "app_version", "7.14.0" } }); } catch { }
+            try { LicenseClient.ApiPost("/events", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "event_type", type }, { "title", title }, { "details", details ?? new Dictionary<string, object>() }, { "app_version", LicenseClient.AppVersion } }); } catch { }
         }
         public static void Metrics(AdvancedSnapshot s)
         {
@@ -36,7 +36,7 @@ namespace GarsaTor
             {
                 var response = LicenseClient.ApiPost("/actions/record", new Dictionary<string, object> {
                     { "action_id", id }, { "device_hash", LicenseClient.DeviceHash() }, { "action_type", actionType }, { "title", title },
-                    { "status", state }, { "progress", progress }, { "stage", stage }, { "eta_seconds", etaSeconds }, { "details", details ?? new Dictionary<string, object>() }, { "app_version", "7.14.0" }
+                    { "status", state }, { "progress", progress }, { "stage", stage }, { "eta_seconds", etaSeconds }, { "details", details ?? new Dictionary<string, object>() }, { "app_version", LicenseClient.AppVersion }
                 });
                 // When the server returns its own action_id, that id replaces the local one.
                 // Callers should pass the returned id to ActionUpdate.
@@ -54,7 +54,7 @@ namespace GarsaTor
             if (state == "completed" || state == "failed") localResult["computer"] = ComputerContext714.Snapshot();
             localResult["error"] = error;
             Journal714.Record(actionType, state, title + " · " + stage, localResult);
-            try { LicenseClient.ApiPost("/actions/record", new Dictionary<string, object> { { "action_id", id }, { "device_hash", LicenseClient.DeviceHash() }, { "action_type", actionType }, { "title", title }, { "status", state }, { "progress", progress }, { "stage", stage }, { "eta_seconds", etaSeconds }, { "result", result ?? new Dictionary<string, object>() }, { "error", error ?? "" }, { "app_version", "7.14.0" } }); } catch { }
+            try { LicenseClient.ApiPost("/actions/record", new Dictionary<string, object> { { "action_id", id }, { "device_hash", LicenseClient.DeviceHash() }, { "action_type", actionType }, { "title", title }, { "status", state }, { "progress", progress }, { "stage", stage }, { "eta_seconds", etaSeconds }, { "result", result ?? new Dictionary<string, object>() }, { "error", error ?? "" }, { "app_version", LicenseClient.AppVersion } }); } catch { }
         }
     }
 }

@@ -12,9 +12,9 @@ namespace GarsaTor
     {
         public static bool EnsureCurrentVersion()
         {
-            // An empty latest version or one not newer than 7.14.0 counts as current. Returning
+            // An empty latest version or one not newer than the installed version counts as current. Returning
             // false tells the caller that an update dialog was shown instead.
-            if (string.IsNullOrWhiteSpace(LicenseClient.LatestVersion) || Compare(LicenseClient.LatestVersion, "7.14.0") <= 0) return true;
+            if (string.IsNullOrWhiteSpace(LicenseClient.LatestVersion) || Compare(LicenseClient.LatestVersion, LicenseClient.AppVersion) <= 0) return true;
             return ShowUpdate();
         }
         /// <summary>The update dialog stands apart so that the version check also runs where WPF can't load (the tests under Mono).</summary>

@@ -253,7 +253,7 @@ namespace GarsaTor
             // Progress sent is 100 for completed, 0 for failed and 50 otherwise; the error text is
             // passed only for failed stages whose details contain "error".
             try { LicenseClient.ApiPost("/operations", new Dictionary<string, object> {
-                {"operation_id", operationId}, {"operation", operation}, {"stage", stage}, {"device_hash", LicenseClient.DeviceHash()}, {"app_version", "7.14.0"}, {"details", details ?? new Dictionary<string, object>()}
+                {"operation_id", operationId}, {"operation", operation}, {"stage", stage}, {"device_hash", LicenseClient.DeviceHash()}, {"app_version", LicenseClient.AppVersion}, {"details", details ?? new Dictionary<string, object>()}
             }); string lifecycle = stage=="completed"?"completed":stage=="failed"?"failed":stage=="rollback_started"?"rolled_back":stage=="created"?"created":"running"; ClientTelemetry.ActionUpdate(operationId,operation,operation,lifecycle,lifecycle=="completed"?100:lifecycle=="failed"?0:50,stage,0,details,lifecycle=="failed"&&details!=null&&details.ContainsKey("error")?Convert.ToString(details["error"]):"");
             }
             catch { }
@@ -291,7 +291,7 @@ namespace GarsaTor
         /// </summary>
         public static Dictionary<string, object> CreateInstallReport(string operationId, bool withLog)
         {
-            var report = new Dictionary<string, object> { { "action_id", operationId }, { "report_type", "driver_install" }, { "device_name", Environment.MachineName }, { "app_version", "7.14.0" } };
+            var report = new Dictionary<string, object> { { "action_id", operationId }, { "report_type", "driver_install" }, { "device_name", Environment.MachineName }, { "app_version", LicenseClient.AppVersion } };
             if (withLog && System.IO.File.Exists(UpdateLog.PathValue)) report["log"] = System.IO.File.ReadAllText(UpdateLog.PathValue);
             return LicenseClient.ApiPost("/reports", new Dictionary<string, object> { { "device_hash", LicenseClient.DeviceHash() }, { "consent_version", "7.11-user-report" }, { "report", report } });
         }

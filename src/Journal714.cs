@@ -152,7 +152,7 @@ namespace GarsaTor
                     // with a different session.
                     if (user != LicenseClient.AccountId || token != LicenseClient.Token) return;
                     Dictionary<string, object> response = Send(new Dictionary<string, object> {
-                        { "device_hash", LicenseClient.DeviceHash() }, { "app_version", "7.14.0" }, { "events", loaded.ToArray() }
+                        { "device_hash", LicenseClient.DeviceHash() }, { "app_version", LicenseClient.AppVersion }, { "events", loaded.ToArray() }
                     }, token);
                     var accepted = response.ContainsKey("accepted") ? response["accepted"] as IEnumerable : null;
                     if (accepted == null) throw new IOException("Сервер не подтвердил сохранение.");

@@ -65,9 +65,9 @@ public static class UpdateTrust {
         // The comparison is case-sensitive, so the manifest hash must be lowercase hex to match.
         using(var s=SHA256.Create()) using(var f=File.OpenRead(file)) { string h=BitConverter.ToString(s.ComputeHash(f)).Replace("-","").ToLowerInvariant(); if(h!=manifestHash) throw new InvalidDataException("Подпись публикации не соответствует скачанному файлу."); }
         Version current, next;
-        // The package version must be strictly greater than 7.14.0. An equal or unparsable version
+        // The package version must be strictly greater than the installed version. An equal or unparsable version
         // is refused.
-        if(!Version.TryParse("7.14.0", out current)||!Version.TryParse(manifestVersion, out next)||next<=current) throw new InvalidDataException("Откат на старую версию запрещён.");
+        if(!Version.TryParse(LicenseClient.AppVersion, out current)||!Version.TryParse(manifestVersion, out next)||next<=current) throw new InvalidDataException("Откат на старую версию запрещён.");
     }
 }
 
