@@ -68,7 +68,7 @@ namespace GarsaTor
         /// Collects current diagnostics for an AI answer: the four-factor health report (cached by
         /// HealthAssessment for two minutes), the advanced analysis and the hardware list.
         /// </summary>
-        public static void RefreshForAi715()
+        public static void RefreshForAi()
         {
             ElbeVioCore.HealthAssessment.Collect();
             Capture(null, AdvancedAnalyzer.Analyze(), HardwareIntelligence719.Snapshot());

@@ -72,7 +72,7 @@ namespace GarsaTor {
                 answer.Text = "Обновляем диагностику перед разбором…";
                 // Diagnostics are refreshed before reading Health so the answer reflects current
                 // values.
-                await Task.Run(() => ComputerContext714.RefreshForAi715());
+                await Task.Run(() => ComputerContext714.RefreshForAi());
                 var health = ComputerContext714.Health();
                 var messages = new List<Dictionary<string,string>>();
                 messages.Add(new Dictionary<string,string>{{"role","user"},{"content","Объясни состояние моего компьютера по приложенным показателям. Что известно, каких данных не хватает и какие 2–3 действия важнее всего? Не придумывай неисправности. Ответь кратко."}});

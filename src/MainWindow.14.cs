@@ -36,7 +36,7 @@ namespace GarsaTor
                 if (withComputer)
                 {
                     answer.Text = "Проверяем оборудование и состояние Windows для ответа…";
-                    await Task.Run(() => ComputerContext714.RefreshForAi715());
+                    await Task.Run(() => ComputerContext714.RefreshForAi());
                 }
                 var reply = await PulseAi.Ask(aiMessages, withComputer ? ComputerContext714.Health(null) : null);
                 // The label shows whether the reply came from the AI or the built-in knowledge
