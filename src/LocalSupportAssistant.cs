@@ -14,7 +14,7 @@ public static class LocalSupportAssistant {
         List<string> likely = new List<string>(), actions = new List<string>();
         // A null question becomes empty, so no keyword rule fires. Lower-casing makes the
         // substring matches case-insensitive.
-        string service = (question ?? "").ToLowerInvariant();
+        string query = (question ?? "").ToLowerInvariant();
         if (result.ProblemDevices > 0) actions.Add("сначала исправить проблемные устройства: " + result.ProblemDevices);
         if (result.Findings.Any(x => x.AutomationMode == "windows_update" || x.AutomationMode == "auto_resolve")) actions.Add("выполнить установку официальных драйверов из раздела «Драйверы»");
         if (snapshot.UnsignedDriverCount > 0) actions.Add("не обновлять поверх неподписанных драйверов без резервной копии");
@@ -33,11 +33,11 @@ public static class LocalSupportAssistant {
         if (care.AudioDeviceErrors > 0) likely.Add("Windows сообщает ошибку аудиоустройства");
         if (care.Startup.Count(x => x.ImpactScore >= 45) >= 3) likely.Add("несколько тяжёлых элементов автозагрузки");
         // A negative latency means the server could not be reached.
-        if (service.Contains("интернет") || service.Contains("сеть") || service.Contains("ping")) actions.Add(snapshot.NetworkLatencyMs < 0 ? "проверить DNS/VPN/прокси — сервер недоступен" : "задержка до Pulse: " + snapshot.NetworkLatencyMs + " мс");
-        if (service.Contains("торм") || service.Contains("медлен") || service.Contains("фриз")) actions.Add("нагрузка: CPU " + Math.Round(snapshot.CpuLoadPercent) + "%, RAM " + Math.Round(snapshot.MemoryUsedPercent) + "%, диск " + Math.Round(snapshot.DiskActivePercent) + "%");
-        if (service.Contains("звук") || service.Contains("аудио") || service.Contains("трещ")) actions.Add("проверить аудиодрайвер и повторить тест DPC без фоновых загрузок");
-        if (service.Contains("син") || service.Contains("bsod") || service.Contains("перезагруз")) actions.Add("перед изменениями создать точку восстановления и приложить REPORT-ID с событиями стабильности");
-        if (service.Contains("батар") || service.Contains("заряд")) actions.Add(care.BatterySummary());
+        if (query.Contains("интернет") || query.Contains("сеть") || query.Contains("ping")) actions.Add(snapshot.NetworkLatencyMs < 0 ? "проверить DNS/VPN/прокси — сервер недоступен" : "задержка до Pulse: " + snapshot.NetworkLatencyMs + " мс");
+        if (query.Contains("торм") || query.Contains("медлен") || query.Contains("фриз")) actions.Add("нагрузка: CPU " + Math.Round(snapshot.CpuLoadPercent) + "%, RAM " + Math.Round(snapshot.MemoryUsedPercent) + "%, диск " + Math.Round(snapshot.DiskActivePercent) + "%");
+        if (query.Contains("звук") || query.Contains("аудио") || query.Contains("трещ")) actions.Add("проверить аудиодрайвер и повторить тест DPC без фоновых загрузок");
+        if (query.Contains("син") || query.Contains("bsod") || query.Contains("перезагруз")) actions.Add("перед изменениями создать точку восстановления и приложить REPORT-ID с событиями стабильности");
+        if (query.Contains("батар") || query.Contains("заряд")) actions.Add(care.BatterySummary());
         // These fallback lines keep both lists non-empty, so the report never shows a blank
         // section.
         if (actions.Count == 0) actions.Add("критичных причин не найдено; отправьте специалисту полный REPORT-ID для анализа журнала Windows");
