@@ -88,11 +88,11 @@ namespace GarsaTor
                 Add("Производительность", "CPU " + Math.Round(Snapshot.CpuLoadPercent) + "% · RAM " + Math.Round(Snapshot.MemoryUsedPercent) + "% · GPU " + Math.Round(Snapshot.GpuLoadPercent) + "%", true);
                 // Only the exact string "OK" counts as healthy disks.
                 Set("SMART/NVMe, батарея, стабильность и задержки", 61, 22); Add("Накопители", Snapshot.DiskHealth + " · свободно минимум " + Snapshot.DiskFreePercent + "%", Snapshot.DiskHealth == "OK");
-                Add("SMART/NVMe прогноз", Snapshot.Care75.Forecast, !Snapshot.Care75.Disks.Any(x => x.FailurePredicted));
+                Add("SMART/NVMe прогноз", Snapshot.Care.Forecast, !Snapshot.Care.Disks.Any(x => x.FailurePredicted));
                 // A negative wear value is already below 35, so it passes on the first test alone.
-                Add("Батарея", Snapshot.Care75.BatterySummary(), Snapshot.Care75.BatteryWearPercent < 35 || Snapshot.Care75.BatteryWearPercent < 0);
-                Add("Стабильность 7 дней", Snapshot.Care75.StabilitySummary(), Snapshot.Care75.BlueScreens == 0 && Snapshot.Care75.UnexpectedShutdowns < 2);
-                Add("Задержки", Snapshot.Care75.LatencySummary(), Snapshot.Care75.AudioDeviceErrors == 0);
+                Add("Батарея", Snapshot.Care.BatterySummary(), Snapshot.Care.BatteryWearPercent < 35 || Snapshot.Care.BatteryWearPercent < 0);
+                Add("Стабильность 7 дней", Snapshot.Care.StabilitySummary(), Snapshot.Care.BlueScreens == 0 && Snapshot.Care.UnexpectedShutdowns < 2);
+                Add("Задержки", Snapshot.Care.LatencySummary(), Snapshot.Care.AudioDeviceErrors == 0);
                 Add("Антивирус", Snapshot.DefenderState, true);
                 // Inventory sync has to finish before the report is created, and a failure here
                 // fails the whole run.
@@ -100,7 +100,7 @@ namespace GarsaTor
                 Dictionary<string, object> report = await Task.Run(() => LicenseClient.ApiPost("/reports", new Dictionary<string, object>
                 {
                     { "device_hash", LicenseClient.DeviceHash() }, { "consent_version", "7.11-care-insights" },
-                    { "report", new Dictionary<string, object> { { "diagnostic_id", diagnosticId }, { "manufacturer", Scan.Manufacturer }, { "model", Scan.Model }, { "windows", Scan.Windows }, { "health_score", Snapshot.HealthScore }, { "errors", Snapshot.ErrorEvents }, { "disk_health", Snapshot.DiskHealth }, { "driver_count", Scan.DriverRecords.Count }, { "problem_count", Scan.ProblemDevices }, { "care75", Snapshot.Care75.ToDictionary() }, { "recommendations", Snapshot.Recommendations.ToArray() }, { "technical_710", TechnicalReport710.Collect() } } }
+                    { "report", new Dictionary<string, object> { { "diagnostic_id", diagnosticId }, { "manufacturer", Scan.Manufacturer }, { "model", Scan.Model }, { "windows", Scan.Windows }, { "health_score", Snapshot.HealthScore }, { "errors", Snapshot.ErrorEvents }, { "disk_health", Snapshot.DiskHealth }, { "driver_count", Scan.DriverRecords.Count }, { "problem_count", Scan.ProblemDevices }, { "care75", Snapshot.Care.ToDictionary() }, { "recommendations", Snapshot.Recommendations.ToArray() }, { "technical_710", TechnicalReport710.Collect() } } }
                 }));
                 // A missing report_id leaves reportId empty; the local file is then named
                 // REPORT-PENDING instead.
@@ -127,7 +127,7 @@ namespace GarsaTor
             if (Scan != null) { sb.AppendLine("Компьютер: " + Scan.Manufacturer + " " + Scan.Model); sb.AppendLine("Windows: " + Scan.Windows); sb.AppendLine("Драйверов: " + Scan.DriverRecords.Count); sb.AppendLine("Проблем: " + Scan.ProblemDevices); }
             if (Snapshot != null) {
                 sb.AppendLine("Здоровье: " + Snapshot.HealthText); sb.AppendLine("Ошибки Windows: " + Snapshot.ErrorEvents); sb.AppendLine("Диски: " + Snapshot.DiskHealth); sb.AppendLine("CPU: " + Math.Round(Snapshot.CpuLoadPercent) + "% · RAM: " + Math.Round(Snapshot.MemoryUsedPercent) + "% · GPU: " + Math.Round(Snapshot.GpuLoadPercent) + "%");
-                if (Snapshot.Care75 != null) { sb.AppendLine("Прогноз: " + Snapshot.Care75.Forecast); sb.AppendLine("Батарея: " + Snapshot.Care75.BatterySummary()); sb.AppendLine("Стабильность: " + Snapshot.Care75.StabilitySummary()); sb.AppendLine("Задержки: " + Snapshot.Care75.LatencySummary()); sb.AppendLine("Среды выполнения: " + Snapshot.Care75.DotNetState); sb.AppendLine("Графика: " + string.Join("; ", Snapshot.Care75.GraphicsAdapters)); }
+                if (Snapshot.Care != null) { sb.AppendLine("Прогноз: " + Snapshot.Care.Forecast); sb.AppendLine("Батарея: " + Snapshot.Care.BatterySummary()); sb.AppendLine("Стабильность: " + Snapshot.Care.StabilitySummary()); sb.AppendLine("Задержки: " + Snapshot.Care.LatencySummary()); sb.AppendLine("Среды выполнения: " + Snapshot.Care.DotNetState); sb.AppendLine("Графика: " + string.Join("; ", Snapshot.Care.GraphicsAdapters)); }
             }
             // TechnicalReport710.Collect runs a second time here, separately from the upload, so
             // the local copy may differ from what was sent. The 8 MB MaxJsonLength raises the

@@ -269,15 +269,15 @@ namespace GarsaTor
             Button quick = Button("Открыть Quick Assist", "#21473E"); quick.Margin = new Thickness(0, 0, 0, 12);
             quick.Click += (s, e) => LaunchQuickAssist();
             right.Children.Add(quick);
-            CheckBox includePcAi714 = new CheckBox { Content = "Передать ИИ результаты проверки и оборудование", IsChecked = true, Foreground = System.Windows.Media.Brushes.White, Margin = new Thickness(0, 0, 0, 10) };
-            right.Children.Add(includePcAi714);
+            CheckBox includePcAi = new CheckBox { Content = "Передать ИИ результаты проверки и оборудование", IsChecked = true, Foreground = System.Windows.Media.Brushes.White, Margin = new Thickness(0, 0, 0, 10) };
+            right.Children.Add(includePcAi);
             right.Children.Add(new TextBlock { Text = "Выбранный внешний провайдер получит вопрос и отмеченный контекст. Запрос и ответ доступны администрации. Сначала выполните проверку в Центре ПК.", Foreground = Brush("#9AA8C2"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
             Button assistant = Button("Pulse AI · разобрать проблему", "#45347A");
             assistant.Margin = new Thickness(0, 0, 0, 12);
             // The AI question falls back to a default prompt when the compose box is empty. PC
             // context is attached only when the checkbox is ticked. The button stays disabled
             // until the answer or error arrives.
-            assistant.Click += async (s, e) => { assistant.IsEnabled = false; AddSystem("Pulse AI готовит разбор по приложенным данным…", "#7C9CFF"); try { string question = compose.Text.Trim(); if (string.IsNullOrWhiteSpace(question)) question = "Разбери результаты проверки моего ПК: факты, возможные причины и рекомендации по приоритету."; Dictionary<string, object> pcContext = includePcAi714.IsChecked == true ? ComputerContext714.Health(ElbeVioCore.HealthAssessment.Last) : null; var answer = await PulseAi.Ask(new List<Dictionary<string, string>> { new Dictionary<string, string> { {"role","user"}, {"content",question} } }, pcContext); AddSystem((PulseAi.LastMode == "ai" ? "Pulse AI\n" : "Справка ElbeVio\n") + answer, "#AFC3FF"); } catch (Exception ex) { AddSystem(ex.Message, "#FF647C"); } finally { assistant.IsEnabled = true; } };
+            assistant.Click += async (s, e) => { assistant.IsEnabled = false; AddSystem("Pulse AI готовит разбор по приложенным данным…", "#7C9CFF"); try { string question = compose.Text.Trim(); if (string.IsNullOrWhiteSpace(question)) question = "Разбери результаты проверки моего ПК: факты, возможные причины и рекомендации по приоритету."; Dictionary<string, object> pcContext = includePcAi.IsChecked == true ? ComputerContext714.Health(ElbeVioCore.HealthAssessment.Last) : null; var answer = await PulseAi.Ask(new List<Dictionary<string, string>> { new Dictionary<string, string> { {"role","user"}, {"content",question} } }, pcContext); AddSystem((PulseAi.LastMode == "ai" ? "Pulse AI\n" : "Справка ElbeVio\n") + answer, "#AFC3FF"); } catch (Exception ex) { AddSystem(ex.Message, "#FF647C"); } finally { assistant.IsEnabled = true; } };
             right.Children.Add(assistant);
             right.Children.Add(Card("Конфиденциальность", "ElbeVio не предоставляет скрытый или постоянный доступ. Пароли, коды активации и файлы не передаются автоматически. Вы можете остановить помощь в любой момент.", "#7C5CFF"));
         }

@@ -10,7 +10,7 @@ using System.Linq;
 public static class LocalSupportAssistant {
     public static string Analyze(string question) {
         ScanResult result = SystemScanner.Scan();
-        AdvancedSnapshot snapshot = AdvancedAnalyzer.Analyze(); CareInsightsSnapshot75 care = snapshot.Care75;
+        AdvancedSnapshot snapshot = AdvancedAnalyzer.Analyze(); CareInsightsSnapshot75 care = snapshot.Care;
         List<string> likely = new List<string>(), actions = new List<string>();
         // A null question becomes empty, so no keyword rule fires. Lower-casing makes the
         // substring matches case-insensitive.

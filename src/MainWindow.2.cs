@@ -65,8 +65,8 @@ namespace GarsaTor {
             stack.Children.Add(SimpleAlert("Перезагрузка",advanced.PendingRestart?"Windows ожидает перезагрузку для завершения обновлений":"Не требуется",advanced.PendingRestart?Amber:Green));
             // This section needs both the extended scan data and the complete_diagnostics feature.
             // If either is missing, the page goes straight to the recommendations.
-            if(advanced.Care75!=null && LicenseClient.FeatureAvailable("complete_diagnostics")){
-                var care=advanced.Care75;
+            if(advanced.Care!=null && LicenseClient.FeatureAvailable("complete_diagnostics")){
+                var care=advanced.Care;
                 stack.Children.Add(SectionTitle("Интерактивная карта здоровья","SMART/NVMe, батарея, стабильность, задержки, автозагрузка и среды выполнения"));
                 var c75=new Grid{Margin=new Thickness(0,0,0,18)};for(int i=0;i<3;i++)c75.ColumnDefinitions.Add(new ColumnDefinition());
                 c75.Children.Add(StatCard("CARE SCORE",care.HealthText,care.HealthScore>=85?Green:care.HealthScore>=65?Amber:Red,care.HealthLabel,0));

@@ -160,7 +160,7 @@ namespace GarsaTor
         public string DiskHealth = "Unknown", DefenderState = "Unknown";
         public string GraphicsState = "Не проверено", GraphicsDriver = "—", NvidiaServiceState = "не применяется";
         public int UnsignedDriverCount, AutomaticServicesStopped;
-        public CareInsightsSnapshot75 Care75 = new CareInsightsSnapshot75();
+        public CareInsightsSnapshot75 Care = new CareInsightsSnapshot75();
         public List<string> Recommendations = new List<string>();
         public int? HealthScore;
         /// <summary>Source and text of the first ten error events read (System, then Application, each newest first).</summary>
@@ -179,10 +179,10 @@ namespace GarsaTor
         {
             AdvancedSnapshot r = new AdvancedSnapshot();
             // Each reader catches its own failures and leaves its default values, so one failed
-            // check does not stop the rest. Score must run last, because it merges Care75's
+            // check does not stop the rest. Score must run last, because it merges Care's
             // recommendations and the fallback depends on the final count.
             ReadEvents(r); ReadTemperature(r); ReadPerformance(r); ReadGraphics(r); ReadServices(r); ReadDisks(r); ReadStartup(r);
-            ReadRestart(r); ReadCleanup(r); ReadNetwork(r); ReadDefender(r); r.Care75 = CareInsights75.Analyze(); Score(r);
+            ReadRestart(r); ReadCleanup(r); ReadNetwork(r); ReadDefender(r); r.Care = CareInsights75.Analyze(); Score(r);
             return r;
         }
 
@@ -456,10 +456,10 @@ namespace GarsaTor
         {
             HealthReport hs = HealthAssessment.Collect();
             r.HealthScore = hs.score;
-            // Care75 gets the same score as the snapshot, so the two never disagree.
-            if (r.Care75 != null) r.Care75.HealthScore = hs.score;
-            if (r.Care75 != null)
-                foreach (string item in r.Care75.Recommendations)
+            // Care gets the same score as the snapshot, so the two never disagree.
+            if (r.Care != null) r.Care.HealthScore = hs.score;
+            if (r.Care != null)
+                foreach (string item in r.Care.Recommendations)
                     if (!r.Recommendations.Contains(item)) r.Recommendations.Add(item);
             // The "no problems" line is added only when no check produced a recommendation.
             if (r.Recommendations.Count == 0) r.Recommendations.Add("No important system problems were detected.");
