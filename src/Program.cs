@@ -82,8 +82,8 @@ namespace GarsaTor {
             // Line 1 of the manifest holds the Base64 text the permit is checked against, so the
             // manifest needs at least two lines.
             DriverPermits713.AuthorizeWorker(argv[3], "verified_package", new[] { Encoding.UTF8.GetString(Convert.FromBase64String(_mfinal[1])) });
-            int _r = VerifiedDriverPackageInstaller.Install(argv[2]);
-            System.IO.File.WriteAllText(argv[2] + ".result", _r.ToString(CultureInfo.InvariantCulture), Encoding.UTF8);
+            int exitCode = VerifiedDriverPackageInstaller.Install(argv[2]);
+            System.IO.File.WriteAllText(argv[2] + ".result", exitCode.ToString(CultureInfo.InvariantCulture), Encoding.UTF8);
             return;
           }
           else if (argv[1] == "--install-component" && argv.Length == 4) {
@@ -93,8 +93,8 @@ namespace GarsaTor {
             return;
           }
           else if (argv[1] == "--install-winget" && argv.Length > 3) {
-            int _wg = WingetPackageInstaller.Install(argv[2]);
-            System.IO.File.WriteAllText(argv[3], _wg.ToString(CultureInfo.InvariantCulture), Encoding.UTF8);
+            int exitCode = WingetPackageInstaller.Install(argv[2]);
+            System.IO.File.WriteAllText(argv[3], exitCode.ToString(CultureInfo.InvariantCulture), Encoding.UTF8);
             return;
           }
         } catch (Exception ex) {
