@@ -301,7 +301,7 @@ namespace GarsaTor
                     { "subject", "Помощь с компьютером " + Environment.MachineName },
                     { "category", selectedCategory },
                     { "priority", "normal" },
-                    { "context", new Dictionary<string, object> { { "device_name", Environment.MachineName }, { "windows", Environment.OSVersion.VersionString }, { "app_version", "7.14.0" }, { "plan", LicenseClient.Plan }, { "device_id_short", LicenseClient.DeviceHash().Substring(0, 16) } } }
+                    { "context", new Dictionary<string, object> { { "device_name", Environment.MachineName }, { "windows", Environment.OSVersion.VersionString }, { "app_version", LicenseClient.AppVersion }, { "plan", LicenseClient.Plan }, { "device_id_short", LicenseClient.DeviceHash().Substring(0, 16) } } }
                 }));
                 // If the window closed during the request, the new conversation id is not adopted.
                 if (closing) return;

@@ -83,7 +83,7 @@ namespace GarsaTor
                     { "context_included", health != null }
                 });
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://service.example/api/v1/assistant/chat");
-                req.UserAgent = "ElbeVio/7.14.0";
+                req.UserAgent = "ElbeVio/" + LicenseClient.AppVersion;
                 // Redirects are not followed, so the bearer token is only sent to this host.
                 req.AllowAutoRedirect = false;
                 req.Method = "POST";

@@ -25,9 +25,9 @@ namespace GarsaTor {
             ClientUpdater.ApplyUpdate(argv[2], pid, argv[4]);
             return;
           } else if (argv[1] == "--update-complete") {
-            // With no version argument, "7.14.0" is recorded.
-            HistoryStore.Add("app_update", argv.Length > 2 ? argv[2] : "7.14.0", "replacement completed");
-            UpdateLog.Write("startup.update_complete", argv.Length > 2 ? argv[2] : "7.14.0");
+            // With no version argument, the installed version is recorded.
+            HistoryStore.Add("app_update", argv.Length > 2 ? argv[2] : LicenseClient.AppVersion, "replacement completed");
+            UpdateLog.Write("startup.update_complete", argv.Length > 2 ? argv[2] : LicenseClient.AppVersion);
             ClientUpdater.CleanupAfterUpdate();
           } else if (argv[1] == "--update-recovery") {
             UpdateLog.Write("startup.recovery", "Старая версия восстановлена после ошибки обновления");
