@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
   private static string EquipmentField(string key, object value)
   {
     // Rebuilt on every call; several source keys map to the same label ("Модель", "Объём").
-    Dictionary<string, string> dictionary = new Dictionary<string, string>()
+    Dictionary<string, string> labels = new Dictionary<string, string>()
     {
       {
         "Name",
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
     }
     // Unknown keys are shown under their own name rather than dropped; "Size" and "Capacity" share
     // one label.
-    return (dictionary.ContainsKey(key) ? dictionary[key] : key) + ": " + text;
+    return (labels.ContainsKey(key) ? labels[key] : key) + ": " + text;
   }
 
   /// <summary>
@@ -184,10 +184,10 @@ public sealed partial class MainWindow : Window
   /// </summary>
   private void AddEquipment(StackPanel body)
   {
-    Dictionary<string, object> dictionary = ComputerContext714.Snapshot();
+    Dictionary<string, object> snapshot = ComputerContext714.Snapshot();
     // With no "hardware" key nothing is rendered, not even the section title or the collection
     // errors.
-    if (!dictionary.ContainsKey("hardware"))
+    if (!snapshot.ContainsKey("hardware"))
       return;
     body.Children.Add(this.SectionTitle("Компоненты вашего ПК", "Названия и параметры, которые вернула Windows. Отсутствующие сведения отмечены отдельно."));
     Dictionary<string, string> groupTitles = new Dictionary<string, string>()
@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
       }
     };
     // A non-dictionary "hardware" value leaves only the title and the error alerts on the page.
-    if (dictionary["hardware"] is Dictionary<string, object> hardware)
+    if (snapshot["hardware"] is Dictionary<string, object> hardware)
     {
       foreach (KeyValuePair<string, object> keyValuePair in hardware)
       {
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
       }
     }
     // Collection errors are optional; a missing key or a non-enumerable value ends rendering here.
-    IEnumerable errors = dictionary.ContainsKey("collection_errors") ? dictionary["collection_errors"] as IEnumerable : null;
+    IEnumerable errors = snapshot.ContainsKey("collection_errors") ? snapshot["collection_errors"] as IEnumerable : null;
     if (errors == null)
       return;
     foreach (object message in errors)
@@ -383,13 +383,13 @@ public sealed partial class MainWindow : Window
     // 25 ticks are red.
     for (int index = 0; index < 90; ++index)
     {
-      double num = (double) index * Math.PI * 2.0 / 90.0;
+      double angle = (double) index * Math.PI * 2.0 / 90.0;
       Line line = new Line()
       {
-        X1 = 160.0 + Math.Cos(num) * 139.0,
-        Y1 = 160.0 + Math.Sin(num) * 139.0,
-        X2 = 160.0 + Math.Cos(num) * 151.0,
-        Y2 = 160.0 + Math.Sin(num) * 151.0,
+        X1 = 160.0 + Math.Cos(angle) * 139.0,
+        Y1 = 160.0 + Math.Sin(angle) * 139.0,
+        X2 = 160.0 + Math.Cos(angle) * 151.0,
+        Y2 = 160.0 + Math.Sin(angle) * 151.0,
         Stroke = MainWindow.B(MainWindow.C(index < 25 ? "#FF4A52" : "#49434C")),
         StrokeThickness = 3.0
       };
@@ -539,8 +539,8 @@ public sealed partial class MainWindow : Window
       var updates = DriverCandidates719.Updates(this.result);
       // The recommended count drives both the summary and the Update All button, so both use the
       // same predicate.
-      int num = updates.Count<DriverCandidate719>(c => DriverDisplay718.Recommended(c.Package, this.result));
-      page.Children.Add(this.Copy("Устройств: " + this.result.DriverRecords.Count + " · совместимых обновлений: " + updates.Count + " · рекомендуемых: " + num + " · необязательных: " + (updates.Count - num), 13.0));
+      int recommended = updates.Count<DriverCandidate719>(c => DriverDisplay718.Recommended(c.Package, this.result));
+      page.Children.Add(this.Copy("Устройств: " + this.result.DriverRecords.Count + " · совместимых обновлений: " + updates.Count + " · рекомендуемых: " + recommended + " · необязательных: " + (updates.Count - recommended), 13.0));
       WrapPanel tabs = new WrapPanel()
       {
         Margin = new Thickness(0.0, 16.0, 0.0, 16.0)
@@ -619,9 +619,9 @@ public sealed partial class MainWindow : Window
             Button button = SecondaryButton("Полная проверка", MainWindow.Accent);
             button.Click += (_, __) => this.StartScan(new Action715(busy: true, drivers: true, prompt: true), true);
             actions.Children.Add(button);
-            Button all = PrimaryButton("Update All · " + num);
+            Button all = PrimaryButton("Update All · " + recommended);
             // Disabled when no recommended update exists, so an empty selection is never started.
-            all.IsEnabled = num > 0;
+            all.IsEnabled = recommended > 0;
             all.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
             // The selection is computed when the button is clicked, from the same updates list the
             // page counted.
@@ -735,8 +735,8 @@ public sealed partial class MainWindow : Window
       return "Driver service unavailable: часть источников недоступна. Устройства доступны во вкладке «Установленные».";
     // Counts automatic-channel findings whose match is not installable, so they can be reported as
     // needing manual checking.
-    int num = this.result.Findings.Count<Finding>(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "verified_package") && !DriverCandidates719.Match(f, this.result).Installable);
-    return num <= 0 ? "В проверенных каналах новых совместимых пакетов не найдено. Это не подтверждает актуальность всех версий на сайтах OEM. Устройства доступны во вкладке «Установленные»." : "Готовых совместимых пакетов нет. Кандидатов, требующих уточнения совместимости: " + num + ". См. Manual Sources; устройства не скрыты.";
+    int manualCount = this.result.Findings.Count<Finding>(f => (f.AutomationMode == "windows_update" || f.AutomationMode == "verified_package") && !DriverCandidates719.Match(f, this.result).Installable);
+    return manualCount <= 0 ? "В проверенных каналах новых совместимых пакетов не найдено. Это не подтверждает актуальность всех версий на сайтах OEM. Устройства доступны во вкладке «Установленные»." : "Готовых совместимых пакетов нет. Кандидатов, требующих уточнения совместимости: " + manualCount + ". См. Manual Sources; устройства не скрыты.";
   }
 
   private static string DisplayValue(string text) => !string.IsNullOrWhiteSpace(text) ? text : "не предоставлена источником";
