@@ -430,7 +430,7 @@ namespace GarsaTor
             req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             // Redirects are not followed, so a 3xx response surfaces as a WebException instead of
             // silently reaching another host.
-            req.AllowAutoRedirect = false; req.Method = "GET"; req.Accept = "application/json"; req.UserAgent = "GarsaTor/7.14.0";
+            req.AllowAutoRedirect = false; req.Method = "GET"; req.Accept = "application/json"; req.UserAgent = "GarsaTor/" + AppVersion;
             req.Timeout = 12000;
             if (authenticated && !string.IsNullOrWhiteSpace(Token)) req.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
             try
@@ -452,7 +452,7 @@ namespace GarsaTor
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             byte[] raw = Encoding.UTF8.GetBytes(Json.Serialize(payload));
             var req = (HttpWebRequest)WebRequest.Create(ApiBase + path);
-            req.AllowAutoRedirect = false; req.Method = "POST"; req.ContentType = "application/json"; req.Accept = "application/json"; req.UserAgent = "GarsaTor/7.14.0";
+            req.AllowAutoRedirect = false; req.Method = "POST"; req.ContentType = "application/json"; req.Accept = "application/json"; req.UserAgent = "GarsaTor/" + AppVersion;
             req.Timeout = 12000; req.ReadWriteTimeout = 12000;
             if (!string.IsNullOrWhiteSpace(token)) req.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             try
